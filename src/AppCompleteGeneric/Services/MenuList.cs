@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using Eco.Actions;
+using Eco.Handles;
+using Eco.UmlRt;
+using Eco.UmlRt.UtilityNoModelXmls;
+using MDriven.MDrivenServer.Runtime;
+using Eco.Actions.Runtime;
+using MDriven.MDrivenServer.XmlStructs;
+
+namespace AppCompleteGeneric.Services
+{
+	internal class MenuList
+	{
+		internal Dictionary<string, MenuList> Nodes = new Dictionary<string, MenuList>();
+		internal AbstractActionRuntime AbstractAction = null;
+		internal string SubMenuGroupSortKey = "";
+
+		internal Dictionary<string, MenuList> ResolveSubMenuGroupToMenuList(string s, string sortkey)
+		{
+			s = s.Trim();
+			if (s.Length > 0 && s[s.Length - 1] == '/')
+				s = s.Substring(0, s.Length - 1);
+			if (string.IsNullOrEmpty(s))
+				return Nodes;
+			else
+			{
+				var parts = s.Split('/');
+				if (!Nodes.ContainsKey(parts[0]))
+				{
+					Nodes.Add(parts[0], new MenuList());
+				}
+				Nodes[parts[0]].SubMenuGroupSortKey = sortkey;
+				return Nodes[parts[0]].ResolveSubMenuGroupToMenuList(AllButFirst(parts), sortkey);
+			}
+		}
+
+		private string AllButFirst(string[] parts)
+		{
+			bool first = true;
+			string sb = "";
+			foreach (string part in parts)
+			{
+				if (!first)
+				{
+					sb = sb + part + "/";
+				}
+				first = false;
+			}
+			if (sb == "")
+				return "";
+			else
+				return sb.Substring(0, sb.Length - 1);
+		}
+
+	}
+}

@@ -1,0 +1,19 @@
+using AppCompleteGenericCommon;
+using System;
+using System.Web.UI;
+using static EcoSpaceGenericx.AppSlotSettings;
+
+namespace AppCompleteGeneric.admin
+{
+    public partial class AdminAppPeriodicActions : System.Web.UI.Page
+    {
+        private AdminAppUICommon _AdminAppUICommon;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            Title = Common.GetAppTitle();
+            _AdminAppUICommon = new AdminAppUICommon();
+            _AdminAppUICommon.Init(EcoSpaceManager1, ViewModelUserControlASPNET, "AdminViewModelPeriodicActions", IsPostBack);
+        }
+    }
+}
