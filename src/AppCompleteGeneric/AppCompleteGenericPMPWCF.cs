@@ -1,5 +1,4 @@
 using System.Web;
-using MDriven.DataModel;
 using Eco.Wcf.Server;
 using Eco.Wcf.Common;
 using AppCompleteGeneric.admin;

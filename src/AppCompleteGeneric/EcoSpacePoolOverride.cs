@@ -2,9 +2,7 @@ using System;
 using Eco.Web;
 using MDriven.MDrivenServer;
 using EcoSpaceGenericx;
-using MDriven.Internal;
 using Eco.Handles;
-using MDriven.Handles.Internal;
 
 namespace AppCompleteGeneric
 {

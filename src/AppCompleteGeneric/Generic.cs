@@ -1,4 +1,3 @@
-using AppCompleteGeneric.GeneratedClasses.Administration;
 using Eco.ObjectRepresentation;
 using System;
 using System.Collections.Generic;

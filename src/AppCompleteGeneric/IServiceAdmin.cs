@@ -1,4 +1,3 @@
-using EcoSpaceGeneric;
 using MDriven.MDrivenServer;
 using MDriven.Persistence;
 using System.Web;

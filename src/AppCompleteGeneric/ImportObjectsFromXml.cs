@@ -1,4 +1,3 @@
-using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Eco.Persistence;

@@ -15,7 +15,7 @@ namespace AppCompleteGeneric
     {
         public string Update(string databaseIdentity, string jsonArrayOfUpdateObjects, string jsonArrayOfDeleteObjects)
         {
-            AppCompleteGenericCommon.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
+            MDriven.MDrivenServer.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
             EcoSpaceGenericx.RunningModelEcoSpaceBase e = ServicesLogic.GetEcoSpaceX(dbId) as EcoSpaceGenericx.RunningModelEcoSpaceBase;
             if (e == null)
                 return "App not ready";
@@ -76,7 +76,7 @@ namespace AppCompleteGeneric
 
         public string Query(string databaseIdentity, string ocl, string viewmodel, int maxans, int offset)
         {
-            AppCompleteGenericCommon.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
+            MDriven.MDrivenServer.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
             EcoSpaceGenericx.RunningModelEcoSpaceBase e = ServicesLogic.GetEcoSpaceX(dbId) as EcoSpaceGenericx.RunningModelEcoSpaceBase;
             if (e == null)
                 return "App not ready";

@@ -37,7 +37,7 @@ namespace AppCompleteGeneric
 
     // Portal client will get this serializeble object as part of the answer to server when asking: Please-Download-Portal-Configuration
     [DataContract]
-    public class ServerSideJobDefinition
+    public partial class ServerSideJobDefinition
     {
         private string _ViewModelName;
         /// <summary>

@@ -27,7 +27,6 @@ namespace AppCompleteGeneric
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            Response.Redirect("~/Home/Index");
             if (!System.Web.HttpContext.Current.Request.IsSecureConnection && AppCompleteGenericCommon.Common.ServerUsesSSL())
             {
                 Response.Redirect("~/AccessFromServer.aspx?info=notsecure");

@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml;
 using AppCompleteGeneric;
-using Eco.ViewModel.EcoGridReflection;
 using Eco.ViewModel.Runtime;
 using Eco.UmlRt;
 using Eco.ObjectRepresentation;

@@ -1,7 +1,6 @@
 #if AdminServer
 using AppCompleteGeneric.admin;
 #else
-using AppCompleteGeneric.Serverside;
 #endif
 
 using AppCompleteGeneric.WebApi;

@@ -2,16 +2,12 @@ using System;
 using System.Web;
 using System.Web.Caching;
 using AppCompleteGeneric.admin;
-using AppCompleteGeneric.admin.operations;
 using AppCompleteGeneric.APP_A0;
 using AppCompleteGeneric.APP_A1;
 using AppCompleteGeneric.APP_A2;
-using AppCompleteGeneric.APP_Admin;
-using AppCompleteGeneric.APP_A9x;
 using Eco.Handles;
 using Eco.MVC;
 using MDriven.MDrivenServer;
-using MDriven.MDrivenServer.Runtime;
 using System.Web.Routing;
 
 namespace AppCompleteGeneric.Controllers

@@ -6,7 +6,6 @@ using Eco.Handles;
 using Eco.Web.AspProviders;
 using System.Web.Mvc;
 using Eco.Persistence;
-using Eco.Persistence.Server;
 
 
 namespace AppCompleteGeneric.Controllers
@@ -146,7 +145,7 @@ namespace AppCompleteGeneric.Controllers
 
         [DataType(DataType.Password)]
         [Display(Name = "Confirm password")]
-        [Compare("Password", ErrorMessage = "Not equal")]
+        [System.ComponentModel.DataAnnotations.Compare("Password", ErrorMessage = "Not equal")]
         public string ConfirmPassword { get; set; }
     }
 }

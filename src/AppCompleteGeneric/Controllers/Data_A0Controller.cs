@@ -9,12 +9,9 @@ using System.Web;
 using System.Web.Mvc;
 using Eco.UmlRt;
 using Eco.ObjectRepresentation;
-using MDriven.Core;
 using MDriven.MDrivenServer;
 using Eco.Services;
 using Eco.Handles;
-using Eco.Web.Providers;
-using Eco.Web.Providers.Model;
 using Eco.ViewModel.Runtime;
 using System.Xml.Linq;
 
@@ -107,10 +104,10 @@ namespace AppCompleteGeneric.Controllers
                     }
                     else
                     {
-                        if (result.UmlType is IObjectList)
+                        if (result is IObjectList)
                         {
                             isCollection = true;
-                            collectionType = (result.UmlType as IObjectList).UmlClass;
+                            collectionType = (result as IObjectList).UmlClass;
                         }
                         else
                         {
@@ -236,7 +233,7 @@ namespace AppCompleteGeneric.Controllers
             }
             var filename = $"MDrivenServerDataStats.xml";
             var mimetype = "text/xml";
-            return File(Encoding.Unicode.GetBytes(xd.ToString()), mimetype, filename);
+            return File(System.Text.Encoding.Unicode.GetBytes(xd.ToString()), mimetype, filename);
         }
 
         [Authorize]

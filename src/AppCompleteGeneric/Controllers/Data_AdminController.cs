@@ -5,10 +5,7 @@ using System.Web;
 using System.Web.Mvc;
 using Eco.UmlRt;
 using Eco.ObjectRepresentation;
-using MDriven.Core;
 using Eco.Handles;
-using Eco.Web.Providers;
-using Eco.Web.Providers.Model;
 using Eco.ViewModel.Runtime;
 
 namespace AppCompleteGeneric.Controllers

@@ -11,10 +11,8 @@ using Eco.UmlRt;
 using Eco.ViewModel.Runtime;
 using MDriven;
 using MDriven.Persistence;
-using MDriven.Runtime.Dom;
 using MDriven.Runtime.Utils;
 using System.Text;
-using AppCompleteDictionaryGeneric;
 using AppCompleteGeneric.admin;
 using AppCompleteGenericCommon;
 using EcoSpaceGenericx;
@@ -189,7 +187,7 @@ namespace AppCompleteGeneric.Controllers
                     vm.LogName = logname;
             }
 
-            if (File.Exists(vm.LogName))
+            if (System.IO.File.Exists(vm.LogName))
             {
 
                 var sb = new StringBuilder();

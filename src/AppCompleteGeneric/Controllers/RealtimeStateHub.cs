@@ -6,11 +6,11 @@ namespace AppCompleteGeneric.Controllers
     {
         public void RealtimeChangeInClient(object objectid, int classid, int featureindex)
         {
-            Clients.Others.SendAsync("RealtimeStateUpdate", objectid, classid, featureindex);
+            Clients.Others.RealtimeStateUpdate(objectid, classid, featureindex);
         }
         public void AllIsWellLatestVersionId(string guid, int version)
         {
-            Clients.All.SendAsync("AllIsWellLatestVersionId", guid, version);
+            Clients.All.AllIsWellLatestVersionId(guid, version);
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Web.UI.WebControls;
 using AppCompleteGenericCommon;
 
 using Eco.Handles;
-using Eco.ViewModel;
 using Eco.ViewModel.Runtime;
 using Eco.Actions.Runtime;
 using Eco.UmlRt;
@@ -70,7 +69,7 @@ namespace AppCompleteGeneric.Services
 
 			// We want to construct the menu before we bind the grid.
 			// Get the ecospace since we want to set the slot that is currently selected.
-			DatabaseIdentity identity = 0;
+			MDriven.MDrivenServer.DatabaseIdentity identity = 0;
 			string slot = Request.Params["slot"];
 			if (!string.IsNullOrEmpty(slot))
 			{

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Eco.Actions;
 using Eco.Handles;
 using Eco.UmlRt;
-using Eco.UmlRt.UtilityNoModelXmls;
-using MDriven.MDrivenServer.Runtime;
 using Eco.Actions.Runtime;
-using MDriven.MDrivenServer.XmlStructs;
 
 namespace AppCompleteGeneric.Services
 {

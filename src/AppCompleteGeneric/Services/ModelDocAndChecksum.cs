@@ -1,14 +1,10 @@
 using System;
 using AppCompleteGeneric.admin;
 using Eco.Handles;
-using MDriven.MDrivenServer.Runtime;
 using Eco.UmlRt;
 using Eco.UmlRt.Impl;
-using Eco.Handles.Serialization;
 using Eco.Persistence;
-using Eco.Persistence.Server;
 using System.ServiceModel;
-using Eco.Persistence.Navigation.Sorting;
 using MDriven.MDrivenServer;
 using MDriven.Persistence.WebApi;
 

@@ -15,7 +15,7 @@ namespace AppCompleteGeneric.Services
 {
     [ServiceContract(Namespace = "AppCompleteGeneric")]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class ServiceExcel
+    public partial class ServiceExcel
     {
         private bool _isLocalCall;
 
@@ -34,8 +34,8 @@ namespace AppCompleteGeneric.Services
         {
             if (!_isLocalCall)
                 CommonServer.CheckSecurityContext();
-            AppCompleteGenericCommon.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
-            IAppCompleteCommonEcoSpace e = ServicesLogic.GetEcoSpaceX(dbId);
+            MDriven.MDrivenServer.DatabaseIdentity dbId = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
+            IAppCompleteCommonEcoSpace e = ServicesLogic.GetEcoSpaceX(dbId) as IAppCompleteCommonEcoSpace;
             if (e == null)
                 return;
 

@@ -1,6 +1,5 @@
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
-using AppCompleteGeneric.admin.ApplicationEvents;
 using Eco.Web.AspProviders;
 using MDriven.Persistence.WebApi;
 

@@ -4,7 +4,6 @@ using System.Web.Http;
 using AppCompleteGeneric.APP_A0;
 using AppCompleteGeneric.APP_A1;
 using AppCompleteGeneric.APP_A2;
-using Eco.Persistence.WebApi;
 using Eco.Web.AspProviders;
 using MDriven.MDrivenServer;
 using MDriven.Net.Http;
@@ -15,11 +14,7 @@ using System.Net.Http.Headers;
 #if AdminServer
 using AppCompleteGeneric.admin;
 #else
-using AppCompleteGeneric.Serverside;
 using AppCompleteGeneric;
-using MDrivenDevDesktopHandlesClient;
-using AppCompleteGeneric.APP_Admin;
-using AppCompleteGeneric.APP_A9x;
 #endif
 
 namespace AppCompleteGeneric.WebApi

@@ -1,13 +1,10 @@
 #if AdminServer
 using AppCompleteGeneric.admin;
-using esadmin;
-using AppCompleteGeneric.Serverside;
 #endif
 
 using System.Web.Http;
 using MDriven.WebApi.Client;
 using System.Net.Http;
-using AppCompleteGeneric.admin.operations;
 using MDriven.Net.Http;
 using MDriven.Persistence.WebApi;
 using System.Net.Http.Headers;

@@ -1,5 +1,4 @@
 using Eco.Handles;
-using Eco.Model;
 using Eco.Persistence;
 
 namespace AppCompleteGeneric.admin

@@ -16,15 +16,12 @@ using Eco.Persistence.Cleaner;
 using Eco.Persistence.Connection;
 using Eco.Persistence.Datapool;
 using Eco.Persistence.Evolutor;
-using Eco.Persistence.Exporter;
 using Eco.Persistence.MapInfo;
 using IDatabase = Eco.Persistence.Connection.IDatabase;
 using DatabaseIdentity = MDriven.MDrivenServer.DatabaseIdentity;
 using Eco.DataRepresentation;
 using Eco.Services;
 using Eco.Handles;
-using Eco.Handles.Metadata;
-using Eco.Services.Context;
 
 using System.Data.SqlServerCe;
 
@@ -71,7 +68,7 @@ namespace AppCompleteGeneric.admin
               {
                   appslot="A0";
               }
-              persistenceMapperWEBAPIClient.Uri= settings.MasterWhenSlaveURL + "/API/ " + appslot+ "_WebApi";
+              persistenceMapperWEBAPIClient.Uri= settings.MasterWhenSlaveURL + "/API/" + appslot+ "_WebApi";
               persistenceMapperWEBAPIClient.ServerUserName = settings.MasterWhenSlaveUser;
               persistenceMapperWEBAPIClient.ServerPassword = settings.MasterWhenSlavePWD;
             }

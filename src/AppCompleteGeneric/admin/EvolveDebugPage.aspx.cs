@@ -5,18 +5,13 @@ using Eco.Handles;
 using log4net;
 using Eco.Web;
 using Eco.Web.UI.WebControls;
-using ControlsDemo;
-using Eco.Base;
 using System.ServiceModel.Description;
-using Eco.Web.WCF;
 using System.Linq;
 using System.Web.Security;
 using System.Web.UI.WebControls;
 using Eco.ViewModel.Runtime;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
-using Eco.Handles.ConnectivityWPF;
-using PersistenceExtensions;
 using System.Data.SqlServerCe;
 
 namespace AppCompleteGeneric.admin

@@ -8,7 +8,6 @@ using System.Net;
 using System.Reflection;
 using System.Web;
 using AppCompleteGenericCommon;
-using AppCompleteGeneric.Model;
 using Eco.Logging;
 using Eco.Persistence;
 using Eco.Services;

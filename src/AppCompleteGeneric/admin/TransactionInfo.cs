@@ -9,7 +9,7 @@ namespace AppCompleteGeneric.admin
   /// Both arrays are copies taken under a lock, so callers can enumerate them while timings are
   /// still being added.
   /// </summary>
-  public class WorkInfo
+  public partial class WorkInfo
   {
 
     List<WorkPoint> _wplist = new List<WorkPoint>();

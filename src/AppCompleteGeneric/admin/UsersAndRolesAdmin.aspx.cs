@@ -7,13 +7,8 @@ using System.Web.UI.WebControls;
 using Eco.Web.UI.WebControls;
 using Eco.Handles;
 using Eco.Services;
-using Eco.ViewModelLayer;
 using Eco.Web;
-using AppCompleteGeneric.Codes;
-using AppCompleteGeneric.Model;
 using AppCompleteGenericCommon;
-using Eco.Reporting;
-using AppCompleteGenericx;
 
 namespace AppCompleteGeneric.admin {
   public partial class UsersAndRolesAdmin : System.Web.UI.Page

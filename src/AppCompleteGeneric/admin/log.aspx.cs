@@ -1,13 +1,9 @@
 using System;
 using System.Web.UI.HtmlControls;
-using Money;
-using AppCompleteGeneric.Model;
-using ControlsDemo;
 using System.Drawing;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Point = Money.Point;
 using ListBox = System.Web.UI.WebControls.ListBox;
 using System.IO;
 using System.Text;

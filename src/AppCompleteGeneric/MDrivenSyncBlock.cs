@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using Eco.Services.Wcf.Generic;
 using Eco.Wcf.Common;
 
 namespace AppCompleteGeneric
@@ -12,7 +11,7 @@ namespace AppCompleteGeneric
     /// </summary>
     [DataContract]
     [ServiceKnownType("GetKnownTypes",typeof(KnownTypesHelper))]
-    public class NorviRenSyncBlock
+    public class MDrivenSyncBlock
     {
 
         [DataMember]

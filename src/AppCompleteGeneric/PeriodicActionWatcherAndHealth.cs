@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Xml.Linq;
 using AppCompleteGeneric.admin;
-using AppCompleteGeneric.admin.Default;
 using EcoSpaceGenericx;
 using Eco.Handles;
 using Eco.ObjectRepresentation;
@@ -17,18 +16,24 @@ using Eco.ViewModel.Runtime;
 using Eco.Wcf.Server;
 namespace AppCompleteGeneric
 {
-    public class SuperviseAppCompleteGenericServices
+    public class PeriodicActionWatcherAndHealth
     {
         static AppCompleteAdminEcoSpace _ecoSpace = null;
         private static DateTime _lastWatchStarted;
         private static DateTime _lastWatchFinshed;
+
+        /// <summary>
+        /// A new password for the admin user "a" (read from App_Data/PwdReset.txt at start by
+        /// PeriodicActionSupervisor); the next full watch lap sets it and clears this.
+        /// </summary>
+        public static string PwdReset { get; set; }
 
         public static void Watch()
         {
 
             // An empty server URL means nothing can be supervised; all cached systems and the
             // admin space are released.
-            if (AppCompleteGenericCommon.Common.GetServerUrl() == "")
+            if (AppCompleteGenericCommon.Common.GetMDrivenServerUrl() == "")
             {
                 ShutdownAdminEcoSpace();
                 return;
@@ -42,9 +47,9 @@ namespace AppCompleteGeneric
                 // When the URL the admin space expects no longer matches the configured server
                 // URL, the space is torn down and a full check is forced, so it is rebuilt against
                 // the new URL.
-                if (expected != AppCompleteGenericCommon.Common.GetServerUrl())
+                if (expected != AppCompleteGenericCommon.Common.GetMDrivenServerUrl())
                 {
-                    AppCompleteGenericCommon.Common.RememberThisError("Expected "+AppCompleteGenericCommon.Common.GetServerUrl()+" but got "+ expected);
+                    AppCompleteGenericCommon.Common.RememberThisError("Expected "+AppCompleteGenericCommon.Common.GetMDrivenServerUrl()+" but got "+ expected);
                     ShutdownAdminEcoSpace();
                     _lapcount = 0;
                 }
@@ -71,17 +76,19 @@ namespace AppCompleteGeneric
                     if (es != null)
                     {
                         es.Refresh();
+                        if (!string.IsNullOrEmpty(PwdReset))
+                            DoPwdReset(es);
                         bool h;
                         var haderrsinaddingsystem = false;
                         var hadmodlrfilecrcerrors = false;
 
-                        Watch(AppCompleteGenericCommon.DatabaseIdentity.PServer40, es, out h, out hadmodlrfilecrcerrors);
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer40, es, out h, out hadmodlrfilecrcerrors);
                         if (h) haderrsinaddingsystem = true;
 
-                        Watch(AppCompleteGenericCommon.DatabaseIdentity.PServer41, es, out h, out hadmodlrfilecrcerrors);
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer41, es, out h, out hadmodlrfilecrcerrors);
                         if (h) haderrsinaddingsystem = true;
 
-                        Watch(AppCompleteGenericCommon.DatabaseIdentity.PServer42, es, out h, out hadmodlrfilecrcerrors);
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer42, es, out h, out hadmodlrfilecrcerrors);
                         if (h) haderrsinaddingsystem = true;
 
                         // Any system failing its watch discards the shared admin space; the catch
@@ -96,9 +103,12 @@ namespace AppCompleteGeneric
                 if (_ecoSpace!=null)
                 {
                     LogUsage.UpdateDiagnostics(_createGuid, _createTime,Process.GetCurrentProcess().PagedMemorySize64,_systems.Count);
-                    CheckPeriodicActions(AppCompleteGenericCommon.DatabaseIdentity.PServer40);
-                    CheckPeriodicActions(AppCompleteGenericCommon.DatabaseIdentity.PServer41);
-                    CheckPeriodicActions(AppCompleteGenericCommon.DatabaseIdentity.PServer42);
+                    CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer40);
+                    CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer41);
+                    CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer42);
+                    MDriven.MDrivenServer.SlotSyncWork.Run(MDriven.MDrivenServer.DatabaseIdentity.PServer40);
+                    MDriven.MDrivenServer.SlotSyncWork.Run(MDriven.MDrivenServer.DatabaseIdentity.PServer41);
+                    MDriven.MDrivenServer.SlotSyncWork.Run(MDriven.MDrivenServer.DatabaseIdentity.PServer42);
                 }
             }
             catch (Exception x)
@@ -113,9 +123,39 @@ namespace AppCompleteGeneric
 
         }
 
-        private static void CheckPeriodicActions(AppCompleteGenericCommon.DatabaseIdentity dbid)
+        /// <summary>
+        /// Sets PwdReset as the password of ASP_User "a" through the membership provider (which
+        /// stores it hashed) and clears PwdReset, whether it worked or not.
+        /// </summary>
+        private static void DoPwdReset(AppCompleteAdminEcoSpace es)
         {
-            using (new PersistenceTiming("BorPredPeriodicActionCheck_" + dbid.ToString()))
+            var newpwd = PwdReset;
+            PwdReset = null;
+            try
+            {
+                var user = es.Ocl.Evaluate("ASP_User.allinstances->select(name='a')->first").GetValue<Eco.Web.AspProviders.ASP_User>();
+                if (user == null)
+                {
+                    AppCompleteGenericCommon.Common.CentralLogging("PwdReset: there is no ASP_User 'a' - password not set");
+                    return;
+                }
+                var provider = new Eco.Web.AspProviders.EcoMembershipProvider();
+                provider.InjectEcoSpaceFromOutSide(es);
+                provider.Initialize("EcoMembershipProvider", new System.Collections.Specialized.NameValueCollection());
+                provider.ApplicationName = "/";
+                var done = provider.ChangePassword("a", provider.ResetPassword("a", null), newpwd);
+                es.UpdateDatabase();
+                AppCompleteGenericCommon.Common.CentralLogging("PwdReset: password of ASP_User 'a' " + (done ? "set" : "NOT set"));
+            }
+            catch (Exception x)
+            {
+                AppCompleteGenericCommon.Common.CentralLogging("PwdReset: setting the password of ASP_User 'a' failed", x);
+            }
+        }
+
+        private static void CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity dbid)
+        {
+            using (new PersistenceTiming("BorPredPeriodicActionCheck_" + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid)))
             {
 
                 OneSystem onesys;
@@ -131,11 +171,11 @@ namespace AppCompleteGeneric
                         RunningModelEcoSpaceBase rmes = null;
                         try
                         {
-                            rmes = RunningModelEcoSpaceBase.Borrow(onesys.LastCheckCheckSumstring, onesys.Modlr, dbid);
+                            rmes = RunningModelEcoSpaceBase.Borrow(onesys.LastCheckCheckSumstring, () => onesys.Modlr, AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid), AppCompleteGenericCommon.Common.GetFilePathToAppData(), null);
                         }
                         catch (Exception x)
                         {
-                            AppCompleteGenericCommon.Common.CentralLogging("CheckPeriodicActions " + dbid.ToString() + "Problem RunningModelEcoSpaceBase.Borrow", x);
+                            AppCompleteGenericCommon.Common.CentralLogging("CheckPeriodicActions " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + "Problem RunningModelEcoSpaceBase.Borrow", x);
                             onesys.ShutDown = true;
                             return;
                         }
@@ -168,26 +208,22 @@ namespace AppCompleteGeneric
 
                                             if (!string.IsNullOrEmpty(serversidevm.Ocl))
                                             {
-                                                using (PersistenceTiming pt2 = new PersistenceTiming("BorPredPeriodicActionCheck_" + dbid.ToString()))
+                                                using (PersistenceTiming pt2 = new PersistenceTiming("BorPredPeriodicActionCheck_" + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid)))
                                                 {
-                                                    AppCompleteGenericCommon.Common.CentralLogging("BEFORE EXECUTE Periodic Action " + dbid.ToString() + serversidevm.Name);
+                                                    AppCompleteGenericCommon.Common.CentralLogging("BEFORE EXECUTE Periodic Action " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + serversidevm.Name);
                                                     var variablelistserv = HandleCreationOfVariablesExcutionOfPreEALEtc(_ecoSpace, rmes, serversidevm);
 
                                                     // MaxAnswers.Value throws if MaxAnswers is unset;
                                                     // the catch below then logs and skips only this view
                                                     // model.
                                                     IObjectList ol = rmes.OclPs.Execute(null, serversidevm.Ocl, variablelistserv, serversidevm.MaxAnswers.Value);
+                                                    var jobActions = new MDriven.MDrivenServer.CommonServerSideJobActions("Watch");
+                                                    var dirtyCount = 0;
                                                     foreach (IEcoObject ie in ol)
                                                     {
-                                                        var vc = ViewModelHelper.CreateFromViewModel(serversidevm.Name, rmes, ie);
-                                                        if (variablelistserv != null)
-                                                        {
-
-                                                            MergeVariablesBasedOnNameFromFirstToSecond(variablelistserv, vc.ViewModelClass.ViewModel.GetIExternalVariableList());
-                                                        }
-                                                        ExecuteAllRootClassActionsOnViewModel(rmes, vc, dbid);
+                                                        jobActions.RunOneViewObjectCombination(ref dirtyCount, variablelistserv, rmes, serversidevm.Name, dbid, ie);
                                                     }
-                                                    AppCompleteGenericCommon.Common.CentralLogging("AFTER EXECUTE Periodic Action " + dbid.ToString() + " " + serversidevm.Ocl+" "+ol.Count.ToString());
+                                                    AppCompleteGenericCommon.Common.CentralLogging("AFTER EXECUTE Periodic Action " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + " " + serversidevm.Ocl+" "+ol.Count.ToString());
                                                 }
                                             }
 
@@ -217,7 +253,7 @@ namespace AppCompleteGeneric
             }
         }
 
-        private static void MergeVariablesBasedOnNameFromFirstToSecond(IModifiableVariableList sourcelist, IExternalVariableList targetlist)
+        internal static void MergeVariablesBasedOnNameFromFirstToSecond(IModifiableVariableList sourcelist, IExternalVariableList targetlist)
         {
             foreach (IExternalVariable ext in sourcelist)
             {
@@ -254,9 +290,8 @@ namespace AppCompleteGeneric
 
 
                 var varappms = appModelEs.GetEcoService<IVariableFactoryService>();
-                // The list comes from the admin space factory while its variables come from the
-                // running space factory.
-                var variableappms = varserv.CreateVariableList();
+                // The list and its variables come from the running space factory.
+                var variableappms = varappms.CreateVariableList();
                 FromTextToVars(varappms, variableappms, serversidevm.Variables);
                 MergeVariablesBasedOnNameFromFirstToSecond(variablelistserv, variableappms);
 
@@ -304,7 +339,7 @@ namespace AppCompleteGeneric
         /// Any action failure rethrows to the outer catch, which rolls back all actions of this
         /// object. Dirty objects are saved only after commit.
         /// </summary>
-        private static void ExecuteAllRootClassActionsOnViewModel(RunningModelEcoSpaceBase rmes, VMClass vmc,AppCompleteGenericCommon.DatabaseIdentity dbid)
+        internal static int ExecuteAllRootClassActionsOnViewModel(EcoSpace rmes, VMClass vmc,MDriven.MDrivenServer.DatabaseIdentity dbid)
         {
             var infoaboutlastaction = "";
 
@@ -409,12 +444,14 @@ namespace AppCompleteGeneric
                 vmc.Sp.GetPersistenceService().UpdateDatabaseWithList<IObjectInstance>(vmc.Sp.GetDirtyListService().AllDirtyObjects());
                 if (nodirt > 0)
                     AppCompleteGenericCommon.Common.CentralLogging("Execute: " + infoaboutlastaction + " saved "  + nodirt.ToString() + " objects");
+                return nodirt;
             }
             catch (Exception x)
             {
                 AppCompleteGenericCommon.Common.CentralLogging("Rolling back " + infoaboutlastaction + " Error as follows ");
                 rmes.GetEcoService<IUndoService>().RollbackTransaction();
                 AppCompleteGenericCommon.Common.CentralLogging(x);
+                return 0;
             }
         }
 
@@ -423,7 +460,7 @@ namespace AppCompleteGeneric
         /// class (names compared case-insensitively). The first three are required; an empty key
         /// imports without key matching.
         /// </summary>
-        private static void DoSQLImportAction(VMClass vmc, AppCompleteGenericCommon.DatabaseIdentity dbid, ref string info)
+        private static void DoSQLImportAction(VMClass vmc, MDriven.MDrivenServer.DatabaseIdentity dbid, ref string info)
         {
             string constr = "";
             string query = "";
@@ -523,7 +560,7 @@ namespace AppCompleteGeneric
             }
         }
 
-        private static void DoSeekAction(VMClass vmc, ViewModelColumn viewmodelcol, AppCompleteGenericCommon.DatabaseIdentity dbid, ref string info)
+        private static void DoSeekAction(VMClass vmc, ViewModelColumn viewmodelcol, MDriven.MDrivenServer.DatabaseIdentity dbid, ref string info)
         {
             var nirrelevant=0;
             var irr = new List<object>();
@@ -551,7 +588,7 @@ namespace AppCompleteGeneric
         /// Records each non-action column whose name starts with kpi and whose expression gives an
         /// int; null values are noted but not stored.
         /// </summary>
-        private static void DoKPIAction(VMClass vmc, AppCompleteGenericCommon.DatabaseIdentity dbid, ref string info)
+        private static void DoKPIAction(VMClass vmc, MDriven.MDrivenServer.DatabaseIdentity dbid, ref string info)
         {
             var inttype = vmc.Element.GetTypeSystemService().TypeSystem.GetClassifierByType(typeof(int));
             foreach (var onec in vmc.VMClassDescriptor.ViewModelClass.Columns)
@@ -565,12 +602,12 @@ namespace AppCompleteGeneric
                         var prim = vmc[onec.Name] as VMNativeTypeAttribute ;
                         if (prim.Value != null)
                         {
-                            RecordKPIValue(dbid.ToString(), vmc.VMClassDescriptor.Name, onec.Name, (int)prim.Value, DateTime.Now);
-                            info += "\r\nKPI Recorded  " + dbid.ToString() + "." + vmc.VMClassDescriptor.Name + "." + onec.Name + " value:" + prim.Value.ToString();
+                            RecordKPIValue(AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid), vmc.VMClassDescriptor.Name, onec.Name, (int)prim.Value, DateTime.Now);
+                            info += "\r\nKPI Recorded  " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + "." + vmc.VMClassDescriptor.Name + "." + onec.Name + " value:" + prim.Value.ToString();
                         }
                         else
                         {
-                            info += "\r\nKPI NOT Recorded  due to null result " + dbid.ToString() + "." + vmc.VMClassDescriptor.Name + "." + onec.Name;
+                            info += "\r\nKPI NOT Recorded  due to null result " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + "." + vmc.VMClassDescriptor.Name + "." + onec.Name;
                         }
                     }
                     else
@@ -594,7 +631,7 @@ namespace AppCompleteGeneric
             _ecoSpace.UpdateDatabase();
         }
 
-        private static void DoSaveFileAction(VMClass vmc, AppCompleteGenericCommon.DatabaseIdentity dbid, ref string info)
+        private static void DoSaveFileAction(VMClass vmc, MDriven.MDrivenServer.DatabaseIdentity dbid, ref string info)
         {
             string filename = "";
             string path = "";
@@ -658,9 +695,9 @@ namespace AppCompleteGeneric
             }
         }
 
-        private static void  DoEmailAction(VMClass vmc, AppCompleteGenericCommon.DatabaseIdentity dbid, ref string info)
+        private static void  DoEmailAction(VMClass vmc, MDriven.MDrivenServer.DatabaseIdentity dbid, ref string info)
         {
-            EmailSettings setts = new EmailSettings();
+            MDriven.MDrivenServer.EmailSettings setts = new MDriven.MDrivenServer.EmailSettings();
 
             var app = ACApplication.GetFromDatabaseIdentity(_ecoSpace, dbid);
 
@@ -695,14 +732,14 @@ namespace AppCompleteGeneric
                                         setts.Subject = (string)((vmc[onec.Name] as VMNativeTypeAttribute).Value);
             }
             AppCompleteGenericCommon.Common.CentralLogging("Sending Email "+setts.To+" "+setts.Subject);
-            Emailer.SendEmail(setts);
+            MDriven.MDrivenServer.CommonServerSideJobActions.SendEmail(setts);
         }
 
         // ReSharper disable CyclomaticComplexity
-        private static void Watch(AppCompleteGenericCommon.DatabaseIdentity databaseIdentity, AppCompleteAdminEcoSpace ecoSpace, out bool haderrors, out bool hadModlrFileCRCerrors)
+        private static void Watch(MDriven.MDrivenServer.DatabaseIdentity databaseIdentity, AppCompleteAdminEcoSpace ecoSpace, out bool haderrors, out bool hadModlrFileCRCerrors)
         // ReSharper restore CyclomaticComplexity
         {
-            using (new PersistenceTiming("Watch_" + databaseIdentity.ToString())) 
+            using (new PersistenceTiming("Watch_" + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity))) 
             {
                 haderrors = false;
 
@@ -734,6 +771,7 @@ namespace AppCompleteGeneric
 
                     progress = "watchprogress=preGetFromDatabaseIdentity";
                     var CurrentApp = ACApplication.GetFromDatabaseIdentity(ecoSpace, databaseIdentity);
+                    MDriven.MDrivenServer.SlotSyncWork.UpdateSettingsFromApplication(databaseIdentity, CurrentApp);
 
                     progress = "watchprogress=preGetFromDatabaseIdentityOneVersionWithDBChangeState";
                     var versiondbchange = ACApplication.GetFromDatabaseIdentityOneVersionWithDBChangeState(ecoSpace, databaseIdentity);
@@ -787,17 +825,17 @@ namespace AppCompleteGeneric
                         {
                             onesys.LastReCreateStarted = DateTime.Now;
 
-                            AppCompleteGenericCommon.Common.CentralLogging("Watch "+databaseIdentity.ToString()+" Recreate");
+                            AppCompleteGenericCommon.Common.CentralLogging("Watch "+AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity)+" Recreate");
                             onesys.LastReCreateStarted = DateTime.Now;
                             var dbid = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(CurrentApp.DatabaseIdentity);
                             RunningModelEcoSpaceBase rmes = null;
                             try
                             {
-                                rmes = RunningModelEcoSpaceBase.Borrow(CurrentApp.GetCurrentCheckSumstring(), CurrentApp.CurrentVersion.ModlrFile, dbid);
+                                rmes = RunningModelEcoSpaceBase.Borrow(CurrentApp.GetCurrentCheckSumstring(), () => CurrentApp.CurrentVersion.ModlrFile, AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid), AppCompleteGenericCommon.Common.GetFilePathToAppData(), null);
                             }
                             catch (Exception x)
                             {
-                                AppCompleteGenericCommon.Common.CentralLogging("Watch " + dbid.ToString() + "Problem RunningModelEcoSpaceBase.Borrow", x);
+                                AppCompleteGenericCommon.Common.CentralLogging("Watch " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + "Problem RunningModelEcoSpaceBase.Borrow", x);
                                 onesys.ShutDown = true;
                                 return;
                             }
@@ -814,13 +852,13 @@ namespace AppCompleteGeneric
                                 // released so it is rebuilt for the new model.
                                 switch (dbid)
                                 {
-                                    case AppCompleteGenericCommon.DatabaseIdentity.PServer40:
+                                    case MDriven.MDrivenServer.DatabaseIdentity.PServer40:
                                         Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<A0_PMP>();
                                         break;
-                                    case AppCompleteGenericCommon.DatabaseIdentity.PServer41:
+                                    case MDriven.MDrivenServer.DatabaseIdentity.PServer41:
                                         Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<A1_PMP>();
                                         break;
-                                    case AppCompleteGenericCommon.DatabaseIdentity.PServer42:
+                                    case MDriven.MDrivenServer.DatabaseIdentity.PServer42:
                                         Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<A2_PMP>();
                                         break;
                                 }
@@ -862,19 +900,19 @@ namespace AppCompleteGeneric
 
         }
 
-        private static void CheckHealthOfPMP(AppCompleteGenericCommon.DatabaseIdentity databaseIdentity, out bool recreate)
+        private static void CheckHealthOfPMP(MDriven.MDrivenServer.DatabaseIdentity databaseIdentity, out bool recreate)
         {
             recreate = false;
             PersistenceMapperProvider pmp=null;
             switch (databaseIdentity)
             {
-                case AppCompleteGenericCommon.DatabaseIdentity.PServer40:
+                case MDriven.MDrivenServer.DatabaseIdentity.PServer40:
                     pmp = A0_PMP.Instance;
                     break;
-                case AppCompleteGenericCommon.DatabaseIdentity.PServer41:
+                case MDriven.MDrivenServer.DatabaseIdentity.PServer41:
                     pmp = A1_PMP.Instance;
                     break;
-                case AppCompleteGenericCommon.DatabaseIdentity.PServer42:
+                case MDriven.MDrivenServer.DatabaseIdentity.PServer42:
                     pmp = A2_PMP.Instance;
                     break;
             }
@@ -886,13 +924,13 @@ namespace AppCompleteGeneric
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
-                    AppCompleteGenericCommon.Common.CentralLogging("PMP Errors in "+databaseIdentity);
+                    AppCompleteGenericCommon.Common.CentralLogging("PMP Errors in "+AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity));
                     foreach (PersistenceMapperProvider.WCFServerEncounteredException tu in haderrors)
                     {
                         AppCompleteGenericCommon.Common.CentralLogging(tu.When.ToLongDateString()+" "+ tu.ExceptionTypeAndMessage);
 
                     }
-                    AppCompleteGenericCommon.Common.CentralLogging("PMP Errors STOP, RECREATION Initiated " + databaseIdentity);
+                    AppCompleteGenericCommon.Common.CentralLogging("PMP Errors STOP, RECREATION Initiated " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity));
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
@@ -922,6 +960,14 @@ namespace AppCompleteGeneric
             /// </summary>
             internal bool StartServerSideViewModelRunQuestion(ServerSideViewModel ssvm)
             {
+                // A run asked for by a user (RunASAP, saved in the admin database) starts now.
+                if (ssvm.TakeRunASAPRequest())
+                {
+                    _whenrunDict[ssvm] = DateTime.Now;
+                    if (_ecoSpace != null)
+                        _ecoSpace.UpdateDatabase();
+                    return true;
+                }
                 if (_whenrunDict.ContainsKey(ssvm))
                 {
                     var lastrun = _whenrunDict[ssvm];
@@ -997,7 +1043,7 @@ namespace AppCompleteGeneric
         }
 
         // ReSharper disable InconsistentNaming
-        static Dictionary<AppCompleteGenericCommon.DatabaseIdentity, OneSystem> _systems = new Dictionary<AppCompleteGenericCommon.DatabaseIdentity, OneSystem>();
+        static Dictionary<MDriven.MDrivenServer.DatabaseIdentity, OneSystem> _systems = new Dictionary<MDriven.MDrivenServer.DatabaseIdentity, OneSystem>();
 
         static int _lapcount;
         // ReSharper restore InconsistentNaming
@@ -1248,9 +1294,9 @@ namespace AppCompleteGeneric
                     if(_systems.TryGetValue(db, out var sys))
                     {
                         ret += "<br/>";
-                        ret += "LastWatch for " + db + " started " + sys.LastWatchStarted.ToLongTimeString() + " and ended " + sys.LastWatchFinished.ToLongTimeString() + "<br/>";
-                        ret += "LastDBChange for " + db + " started " + sys.LastDBChangeStarted.ToLongTimeString() + " and ended " + sys.LastDBChangeFinished.ToLongTimeString() + "<br/>";
-                        ret += "LastReCreate for " + db + " started " + sys.LastReCreateStarted.ToLongTimeString() + " and ended " + sys.LastReCreateFinished.ToLongTimeString() + "<br/>";
+                        ret += "LastWatch for " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(db) + " started " + sys.LastWatchStarted.ToLongTimeString() + " and ended " + sys.LastWatchFinished.ToLongTimeString() + "<br/>";
+                        ret += "LastDBChange for " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(db) + " started " + sys.LastDBChangeStarted.ToLongTimeString() + " and ended " + sys.LastDBChangeFinished.ToLongTimeString() + "<br/>";
+                        ret += "LastReCreate for " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(db) + " started " + sys.LastReCreateStarted.ToLongTimeString() + " and ended " + sys.LastReCreateFinished.ToLongTimeString() + "<br/>";
                     }
                 }
                 ret += "<br/>===SPECIALERRORTRACKING=========<br/>";
