@@ -115,7 +115,7 @@ namespace AppCompleteGeneric
                     if (gsx.AdminRequireIdentification.HasValue && gsx.AdminRequireIdentification.Value)
                     {
                         ServicesLogic.UpdateAppWideSetting_AdminRequireIdentification(true);
-                        var up = Page.User as System.Web.Security.RolePrincipal;
+                        System.Security.Principal.IPrincipal up = Page.User as System.Web.Security.RolePrincipal;
                         if (up != null)
                         {
                             if (up.IsInRole(ServicesLogic.Role_ServiceUser) || up.IsInRole(ServicesLogic.Role_SuperAdmin))

@@ -376,7 +376,8 @@ namespace Eco.ObjectRepresentation
         public void RemoveAt(int index) { items.RemoveAt(index); }
         public bool IsReadOnly => false;
         public bool IsFixedSize => false;
-        public int Count => items.Count;
+        // a deleted object leaves the lists that hold it (AccessFromServer deletes from the end until one is left)
+        public int Count { get { items.RemoveAll(o => Unwrap(o) is EcoModelObject m && m.IsDeleted); return items.Count; } }
         public object SyncRoot => items;
         public bool IsSynchronized => false;
         public void CopyTo(Array array, int index) { ((ICollection)items).CopyTo(array, index); }

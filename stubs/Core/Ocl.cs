@@ -5,7 +5,8 @@
 // (with or without "x |"), ->first/last/size/count/isEmpty/notEmpty/orderBy/orderDescending/
 // sum/includes/excludes/at/asSet/asSequence, comparisons, and/or/not, + - * /, string and number
 // literals, and in EAL ":=" assignments and ";" sequences. An expression outside these forms
-// gives a null result (or raises Eco.Exceptions.EcoOclErrorException when OclService.RaiseOnUnsupported is set).
+// raises Eco.Exceptions.EcoOclErrorException with the expression (a null result instead when
+// OclService.RaiseOnUnsupported is turned off).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +22,7 @@ namespace Eco.Handles
 {
     public class OclService : IOclService
     {
-        public static bool RaiseOnUnsupported { get; set; }
+        public static bool RaiseOnUnsupported { get; set; } = true;
 
         private readonly EcoSpace space;
 

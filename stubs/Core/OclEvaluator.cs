@@ -504,7 +504,8 @@ namespace Eco.Handles
                 case "allloadedobjects":
                     return space == null || !(cls is IClass ic) ? new List<object>() : space.ObjectSpace.AllInstances(ic).Cast<object>().ToList();
                 case "oclsingleton":
-                    return space == null || !(cls is IClass sc) ? null : space.ObjectSpace.AllInstances(sc).FirstOrDefault();
+                    // the one object of the class, made when there is none yet (the caller saves it)
+                    return space == null || !(cls is IClass sc) ? null : space.ObjectSpace.AllInstances(sc).FirstOrDefault() ?? space.ObjectFactory.CreateNewObject(sc)?.AsObject;
                 case "create":
                     if (cls is IClass cc && space != null) return space.ObjectFactory.CreateNewObject(cc)?.AsObject;
                     return null;

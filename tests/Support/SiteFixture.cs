@@ -32,6 +32,10 @@ namespace AppCompleteGeneric.Tests
             _work = work;
             WebRoot = Path.Combine(work, "site");
             CopyTree(source, WebRoot);
+            // App_Data starts empty but for the config templates CommonServer copies from.
+            Directory.CreateDirectory(AppData);
+            foreach (string template in ConfigTemplates)
+                File.Copy(Path.Combine(source, "App_Data", template), Path.Combine(AppData, template));
             int http = FreePort(), fcgi = FreePort();
             Directory.CreateDirectory(Path.Combine(work, "temp"));
             string conf = Path.Combine(work, "nginx.conf");
@@ -76,6 +80,13 @@ namespace AppCompleteGeneric.Tests
             }
             try { Directory.Delete(_work, true); } catch (Exception) { }
         }
+
+        static readonly string[] ConfigTemplates =
+        {
+            "Webservices_NoSSl.config", "Webservices_WithSSl.config",
+            "WebServices_SecurityWCFForms.config", "WebServices_SecurityWCFWindows.config",
+            "WebServices_SecurityWEBUIForms.config", "WebServices_SecurityWEBUIWindows.config"
+        };
 
         static string FindWebRoot()
         {

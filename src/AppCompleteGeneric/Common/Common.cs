@@ -275,8 +275,8 @@ namespace AppCompleteGenericCommon
         {
             NoteCurrentRequest();
             if (string.IsNullOrEmpty(AppName))
-                return "MDrivenServer";
-            return AppName + " - MDrivenServer";
+                return "AppCompleteGeneric";
+            return AppName + " - AppCompleteGeneric";
         }
 
         public static DateTime GetServerRestartedTime()
@@ -359,7 +359,7 @@ namespace AppCompleteGenericCommon
         {
             string path = _tempDirectoryPath;
             if (string.IsNullOrEmpty(path))
-                path = Path.Combine(Path.GetTempPath(), "MDrivenServerTemp");
+                path = Path.Combine(Path.GetTempPath(), "AppCompleteGenericTemp");
             if (!Directory.Exists(path))
                 Directory.CreateDirectory(path);
             return path;

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+namespace AppCompleteGeneric.Tests
+{
+    static class Mvc
+    {
+        public static HttpResponseMessage Get(HttpClient client, string url)
+        {
+            return client.GetAsync(url).Result;
+        }
+
+        public static HttpResponseMessage Post(HttpClient client, string url, params string[] nameValues)
+        {
+            var fields = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < nameValues.Length; i += 2)
+                fields.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
+            return client.PostAsync(url, new FormUrlEncodedContent(fields)).Result;
+        }
+
+        /// <summary>Where a redirect answer points (path and query), or null for another answer.</summary>
+        public static string Target(HttpResponseMessage response)
+        {
+            if (response.StatusCode != HttpStatusCode.Redirect && response.StatusCode != HttpStatusCode.Found)
+                return null;
+            var location = response.Headers.Location;
+            return location.IsAbsoluteUri ? location.PathAndQuery : location.OriginalString;
+        }
+
+        public static string Text(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>Browses / as a user would, opening Setup wherever the site sends them, until / no longer leads there.</summary>
+        public static void SetUp(HttpClient client)
+        {
+            for (int round = 0; round < 5; round++)
+            {
+                string url = "/";
+                string next;
+                while ((next = Target(Get(client, url))) != null)
+                    url = next;
+                if (!url.StartsWith("/Setup", StringComparison.OrdinalIgnoreCase))
+                    return;
+            }
+        }
+
+        /// <summary>Registers a new user through Account/Register (the client is then signed in) and gives the name.</summary>
+        public static string Register(HttpClient client, string password)
+        {
+            string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
+            var answer = Post(client, "/Account/Register", "Email", name, "Password", password, "ConfirmPassword", password);
+            Assert.Equal("/", Target(answer));
+            return name;
+        }
+    }
+
+    /// <summary>J1 on a site of its own, so it starts from an App_Data without a database.</summary>
+    public class MvcSetupTests : IClassFixture<SiteFixture>
+    {
+        readonly SiteFixture site;
+
+        public MvcSetupTests(SiteFixture site)
+        {
+            this.site = site;
+        }
+
+        // J1: the sanity gate sends / to Setup, which creates and evolves the admin database,
+        // then writes the missing config from the templates; after that / asks for a login.
+        [Fact]
+        public void BrowsingRootGoesThroughSetupUntilTheLoginIsAsked()
+        {
+            using (var client = site.NewClient())
+            {
+                Assert.Equal("/Account/Login?ReturnUrl=%2f", Mvc.Target(Mvc.Get(client, "/")));
+                Assert.Equal("/Setup?op=nodatabase", Mvc.Target(Mvc.Get(client, "/Account/Login?ReturnUrl=%2f")));
+                Assert.Contains("Evolve success", Mvc.Text(Mvc.Get(client, "/Setup?op=nodatabase")));
+                Assert.True(File.Exists(Path.Combine(site.AppData, "DatabaseCompact.sdf")));
+
+                Assert.Equal("/Setup?op=missingconfig", Mvc.Target(Mvc.Get(client, "/Account/Login?ReturnUrl=%2f")));
+                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/Setup?op=missingconfig").StatusCode);
+                Assert.Equal(File.ReadAllText(Path.Combine(site.AppData, "Webservices_NoSSl.config")),
+                    File.ReadAllText(Path.Combine(site.AppData, "WebServices_ActualWFC.Config")));
+
+                var login = Mvc.Get(client, "/Account/Login?ReturnUrl=%2f");
+                Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+                Assert.Contains("action=\"/Account/Login\"", Mvc.Text(login));
+            }
+        }
+    }
+
+    [Collection("site")]
+    public class MvcAccountTests
+    {
+        readonly SiteFixture site;
+
+        public MvcAccountTests(SiteFixture site)
+        {
+            this.site = site;
+            using (var client = site.NewClient())
+                Mvc.SetUp(client);
+        }
+
+        // J3: a registered user is signed in, LogOff signs out, and Login with the password signs in again.
+        [Fact]
+        public void RegisterLogOffAndLogInAgain()
+        {
+            using (var client = site.NewClient())
+            {
+                string name = Mvc.Register(client, "Secret-123");
+                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/").StatusCode);
+
+                Mvc.Get(client, "/Account/LogOff");
+                Assert.StartsWith("/Account/Login", Mvc.Target(Mvc.Get(client, "/")));
+
+                Assert.Equal("/", Mvc.Target(Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-123")));
+                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/").StatusCode);
+            }
+        }
+
+        // J5: the landing page shows a signed-in user the server's URL.
+        [Fact]
+        public void HomeIndexShowsTheServerUrl()
+        {
+            using (var client = site.NewClient())
+            {
+                Mvc.Register(client, "Secret-123");
+                Assert.Contains("<span id=\"serverurl\">" + site.BaseUrl.TrimEnd('/') + "</span>", Mvc.Text(Mvc.Get(client, "/")));
+            }
+        }
+
+        [Fact]
+        public void LoginWithAWrongPasswordIsRefused()
+        {
+            string name;
+            using (var client = site.NewClient())
+                name = Mvc.Register(client, "Secret-123");
+            using (var client = site.NewClient())
+            {
+                var answer = Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-124");
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                Assert.Contains("Invalid user name or password.", Mvc.Text(answer));
+                Assert.StartsWith("/Account/Login", Mvc.Target(Mvc.Get(client, "/")));
+            }
+        }
+
+        // GlobalSettings.TurnOffRegistration is set in the admin database (the admin screens that
+        // edit it are other jobs); MDSBaseC reads it on each request.
+        [Fact]
+        public void RegisterIsRefusedWhileRegistrationIsTurnedOff()
+        {
+            SetTurnOffRegistration(true);
+            try
+            {
+                using (var client = site.NewClient())
+                {
+                    string name = "off" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+                    var answer = Mvc.Post(client, "/Account/Register", "Email", name, "Password", "Secret-123", "ConfirmPassword", "Secret-123");
+                    Assert.Contains("This Server does not allow registration", Mvc.Text(answer));
+                    Assert.Equal(HttpStatusCode.OK, Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-123").StatusCode);
+                }
+            }
+            finally
+            {
+                SetTurnOffRegistration(false);
+            }
+        }
+
+        void SetTurnOffRegistration(bool off)
+        {
+            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+            string file = Path.Combine(site.AppData, "DatabaseCompact.sdf");
+            // The settings row is saved by the server's watch loop within seconds of the first use.
+            for (int i = 0; i < 60; i++)
+            {
+                try
+                {
+                    using (var connection = (DbConnection)Activator.CreateInstance(type, "Data Source=" + file))
+                    {
+                        connection.Open();
+                        var command = connection.CreateCommand();
+                        command.CommandText = "update Admin_GlobalSettings set TurnOffRegistration = " + (off ? "1" : "NULL");
+                        if (command.ExecuteNonQuery() > 0)
+                            return;
+                    }
+                }
+                catch (DbException) { }
+                Thread.Sleep(500);
+            }
+            throw new InvalidOperationException("no GlobalSettings row in " + file);
+        }
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Web.Mvc;
+using AppCompleteGeneric.admin;
+using AppCompleteGeneric.Controllers;
+using AppCompleteGeneric.WebApi;
+using Eco.ObjectRepresentation;
+using Eco.Services;
+using Eco.Web.AspProviders;
+using Xunit;
+
+namespace AppCompleteGeneric.Tests
+{
+    /// <summary>
+    /// PortalPush (J34), the load balancer probe (J5), the admin database across a restart and
+    /// the OCL forms these rest on. They share the admin database in the test host's App_Data.
+    /// </summary>
+    [Collection("admindb")]
+    public class ServicesTests
+    {
+        static ServicesTests()
+        {
+            CommonServer.CreateAdminDB_OnlyIfNoneExists();
+            CommonServer.EvolveAdminDB();
+        }
+
+        static AppCompleteAdminEcoSpace NewActiveSpace()
+        {
+            var es = new AppCompleteAdminEcoSpace();
+            es.Active = true;
+            return es;
+        }
+
+        static ASP_User FindUser(AppCompleteAdminEcoSpace es, string name)
+        {
+            return es.Extents.AllInstances<ASP_User>().FirstOrDefault(u => u.Name == name);
+        }
+
+        // J34: settings that would create a user are refused unless signed for the embedded key.
+        [Fact]
+        public void PortalPushRefusesUnsignedAndWronglySignedSettingsAndChangesNothing()
+        {
+            string user = "portal" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string settings = "<s><user>" + user + "</user><newpwd>Secret-1</newpwd><valid>2099-01-01</valid></s>";
+            var wrong = new byte[128];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(wrong);
+            foreach (var signature in new[] { null, "", Convert.ToBase64String(wrong) })
+            {
+                var answer = new ServiceAdmin_WebApiController().PortalPush(new PortalPushConfiguration { PortalSettings = settings, PortalSignatureOfSettings = signature });
+                Assert.Equal("Settings not correctly signed by portal", answer);
+            }
+            var es = NewActiveSpace();
+            try
+            {
+                Assert.Null(FindUser(es, user));
+            }
+            finally
+            {
+                es.Dispose();
+            }
+        }
+
+        // J5: the probe answers the server name, and 500 while the server is hidden from the
+        // load balancer (GlobalSettings.HideServerFromLoadBalancerUntil in the future).
+        [Fact]
+        public void ReturnNodeNameIfOkAnswersTheNameAnd500WhileHidden()
+        {
+            string name = "node" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            SetProbeSettings(name, null);
+            var answer = Probe();
+            Assert.Equal(name, Assert.IsType<ContentResult>(answer).Content);
+
+            SetProbeSettings(name, DateTime.Now.AddHours(1));
+            answer = Probe();
+            Assert.Equal((int)HttpStatusCode.InternalServerError, Assert.IsType<HttpStatusCodeResult>(answer).StatusCode);
+            SetProbeSettings(name, DateTime.Now.AddHours(-1));
+        }
+
+        static void SetProbeSettings(string name, DateTime? hideUntil)
+        {
+            var es = NewActiveSpace();
+            try
+            {
+                var gs = GlobalSettings.oclSingleton(es);
+                gs.NameOfServer = name;
+                gs.HideServerFromLoadBalancerUntil = hideUntil;
+                es.UpdateDatabase();
+            }
+            finally
+            {
+                es.Dispose();
+            }
+        }
+
+        static ActionResult Probe()
+        {
+            // the request's space, as MDSBaseC's level-zero check leaves it: borrowed and active
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+            using (var home = new HomeController())
+                return home.ReturnNodeNameIfOk();
+        }
+
+        // Users and settings saved through one admin space are read back by a new one over the
+        // same database file, as after a restart of the server; changes and deletes too.
+        [Fact]
+        public void UsersAndSettingsSurviveARestart()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var first = NewActiveSpace();
+            try
+            {
+                new ASP_User(first) { Name = "kept" + tag, Email = "k@x.y" };
+                var gone = new ASP_User(first) { Name = "gone" + tag };
+                var gs = GlobalSettings.oclSingleton(first);
+                gs.NameOfServer = "before" + tag;
+                first.UpdateDatabase();
+                gs.NameOfServer = "after" + tag;
+                gone.AsIObject().Delete();
+                first.UpdateDatabase();
+            }
+            finally
+            {
+                first.Dispose();
+            }
+
+            var second = NewActiveSpace();
+            try
+            {
+                Assert.Equal("after" + tag, second.Ocl.Evaluate("GlobalSettings.oclSingleton.NameOfServer").GetValue<string>());
+                Assert.Equal("k@x.y", FindUser(second, "kept" + tag).Email);
+                Assert.Null(FindUser(second, "gone" + tag));
+            }
+            finally
+            {
+                second.Dispose();
+            }
+        }
+
+        // The OCL stand-in: oclSingleton of a space without the object makes it (MDSBaseC reads
+        // GlobalSettings through it on every page); a result list drops objects deleted since
+        // (AccessFromServer's duplicate fix deletes from its end until one is left); an expression
+        // outside the supported forms raises the framework's OCL error naming the expression.
+        [Fact]
+        public void OclSingletonResultListsAndUnsupportedExpressions()
+        {
+            var es = new AppCompleteAdminEcoSpace();
+            var made = Assert.IsType<GlobalSettings>(es.Ocl.Evaluate("GlobalSettings.oclSingleton").AsObject);
+            Assert.False(es.Ocl.Evaluate("GlobalSettings.oclsingleton.HideServerFromLoadBalancerUntil>DateTime.Now").GetValue<bool>());
+            var older = new GlobalSettings(es) { Createtime = made.Createtime.AddDays(-1) };
+            var all = (IObjectList)es.Ocl.Evaluate("GlobalSettings.allinstances->orderby(x|x.createtime)");
+            for (int i = 0; i < 3 && all.Count > 1; i++)
+                all[all.Count - 1].Delete();
+            Assert.Same(older, Assert.Single(all.Cast<IObject>()).AsObject);
+            var e = Assert.Throws<Eco.Exceptions.EcoOclErrorException>(() => es.Ocl.Evaluate("GlobalSettings.allinstances->frobnicate()"));
+            Assert.Equal("GlobalSettings.allinstances->frobnicate()", e.Expression);
+        }
+    }
+}
