@@ -715,9 +715,6 @@ namespace AppCompleteGenericCommon
             }
         }
 
-        static bool _sslCache;
-        static DateTime _sslFileTime = DateTime.MinValue;
-
         /// <summary>
         /// True when the active service config (App_Data/WebServices_ActualWFC.Config) is the SSL
         /// one: a copy of Webservices_WithSSl.config, or a config with transport security.
@@ -731,22 +728,14 @@ namespace AppCompleteGenericCommon
                 var actual = Path.Combine(dir, "WebServices_ActualWFC.Config");
                 if (!File.Exists(actual))
                     return false;
-                var t = File.GetLastWriteTimeUtc(actual);
-                if (t == _sslFileTime)
-                    return _sslCache;
                 var text = File.ReadAllText(actual);
-                bool ssl;
                 var withSsl = Path.Combine(dir, "Webservices_WithSSl.config");
                 var noSsl = Path.Combine(dir, "Webservices_NoSSl.config");
                 if (File.Exists(withSsl) && File.ReadAllText(withSsl) == text)
-                    ssl = true;
-                else if (File.Exists(noSsl) && File.ReadAllText(noSsl) == text)
-                    ssl = false;
-                else
-                    ssl = text.IndexOf("mode=\"Transport", StringComparison.OrdinalIgnoreCase) >= 0;
-                _sslCache = ssl;
-                _sslFileTime = t;
-                return ssl;
+                    return true;
+                if (File.Exists(noSsl) && File.ReadAllText(noSsl) == text)
+                    return false;
+                return text.IndexOf("mode=\"Transport", StringComparison.OrdinalIgnoreCase) >= 0;
             }
             catch (Exception x)
             {
