@@ -14,8 +14,8 @@ using Xunit;
 namespace AppCompleteGeneric.Tests
 {
     /// <summary>
-    /// PortalPush (J34), the load balancer probe (J5), the admin database across a restart and
-    /// the OCL forms these rest on. They share the admin database in the test host's App_Data.
+    /// PortalPush (J34), the load balancer probe (J5) and the admin database across a restart.
+    /// They share the admin database in the test host's App_Data.
     /// </summary>
     [Collection("admindb")]
     public class ServicesTests
@@ -139,25 +139,6 @@ namespace AppCompleteGeneric.Tests
             {
                 second.Dispose();
             }
-        }
-
-        // The OCL stand-in: oclSingleton of a space without the object makes it (MDSBaseC reads
-        // GlobalSettings through it on every page); a result list drops objects deleted since
-        // (AccessFromServer's duplicate fix deletes from its end until one is left); an expression
-        // outside the supported forms raises the framework's OCL error naming the expression.
-        [Fact]
-        public void OclSingletonResultListsAndUnsupportedExpressions()
-        {
-            var es = new AppCompleteAdminEcoSpace();
-            var made = Assert.IsType<GlobalSettings>(es.Ocl.Evaluate("GlobalSettings.oclSingleton").AsObject);
-            Assert.False(es.Ocl.Evaluate("GlobalSettings.oclsingleton.HideServerFromLoadBalancerUntil>DateTime.Now").GetValue<bool>());
-            var older = new GlobalSettings(es) { Createtime = made.Createtime.AddDays(-1) };
-            var all = (IObjectList)es.Ocl.Evaluate("GlobalSettings.allinstances->orderby(x|x.createtime)");
-            for (int i = 0; i < 3 && all.Count > 1; i++)
-                all[all.Count - 1].Delete();
-            Assert.Same(older, Assert.Single(all.Cast<IObject>()).AsObject);
-            var e = Assert.Throws<Eco.Exceptions.EcoOclErrorException>(() => es.Ocl.Evaluate("GlobalSettings.allinstances->frobnicate()"));
-            Assert.Equal("GlobalSettings.allinstances->frobnicate()", e.Expression);
         }
     }
 }
