@@ -667,7 +667,7 @@ namespace AppCompleteGeneric
                     // is written indented with attributes on new lines.
                     if (xslt != "")
                     {
-                        using (TextWriter tr = (TextWriter)File.CreateText(path+"\\"+filename))
+                        using (TextWriter tr = (TextWriter)File.CreateText(path+Path.DirectorySeparatorChar+filename))
                         {
                             var xs = new System.Xml.Xsl.XslCompiledTransform();
                             xs.Load(System.Xml.XmlReader.Create(new StringReader(xslt)));
@@ -678,7 +678,7 @@ namespace AppCompleteGeneric
                     }
                     else
                     {
-                        using (System.Xml.XmlWriter w = System.Xml.XmlWriter.Create(path + "\\" + filename, new System.Xml.XmlWriterSettings() { Async = false, CheckCharacters = false, CloseOutput = true, ConformanceLevel = System.Xml.ConformanceLevel.Document, NewLineOnAttributes = true, Indent = true, IndentChars = "  " }))
+                        using (System.Xml.XmlWriter w = System.Xml.XmlWriter.Create(path + Path.DirectorySeparatorChar + filename, new System.Xml.XmlWriterSettings() { Async = false, CheckCharacters = false, CloseOutput = true, ConformanceLevel = System.Xml.ConformanceLevel.Document, NewLineOnAttributes = true, Indent = true, IndentChars = "  " }))
                         {
                             doc.Save(w);
                             w.Flush();
@@ -1091,7 +1091,7 @@ namespace AppCompleteGeneric
                 try
                 {
 
-                string tempfoldercurr = AppCompleteGenericCommon.Common.DirectoryForTempAss() + "\\" + zv.ACApplication.Name;
+                string tempfoldercurr = AppCompleteGenericCommon.Common.DirectoryForTempAss() + Path.DirectorySeparatorChar + zv.ACApplication.Name;
 
                 var modl = RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(zv.ModlrFile, tempfoldercurr);
 

@@ -118,7 +118,7 @@ namespace AppCompleteGeneric
             try
             {
                 es.Active = true;
-                var acapp = ACApplication.GetFromDatabaseIdentity(es, dbid);
+                var acapp = ACApplication.EnsureApp(es, dbid);
                 // With no stored version yet, an upload builds the database from scratch, so no
                 // evolve preview is computed.
                 if (acapp.ACApplicationVersion.Count == 0)

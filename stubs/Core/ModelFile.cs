@@ -10,6 +10,8 @@
 //       <Attribute name="Name" type="String" />        types: String, Integer (Int32), Int64,
 //       <Attribute name="State" type="String" state="true" />   Boolean, Double, Decimal,
 //       <Attribute name="Total" type="Double" derived="true" /> DateTime, TimeSpan, Guid, Blob
+//       <Attribute name="Born" type="DateTime" allowNull="true" />  value types are not null
+//                                                                   unless allowNull="true"
 //       <Documentation>html text</Documentation>
 //     </Class>
 //     <Class name="Order" />
@@ -104,11 +106,14 @@ namespace Eco.ModelLayer
                 var mc = classes[(string)c.Attribute("name")];
                 foreach (var a in c.Elements("Attribute"))
                 {
-                    var attr = mc.AddAttribute((string)a.Attribute("name"), TypeForName((string)a.Attribute("type")));
+                    // value types may hold null only where the file says allowNull="true"
+                    bool allowNull = (bool?)a.Attribute("allowNull") ?? false;
+                    Type type = TypeForName((string)a.Attribute("type"));
+                    var attr = mc.AddAttribute((string)a.Attribute("name"), allowNull ? type : Nullable.GetUnderlyingType(type) ?? type);
                     attr.IsStateAttribute = (bool?)a.Attribute("state") ?? false;
                     attr.IsDerived = (bool?)a.Attribute("derived") ?? false;
                     attr.Persistent = !attr.IsDerived && ((bool?)a.Attribute("persistent") ?? true);
-                    attr.AllowNull = (bool?)a.Attribute("allowNull") ?? true;
+                    attr.AllowNull = allowNull;
                     attr.IsDelayedFetch = (bool?)a.Attribute("delayedFetch") ?? false;
                 }
                 string doc = (string)c.Element("Documentation");

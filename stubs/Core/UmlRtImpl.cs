@@ -321,6 +321,19 @@ namespace Eco.UmlRt.Impl
         public bool IsStateAttribute { get; set; }
         public bool IsDelayedFetch { get; set; }
         public bool AllowNull { get; set; } = true;
+
+        // An object of a model file's class reads an unset value type that may not be null as its
+        // default (0, false, DateTime.MinValue) and stores values as the attribute's type.
+        public override object GetValue(object obj)
+        {
+            object v = base.GetValue(obj);
+            return v == null && obj is DynamicModelObject && type.ObjectType != null ? ConvertTo(null, type.ObjectType) : v;
+        }
+
+        public override void SetValue(object obj, object value)
+        {
+            base.SetValue(obj, obj is DynamicModelObject && type.ObjectType != null ? ConvertTo(value, type.ObjectType) : value);
+        }
     }
 
     public class Multiplicity : IMultiplicity

@@ -105,7 +105,14 @@ namespace MDriven.Persistence.WebApi
                 try { pair = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Parameter)); }
                 catch (FormatException) { pair = ""; }
                 var colon = pair.IndexOf(':');
-                if (colon > 0 && VerifyLogin(pair.Substring(0, colon), pair.Substring(colon + 1))) return;
+                if (colon > 0 && VerifyLogin(pair.Substring(0, colon), pair.Substring(colon + 1)))
+                {
+                    // the caller is the signed-in user for the rest of the request
+                    var principal = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(pair.Substring(0, colon), "Basic"), new string[0]);
+                    if (RequestContext != null) RequestContext.Principal = principal;
+                    if (System.Web.HttpContext.Current != null) System.Web.HttpContext.Current.User = principal;
+                    return;
+                }
             }
             throw new HttpResponseException(HttpStatusCode.Unauthorized);
         }

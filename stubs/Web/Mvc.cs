@@ -98,11 +98,11 @@ namespace Eco.MVC
         }
 
         private IEcoSpaceCacheWrapper wrapper;
-        private T pooled;
+        private EcoSpace pooled;
 
         public IEcoSpaceCacheProvider EcoSpaceProvider { get; set; }
 
-        public T EcoSpace
+        public EcoSpace EcoSpace
         {
             get
             {
@@ -117,9 +117,9 @@ namespace Eco.MVC
                         wrapper = EcoSpaceProvider.BorrowEcoSpace(info);
                     }
                     else
-                        pooled = Eco.Web.PoolHandler.GetPool().GetEcoSpace(typeof(T)) as T;
+                        pooled = Eco.Web.PoolHandler.GetPool().GetEcoSpace(typeof(T));
                 }
-                return wrapper != null ? wrapper.EcoSpace as T : pooled;
+                return wrapper != null ? wrapper.EcoSpace : pooled;
             }
         }
 

@@ -125,7 +125,7 @@ namespace Eco.Web.UI.WebControls
                     if (typeof(EcoSpace).IsAssignableFrom(t) && (t.Name == name || t.FullName == name))
                         return t;
             }
-            return null;
+            return Eco.Support.TypeSupport.ResolveEcoSpaceType(name);
         }
 
         /// <summary>Finds the manager of that id through the naming containers of a control, up to the page.</summary>

@@ -337,7 +337,7 @@ namespace EcoSpaceGenericx
         }
 
         /// <summary>
-        /// An EcoSpace of the model with this checksum in the slot named (or the slot the checksum
+        /// An active EcoSpace of the model with this checksum in the slot named (or the slot the checksum
         /// tells, see ResolveSlot). The model file is only read (getModlrFile called) the first time
         /// the model is used. With errors given, a model that cannot be read adds its message there
         /// and gives null; otherwise it throws.
@@ -363,7 +363,15 @@ namespace EcoSpaceGenericx
             {
                 // the watch releases a slot's provider when it rebuilds the slot
                 if (!ReferenceEquals(pooled.AttachedProvider, AppCompleteGeneric.admin.CommonServer.GetPMPInstanceForAppSlot(slot)))
+                {
+                    pooled.Active = false;
                     AttachPersistence(pooled, slot);
+                }
+                // what other spaces saved since the space was last used
+                if (pooled.Active)
+                    pooled.Refresh();
+                else
+                    pooled.Active = true;
                 return pooled;
             }
             if (entry == null)
@@ -386,6 +394,7 @@ namespace EcoSpaceGenericx
             es.CheckSum = checksum;
             es.IsPooled = true;
             AttachPersistence(es, slot);
+            es.Active = true;
             lock (_poolLock)
             {
                 _taken.Add(es);

@@ -48,7 +48,7 @@ namespace AppCompleteGeneric
         /// <summary>The uploaded model file.</summary>
         public byte[] ModlrFile { get; set; }
 
-        /// <summary>The model's own id as sent by the uploader (may be empty).</summary>
+        /// <summary>The model's id: as sent by the uploader, else its checksum (CheckModel).</summary>
         public string ModelId { get; set; }
 
         /// <summary>1 for the first version of the app slot, then counting up.</summary>
@@ -94,11 +94,27 @@ namespace AppCompleteGeneric
 
         #region Triggers
 
-        /// <summary>Starts the check of the uploaded model.</summary>
+        /// <summary>
+        /// Checks the uploaded model: the file must read as a model. Without a model id from the
+        /// uploader, ModelId becomes the checksum of the model's type system. A file that is no
+        /// model fails the check and refuses the upload with the reason.
+        /// </summary>
         public void CheckModel()
         {
             Fire("CheckModel", Eco_StateMachineConsts.CheckingModel, Eco_StateMachineConsts.Uploaded, Eco_StateMachineConsts.ModelCheckFailed);
             CodeDressingStatus = "Checking model";
+            try
+            {
+                var model = Eco.ModelLayer.ModelLayerEcoSpace.FromModelFile(ModlrFile);
+                if (string.IsNullOrEmpty(ModelId))
+                    ModelId = model.CreateTypeSystemService().TypeSystem.CheckSum.ToString();
+            }
+            catch (Exception x)
+            {
+                CheckModelFailed();
+                CodeDressingStatus = "Model check failed: " + x.Message;
+                throw new InvalidOperationException(CodeDressingStatus, x);
+            }
         }
 
         public void CheckModelSuccess()

@@ -52,10 +52,9 @@ namespace AppCompleteGeneric
         #region Pool
 
         /// <summary>
-        /// A space from the pool (a new one when none is free). readerSync: the caller wants
-        /// what other spaces have saved since the space was last used, so an active pooled space
-        /// re-reads its objects. The caller activates it and must give it back with
-        /// BorrowedReturn or BorrowedReturnAndDestruct.
+        /// An active space from the pool (a new one when none is free), holding what other
+        /// spaces have saved: an active pooled space re-reads its objects. The caller must give
+        /// it back with BorrowedReturn or BorrowedReturnAndDestruct.
         /// </summary>
         public static AppCompleteAdminEcoSpace Borrow(bool readerSync = default(bool))
         {
@@ -78,8 +77,10 @@ namespace AppCompleteGeneric
 
             if (es == null)
                 es = new AppCompleteAdminEcoSpace();
-            else if (readerSync && es.Active)
+            if (es.Active)
                 es.Refresh();
+            else
+                es.Active = true;
 
             lock (_poolLock)
                 _borrowed.Add(es);

@@ -787,8 +787,8 @@ namespace AppCompleteGeneric.admin
      internal static  void ChangeServicesSetting(string newSettingFileName, string actualname)
      {
        string destfolder = MapPathService.MapPath("~/App_Data");
-       string destfile= destfolder+"\\"+actualname;
-       string newsetting = destfolder+"\\"+ newSettingFileName;    
+       string destfile= destfolder+Path.DirectorySeparatorChar+actualname;
+       string newsetting = destfolder+Path.DirectorySeparatorChar+ newSettingFileName;    
        if (File.Exists(destfile)) File.Delete(destfile);
        File.Copy(newsetting,destfile);
      }
