@@ -103,6 +103,10 @@ namespace AppCompleteGeneric
                 if (_ecoSpace!=null)
                 {
                     LogUsage.UpdateDiagnostics(_createGuid, _createTime,Process.GetCurrentProcess().PagedMemorySize64,_systems.Count);
+                    // The queued timings are counted each lap; the count goes to the portal at most every 15 minutes.
+                    var typeSystemA0 = RunningModelEcoSpaceBase.GetTypeSystemServiceForDBId(MDriven.MDrivenServer.DatabaseIdentity.A0);
+                    LogUsage.PeriodiclyConsolidateTransactionCounts(typeSystemA0 == null ? 0 : typeSystemA0.TypeSystem.AllClasses.Count,
+                        ViewModelDefinitionsInApplication.ViewModelNames(RunningModelEcoSpaceBase.GetTypeFromDBId(MDriven.MDrivenServer.DatabaseIdentity.A0)).Count);
                     CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer40);
                     CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer41);
                     CheckPeriodicActions(MDriven.MDrivenServer.DatabaseIdentity.PServer42);

@@ -51,6 +51,21 @@ namespace AppCompleteGenericCommon
         [ThreadStatic]
         static List<Action<string, Exception>> _threadListeners;
 
+        [ThreadStatic]
+        static string _jobOnThisThread;
+
+        /// <summary>
+        /// "slot:job" of the server-side job running on this thread (null when none). Each line it
+        /// logs then holds the job's name as the third ':' part of its message, where the log
+        /// page's job filter reads it: "JOB:slot:job:message", and "slot:job:message" for an
+        /// exception, whose message LogUsage writes after "EXCEPTION: ".
+        /// </summary>
+        public static string JobOnThisThread
+        {
+            get { return _jobOnThisThread; }
+            set { _jobOnThisThread = value; }
+        }
+
         /// <summary>
         /// Raised for every CentralLogging call. Messages logged while no one listened are kept
         /// (the latest 500) and raised before the next message once someone listens.
@@ -133,6 +148,9 @@ namespace AppCompleteGenericCommon
         {
             EventHandler<LoggingEventArgs> hook;
             LoggingEventArgs[] backlog = null;
+            var listenerArgs = args;
+            if (_jobOnThisThread != null)
+                args = new LoggingEventArgs((args.E == null ? "JOB:" : "") + _jobOnThisThread + ":" + args.Message, args.E, args.Debug);
             lock (_logLock)
             {
                 hook = _loggingHook;
@@ -170,7 +188,7 @@ namespace AppCompleteGenericCommon
                 {
                     try
                     {
-                        l(args.Message, args.E);
+                        l(listenerArgs.Message, listenerArgs.E);
                     }
                     catch
                     {

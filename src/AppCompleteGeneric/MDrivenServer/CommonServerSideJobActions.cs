@@ -154,8 +154,13 @@ namespace MDriven.MDrivenServer
             var previous = _current;
             _current = this;
             var capture = OnLog != null ? Common.CaptureLogOnThisThread(RaiseLog) : null;
+            var previousJob = Common.JobOnThisThread;
+            // The job's lines carry its name (see Common.JobOnThisThread) and its timing is listed
+            // on the work info page as a link to those lines ("slot¤job", see HomeController.LogLink).
+            Common.JobOnThisThread = Common.GetDatabaseIdAsString(dbid) + ":" + viewModelName;
             try
             {
+                using var timing = new Eco.Persistence.PersistenceTiming("ServerSideJob_" + Common.GetDatabaseIdAsString(dbid) + "¤" + viewModelName);
                 var vc = ViewModelHelper.CreateFromViewModel(viewModelName, ecoSpace, root);
                 if (variables != null)
                     PeriodicActionWatcherAndHealth.MergeVariablesBasedOnNameFromFirstToSecond(variables, vc.ViewModelClass.ViewModel.GetIExternalVariableList());
@@ -163,6 +168,7 @@ namespace MDriven.MDrivenServer
             }
             finally
             {
+                Common.JobOnThisThread = previousJob;
                 if (capture != null)
                     capture.Dispose();
                 _current = previous;
