@@ -38,6 +38,7 @@ namespace AppCompleteGeneric.Tests
         // J11: a mark shows at once, newest first, also in Exceptions mode (the ERRORS file); the
         // job filter shows the lines holding the job's name as the third part of their message
         // (the form a job's run writes) and the marks; RunNow without a job chosen does nothing.
+        // (The run itself needs a deployed model.)
         [Fact]
         public void LogShowsMarksExceptionsAndTheLinesOfOneJob()
         {
@@ -54,6 +55,14 @@ namespace AppCompleteGeneric.Tests
             Assert.DoesNotContain("JobTwo", jobOne);
             Assert.Contains("JobTwo", Log(""));
             Assert.Contains("JobTwo", Log("", button: "RunNow"));
+
+            // RunNow on a job (one made in the admin database) saves its request for the watch loop.
+            WebForm.Sql(site, "insert into Admin_ServerSideViewModel (ECO_ID, Guid, Createtime, Changetime, Name, Interval, MaxAnswers, Blocking) " +
+                "select 2000000, 'c0000000-0000-0000-0000-000000000000', Createtime, Changetime, 'JobOne', 60, 10, 1 from Admin_GlobalSettings; " +
+                "update Admin_ECO_KEY set NextKey = 2000001 where NextKey <= 2000000");
+            Assert.Contains("<option value=\"JobOne\">", Mvc.Text(Mvc.Get(client, "/Home/Log")));
+            Log("JobOne", button: "RunNow");
+            Assert.Equal(1, WebForm.Sql(site, "update Admin_ServerSideViewModel set Interval = 61 where ECO_ID = 2000000 and RunASAPRequested = 1", wait: false));
             Assert.Contains("JobTwo", Mvc.Text(Mvc.Get(client, "/Home/LogLink?item=JobTwo")));
             Assert.DoesNotContain("JobTwo", Mvc.Text(Mvc.Get(client, "/Home/LogLink?item=x%C2%A4JobOne")).Split(new[] { "logtext" }, 0)[1]);
             Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", Mvc.Text(Mvc.Get(client, "/admin/log.aspx")));
