@@ -138,6 +138,21 @@ namespace Eco.Handles
             OnChanged();
         }
 
+        /// <summary>Drops every object and every unsaved change (the space is switched off).</summary>
+        public void Clear()
+        {
+            lock (sync)
+            {
+                objects.Clear();
+                ids.Clear();
+                dirty.Clear();
+                isNew.Clear();
+                deleted.Clear();
+                saved.Clear();
+                undo = null;
+            }
+        }
+
         /// <summary>Drops an object that is no longer stored (deleted by another space).</summary>
         public void Forget(EcoModelObject obj)
         {
@@ -435,7 +450,11 @@ namespace Eco.Handles
                     OnActivated();
                     ObjectSpaceServices.Load(this);
                 }
-                else OnDeactivated();
+                else
+                {
+                    OnDeactivated();
+                    ObjectSpace.Clear();
+                }
             }
         }
 
