@@ -429,6 +429,9 @@ namespace SomeNameSpace
         }
       }
 
+      // A posted value is written once: a later Apply in the same request leaves what an action set.
+      _actuallyThouchedControls.Clear();
+
       // Runs even when nothing was written. UpdateDatabase itself checks for dirty objects.
       UpdateDatabase();
     }

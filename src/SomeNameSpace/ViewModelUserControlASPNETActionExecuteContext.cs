@@ -14,6 +14,7 @@ namespace SomeNameSpace
         }
 
         public void Execute(object sender, System.EventArgs e){
+            _targetcontrol.Apply(); // the action works on the values posted with it
             _targetcontrol.SetCurrentVars();
             _onExecute();
         }

@@ -4,7 +4,7 @@
 // attribute and link navigation (also over collections), ->select/reject/collect/exists/forAll
 // (with or without "x |"), ->first/last/size/count/isEmpty/notEmpty/orderBy/orderDescending/
 // sum/includes/excludes/at/asSet/asSequence, comparisons, and/or/not, + - * /, string and number
-// literals, and in EAL ":=" assignments and ";" sequences. An expression outside these forms
+// literals, and in EAL ":=" assignments, link.add(x) / link.remove(x) and ";" sequences. An expression outside these forms
 // raises Eco.Exceptions.EcoOclErrorException with the expression (a null result instead when
 // OclService.RaiseOnUnsupported is turned off).
 using System;

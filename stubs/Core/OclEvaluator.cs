@@ -312,7 +312,10 @@ namespace Eco.Handles
                     if (Peek() == "(") args = ParseArgs();
                     Node target = n;
                     var a = args;
-                    n = new Node { Eval = c => Member(c, target.Eval(c), member, a), Target = target.Eval, Member = member };
+                    if (eal && a?.Count == 1 && target.Target != null && (IsKw(member, "add") || IsKw(member, "remove")))
+                        n = new Node { Eval = c => AddOrRemove(target.Target(c), target.Member, member, a[0].Eval(c)) };
+                    else
+                        n = new Node { Eval = c => Member(c, target.Eval(c), member, a), Target = target.Eval, Member = member };
                 }
                 else if (Peek() == "->")
                 {
@@ -458,6 +461,18 @@ namespace Eco.Handles
                 return m.Invoke(target, values);
             }
             throw new OclParseException("Unknown member '" + member + "'");
+        }
+
+        /// <summary>EAL "owner.link.add(x)" / ".remove(x)": changes the multi-link itself (navigation gives a copy).</summary>
+        private object AddOrRemove(object owner, string link, string op, object value)
+        {
+            value = ElementBase_Unwrap(value);
+            owner = ElementBase_Unwrap(owner);
+            var p = owner?.GetType().GetProperty(link, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            if (!(p?.GetValue(owner, null) is IList list) || value == null) return null;
+            if (!IsKw(op, "add")) list.Remove(value);
+            else if (!list.Contains(value)) list.Add(value);
+            return null;
         }
 
         private static bool TryMember(Ctx c, object target, string member, out object value)

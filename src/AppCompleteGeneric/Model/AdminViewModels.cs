@@ -20,28 +20,29 @@ namespace AppCompleteGeneric
 
         public const string Xml = @"<ViewModels>
 
+  <!-- Captions stand in the cell left of their field (X-1), so fields are at odd X. -->
   <!-- Applications and their model versions (Home/ModelInfo, admin/AdminApp.aspx; root: the app shown) -->
   <ViewModel Name=""AdminViewModel"" Class=""ACApplication"">
-    <Column Name=""Apps"" Expression=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" Class=""ACApplication"" X=""0"" Y=""0"" ColSpan=""4"">
+    <Column Name=""Apps"" Expression=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" Class=""ACApplication"" X=""0"" Y=""0"" ColSpan=""6"">
       <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" />
       <Column Name=""Name"" Expression=""self.Name"" />
       <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" />
       <Column Name=""CurrentVersion"" Expression=""self.CurrentVersion.VersionNumber"" ReadOnlyExpression=""true"" />
       <Column Name=""CurrentVersionState"" Expression=""self.CurrentVersion.State"" ReadOnlyExpression=""true"" />
     </Column>
-    <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" X=""0"" Y=""1"" />
-    <Column Name=""Name"" Expression=""self.Name"" X=""1"" Y=""1"" />
-    <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" X=""2"" Y=""1"" />
-    <Column Name=""Start"" Action=""true"" Expression=""self.Start()"" EnableExpression=""self.State&lt;&gt;'Started'"" X=""3"" Y=""1"" />
-    <Column Name=""Stop"" Action=""true"" Expression=""self.Stop()"" EnableExpression=""self.State='Started'"" X=""3"" Y=""2"" />
-    <Column Name=""ConnectionType"" Expression=""self.ConnectionType"" X=""0"" Y=""2"" />
-    <Column Name=""AlternateConnectionString"" Expression=""self.AlternateConnectionString"" X=""1"" Y=""2"" ColSpan=""2"" />
-    <Column Name=""IsReversedDB"" Expression=""self.IsReversedDB"" X=""0"" Y=""3"" />
-    <Column Name=""CurrentVersionNumber"" Expression=""self.CurrentVersion.VersionNumber"" ReadOnlyExpression=""true"" X=""1"" Y=""3"" />
-    <Column Name=""ScheduledClosingTime"" Expression=""self.ScheduledClosingTime"" X=""0"" Y=""5"" />
-    <Column Name=""ScheduledClosingMessage"" Expression=""self.ScheduledClosingMessage"" X=""1"" Y=""5"" ColSpan=""2"" />
-    <Column Name=""CurrentVersionState"" Expression=""self.CurrentVersion.State"" ReadOnlyExpression=""true"" X=""2"" Y=""3"" />
-    <Column Name=""Versions"" Expression=""self.ACApplicationVersion->orderby(v|v.VersionNumber)"" Class=""ACApplicationVersion"" X=""0"" Y=""4"" ColSpan=""4"">
+    <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" X=""1"" Y=""1"" />
+    <Column Name=""Name"" Expression=""self.Name"" X=""3"" Y=""1"" />
+    <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" X=""5"" Y=""1"" />
+    <Column Name=""ConnectionType"" Expression=""self.ConnectionType"" X=""1"" Y=""2"" />
+    <Column Name=""AlternateConnectionString"" Expression=""self.AlternateConnectionString"" X=""3"" Y=""2"" ColSpan=""3"" />
+    <Column Name=""IsReversedDB"" Expression=""self.IsReversedDB"" X=""1"" Y=""3"" />
+    <Column Name=""CurrentVersionNumber"" Expression=""self.CurrentVersion.VersionNumber"" ReadOnlyExpression=""true"" X=""3"" Y=""3"" />
+    <Column Name=""CurrentVersionState"" Expression=""self.CurrentVersion.State"" ReadOnlyExpression=""true"" X=""5"" Y=""3"" />
+    <Column Name=""ScheduledClosingMessage"" Expression=""self.ScheduledClosingMessage"" X=""1"" Y=""4"" ColSpan=""3"" />
+    <Column Name=""ScheduledClosingTime"" Expression=""self.ScheduledClosingTime"" X=""5"" Y=""4"" />
+    <Column Name=""Start"" Action=""true"" Expression=""self.Start()"" EnableExpression=""self.State&lt;&gt;'Started'"" X=""1"" Y=""5"" />
+    <Column Name=""Stop"" Action=""true"" Expression=""self.Stop()"" EnableExpression=""self.State='Started'"" X=""3"" Y=""5"" />
+    <Column Name=""Versions"" Expression=""self.ACApplicationVersion->orderby(v|v.VersionNumber)"" Class=""ACApplicationVersion"" X=""0"" Y=""6"" ColSpan=""6"">
       <Column Name=""VersionNumber"" Expression=""self.VersionNumber"" ReadOnlyExpression=""true"" />
       <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" />
       <Column Name=""UploadedBy"" Expression=""self.UploadedBy"" ReadOnlyExpression=""true"" />
@@ -52,19 +53,20 @@ namespace AppCompleteGeneric
     </Column>
   </ViewModel>
 
-  <!-- Server-side jobs of an application and what they share (Home/PeriodicActions, admin/AdminAppPeriodicActions.aspx) -->
+  <!-- An application's job settings, and the server-side jobs of all apps (Home/PeriodicActions, admin/AdminAppPeriodicActions.aspx) -->
   <ViewModel Name=""AdminViewModelPeriodicActions"" Class=""ACApplication"">
-    <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" X=""0"" Y=""0"" />
-    <Column Name=""Variables"" Expression=""self.Variables"" X=""0"" Y=""1"" ColSpan=""2"" />
-    <Column Name=""PreEAL"" Expression=""self.PreEAL"" X=""2"" Y=""1"" ColSpan=""2"" />
-    <Column Name=""EmailHost"" Expression=""self.EmailHost"" X=""0"" Y=""2"" />
-    <Column Name=""EmailHostPort"" Expression=""self.EmailHostPort"" X=""1"" Y=""2"" />
-    <Column Name=""EmailHostSSL"" Expression=""self.EmailHostSSL"" X=""2"" Y=""2"" />
-    <Column Name=""EmailUseDefaultCredentials"" Expression=""self.EmailUseDefaultCredentials"" X=""3"" Y=""2"" />
-    <Column Name=""EmailHostPWD"" Expression=""self.EmailHostPWD"" X=""0"" Y=""3"" />
-    <Column Name=""EmailFrom"" Expression=""self.EmailFrom"" X=""1"" Y=""3"" />
-    <Column Name=""EmailFromPresentation"" Expression=""self.EmailFromPresentation"" X=""2"" Y=""3"" />
-    <Column Name=""Jobs"" Expression=""self.ServerSideViewModel->orderby(s|s.Name)"" Class=""ServerSideViewModel"" X=""0"" Y=""4"" ColSpan=""4"">
+    <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" X=""1"" Y=""0"" />
+    <Column Name=""Variables"" Expression=""self.Variables"" X=""1"" Y=""1"" ColSpan=""5"" />
+    <Column Name=""PreEAL"" Expression=""self.PreEAL"" X=""1"" Y=""2"" ColSpan=""5"" />
+    <Column Name=""EmailHost"" Expression=""self.EmailHost"" X=""1"" Y=""3"" />
+    <Column Name=""EmailHostPort"" Expression=""self.EmailHostPort"" X=""3"" Y=""3"" />
+    <Column Name=""EmailHostSSL"" Expression=""self.EmailHostSSL"" X=""5"" Y=""3"" />
+    <Column Name=""EmailFrom"" Expression=""self.EmailFrom"" X=""1"" Y=""4"" />
+    <Column Name=""EmailFromPresentation"" Expression=""self.EmailFromPresentation"" X=""3"" Y=""4"" />
+    <Column Name=""EmailUseDefaultCredentials"" Expression=""self.EmailUseDefaultCredentials"" X=""5"" Y=""4"" />
+    <Column Name=""EmailHostPWD"" Expression=""self.EmailHostPWD"" X=""1"" Y=""5"" />
+    <Column Name=""Jobs"" Expression=""ServerSideViewModel.allinstances->orderby(s|s.Name)"" Class=""ServerSideViewModel"" X=""0"" Y=""6"" ColSpan=""6"">
+      <Column Name=""App"" Expression=""self.ACApplication.DatabaseIdentity"" ReadOnlyExpression=""true"" />
       <Column Name=""Name"" Expression=""self.Name"" />
       <Column Name=""Interval"" Expression=""self.Interval"" />
       <Column Name=""MaxAnswers"" Expression=""self.MaxAnswers"" />
@@ -77,26 +79,32 @@ namespace AppCompleteGeneric
     </Column>
   </ViewModel>
 
-  <!-- Master and slave settings of an app slot and the slave's progress (Home/MasterSlave, admin/AdminAppMasterAndSlav.aspx) -->
+  <!-- Master and slave settings of the picked app slot and the slave's progress (Home/MasterSlave, admin/AdminAppMasterAndSlav.aspx) -->
   <ViewModel Name=""AdminViewModelMasterAndSlave"" Class=""ACApplication"">
     <Variable Name=""vPickedApp"" Type=""ACApplication"" />
     <Variable Name=""vLatestCountUnmergedInSlave"" Type=""Int32"" />
     <Variable Name=""vLatestTimeMergeInSlave"" Type=""DateTime"" />
     <Variable Name=""vLatestTimeSeenInSlave"" Type=""DateTime"" />
     <Variable Name=""vSlaveMergedToTime"" Type=""DateTime"" />
-    <Column Name=""PickedApp"" Expression=""vPickedApp"" PickList=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" PickListPresentation=""self.DatabaseIdentity"" X=""0"" Y=""0"" />
-    <Column Name=""ServerMode"" Expression=""vPickedApp.ServerMode"" X=""1"" Y=""0"" />
-    <Column Name=""MasterWhenSlaveURL"" Expression=""vPickedApp.MasterWhenSlaveURL"" X=""0"" Y=""1"" ColSpan=""2"" />
-    <Column Name=""MasterWhenSlaveAppSlot"" Expression=""vPickedApp.MasterWhenSlaveAppSlot"" X=""2"" Y=""1"" />
-    <Column Name=""MasterWhenSlaveUser"" Expression=""vPickedApp.MasterWhenSlaveUser"" X=""0"" Y=""2"" />
-    <Column Name=""MasterWhenSlavePWD"" Expression=""vPickedApp.MasterWhenSlavePWD"" X=""1"" Y=""2"" />
-    <Column Name=""PingServers"" Expression=""vPickedApp.PingServers"" X=""0"" Y=""3"" ColSpan=""2"" />
-    <Column Name=""MasterQueueLengthInDays"" Expression=""vPickedApp.MasterQueueLengthInDays"" X=""2"" Y=""3"" />
-    <Column Name=""ModelIdBeforeHistoryTransformation"" Expression=""vPickedApp.ModelIdBeforeHistoryTransformation"" X=""0"" Y=""4"" ColSpan=""2"" />
-    <Column Name=""LatestCountUnmergedInSlave"" Expression=""vLatestCountUnmergedInSlave"" ReadOnlyExpression=""true"" X=""0"" Y=""5"" />
-    <Column Name=""LatestTimeMergeInSlave"" Expression=""vLatestTimeMergeInSlave"" ReadOnlyExpression=""true"" X=""1"" Y=""5"" />
-    <Column Name=""LatestTimeSeenInSlave"" Expression=""vLatestTimeSeenInSlave"" ReadOnlyExpression=""true"" X=""2"" Y=""5"" />
-    <Column Name=""SlaveMergedToTime"" Expression=""vSlaveMergedToTime"" ReadOnlyExpression=""true"" X=""3"" Y=""5"" />
+    <Column Name=""Apps"" Expression=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" Class=""ACApplication"" X=""0"" Y=""0"" ColSpan=""6"">
+      <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" />
+      <Column Name=""ServerMode"" Expression=""self.ServerMode"" ReadOnlyExpression=""true"" />
+      <Column Name=""MasterWhenSlaveURL"" Expression=""self.MasterWhenSlaveURL"" ReadOnlyExpression=""true"" />
+      <Column Name=""MasterWhenSlaveAppSlot"" Expression=""self.MasterWhenSlaveAppSlot"" ReadOnlyExpression=""true"" />
+    </Column>
+    <Column Name=""PickedApp"" Expression=""vPickedApp"" PickList=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" PickListPresentation=""self.DatabaseIdentity"" X=""1"" Y=""1"" />
+    <Column Name=""ServerMode"" Expression=""vPickedApp.ServerMode"" X=""3"" Y=""1"" />
+    <Column Name=""MasterWhenSlaveURL"" Expression=""vPickedApp.MasterWhenSlaveURL"" X=""1"" Y=""2"" ColSpan=""3"" />
+    <Column Name=""MasterWhenSlaveAppSlot"" Expression=""vPickedApp.MasterWhenSlaveAppSlot"" X=""5"" Y=""2"" />
+    <Column Name=""MasterWhenSlaveUser"" Expression=""vPickedApp.MasterWhenSlaveUser"" X=""1"" Y=""3"" />
+    <Column Name=""MasterWhenSlavePWD"" Expression=""vPickedApp.MasterWhenSlavePWD"" X=""3"" Y=""3"" />
+    <Column Name=""MasterQueueLengthInDays"" Expression=""vPickedApp.MasterQueueLengthInDays"" X=""5"" Y=""3"" />
+    <Column Name=""PingServers"" Expression=""vPickedApp.PingServers"" X=""1"" Y=""4"" ColSpan=""5"" />
+    <Column Name=""ModelIdBeforeHistoryTransformation"" Expression=""vPickedApp.ModelIdBeforeHistoryTransformation"" X=""1"" Y=""5"" ColSpan=""5"" />
+    <Column Name=""LatestCountUnmergedInSlave"" Expression=""vLatestCountUnmergedInSlave"" Static=""true"" X=""1"" Y=""6"" />
+    <Column Name=""LatestTimeMergeInSlave"" Expression=""vLatestTimeMergeInSlave"" Static=""true"" X=""3"" Y=""6"" />
+    <Column Name=""LatestTimeSeenInSlave"" Expression=""vLatestTimeSeenInSlave"" Static=""true"" X=""1"" Y=""7"" />
+    <Column Name=""SlaveMergedToTime"" Expression=""vSlaveMergedToTime"" Static=""true"" X=""3"" Y=""7"" />
   </ViewModel>
 
   <!-- Which applications and jobs take part in cache invalidation (Home/Cacheinvalidation) -->
@@ -113,20 +121,25 @@ namespace AppCompleteGeneric
     </Column>
   </ViewModel>
 
-  <!-- Users and roles of the server (Home/Users, admin/UsersAndRolesAdmin.aspx) -->
+  <!-- Users and roles of the server (Home/Users, admin/UsersAndRolesAdmin.aspx): pick a user and a role, then give or take it -->
   <ViewModel Name=""UserAndRolesAdmin"">
-    <Column Name=""Users"" Expression=""ASP_User.allinstances->orderby(u|u.Name)"" Class=""ASP_User"" X=""0"" Y=""0"">
+    <Column Name=""Users"" Expression=""ASP_User.allinstances->orderby(u|u.Name)"" Class=""ASP_User"" X=""0"" Y=""0"" ColSpan=""2"">
       <Column Name=""Name"" Expression=""self.Name"" ReadOnlyExpression=""true"" />
       <Column Name=""IsApproved"" Expression=""self.IsApproved"" />
       <Column Name=""IsLockedOut"" Expression=""self.IsLockedOut"" />
       <Column Name=""Comment"" Expression=""self.Comment"" />
-      <Column Name=""Roles"" Expression=""self.RoleUser.Roles"" Class=""ASP_Role"">
+      <Column Name=""Roles"" Expression=""self.Roles"" Class=""ASP_Role"">
         <Column Name=""Name"" Expression=""self.Name"" ReadOnlyExpression=""true"" />
       </Column>
     </Column>
-    <Column Name=""AllRoles"" Expression=""ASP_Role.allinstances->orderby(r|r.Name)"" Class=""ASP_Role"" X=""1"" Y=""0"">
+    <Column Name=""RolesOfUser"" Expression=""vCurrent_Users.Roles"" Class=""ASP_Role"" X=""0"" Y=""1"">
       <Column Name=""Name"" Expression=""self.Name"" ReadOnlyExpression=""true"" />
     </Column>
+    <Column Name=""AllRoles"" Expression=""ASP_Role.allinstances->orderby(r|r.Name)"" Class=""ASP_Role"" X=""1"" Y=""1"">
+      <Column Name=""Name"" Expression=""self.Name"" ReadOnlyExpression=""true"" />
+    </Column>
+    <Column Name=""TakeRole"" Action=""true"" Presentation=""Take the picked role from the user"" Expression=""vCurrent_Users.RoleUser.Roles.remove(vCurrent_AllRoles)"" X=""0"" Y=""2"" />
+    <Column Name=""GiveRole"" Action=""true"" Presentation=""Give the picked role to the user"" Expression=""if vCurrent_Users.RoleUser->isEmpty then ASP_RoleUser.create.UserName := vCurrent_Users.Name endif; vCurrent_Users.RoleUser.Roles.add(vCurrent_AllRoles)"" X=""1"" Y=""2"" />
   </ViewModel>
 
   <!-- The server's global settings (Home/Admin) -->
@@ -149,10 +162,10 @@ namespace AppCompleteGeneric
   <ViewModel Name=""EvolveDebugPage"">
     <Variable Name=""vDBScript"" Type=""String"" />
     <Variable Name=""vResult"" Type=""String"" />
-    <Column Name=""GetFromCurrent"" Action=""true"" Presentation=""Get mapping from the database"" X=""0"" Y=""0"" />
-    <Column Name=""UpdateCurrentWithGiven"" Action=""true"" Presentation=""Write this mapping to the database"" X=""1"" Y=""0"" />
-    <Column Name=""Result"" Expression=""vResult"" ReadOnlyExpression=""true"" X=""0"" Y=""1"" ColSpan=""2"" />
-    <Column Name=""DBScript"" Expression=""vDBScript"" X=""0"" Y=""2"" ColSpan=""2"" RowSpan=""8"" />
+    <Column Name=""GetFromCurrent"" Action=""true"" Presentation=""Get mapping from the database"" X=""1"" Y=""0"" />
+    <Column Name=""UpdateCurrentWithGiven"" Action=""true"" Presentation=""Write this mapping to the database"" X=""2"" Y=""0"" />
+    <Column Name=""Result"" Expression=""vResult"" Static=""true"" X=""1"" Y=""1"" ColSpan=""2"" />
+    <Column Name=""DBScript"" Expression=""vDBScript"" Style=""dbscript"" X=""1"" Y=""2"" ColSpan=""2"" RowSpan=""8"" />
   </ViewModel>
 
   <!-- XML export groups of an app slot (exportimport.aspx does the work of the actions; root: the app) -->

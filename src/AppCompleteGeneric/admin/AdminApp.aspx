@@ -1,0 +1,12 @@
+<%@ Page Title="" Language="C#" MasterPageFile="~/Site.Master" AutoEventWireup="true" CodeBehind="AdminApp.aspx.cs" Inherits="AppCompleteGeneric.admin.AdminApp" %>
+<%@ Register TagPrefix="eco" Namespace="Eco.Web.UI.WebControls" Assembly="Stubs" %>
+<%@ Register TagPrefix="vm" Namespace="SomeNameSpace" Assembly="AppCompleteGeneric" %>
+<asp:Content ID="Content1" ContentPlaceHolderID="head" runat="server">
+</asp:Content>
+<asp:Content ID="Content2" ContentPlaceHolderID="ContentPlaceHolder1" runat="server">
+    <h2>Application</h2>
+    <eco:EcoSpaceManager ID="EcoSpaceManager1" runat="server" />
+    <eco:EcoDataSource ID="EcoDataSource1" runat="server" EcoSpaceManagerID="EcoSpaceManager1" />
+    <vm:ViewModelUserControlASPNET ID="ViewModelUserControlASPNET" runat="server" />
+    <asp:Button ID="ButtonSubmit" runat="server" Text="Submit" />
+</asp:Content>
