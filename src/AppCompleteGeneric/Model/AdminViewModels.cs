@@ -138,8 +138,8 @@ namespace AppCompleteGeneric
     <Column Name=""AllRoles"" Expression=""ASP_Role.allinstances->orderby(r|r.Name)"" Class=""ASP_Role"" X=""1"" Y=""1"">
       <Column Name=""Name"" Expression=""self.Name"" ReadOnlyExpression=""true"" />
     </Column>
-    <Column Name=""TakeRole"" Action=""true"" Presentation=""Take the picked role from the user"" Expression=""vCurrent_Users.RoleUser.Roles.remove(vCurrent_AllRoles)"" X=""0"" Y=""2"" />
-    <Column Name=""GiveRole"" Action=""true"" Presentation=""Give the picked role to the user"" Expression=""if vCurrent_Users.RoleUser->isEmpty then ASP_RoleUser.create.UserName := vCurrent_Users.Name endif; vCurrent_Users.RoleUser.Roles.add(vCurrent_AllRoles)"" X=""1"" Y=""2"" />
+    <Column Name=""TakeRole"" Action=""true"" EnableExpression=""vCurrent_Users->notEmpty and vCurrent_AllRoles->notEmpty"" Presentation=""Take the picked role from the user"" Expression=""vCurrent_Users.RoleUser.Roles.remove(vCurrent_AllRoles)"" X=""0"" Y=""2"" />
+    <Column Name=""GiveRole"" Action=""true"" EnableExpression=""vCurrent_Users->notEmpty and vCurrent_AllRoles->notEmpty"" Presentation=""Give the picked role to the user"" Expression=""if vCurrent_Users.RoleUser->isEmpty then ASP_RoleUser.create.UserName := vCurrent_Users.Name endif; vCurrent_Users.RoleUser.Roles.add(vCurrent_AllRoles)"" X=""1"" Y=""2"" />
   </ViewModel>
 
   <!-- The server's global settings (Home/Admin) -->
