@@ -1,0 +1,134 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace AppCompleteGeneric.Tests
+{
+    /// <summary>The admin screens over the admin model's view models (J6, J7, J8).</summary>
+    [Collection("site")]
+    public class AdminScreensTests
+    {
+        readonly SiteFixture site;
+
+        public AdminScreensTests(SiteFixture site)
+        {
+            this.site = site;
+            using (var client = site.NewClient())
+                WebForm.SetUp(client);
+        }
+
+        /// <summary>
+        /// Posts the form of a page already shown, as a browser does after the user's clicks: its
+        /// hidden fields, the fields given (by the end of their name) and the button pressed (an
+        /// image button at a point).
+        /// </summary>
+        static string Post(HttpClient client, string url, string html, string button, params string[] idValues)
+        {
+            var names = Regex.Matches(html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            string Full(string id) => names.First(n => n.EndsWith("$" + id));
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+                fields[input.Groups[1].Value] = WebUtility.HtmlDecode(input.Groups[2].Value);
+            if (button.EndsWith("$Select"))
+                fields[Full(button) + ".x"] = fields[Full(button) + ".y"] = "1";
+            else
+                fields[Full(button)] = "x";
+            for (int i = 0; i < idValues.Length; i += 2)
+                fields[Full(idValues[i])] = idValues[i + 1];
+            return WebForm.Text(client.PostAsync(url, new FormUrlEncodedContent(fields)).Result);
+        }
+
+        /// <summary>The value shown in the input whose name ends with the id.</summary>
+        static string Field(string html, string id)
+        {
+            string input = Regex.Match(html, "<input [^>]*name=\"[^\"]*\\$" + Regex.Escape(id) + "\"[^>]*>").Value;
+            return WebUtility.HtmlDecode(Regex.Match(input, "value=\"([^\"]*)\"").Groups[1].Value);
+        }
+
+        // J6: the Home screens show the admin database's rows through the view "GenericView".
+        [Fact]
+        public void HomeScreensShowTheAdminModel()
+        {
+            using (var client = site.NewClient())
+            {
+                WebForm.Get(client, "/admin/AdminApp.aspx"); // the admin pages make the app slots
+                string user = Mvc.Register(client, "Secret-123");
+                var pages = new[] { "ModelInfo", "PeriodicActions", "MasterSlave", "Cacheinvalidation", "Users", "Admin" }
+                    .ToDictionary(p => p, p => Mvc.Get(client, "/Home/" + p));
+                Assert.All(pages.Values, p => Assert.Equal(HttpStatusCode.OK, p.StatusCode));
+                string apps = Mvc.Text(pages["ModelInfo"]);
+                foreach (string slot in new[] { "A0", "A1", "A2" })
+                    Assert.Matches("<td>" + slot + "</td><td>[^<]*</td><td>(Started|Stopped)</td>", apps);
+                Assert.Contains("<td>" + user + "</td>", Mvc.Text(pages["Users"]));
+                Assert.Contains("<td>SuperAdmin</td>", Mvc.Text(pages["Users"]));
+                Assert.Contains("KeepLogForDays", Mvc.Text(pages["Admin"]));
+            }
+        }
+
+        // J7: AdminApp saves an edited field and its Start / Stop change the state; on
+        // UsersAndRolesAdmin a role given to the picked user shows on Home/Users until taken away.
+        [Fact]
+        public void AdminPagesSaveEditsRunActionsAndGiveRoles()
+        {
+            using (var client = site.NewClient())
+            {
+                const string app = "/admin/AdminApp.aspx";
+                string Edit(string message) => Post(client, app, WebForm.Text(WebForm.Get(client, app)), "ButtonSubmit", "TextBox.AdminViewModel.ScheduledClosingMessage", message);
+                Edit("Closed at noon");
+                string page = WebForm.Text(WebForm.Get(client, app));
+                Edit("");
+                Assert.Equal("Closed at noon", Field(page, "TextBox.AdminViewModel.ScheduledClosingMessage"));
+                page = Post(client, app, page, "Button.AdminViewModel.Stop");
+                Assert.Equal("Stopped", Field(page, "TextBox.AdminViewModel.State"));
+                page = Post(client, app, WebForm.Text(WebForm.Get(client, app)), "Button.AdminViewModel.Start");
+                Assert.Equal("Started", Field(page, "TextBox.AdminViewModel.State"));
+
+                string user = Mvc.Register(client, "Secret-123");
+                const string roles = "/admin/UsersAndRolesAdmin.aspx";
+                string GiveOrTake(string action)
+                {
+                    string html = WebForm.Text(WebForm.Get(client, roles));
+                    string row = Regex.Match(html, "name=\"[^\"]*(Grid\\.UserAndRolesAdmin\\.Users\\$ctl\\d+\\$Select)\"((?!</tr>).)*>" + Regex.Escape(user) + "<", RegexOptions.Singleline).Groups[1].Value;
+                    html = Post(client, roles, html, row);
+                    html = Post(client, roles, html, "Grid.UserAndRolesAdmin.AllRoles$ctl03$Select"); // AppUser
+                    return Post(client, roles, html, "Button.UserAndRolesAdmin." + action);
+                }
+                string Roles() => Regex.Match(Mvc.Text(Mvc.Get(client, "/Home/Users")), "<td>" + Regex.Escape(user) + "</td>.*?</table>", RegexOptions.Singleline).Value;
+                GiveOrTake("GiveRole");
+                Assert.Contains("<td>AppUser</td>", Roles());
+                GiveOrTake("TakeRole");
+                Assert.DoesNotContain("<td>AppUser</td>", Roles());
+            }
+        }
+
+        // J8: Get shows the stored OR-mapping; the text edited before Write is the one stored.
+        [Fact]
+        public void EvolveDebugPageWritesTheEditedMapping()
+        {
+            const string url = "/admin/EvolveDebugPage.aspx";
+            using (var client = site.NewClient())
+            {
+                string Get() => Post(client, url, WebForm.Text(WebForm.Get(client, url)), "Button.EvolveDebugPage.GetFromCurrent");
+                string Mapping(string html) => WebUtility.HtmlDecode(Regex.Match(html, "<textarea [^>]*>(.*?)</textarea>", RegexOptions.Singleline).Groups[1].Value).Trim();
+                string got = Get();
+                Assert.Contains("Get ok", got);
+                string mapping = Mapping(got);
+                Assert.StartsWith("<Mapping>", mapping);
+                try
+                {
+                    string written = Post(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven",
+                        "TextBox.EvolveDebugPage.DBScript", mapping.Replace("</Mapping>", "<!--J8--></Mapping>"));
+                    Assert.Contains("Insert ok", written);
+                    Assert.EndsWith("<!--J8--></Mapping>", Mapping(Get()));
+                }
+                finally
+                {
+                    Post(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven", "TextBox.EvolveDebugPage.DBScript", mapping);
+                }
+            }
+        }
+    }
+}
