@@ -1,3 +1,4 @@
+using System.Linq;
 using Eco.ObjectRepresentation;
 using Eco.UmlRt;
 using Eco.ViewModel.Runtime;
@@ -24,6 +25,11 @@ namespace SomeNameSpace
                     continue;
 
                 var stored = ViewState["var_" + ov.VariableName];
+                // A variable shown in a drop-down has the pick posted with this request, so the
+                // page's own code reads the picked object while it loads (Apply sets it again).
+                var pick = ViewModelBindings.FirstOrDefault(b => b.ViewModelColumn.SpawnedArtifacts.ContainsKey("combobox") && b.ViewModelColumn.Expression.Trim() == ov.VariableName);
+                if (pick != null && Page.Request.Form[pick.WebControl.UniqueID] != null)
+                    stored = Page.Request.Form[pick.WebControl.UniqueID];
                 if (stored == null)
                     continue;
 
