@@ -54,7 +54,7 @@ namespace Eco.ObjectRepresentation
 
         public virtual IObjectList GetAsCollection()
         {
-            var l = new ObjectListElement(ServiceProvider, null);
+            var l = new ObjectListElement(ServiceProvider, (UmlType as ICollectionType)?.ElementType as IClass);
             object v = AsObject;
             if (v is IEnumerable e && !(v is string))
             {

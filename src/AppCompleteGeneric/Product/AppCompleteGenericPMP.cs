@@ -151,7 +151,10 @@ namespace AppCompleteGeneric
 
         private static object ValueOf(IObject o, IStructuralFeature feature)
         {
-            var value = o.Properties[feature].AsObject;
+            var property = o.Properties[feature];
+            if (property.UmlType is ICollectionType)
+                return property.GetAsCollection();
+            var value = property.AsObject;
             if (value is IEcoObject && (value as IEcoObject).AsIObject().IsNullInstance)
                 return null;
             return value;
