@@ -223,6 +223,19 @@ namespace Eco.ViewModel.Runtime
             }
             else if (!string.IsNullOrEmpty(col.Expression))
                 ServiceProvider.GetActionLanguageService()?.Execute(target, col.Expression, variables);
+            // An action that names a ViewModel brings it up, through the UI's view factory, on the object of
+            // its root expression (saved first, so that it has its id) or else on its target.
+            var bringUp = col.BringUpAction;
+            if (bringUp != null)
+            {
+                IElement viewRoot = target;
+                if (!string.IsNullOrEmpty(bringUp.ViewModelRootObjectExpression))
+                {
+                    viewRoot = ServiceProvider.GetActionLanguageService()?.Execute(target, bringUp.ViewModelRootObjectExpression, variables);
+                    EcoSpace.From(ServiceProvider)?.UpdateDatabase();
+                }
+                ServiceProvider.GetEcoService<IViewFactoryService>()?.BringUpView(bringUp, col, viewRoot, null);
+            }
         }
 
         /// <summary>The current element of a class: from the UI when it tells, else the root's.</summary>

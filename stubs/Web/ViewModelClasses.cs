@@ -105,7 +105,12 @@ namespace Eco.ViewModel.Runtime
             if (Enum.TryParse(e.Attr("NullRowMode") ?? "", out mode)) NullRowMode = mode;
             foreach (var t in e.Kids("Tag"))
                 TaggedValues.Add(t.Attr("Name"), t.Attr("Value"));
+            if (IsAction && !string.IsNullOrEmpty(e.Attr("ViewModel")))
+                BringUpAction = new Eco.Actions.Runtime.ContextActionRuntime(e);
         }
+
+        /// <summary>For an action column that names a ViewModel (ViewModel, RootExpression): the action that brings it up.</summary>
+        public Eco.Actions.Runtime.AbstractActionRuntime BringUpAction { get; }
 
         private readonly bool isSeek;
 

@@ -17,6 +17,7 @@
 //       <Column Name="PickedApp" Expression="vPickedApp" PickList="ACApplication.allinstances"
 //               PickListPresentation="self.Name" />
 //       <Column Name="Export" Action="true" Expression="..." EnableExpression="true" />
+//       <Column Name="Open" Action="true" ViewModel="Other" RootExpression="..." />  (brings up Other)
 //       <Column Name="Search" Action="true" Seek="true" />
 //       <Column Name="Note" Static="true" Presentation="Some text" />
 //       <Column ...><Tag Name="MaxFetch" Value="10" /></Column>
