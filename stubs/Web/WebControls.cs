@@ -87,7 +87,8 @@ namespace Eco.Web.UI.WebControls
             var es = ecoSpace;
             try
             {
-                ctx.AddOnRequestCompleted(_ =>
+                // a method of its own: where the host lacks the call, it fails as it is compiled, which is caught here
+                void ReturnWhenCompleted() => ctx.AddOnRequestCompleted(_ =>
                 {
                     if (fromPool && ReferenceEquals(ecoSpace, es))
                     {
@@ -96,6 +97,7 @@ namespace Eco.Web.UI.WebControls
                         fromPool = false;
                     }
                 });
+                ReturnWhenCompleted();
             }
             catch (Exception)
             {
