@@ -91,6 +91,7 @@ namespace AppCompleteGeneric.Tests
                 Assert.Contains("<base href=\"/\" />", rows);
                 Assert.Contains("href='Data_A0/Display/Customer!9101?view=MDrAF_Customer'", rows);
                 Assert.DoesNotContain("Customer!9102", rows);
+                Assert.Contains("<th>self</th>", Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances->select(c|c.Age > 1000)")));
                 Assert.Contains("Unexpected end in expression", Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances->select(")));
                 string job = Deploy.Scalar(site, "select ECO_ID from Admin_ServerSideViewModel where Name = 'CustomerForm' order by ECO_ID desc").ToString();
                 Assert.Contains("ExecuteOneJobManuallyAction?id=Customer!9101&view=CustomerForm", Page(client, "/Data_A0/OclPsFromSS/ServerSideViewModel!" + job));

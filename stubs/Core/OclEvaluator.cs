@@ -78,9 +78,16 @@ namespace Eco.Handles
             return new ValueElement(result, space, null);
         }
 
+        /// <summary>A list of objects of one class, whose class is known also when it is empty.</summary>
+        private class ClassList : List<object>
+        {
+            public ClassList(IClass cls, IEnumerable<object> items) : base(items) { Class = cls; }
+            public IClass Class { get; }
+        }
+
         private static IClass CommonClass(EcoSpace space, IList list)
         {
-            IClass c = null;
+            IClass c = list.Count == 0 ? (list as ClassList)?.Class : null;
             foreach (object o in list)
             {
                 IClass oc = (o as EcoModelObject)?.AsIObject().UmlClass;
@@ -517,7 +524,7 @@ namespace Eco.Handles
             {
                 case "allinstances":
                 case "allloadedobjects":
-                    return space == null || !(cls is IClass ic) ? new List<object>() : space.ObjectSpace.AllInstances(ic).Cast<object>().ToList();
+                    return space == null || !(cls is IClass ic) ? new List<object>() : new ClassList(ic, space.ObjectSpace.AllInstances(ic));
                 case "oclsingleton":
                     // the one object of the class, made when there is none yet (the caller saves it)
                     return space == null || !(cls is IClass sc) ? null : space.ObjectSpace.AllInstances(sc).FirstOrDefault() ?? space.ObjectFactory.CreateNewObject(sc)?.AsObject;
@@ -558,8 +565,8 @@ namespace Eco.Handles
             var items = list.Cast<object>().ToList();
             switch (op.ToLowerInvariant())
             {
-                case "select": return items.Where(o => Truth(body(o))).ToList();
-                case "reject": return items.Where(o => !Truth(body(o))).ToList();
+                case "select": return new ClassList((list as ClassList)?.Class, items.Where(o => Truth(body(o))));
+                case "reject": return new ClassList((list as ClassList)?.Class, items.Where(o => !Truth(body(o))));
                 case "collect": return items.SelectMany(o => { object v = body(o); return v is IList l && !(v is byte[]) ? l.Cast<object>() : new[] { v }; }).ToList();
                 case "exists": return items.Any(o => Truth(body(o)));
                 case "forall": return items.All(o => Truth(body(o)));
