@@ -22,6 +22,7 @@ namespace AppCompleteGeneric
             });
             FilterConfig.RegisterGlobalFilters(GlobalFilters.Filters);
             RouteTable.Routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            RouteTable.Routes.MapHubs();
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Home", action = "Index", id = UrlParameter.Optional });
             CommonServer.SetAppStartTime();
             PeriodicActionSupervisor.Singleton(null);

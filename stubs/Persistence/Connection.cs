@@ -82,6 +82,12 @@ namespace Eco.Persistence.Connection
         /// <summary>The character parameters get in the SQL sent to the provider (':' is kept as written).</summary>
         public char ParameterMarker { get; set; } = ':';
 
+        /// <summary>
+        /// The table prefix of this database in a file that several share (the mapper's TablePrefix):
+        /// a table that the SQL names without it gets it.
+        /// </summary>
+        public string TablePrefix { get; set; } = "";
+
         public DbTransaction Transaction => _transaction;
 
         public bool Connected => DbConnection.State == ConnectionState.Open;
@@ -139,6 +145,10 @@ namespace Eco.Persistence.Connection
             Open();
             var command = DbConnection.CreateCommand();
             command.Transaction = _transaction;
+            if (!string.IsNullOrEmpty(TablePrefix))
+                sql = Regex.Replace(sql, @"\b(from|into|update|table|join)(\s*\[?)(\w+)", m =>
+                    m.Groups[3].Value.StartsWith(TablePrefix, StringComparison.OrdinalIgnoreCase) || m.Groups[3].Value.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)
+                        ? m.Value : m.Groups[1].Value + m.Groups[2].Value + TablePrefix + m.Groups[3].Value, RegexOptions.IgnoreCase);
             command.CommandText = ParameterMarker == ':' ? sql : Regex.Replace(sql, @"(?<![:\w]):(\w+)", ParameterMarker + "$1");
             foreach (var p in parameters)
             {

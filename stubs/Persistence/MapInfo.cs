@@ -312,14 +312,29 @@ namespace Eco.Persistence.MapInfo
             int next;
             try
             {
-                q.AssignSqlText("select NextKey from " + KeyTable);
+                q.AssignSqlText("select NextKey from " + KeyTable + " where id=0");
                 q.Open();
                 next = q.Eof ? 1 : q[0].AsInt32;
                 q.Close();
             }
             finally { _db.ReleaseQuery(q); }
-            Exec("update " + KeyTable + " set NextKey=" + (next + 1).ToString(CultureInfo.InvariantCulture));
+            Exec("update " + KeyTable + " set NextKey=" + (next + 1).ToString(CultureInfo.InvariantCulture) + " where id=0");
             return next;
+        }
+
+        /// <summary>The next database version, kept in row 1 of the key table so that versions keep rising across restarts.</summary>
+        public int NextVersion()
+        {
+            Exec("insert into " + KeyTable + " (id, NextKey) select 1, 0 where not exists (select 1 from " + KeyTable + " where id=1)");
+            Exec("update " + KeyTable + " set NextKey=NextKey+1 where id=1");
+            var q = _db.GetQuery();
+            try
+            {
+                q.AssignSqlText("select NextKey from " + KeyTable + " where id=1");
+                q.Open();
+                return q[0].AsInt32;
+            }
+            finally { _db.ReleaseQuery(q); }
         }
 
         private static string FormatRef(DbMapping mapping, SingleAssociationEnd end, Dictionary<ObjectId, ObjectId> newKeys)

@@ -28,7 +28,6 @@ namespace Eco.Handles
     {
         private DatabasePool _pool;
         private readonly object _lock = new object();
-        private int _version;
         private DbMapping _mapping;
 
         public string ConnectionString { get; set; }
@@ -65,7 +64,7 @@ namespace Eco.Handles
                 lock (_lock)
                 {
                     if (_pool == null)
-                        _pool = new DatabasePool(() => new AdoDatabase(CreateConnection()) { ParameterMarker = ParameterMarker }, MaxPoolSize);
+                        _pool = new DatabasePool(() => new AdoDatabase(CreateConnection()) { ParameterMarker = ParameterMarker, TablePrefix = TablePrefix }, MaxPoolSize);
                     return _pool;
                 }
             }
@@ -130,7 +129,7 @@ namespace Eco.Handles
                     foreach (var cm in old.Classes.Where(c => mapping.ByName(c.Name) == null && store.TableExists(c.Table)))
                         store.Exec("drop table " + cm.Table);
                 store.WriteMapping(mapping);
-                if (cleanPsConfig?.DropExistingTables ?? false) store.Exec("update " + store.KeyTable + " set NextKey=1");
+                if (cleanPsConfig?.DropExistingTables ?? false) store.Exec("update " + store.KeyTable + " set NextKey=1 where id=0");
                 return 0;
             });
             MappingChanged();
@@ -204,14 +203,15 @@ namespace Eco.Handles
             {
                 timing.InputSize = datablock?.Count ?? 0;
                 var mapping = StoredMapping;
-                if (datablock != null && datablock.Count > 0)
+                if (datablock != null && datablock.Count > 0 && mapping == null)
+                    throw new InvalidOperationException("The database has no schema yet (" + TablePrefix + "ECO_ORMAPPING is missing): create or evolve it first");
+                IdTranslationList translations = new IdTranslationList();
+                version = mapping == null ? 0 : InTransaction(store =>
                 {
-                    if (mapping == null) throw new InvalidOperationException("The database has no schema yet (" + TablePrefix + "ECO_ORMAPPING is missing): create or evolve it first");
-                    translationList = InTransaction(store => store.Update(mapping, datablock));
-                }
-                else
-                    translationList = new IdTranslationList();
-                lock (_lock) version = ++_version;
+                    translations = datablock != null && datablock.Count > 0 ? store.Update(mapping, datablock) : new IdTranslationList();
+                    return store.NextVersion();
+                });
+                translationList = translations;
                 syncVersion = new SyncVersion(version);
                 result = UpdateResult.Ok();
             }

@@ -20,7 +20,8 @@ namespace MDriven.Persistence.WebApi
         /// <summary>Names the data store this controller serves (e.g. "A0", "admin").</summary>
         protected virtual string TypeNamePrefix() => "";
 
-        [HttpGet]
+        /// <summary>Not an action here: the product's controllers answer SupportsWebApi themselves.</summary>
+        [NonAction]
         public string SupportsWebApi() => "WebApi_1";
 
         /// <summary>Checks a user's credentials; the default asks the membership provider.</summary>

@@ -2,8 +2,9 @@
 // SQLite (Mono.Data.Sqlite): a connection string "Data Source=<file.sdf>; ..." opens that file as
 // an SQLite database (other keys such as LCID, Case Sensitive or Password are ignored;
 // |DataDirectory| is resolved like ADO.NET does). Parameters may be named with or without '@'.
-// SQL is passed through unchanged, so T-SQL-only syntax (TOP, IDENTITY, ...) fails as SQLite
-// reports it.
+// SQL is passed through unchanged but for "select top n" and "int identity(1,1) primary key";
+// other T-SQL-only syntax fails as SQLite reports it. Results read back as SQL Server CE gives
+// them: int for int columns and counts, DateTime for datetime values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -52,7 +54,17 @@ namespace System.Data.SqlServerCe
 
         public SqlCeConnection(string connectionString) { ConnectionString = connectionString; }
 
-        internal SqliteConnection Inner
+        // SQLite locks the whole file for a writer: a connection that begins a transaction while
+        // another connection of the same thread holds one on the same file joins it (as a
+        // savepoint), where SQL Server CE's finer locks let both go on.
+        [ThreadStatic] private static Dictionary<string, SqlCeConnection> _writers;
+        private SqlCeConnection _joined;
+        private SqlCeTransaction _transaction;
+        private int _savepoints;
+
+        internal SqliteConnection Inner => _joined != null ? _joined.Inner : Own;
+
+        private SqliteConnection Own
         {
             get
             {
@@ -85,7 +97,7 @@ namespace System.Data.SqlServerCe
         {
             var file = DataSource;
             if (!File.Exists(file)) throw new InvalidOperationException("The database file cannot be found. Check the path to the database. [ Data Source = " + file + " ]");
-            Inner.Open();
+            Own.Open();
         }
 
         public override void Close() => _inner?.Close();
@@ -98,8 +110,33 @@ namespace System.Data.SqlServerCe
         {
             var level = isolationLevel == IsolationLevel.Unspecified ? IsolationLevel.Serializable : isolationLevel;
             // SQLite's provider takes ReadCommitted (deferred lock) and Serializable (immediate lock) only.
-            var inner = Inner.BeginTransaction(level == IsolationLevel.ReadCommitted || level == IsolationLevel.ReadUncommitted ? IsolationLevel.ReadCommitted : IsolationLevel.Serializable);
-            return new SqlCeTransaction(this, inner, level);
+            var file = Path.GetFullPath(DataSource);
+            if (_writers == null) _writers = new Dictionary<string, SqlCeConnection>();
+            if (_writers.TryGetValue(file, out var holder) && holder != this && holder._transaction != null)
+            {
+                _joined = holder;
+                var savepoint = "sp" + ++holder._savepoints;
+                holder.Exec("savepoint " + savepoint);
+                return new SqlCeTransaction(this, holder._transaction.Inner, level, savepoint);
+            }
+            var inner = Own.BeginTransaction(level == IsolationLevel.ReadCommitted || level == IsolationLevel.ReadUncommitted ? IsolationLevel.ReadCommitted : IsolationLevel.Serializable);
+            _writers[file] = this;
+            return _transaction = new SqlCeTransaction(this, inner, level, null);
+        }
+
+        internal void Exec(string sql)
+        {
+            using (var command = new SqliteCommand(sql, Inner)) command.ExecuteNonQuery();
+        }
+
+        internal void Ended(SqlCeTransaction transaction)
+        {
+            if (transaction.Savepoint != null) _joined = null;
+            else if (_transaction == transaction)
+            {
+                _transaction = null;
+                _writers?.Remove(Path.GetFullPath(DataSource));
+            }
         }
 
         public new SqlCeCommand CreateCommand() => new SqlCeCommand { Connection = this };
@@ -122,23 +159,45 @@ namespace System.Data.SqlServerCe
         private readonly SqlCeConnection _connection;
         private readonly IsolationLevel _isolationLevel;
 
-        internal SqlCeTransaction(SqlCeConnection connection, SqliteTransaction inner, IsolationLevel isolationLevel)
+        internal SqlCeTransaction(SqlCeConnection connection, SqliteTransaction inner, IsolationLevel isolationLevel, string savepoint)
         {
             _connection = connection;
             Inner = inner;
             _isolationLevel = isolationLevel;
+            Savepoint = savepoint;
         }
 
         internal SqliteTransaction Inner { get; }
 
+        /// <summary>Set when this transaction joined another connection's (SqlCeConnection).</summary>
+        internal string Savepoint { get; }
+
         protected override DbConnection DbConnection => _connection;
         public override IsolationLevel IsolationLevel => _isolationLevel;
-        public override void Commit() => Inner.Commit();
-        public override void Rollback() => Inner.Rollback();
+
+        public override void Commit()
+        {
+            try
+            {
+                if (Savepoint != null) _connection.Exec("release " + Savepoint);
+                else Inner.Commit();
+            }
+            finally { _connection.Ended(this); }
+        }
+
+        public override void Rollback()
+        {
+            try
+            {
+                if (Savepoint != null) _connection.Exec("rollback to " + Savepoint + "; release " + Savepoint);
+                else Inner.Rollback();
+            }
+            finally { _connection.Ended(this); }
+        }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) Inner.Dispose();
+            if (disposing && Savepoint == null) Inner.Dispose();
             base.Dispose(disposing);
         }
     }
@@ -335,11 +394,27 @@ namespace System.Data.SqlServerCe
         {
             if (_connection == null) throw new InvalidOperationException("ExecuteReader: Connection property has not been initialized.");
             if (CommandType == CommandType.StoredProcedure) throw new NotSupportedException("SQL Server CE does not support stored procedures");
-            var inner = new SqliteCommand(CommandType == CommandType.TableDirect ? "select * from " + CommandText : CommandText, _connection.Inner);
+            var inner = new SqliteCommand(CommandType == CommandType.TableDirect ? "select * from " + CommandText : ToSqlite(CommandText), _connection.Inner);
             if (_transaction != null) inner.Transaction = _transaction.Inner;
             if (CommandTimeout > 0) inner.CommandTimeout = CommandTimeout;
             foreach (var p in _parameters.Items) inner.Parameters.Add(p.ToSqlite());
             return inner;
+        }
+
+        /// <summary>"select top n ..." as "select ... limit n" (inside its parentheses), "int identity(1,1) primary key" as SQLite's key that gets values.</summary>
+        internal static string ToSqlite(string sql)
+        {
+            sql = Regex.Replace(sql ?? "", @"\bint\s+identity\s*\(\s*1\s*,\s*1\s*\)\s+primary\s+key", "integer primary key autoincrement", RegexOptions.IgnoreCase);
+            Match top;
+            while ((top = Regex.Match(sql, @"\bselect\s+top\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase)).Success)
+            {
+                int start = top.Index + top.Length, end = sql.Length, depth = 0;
+                for (int i = start; i < sql.Length && end == sql.Length; i++)
+                    if (sql[i] == '(') depth++;
+                    else if (sql[i] == ')' && depth-- == 0) end = i;
+                sql = sql.Substring(0, top.Index) + "select " + sql.Substring(start, end - start).TrimEnd().TrimEnd(';') + " limit " + top.Groups[1].Value + sql.Substring(end);
+            }
+            return sql;
         }
 
         public override int ExecuteNonQuery()
@@ -374,8 +449,8 @@ namespace System.Data.SqlServerCe
             _inner = inner;
         }
 
-        public override object this[int ordinal] => _inner[ordinal];
-        public override object this[string name] => _inner[name];
+        public override object this[int ordinal] => GetValue(ordinal);
+        public override object this[string name] => GetValue(GetOrdinal(name));
         public override int Depth => _inner.Depth;
         public override int FieldCount => _inner.FieldCount;
         public override bool HasRows => _inner.HasRows;
@@ -401,8 +476,24 @@ namespace System.Data.SqlServerCe
         public override string GetName(int ordinal) => _inner.GetName(ordinal);
         public override int GetOrdinal(string name) => _inner.GetOrdinal(name);
         public override string GetString(int ordinal) => _inner.GetString(ordinal);
-        public override object GetValue(int ordinal) => _inner.GetValue(ordinal);
-        public override int GetValues(object[] values) => _inner.GetValues(values);
+        public override object GetValue(int ordinal)
+        {
+            var value = _inner.GetValue(ordinal);
+            var declared = (_inner.GetDataTypeName(ordinal) ?? "").ToLowerInvariant();
+            if (value is long l && l >= int.MinValue && l <= int.MaxValue && !declared.Contains("bigint") && (declared == "" || declared.Contains("int")))
+                return (int)l;
+            if (value is string text && (declared.Contains("date") || declared == "" && GetName(ordinal).Contains("(")) && Regex.IsMatch(text, @"^\d{4}-\d\d-\d\d[ T]\d\d:\d\d")
+                && DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
+                return date;
+            return value;
+        }
+
+        public override int GetValues(object[] values)
+        {
+            int n = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < n; i++) values[i] = GetValue(i);
+            return n;
+        }
         public override bool IsDBNull(int ordinal) => _inner.IsDBNull(ordinal);
         public override bool NextResult() => _inner.NextResult();
         public override bool Read() => _inner.Read();

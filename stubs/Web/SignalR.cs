@@ -314,3 +314,22 @@ namespace Microsoft.AspNet.SignalR
         }
     }
 }
+
+namespace System.Web.Routing
+{
+    public static class SignalRRouteExtensions
+    {
+        /// <summary>Serves the hubs at "signalr/..." through the plain host's HubHttpHandler (map it before the MVC routes).</summary>
+        public static RouteBase MapHubs(this RouteCollection routes)
+        {
+            var route = new Route("signalr/{*operation}", new HubRouteHandler());
+            routes.Add("signalr.hubs", route);
+            return route;
+        }
+
+        private class HubRouteHandler : IRouteHandler
+        {
+            public IHttpHandler GetHttpHandler(RequestContext requestContext) => new Microsoft.AspNet.SignalR.HubHttpHandler();
+        }
+    }
+}
