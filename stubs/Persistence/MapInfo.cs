@@ -260,13 +260,22 @@ namespace Eco.Persistence.MapInfo
             }
         }
 
-        /// <summary>Writes the block (call inside a transaction); new objects get keys from the key table.</summary>
+        /// <summary>
+        /// Writes the block (call inside a transaction); new objects get keys from the key table,
+        /// unless they come with a stored key (a copy of another database's object), which they keep.
+        /// </summary>
         public IdTranslationList Update(DbMapping mapping, Datablock block)
         {
             var translations = new IdTranslationList();
             var newKeys = new Dictionary<ObjectId, ObjectId>();
             foreach (var oc in block.Where(o => o.ExistenceState == ExistenceState.New))
             {
+                if (oc.ObjectId.IsStorageId)
+                {
+                    newKeys[oc.ObjectId] = oc.ObjectId;
+                    Exec("update " + KeyTable + " set NextKey=" + Convert.ToString(Convert.ToInt64(oc.ObjectId.Key) + 1, CultureInfo.InvariantCulture) + " where id=0 and NextKey<=" + Convert.ToString(oc.ObjectId.Key, CultureInfo.InvariantCulture));
+                    continue;
+                }
                 var newId = new ObjectId(NextKey(), oc.ObjectId.ClassId);
                 newKeys[oc.ObjectId] = newId;
                 translations.Add(oc.ObjectId, newId);

@@ -110,6 +110,7 @@ namespace MDriven.MDrivenServer
             if (DateTime.Now - state.LastFetch < FetchInterval)
                 return;
             state.LastFetch = DateTime.Now;
+            EnsureSyncTable(dbid);
 
             bool more = true;
             for (int round = 0; more && round < MaxFetchRoundsPerRun; round++)
@@ -135,6 +136,24 @@ namespace MDriven.MDrivenServer
             {
                 state.LastPingedFor = settings.LatestTimeSeenInSlave;
                 MDrivenServerSlaveWork.PingOtherServers(dbid, settings);
+            }
+        }
+
+        /// <summary>
+        /// A slot made a slave after its mapper was created has no MDrivenServerSynk table yet.
+        /// </summary>
+        static void EnsureSyncTable(DatabaseIdentity dbid)
+        {
+            var pmdb = CommonServer.GetPMDBForAppSlot(dbid);
+            var db = pmdb.RetrieveDatabaseConnection();
+            try
+            {
+                CommonPMPBaseForAppSlots.EnsureSyncTable(db);
+            }
+            finally
+            {
+                pmdb.ReturnDatabaseConnection(db);
+                CommonServer.ReturnPMDBForAppSlot(dbid, pmdb);
             }
         }
 

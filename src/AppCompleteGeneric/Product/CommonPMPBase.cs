@@ -182,7 +182,7 @@ namespace AppCompleteGeneric
         {
             var queue = CommonPMPBaseForAppSlots.StartMasterQueueEntry(this, DatabaseIdentity, datablock);
             base.Update(datablock, precondition, out translationList, out version, out syncVersion, out result);
-            CommonPMPBaseForAppSlots.FinishMasterQueueEntry(queue, result, version);
+            CommonPMPBaseForAppSlots.FinishMasterQueueEntry(queue, result, version, translationList);
         }
     }
 
@@ -204,7 +204,7 @@ namespace AppCompleteGeneric
         {
             var queue = CommonPMPBaseForAppSlots.StartMasterQueueEntry(this, DatabaseIdentity, datablock);
             base.Update(datablock, precondition, out translationList, out version, out syncVersion, out result);
-            CommonPMPBaseForAppSlots.FinishMasterQueueEntry(queue, result, version);
+            CommonPMPBaseForAppSlots.FinishMasterQueueEntry(queue, result, version, translationList);
         }
     }
 }

@@ -192,15 +192,29 @@ namespace AppCompleteGeneric
 
         /// <summary>
         /// Called by the slot mappers after an update: stores the block of a successful update
-        /// under the update's version. A failure is logged and does not undo the update (slaves
+        /// under the update's version, new objects under the keys the update gave them (so slaves
+        /// keep the master's keys). A failure is logged and does not undo the update (slaves
         /// then miss that block, as they would after a queue truncation).
         /// </summary>
-        internal static void FinishMasterQueueEntry(MasterQueueEntry entry, UpdateResult result, int version)
+        internal static void FinishMasterQueueEntry(MasterQueueEntry entry, UpdateResult result, int version, IdTranslationList translationList)
         {
             if (entry == null || (result != null && !result.Success))
                 return;
             try
             {
+                if (translationList != null && translationList.Count > 0)
+                    foreach (var oc in entry.Changes)
+                    {
+                        oc.ObjectId = translationList.TranslateToNewId(oc.ObjectId);
+                        foreach (var i in oc.AssignedMembers().ToList())
+                        {
+                            var member = oc.GetMember(i);
+                            if (member is SingleAssociationEnd && (member as SingleAssociationEnd).Id != null)
+                                (member as SingleAssociationEnd).Id = translationList.TranslateToNewId((member as SingleAssociationEnd).Id);
+                            else if (member is MultiAssociationEnd)
+                                oc.SetMember(i, new MultiAssociationEnd((member as MultiAssociationEnd).Ids.Select(translationList.TranslateToNewId)));
+                        }
+                    }
                 var settings = AppSlotSettings.GetAppSlotSettings(entry.DatabaseIdentity);
                 var pmp = CommonServer.GetPMPInstanceForAppSlot(entry.DatabaseIdentity);
                 var tss = pmp == null ? null : pmp.GetTypeSystemService(true);
