@@ -270,7 +270,7 @@ namespace Eco.Persistence.MapInfo
             var newKeys = new Dictionary<ObjectId, ObjectId>();
             foreach (var oc in block.Where(o => o.ExistenceState == ExistenceState.New))
             {
-                if (oc.ObjectId.IsStorageId)
+                if (oc.ObjectId.IsStorageId && Convert.ToInt64(oc.ObjectId.Key, CultureInfo.InvariantCulture) > 0)
                 {
                     newKeys[oc.ObjectId] = oc.ObjectId;
                     Exec("update " + KeyTable + " set NextKey=" + Convert.ToString(Convert.ToInt64(oc.ObjectId.Key) + 1, CultureInfo.InvariantCulture) + " where id=0 and NextKey<=" + Convert.ToString(oc.ObjectId.Key, CultureInfo.InvariantCulture));

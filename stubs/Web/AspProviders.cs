@@ -1,6 +1,6 @@
 // Stand-in for the modelling framework's ASP.NET providers (not available here): the user and role
 // classes of the admin model (ASP_User, ASP_Role, ASP_RoleUser) and membership and role providers
-// over them. Passwords are kept as Base64(SHA-256(salt + password)) with the salt on the user.
+// over them. Passwords are kept as salt + ":" + Base64(SHA-256(salt + password)).
 // A provider works in an EcoSpace injected with InjectEcoSpaceFromOutSide, or else borrows one of
 // the type named by its "ecoSpaceType" configuration attribute from Eco.Web.PoolHandler.
 using System;
@@ -187,13 +187,16 @@ namespace Eco.Web.AspProviders
         public static void SetPassword(ASP_User u, string password)
         {
             u.PasswordSalt = NewSalt();
-            u.Password = Hash(u.PasswordSalt, password);
+            u.Password = u.PasswordSalt + ":" + Hash(u.PasswordSalt, password);
             u.LastPasswordChangedDate = DateTime.Now;
         }
 
         public static bool CheckPassword(ASP_User u, string password)
         {
-            return u != null && !string.IsNullOrEmpty(u.Password) && u.Password == Hash(u.PasswordSalt, password);
+            if (u == null || string.IsNullOrEmpty(u.Password)) return false;
+            // the salt travels in Password, so a copied Password keeps working (older rows: salt on the user)
+            int colon = u.Password.IndexOf(':');
+            return colon > 0 ? u.Password.Substring(colon + 1) == Hash(u.Password.Substring(0, colon), password) : u.Password == Hash(u.PasswordSalt, password);
         }
     }
 

@@ -322,9 +322,17 @@ namespace System.Web.Routing
         /// <summary>Serves the hubs at "signalr/..." through the plain host's HubHttpHandler (map it before the MVC routes).</summary>
         public static RouteBase MapHubs(this RouteCollection routes)
         {
-            var route = new Route("signalr/{*operation}", new HubRouteHandler());
+            var route = new HubRoute();
             routes.Add("signalr.hubs", route);
             return route;
+        }
+
+        /// <summary>Takes requests only: links to controllers are never made through it.</summary>
+        private class HubRoute : Route
+        {
+            public HubRoute() : base("signalr/{*operation}", new HubRouteHandler()) { }
+
+            public override VirtualPathData GetVirtualPath(RequestContext requestContext, RouteValueDictionary values) => null;
         }
 
         private class HubRouteHandler : IRouteHandler
