@@ -21,11 +21,15 @@ namespace AppCompleteGeneric.Tests
     {
         readonly Process _fastcgi, _nginx;
         readonly string _work;
+        readonly string _keep;
         public string WebRoot { get; }
         public string AppData => Path.Combine(WebRoot, "App_Data");
         public string BaseUrl { get; }
 
-        public SiteFixture()
+        public SiteFixture() : this(false) { }
+
+        /// <param name="restartLoop">Start the application again when its process ends, as host/server.sh does.</param>
+        protected SiteFixture(bool restartLoop)
         {
             string source = FindWebRoot();
             string work = Path.Combine(Path.GetTempPath(), "acg-site-" + Guid.NewGuid().ToString("N"));
@@ -43,7 +47,11 @@ namespace AppCompleteGeneric.Tests
                 .Replace(".run/", work + "/").Replace("nginx-temp/", "temp/")
                 .Replace("127.0.0.1:8080", "127.0.0.1:" + http).Replace("127.0.0.1:9123", "127.0.0.1:" + fcgi)
                 .Replace("root src/AppCompleteGeneric;", "root " + WebRoot + ";"));
-            var fastcgi = new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + WebRoot + " /socket=tcp:127.0.0.1:" + fcgi) { UseShellExecute = false };
+            string command = "fastcgi-mono-server4 /applications=/:" + WebRoot + " /socket=tcp:127.0.0.1:" + fcgi;
+            if (restartLoop)
+                File.WriteAllText(_keep = Path.Combine(work, "keep"), "");
+            var fastcgi = restartLoop ? new ProcessStartInfo("bash", "-c \"while [ -f " + _keep + " ]; do " + command + "; sleep 1; done\"") { UseShellExecute = false }
+                : new ProcessStartInfo("fastcgi-mono-server4", command.Substring(command.IndexOf(' ') + 1)) { UseShellExecute = false };
             fastcgi.EnvironmentVariables["MONO_IOMAP"] = "all";
             _fastcgi = Process.Start(fastcgi);
             _nginx = Process.Start(new ProcessStartInfo("nginx", "-c " + conf) { UseShellExecute = false });
@@ -74,6 +82,11 @@ namespace AppCompleteGeneric.Tests
 
         public void Dispose()
         {
+            if (_keep != null)
+            {
+                File.Delete(_keep);
+                Process.Start("pkill", "-P " + _fastcgi.Id).WaitForExit();
+            }
             foreach (var p in new[] { _nginx, _fastcgi })
             {
                 try { p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
@@ -117,5 +130,14 @@ namespace AppCompleteGeneric.Tests
             l.Stop();
             return port;
         }
+    }
+}
+
+namespace AppCompleteGeneric.Tests
+{
+    /// <summary>A site of its own whose application is started again when its process ends (the server's restart).</summary>
+    public class RestartingSiteFixture : SiteFixture
+    {
+        public RestartingSiteFixture() : base(true) { }
     }
 }
