@@ -100,7 +100,11 @@ namespace System.Data.SqlServerCe
             Own.Open();
         }
 
-        public override void Close() => _inner?.Close();
+        public override void Close()
+        {
+            if (_transaction != null) Ended(_transaction);
+            _inner?.Close();
+        }
 
         public new SqlCeTransaction BeginTransaction() => (SqlCeTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
 
@@ -147,6 +151,7 @@ namespace System.Data.SqlServerCe
         {
             if (disposing)
             {
+                if (_transaction != null) Ended(_transaction);
                 _inner?.Dispose();
                 _inner = null;
             }
