@@ -260,13 +260,22 @@ namespace Eco.Persistence.MapInfo
             }
         }
 
-        /// <summary>Writes the block (call inside a transaction); new objects get keys from the key table.</summary>
+        /// <summary>
+        /// Writes the block (call inside a transaction); new objects get keys from the key table,
+        /// unless they come with a stored key (a copy of another database's object), which they keep.
+        /// </summary>
         public IdTranslationList Update(DbMapping mapping, Datablock block)
         {
             var translations = new IdTranslationList();
             var newKeys = new Dictionary<ObjectId, ObjectId>();
             foreach (var oc in block.Where(o => o.ExistenceState == ExistenceState.New))
             {
+                if (oc.ObjectId.IsStorageId && Convert.ToInt64(oc.ObjectId.Key, CultureInfo.InvariantCulture) > 0)
+                {
+                    newKeys[oc.ObjectId] = oc.ObjectId;
+                    Exec("update " + KeyTable + " set NextKey=" + Convert.ToString(Convert.ToInt64(oc.ObjectId.Key) + 1, CultureInfo.InvariantCulture) + " where id=0 and NextKey<=" + Convert.ToString(oc.ObjectId.Key, CultureInfo.InvariantCulture));
+                    continue;
+                }
                 var newId = new ObjectId(NextKey(), oc.ObjectId.ClassId);
                 newKeys[oc.ObjectId] = newId;
                 translations.Add(oc.ObjectId, newId);
@@ -312,14 +321,29 @@ namespace Eco.Persistence.MapInfo
             int next;
             try
             {
-                q.AssignSqlText("select NextKey from " + KeyTable);
+                q.AssignSqlText("select NextKey from " + KeyTable + " where id=0");
                 q.Open();
                 next = q.Eof ? 1 : q[0].AsInt32;
                 q.Close();
             }
             finally { _db.ReleaseQuery(q); }
-            Exec("update " + KeyTable + " set NextKey=" + (next + 1).ToString(CultureInfo.InvariantCulture));
+            Exec("update " + KeyTable + " set NextKey=" + (next + 1).ToString(CultureInfo.InvariantCulture) + " where id=0");
             return next;
+        }
+
+        /// <summary>The next database version, kept in row 1 of the key table so that versions keep rising across restarts.</summary>
+        public int NextVersion()
+        {
+            Exec("insert into " + KeyTable + " (id, NextKey) select 1, 0 where not exists (select 1 from " + KeyTable + " where id=1)");
+            Exec("update " + KeyTable + " set NextKey=NextKey+1 where id=1");
+            var q = _db.GetQuery();
+            try
+            {
+                q.AssignSqlText("select NextKey from " + KeyTable + " where id=1");
+                q.Open();
+                return q[0].AsInt32;
+            }
+            finally { _db.ReleaseQuery(q); }
         }
 
         private static string FormatRef(DbMapping mapping, SingleAssociationEnd end, Dictionary<ObjectId, ObjectId> newKeys)
