@@ -20,8 +20,8 @@ namespace AppCompleteGeneric
             if (vmclass != null)
             {
                 writer.WriteStartElement("class");
+                writer.WriteAttributeString("type", "string");
                 writer.WriteValue(vmclass.VMClassDescriptor.ViewModelClass.IClass.Name);
-                writer.WriteAttributeString("type", "object");
                 writer.WriteEndElement();
 
                 if (vmclass.Element is IEcoObject)

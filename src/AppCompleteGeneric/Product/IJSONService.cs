@@ -17,7 +17,7 @@ namespace AppCompleteGeneric
         /// Returns {'updated':n , 'changedids':[...]} or the error text.
         /// </summary>
         [OperationContract]
-        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", UriTemplate = "Update?databaseIdentity={databaseIdentity}&jsonArrayOfUpdateObjects={jsonArrayOfUpdateObjects}&jsonArrayOfDeleteObjects={jsonArrayOfDeleteObjects}", ResponseFormat = WebMessageFormat.Json)]
         string Update(string databaseIdentity, string jsonArrayOfUpdateObjects, string jsonArrayOfDeleteObjects);
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace AppCompleteGeneric
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(CustomException))]
-        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebInvoke(Method = "POST", UriTemplate = "Query?databaseIdentity={databaseIdentity}&ocl={ocl}&viewmodel={viewmodel}&maxans={maxans}&offset={offset}", ResponseFormat = WebMessageFormat.Json)]
         string Query(string databaseIdentity, string ocl, string viewmodel, int maxans, int offset);
     }
 }
