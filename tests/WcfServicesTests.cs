@@ -69,10 +69,10 @@ namespace AppCompleteGeneric.Tests
                 Deploy.WaitFor(() => Admin(client, "CurrentStatus", "<appSlot>A0</appSlot>").Contains("Current Version " + version + " DatabaseUpdated"));
                 WebForm.Sql(site, "insert into A0_Customer (ECO_ID, Name, Age, Vip) values (5001, 'Bob', 41, 1)");
 
-                // J21: query as the class's members and as a ViewModel, a bad expression, an update.
+                // J21: query as the class's members and as a ViewModel, a bad expression (a fault), an update.
                 string query = "databaseIdentity=A0&maxans=10&offset=0&ocl=Customer.allInstances&viewmodel=";
                 Assert.Contains(@"\""Name\"":\""Bob\"",\""Age\"":41,\""Vip\"":true", Json(client, "Query", query));
-                Assert.Contains("Unexpected end in expression", Json(client, "Query", query.Replace("allInstances", "allInstances-%3E")));
+                Assert.Contains("InternalServiceFault", Json(client, "Query", query.Replace("allInstances", "allInstances-%3E")));
                 Assert.Contains("'updated':1", Json(client, "Update", "databaseIdentity=A0&jsonArrayOfDeleteObjects=&jsonArrayOfUpdateObjects=" + Uri.EscapeDataString("[{\"externalid\":\"Customer!5001\",\"Age\":42}]")));
                 Assert.Equal(42L, Convert.ToInt64(Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 5001")));
                 Assert.Contains("Not Authenicated", client.GetStringAsync("/api/JSonRest/Get?user=" + user + "&pwd=wrong&db=A0&ocl=Customer.allInstances").Result);

@@ -41,7 +41,9 @@ namespace System.Data.SqlServerCe
         {
             var file = FileOf(connectionString);
             if (string.IsNullOrEmpty(file)) throw new ArgumentException("The connection string names no Data Source: " + connectionString);
-            return "Data Source=" + file + ";Version=3;";
+            // No enlisting in an ambient System.Transactions transaction (the code uses none): an
+            // enlisted connection keeps its write lock on the file until that transaction ends.
+            return "Data Source=" + file + ";Version=3;Enlist=N;";
         }
     }
 
