@@ -74,6 +74,7 @@ namespace AppCompleteGeneric.Tests
                 Deploy.Call(uploader, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs><ServerSideJobDefinition><Interval>600</Interval><SelectOcl>Customer.allinstances-&gt;select(c|c.Age &gt; 35)</SelectOcl><ViewModelName>CustomerForm</ViewModelName></ServerSideJobDefinition></Jobs>");
                 Deploy.Model(uploader, "A0", Deploy.ModelFile(ShopModel));
             }
+            WebForm.Sql(site, "delete from A0_Customer", false); // rows other tests of the site left in A0
             WebForm.Sql(site, "insert into A0_Customer (ECO_ID, externalid, Name, Age, Photo) values (9101, 9101, 'Ann', 40, null), (9102, 9102, 'Bob', 30, X'89504E470D0A1A0A01')", false);
             using (var client = site.NewClient())
             {

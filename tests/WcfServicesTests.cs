@@ -89,7 +89,7 @@ namespace AppCompleteGeneric.Tests
                 Deploy.WaitFor(() => !(index = client.GetStringAsync("/Services/GetDoc.ashx?app=A0").Result).Contains("please wait"));
                 Assert.Contains("diagram=Main", index);
                 Assert.Contains("vm=Short", index);
-                Assert.Contains("<body>", client.GetStringAsync("/Services/GetDoc.ashx?app=A0&class=Customer").Result);
+                Assert.Contains("<h1>Customer</h1>", client.GetStringAsync("/Services/GetDoc.ashx?app=A0&class=Customer").Result);
 
                 // J30: A0_PMPWCF fetches the object's values and stores a change sent back.
                 string ids = "<idList xmlns:d='http://schemas.datacontract.org/2004/07/Eco.DataRepresentation' xmlns:x='http://www.w3.org/2001/XMLSchema'><d:Id><d:ClassId>0</d:ClassId><d:Key i:type='x:int'>5001</d:Key></d:Id></idList><memberIdList i:nil='true' />";

@@ -73,7 +73,7 @@ namespace Modlr
                 var s = new Screen
                 {
                     id = (string)d.Attribute("id") ?? ("screen" + n++),
-                    presentationname = (string)d.Attribute("name") ?? "",
+                    presentationname = (string)d.Attribute("name") ?? (string)d.Attribute("Name") ?? "",   // a ViewModel's as its definition reads it
                     kindofscreen = isVm ? "ViewModel" : ((string)d.Attribute("kind") ?? "Diagram")
                 };
                 string img = (string)d.Element("Image");

@@ -98,6 +98,16 @@ namespace AppCompleteGeneric.Services
 
         void DoClassPage(ServicesLogic.DocCache dc, string classname, System.Text.StringBuilder sb, HttpContext context)
         {
+            foreach (ThingInModel t in dc.thingsinModel.Values)
+            {
+                if (t.name == classname)
+                {
+                    sb.Append("<h1>" + HttpUtility.HtmlEncode(t.name) + "</h1><p/>");
+                    sb.Append(t.DocumentationHtml + "<p/>");
+                    return;
+                }
+            }
+            sb.Append("not found: " + HttpUtility.HtmlEncode(classname));
         }
 
         void DoDiagramPage(ServicesLogic.DocCache dc, string diagname, System.Text.StringBuilder sb, HttpContext context)
