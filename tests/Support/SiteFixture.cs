@@ -20,7 +20,7 @@ namespace AppCompleteGeneric.Tests
     public class SiteFixture : IDisposable
     {
         readonly Process _fastcgi, _nginx;
-        readonly string _work;
+        readonly string _work, _conf;
         readonly string _keep;
         public string WebRoot { get; }
         public string AppData => Path.Combine(WebRoot, "App_Data");
@@ -42,7 +42,7 @@ namespace AppCompleteGeneric.Tests
                 File.Copy(Path.Combine(source, "App_Data", template), Path.Combine(AppData, template));
             int http = FreePort(), fcgi = FreePort();
             Directory.CreateDirectory(Path.Combine(work, "temp"));
-            string conf = Path.Combine(work, "nginx.conf");
+            string conf = _conf = Path.Combine(work, "nginx.conf");
             File.WriteAllText(conf, File.ReadAllText(Path.Combine(source, "..", "..", "host", "nginx.conf"))
                 .Replace(".run/", work + "/").Replace("nginx-temp/", "temp/")
                 .Replace("127.0.0.1:8080", "127.0.0.1:" + http).Replace("127.0.0.1:9123", "127.0.0.1:" + fcgi)
@@ -87,6 +87,8 @@ namespace AppCompleteGeneric.Tests
                 File.Delete(_keep);
                 Process.Start("pkill", "-P " + _fastcgi.Id).WaitForExit();
             }
+            // nginx's master stops its workers (killing it would leave them running)
+            try { Process.Start(new ProcessStartInfo("nginx", "-c " + _conf + " -s stop") { UseShellExecute = false }).WaitForExit(5000); } catch (Exception) { }
             foreach (var p in new[] { _nginx, _fastcgi })
             {
                 try { p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
