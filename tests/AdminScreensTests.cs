@@ -20,25 +20,9 @@ namespace AppCompleteGeneric.Tests
                 WebForm.SetUp(client);
         }
 
-        /// <summary>
-        /// Posts the form of a page already shown, as a browser does after the user's clicks: its
-        /// hidden fields, the fields given (by the end of their name) and the button pressed (an
-        /// image button at a point).
-        /// </summary>
         static string Post(HttpClient client, string url, string html, string button, params string[] idValues)
         {
-            var names = Regex.Matches(html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-            string Full(string id) => names.First(n => n.EndsWith("$" + id));
-            var fields = new Dictionary<string, string>();
-            foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-                fields[input.Groups[1].Value] = WebUtility.HtmlDecode(input.Groups[2].Value);
-            if (button.EndsWith("$Select"))
-                fields[Full(button) + ".x"] = fields[Full(button) + ".y"] = "1";
-            else
-                fields[Full(button)] = "x";
-            for (int i = 0; i < idValues.Length; i += 2)
-                fields[Full(idValues[i])] = idValues[i + 1];
-            return WebForm.Text(client.PostAsync(url, new FormUrlEncodedContent(fields)).Result);
+            return WebForm.Text(WebForm.PostBack(client, url, html, button, null, idValues));
         }
 
         /// <summary>The value shown in the input whose name ends with the id.</summary>

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Threading;
 using Xunit;
 
 namespace AppCompleteGeneric.Tests
@@ -175,26 +173,8 @@ namespace AppCompleteGeneric.Tests
 
         void SetTurnOffRegistration(bool off)
         {
-            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
-            string file = Path.Combine(site.AppData, "DatabaseCompact.sdf");
             // The settings row is saved by the server's watch loop within seconds of the first use.
-            for (int i = 0; i < 60; i++)
-            {
-                try
-                {
-                    using (var connection = (DbConnection)Activator.CreateInstance(type, "Data Source=" + file))
-                    {
-                        connection.Open();
-                        var command = connection.CreateCommand();
-                        command.CommandText = "update Admin_GlobalSettings set TurnOffRegistration = " + (off ? "1" : "NULL");
-                        if (command.ExecuteNonQuery() > 0)
-                            return;
-                    }
-                }
-                catch (DbException) { }
-                Thread.Sleep(500);
-            }
-            throw new InvalidOperationException("no GlobalSettings row in " + file);
+            WebForm.Sql(site, "update Admin_GlobalSettings set TurnOffRegistration = " + (off ? "1" : "NULL"));
         }
     }
 }

@@ -28,27 +28,9 @@ namespace AppCompleteGeneric.Tests
     <Column Name='NewCustomer' Action='true' ViewModel='CustomerForm' RootExpression='Customer.create' /></ViewModel>
 </Model>";
 
-        /// <summary>
-        /// Posts the form of a page already shown (as multipart, with a file when given): its hidden
-        /// fields, the fields given by the end of their name, and the button pressed.
-        /// </summary>
         static HttpResponseMessage Send(HttpClient client, string url, string html, string button, byte[] file, params string[] idValues)
         {
-            var names = Regex.Matches(html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-            string Full(string id) => names.First(n => n.EndsWith("$" + id));
-            var form = new MultipartFormDataContent();
-            foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-                form.Add(new StringContent(WebUtility.HtmlDecode(input.Groups[2].Value)), input.Groups[1].Value);
-            if (button.EndsWith("$Select"))
-                foreach (var axis in new[] { ".x", ".y" })
-                    form.Add(new StringContent("1"), Full(button) + axis);
-            else if (button != "")
-                form.Add(new StringContent("x"), Full(button));
-            for (int i = 0; i < idValues.Length; i += 2)
-                form.Add(new StringContent(idValues[i + 1]), Full(idValues[i]));
-            if (file != null)
-                form.Add(new ByteArrayContent(file), names.First(n => n.EndsWith("fileUploadX") || n.EndsWith("FileUpload1")), "data.txt");
-            return client.PostAsync(url, form).Result;
+            return WebForm.PostBack(client, url, html, button, file, idValues);
         }
 
         static string Page(HttpClient client, string url)

@@ -28,16 +28,35 @@ namespace AppCompleteGeneric.Tests
             var page = Get(client, url);
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
             string html = Text(page);
+            string action = WebUtility.HtmlDecode(Regex.Match(html, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
+            return PostBack(client, new Uri(page.RequestMessage.RequestUri, action).ToString(), html, button, null, idValues);
+        }
+
+        /// <summary>
+        /// Posts the form of a page already shown, as a browser does after the user's clicks: its
+        /// hidden fields, the fields given (by the end of their name), the button pressed (an image
+        /// button at a point; "" for none) and, when given, a file (as multipart).
+        /// </summary>
+        public static HttpResponseMessage PostBack(HttpClient client, string url, string html, string button, byte[] file, params string[] idValues)
+        {
             var names = Regex.Matches(html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-            string Full(string id) => names.FirstOrDefault(n => n == id || n.EndsWith("$" + id)) ?? id;
+            string Full(string id) => names.First(n => n == id || n.EndsWith("$" + id));
             var fields = new Dictionary<string, string>();
             foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
                 fields[input.Groups[1].Value] = WebUtility.HtmlDecode(input.Groups[2].Value);
-            fields[Full(button)] = "x";
+            if (button.EndsWith("$Select"))
+                fields[Full(button) + ".x"] = fields[Full(button) + ".y"] = "1";
+            else if (button != "")
+                fields[Full(button)] = "x";
             for (int i = 0; i < idValues.Length; i += 2)
                 fields[Full(idValues[i])] = idValues[i + 1];
-            string action = WebUtility.HtmlDecode(Regex.Match(html, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
-            return client.PostAsync(new Uri(page.RequestMessage.RequestUri, action), new FormUrlEncodedContent(fields)).Result;
+            if (file == null)
+                return client.PostAsync(url, new FormUrlEncodedContent(fields)).Result;
+            var form = new MultipartFormDataContent();
+            foreach (var field in fields)
+                form.Add(new StringContent(field.Value), field.Key);
+            form.Add(new ByteArrayContent(file), names.First(n => n.EndsWith("fileUploadX") || n.EndsWith("FileUpload1")), "data.txt");
+            return client.PostAsync(url, form).Result;
         }
 
         public static string Text(HttpResponseMessage response)
@@ -78,14 +97,12 @@ namespace AppCompleteGeneric.Tests
         /// </summary>
         public static int Sql(SiteFixture site, string sql, bool wait = true)
         {
-            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
             for (int i = 0; i < 60; i++)
             {
                 try
                 {
-                    using (var connection = (DbConnection)Activator.CreateInstance(type, "Data Source=" + Path.Combine(site.AppData, "DatabaseCompact.sdf")))
+                    using (var connection = Open(site))
                     {
-                        connection.Open();
                         var command = connection.CreateCommand();
                         command.CommandText = sql;
                         int changed = command.ExecuteNonQuery();
@@ -97,6 +114,15 @@ namespace AppCompleteGeneric.Tests
                 Thread.Sleep(500);
             }
             throw new InvalidOperationException("nothing changed by " + sql);
+        }
+
+        /// <summary>An open connection to the site's embedded database (all slots' tables are there).</summary>
+        public static DbConnection Open(SiteFixture site)
+        {
+            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+            var connection = (DbConnection)Activator.CreateInstance(type, "Data Source=" + Path.Combine(site.AppData, "DatabaseCompact.sdf"));
+            connection.Open();
+            return connection;
         }
     }
 

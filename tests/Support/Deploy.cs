@@ -1,5 +1,4 @@
 using System;
-using System.Data.Common;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -87,13 +86,11 @@ namespace AppCompleteGeneric.Tests
             Assert.True(condition(), "not reached in " + seconds + " s");
         }
 
-        /// <summary>The first value of a query on the site's embedded database (all slots' tables are there).</summary>
+        /// <summary>The first value of a query on the site's embedded database.</summary>
         public static object Scalar(SiteFixture site, string sql)
         {
-            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
-            using (var connection = (DbConnection)Activator.CreateInstance(type, "Data Source=" + Path.Combine(site.AppData, "DatabaseCompact.sdf")))
+            using (var connection = WebForm.Open(site))
             {
-                connection.Open();
                 var command = connection.CreateCommand();
                 command.CommandText = sql;
                 return command.ExecuteScalar();
