@@ -53,8 +53,8 @@ namespace AppCompleteGeneric
 
         /// <summary>
         /// An active space from the pool (a new one when none is free), holding what other
-        /// spaces have saved: an active pooled space re-reads its objects. The caller must give
-        /// it back with BorrowedReturn or BorrowedReturnAndDestruct.
+        /// spaces have saved: an active pooled space re-reads its objects, whatever readerSync
+        /// says. The caller must give it back with BorrowedReturn or BorrowedReturnAndDestruct.
         /// </summary>
         public static AppCompleteAdminEcoSpace Borrow(bool readerSync = default(bool))
         {
