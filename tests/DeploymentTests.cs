@@ -21,17 +21,6 @@ namespace AppCompleteGeneric.Tests
 
         const string ThingModel = "<Model name='T'><Class name='Thing'><Attribute name='Name' type='String' />{0}</Class></Model>";
 
-        /// <summary>A registered user's client that signs in with Basic credentials.</summary>
-        HttpClient NewUploader(out string user)
-        {
-            using (var browser = site.NewClient())
-            {
-                Mvc.SetUp(browser);
-                user = Mvc.Register(browser, "Secret-123");
-            }
-            return Deploy.BasicClient(site, user, "Secret-123");
-        }
-
         static string Json(HttpResponseMessage answer)
         {
             return answer.Content.ReadAsStringAsync().Result.Trim('"');
@@ -42,7 +31,7 @@ namespace AppCompleteGeneric.Tests
         public void SubmittedModelsCreateAndEvolveTheSlotDatabase()
         {
             string user;
-            using (var client = NewUploader(out user))
+            using (var client = Deploy.NewUploader(site, out user))
             {
                 byte[] first = Deploy.ModelFile(string.Format(ThingModel, "")), second = Deploy.ModelFile(string.Format(ThingModel, "<Attribute name='Note' type='String' />"));
                 Assert.Contains("If you upload Database will be Recreated", Deploy.Submit(client, "A2", first, onlyCheck: true));
@@ -87,7 +76,7 @@ namespace AppCompleteGeneric.Tests
             string mail = null;
             var server = new Thread(() => mail = ReceiveOneMail(smtp)) { IsBackground = true };
             server.Start();
-            using (var client = NewUploader(out user))
+            using (var client = Deploy.NewUploader(site, out user))
             {
                 var answer = Deploy.Call(client, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A1</AppSlot><Jobs>"
                     + Job("Birthday", "Customer.allinstances-&gt;select(c|c.Vip)") + Job("Save", "Customer.allinstances") + Job("Kpis", "Customer.allinstances") + Job("Mail", "Customer.allinstances") + "</Jobs>");
@@ -142,7 +131,7 @@ namespace AppCompleteGeneric.Tests
         public void ExecuteOneJobManuallyRunsTheJobOnOneObject()
         {
             string user;
-            using (var client = NewUploader(out user))
+            using (var client = Deploy.NewUploader(site, out user))
             {
                 Deploy.Call(client, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs>" + Job("Birthday", "Customer.allinstances-&gt;select(c|c.Vip)") + "</Jobs>");
                 WebForm.Sql(site, "update Admin_ACApplication set EmailHost = '127.0.0.1', EmailHostSSL = 0, EmailHostPort = 25 where DatabaseIdentity = 'A0'");

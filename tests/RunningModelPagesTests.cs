@@ -46,12 +46,7 @@ namespace AppCompleteGeneric.Tests
         public void PagesShowQueryExportAndEditTheRunningModel()
         {
             string user;
-            using (var browser = site.NewClient())
-            {
-                Mvc.SetUp(browser);
-                user = Mvc.Register(browser, "Secret-123");
-            }
-            using (var uploader = Deploy.BasicClient(site, user, "Secret-123"))
+            using (var uploader = Deploy.NewUploader(site, out user))
             {
                 Deploy.Call(uploader, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs><ServerSideJobDefinition><Interval>600</Interval><SelectOcl>Customer.allinstances-&gt;select(c|c.Age &gt; 35)</SelectOcl><ViewModelName>CustomerForm</ViewModelName></ServerSideJobDefinition></Jobs>");
                 Deploy.Model(uploader, "A0", Deploy.ModelFile(ShopModel));

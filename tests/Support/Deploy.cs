@@ -29,6 +29,17 @@ namespace AppCompleteGeneric.Tests
             return client;
         }
 
+        /// <summary>A newly registered user (password "Secret-123") and a client that signs in as that user with Basic credentials.</summary>
+        public static HttpClient NewUploader(SiteFixture site, out string user)
+        {
+            using (var browser = site.NewClient())
+            {
+                Mvc.SetUp(browser);
+                user = Mvc.Register(browser, "Secret-123");
+            }
+            return BasicClient(site, user, "Secret-123");
+        }
+
         /// <summary>A model file: a zip holding model.xml.</summary>
         public static byte[] ModelFile(string modelXml)
         {
