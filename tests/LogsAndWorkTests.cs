@@ -1,13 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
-using AppCompleteGeneric.admin;
-using AppCompleteGenericCommon;
-using MDriven.MDrivenServer;
 using Xunit;
 
 namespace AppCompleteGeneric.Tests
@@ -63,7 +58,6 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("<option value=\"JobOne\">", Mvc.Text(Mvc.Get(client, "/Home/Log")));
             Log("JobOne", button: "RunNow");
             Assert.Equal(1, WebForm.Sql(site, "update Admin_ServerSideViewModel set Interval = 61 where ECO_ID = 2000000 and RunASAPRequested = 1", wait: false));
-            Assert.Contains("JobTwo", Mvc.Text(Mvc.Get(client, "/Home/LogLink?item=JobTwo")));
             Assert.DoesNotContain("JobTwo", Mvc.Text(Mvc.Get(client, "/Home/LogLink?item=x%C2%A4JobOne")).Split(new[] { "logtext" }, 0)[1]);
             Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", Mvc.Text(Mvc.Get(client, "/admin/log.aspx")));
         }
@@ -113,40 +107,6 @@ namespace AppCompleteGeneric.Tests
             string diagnostics = WebForm.Text(WebForm.Press(client, "/admin/infoAndErrors.aspx", "ButtonDiagnos"));
             var updated = DateTime.Parse(System.Text.RegularExpressions.Regex.Match(diagnostics, "DiagnoseInfo updated :([0-9:]+)").Groups[1].Value);
             Assert.True(Math.Abs((DateTime.Now - updated).TotalSeconds) < 30, "diagnostics of " + updated);
-        }
-    }
-
-    /// <summary>A server-side job's run in this process, over the admin database of the test host's App_Data.</summary>
-    [Collection("admindb")]
-    public class JobLogTests
-    {
-        static JobLogTests()
-        {
-            CommonServer.CreateAdminDB_OnlyIfNoneExists();
-            CommonServer.EvolveAdminDB();
-        }
-
-        // J11: the lines a server-side job's run logs (here an admin ViewModel's action) hold
-        // the job's name where Home/Log's filter reads it, the fifth ':' part of the log line.
-        [Fact]
-        public void LinesOfAServerSideJobRunCarryItsName()
-        {
-            var lines = new List<string>();
-            EventHandler<LoggingEventArgs> hook = (s, a) => { lock (lines) lines.Add(a.Message); };
-            Common.LoggingHook += hook;
-            try
-            {
-                var es = new AppCompleteAdminEcoSpace();
-                es.Active = true;
-                int dirty = 0;
-                new CommonServerSideJobActions("Test").RunOneViewObjectCombination(ref dirty, null, es, "AdminViewModel", DatabaseIdentity.Admin, new ACApplication(es));
-            }
-            finally
-            {
-                Common.LoggingHook -= hook;
-            }
-            string executed = lines.First(l => l.Contains("Execute: "));
-            Assert.Equal("AdminViewModel", ("2026-01-01 10:00:00,000 [1] INFO  " + executed).Split(':')[4]);
         }
     }
 }

@@ -174,7 +174,7 @@ namespace AppCompleteGeneric.Tests
         void SetTurnOffRegistration(bool off)
         {
             // The settings row is saved by the server's watch loop within seconds of the first use.
-            WebForm.Sql(site, "update Admin_GlobalSettings set TurnOffRegistration = " + (off ? "1" : "NULL"));
+            WebForm.Sql(site, "update Admin_GlobalSettings set TurnOffRegistration = @p0", true, off ? (object)1 : DBNull.Value);
         }
     }
 }

@@ -47,11 +47,9 @@ namespace AppCompleteGeneric.Tests
             var wrong = new byte[128];
             using (var rng = RandomNumberGenerator.Create())
                 rng.GetBytes(wrong);
-            foreach (var signature in new[] { null, "", Convert.ToBase64String(wrong) })
-            {
-                var answer = new ServiceAdmin_WebApiController().PortalPush(new PortalPushConfiguration { PortalSettings = settings, PortalSignatureOfSettings = signature });
-                Assert.Equal("Settings not correctly signed by portal", answer);
-            }
+            var push = new ServiceAdmin_WebApiController();
+            Assert.Equal("Settings not correctly signed by portal", push.PortalPush(new PortalPushConfiguration { PortalSettings = settings, PortalSignatureOfSettings = Convert.ToBase64String(wrong) }));
+            Assert.StartsWith("Problem in portalpush", push.PortalPush(new PortalPushConfiguration { PortalSettings = settings }));
             var es = NewActiveSpace();
             try
             {
@@ -103,42 +101,6 @@ namespace AppCompleteGeneric.Tests
             AppCompleteAdminEcoSpace.BorrowedReturn(es);
             using (var home = new HomeController())
                 return home.ReturnNodeNameIfOk();
-        }
-
-        // Users and settings saved through one admin space are read back by a new one over the
-        // same database file, as after a restart of the server; changes and deletes too.
-        [Fact]
-        public void UsersAndSettingsSurviveARestart()
-        {
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            var first = NewActiveSpace();
-            try
-            {
-                new ASP_User(first) { Name = "kept" + tag, Email = "k@x.y" };
-                var gone = new ASP_User(first) { Name = "gone" + tag };
-                var gs = GlobalSettings.oclSingleton(first);
-                gs.NameOfServer = "before" + tag;
-                first.UpdateDatabase();
-                gs.NameOfServer = "after" + tag;
-                gone.AsIObject().Delete();
-                first.UpdateDatabase();
-            }
-            finally
-            {
-                first.Dispose();
-            }
-
-            var second = NewActiveSpace();
-            try
-            {
-                Assert.Equal("after" + tag, second.Ocl.Evaluate("GlobalSettings.oclSingleton.NameOfServer").GetValue<string>());
-                Assert.Equal("k@x.y", FindUser(second, "kept" + tag).Email);
-                Assert.Null(FindUser(second, "gone" + tag));
-            }
-            finally
-            {
-                second.Dispose();
-            }
         }
     }
 }

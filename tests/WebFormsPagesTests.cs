@@ -92,10 +92,10 @@ namespace AppCompleteGeneric.Tests
 
         /// <summary>
         /// Runs SQL on the site's admin database (the admin screens that edit these rows are other
-        /// jobs) and gives the number of rows changed; with wait, until the server has saved rows
-        /// for the command to change.
+        /// jobs), with values as @p0, @p1..., and gives the number of rows changed; with wait, until
+        /// the server has saved rows for the command to change.
         /// </summary>
-        public static int Sql(SiteFixture site, string sql, bool wait = true)
+        public static int Sql(SiteFixture site, string sql, bool wait = true, params object[] values)
         {
             for (int i = 0; i < 60; i++)
             {
@@ -103,9 +103,7 @@ namespace AppCompleteGeneric.Tests
                 {
                     using (var connection = Open(site))
                     {
-                        var command = connection.CreateCommand();
-                        command.CommandText = sql;
-                        int changed = command.ExecuteNonQuery();
+                        int changed = Command(connection, sql, values).ExecuteNonQuery();
                         if (changed > 0 || !wait)
                             return changed;
                     }
@@ -114,6 +112,20 @@ namespace AppCompleteGeneric.Tests
                 Thread.Sleep(500);
             }
             throw new InvalidOperationException("nothing changed by " + sql);
+        }
+
+        public static DbCommand Command(DbConnection connection, string sql, object[] values)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+            {
+                var parameter = command.CreateParameter();
+                parameter.ParameterName = "@p" + i;
+                parameter.Value = values[i];
+                command.Parameters.Add(parameter);
+            }
+            return command;
         }
 
         /// <summary>An open connection to the site's embedded database (all slots' tables are there).</summary>
@@ -166,11 +178,22 @@ namespace AppCompleteGeneric.Tests
             }
         }
 
+        // J14: the keep-alive page answers with nothing done, the logs placeholder with the application's title.
+        [Fact]
+        public void KeepAliveAnswersAndLogsPlaceholderShowsTheTitle()
+        {
+            using (var client = site.NewClient())
+            {
+                Assert.Contains("<div>ok</div>", WebForm.Text(WebForm.Get(client, "/admin/PingKeepAlive.aspx")));
+                Assert.Matches("<title>\\s*(.+ - )?AppCompleteGeneric\\s*</title>", WebForm.Text(WebForm.Get(client, "/logs/LogsPlaceholder.aspx")));
+            }
+        }
+
         // J2: Site.Master shows GlobalSettings' server name and header colour.
         [Fact]
         public void SiteMasterShowsTheServerNameAndHeaderColour()
         {
-            WebForm.Sql(site, "update Admin_GlobalSettings set NameOfServer = 'Node7', ColorOfHeader = " + unchecked((int)0xFF336699));
+            WebForm.Sql(site, "update Admin_GlobalSettings set NameOfServer = 'Node7', ColorOfHeader = @p0", true, unchecked((int)0xFF336699));
             try
             {
                 using (var client = site.NewClient())

@@ -377,8 +377,6 @@ namespace AppCompleteGeneric
 
         private bool Verify(PortalPushConfiguration configuration)
         {
-            if (string.IsNullOrEmpty(configuration?.PortalSignatureOfSettings))
-                return false; // unsigned
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.FromXmlString(_publicKey);
             RSAPKCS1SignatureDeformatter RSADeformatter = new RSAPKCS1SignatureDeformatter(rsa);

@@ -40,7 +40,6 @@ namespace Eco.Handles
             get { lock (sync) return dirty.Concat(deleted).Concat(objects.Where(ChangedSinceSaved)).Distinct().ToList(); }
         }
 
-        public IList<EcoModelObject> DeletedObjects { get { lock (sync) return deleted.ToList(); } }
         public bool HasDirty { get { lock (sync) return dirty.Count > 0 || deleted.Count > 0 || objects.Any(ChangedSinceSaved); } }
 
         /// <summary>Adds a new object (called by the EcoModelObject constructor).</summary>
@@ -521,10 +520,8 @@ namespace Eco.Handles
         public IVariableFactoryService VariableFactory => GetEcoService<IVariableFactoryService>();
         public IPersistenceService Persistence => GetEcoService<IPersistenceService>();
         public IDirtyListService DirtyList => GetEcoService<IDirtyListService>();
-        public IUndoService UndoService => GetEcoService<IUndoService>();
         public IObjectFactoryService ObjectFactory => GetEcoService<IObjectFactoryService>();
         public IExtentService Extents => GetEcoService<IExtentService>();
-        public IStateService StateService => GetEcoService<IStateService>();
 
         public virtual T GetEcoService<T>() where T : class
         {

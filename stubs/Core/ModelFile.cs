@@ -202,8 +202,6 @@ namespace Eco.ModelLayer
         /// <summary>The &lt;Model&gt; element (ViewModels, diagrams and the rest are read from it).</summary>
         public XElement ModelXml { get; }
 
-        public string ModelName => (string)ModelXml.Attribute("name") ?? "";
-
         /// <summary>A type system service over this model's classes (shared by the EcoSpaces that run it).</summary>
         public new ITypeSystemService CreateTypeSystemService()
         {

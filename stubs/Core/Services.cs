@@ -167,10 +167,8 @@ namespace Eco.Services
         public static IDirtyListService GetDirtyListService(this IEcoObject o) { return Get<IDirtyListService>(Sp(o)); }
         public static IDirtyListService GetDirtyListService(this IObject o) { return Get<IDirtyListService>(o?.ServiceProvider); }
 
-        public static IUndoService GetUndoService(this IEcoServiceProvider sp) { return Get<IUndoService>(sp); }
         public static IObjectFactoryService GetObjectFactoryService(this IEcoServiceProvider sp) { return Get<IObjectFactoryService>(sp); }
         public static IExtentService GetExtentService(this IEcoServiceProvider sp) { return Get<IExtentService>(sp); }
-        public static IStateService GetStateService(this IEcoServiceProvider sp) { return Get<IStateService>(sp); }
 
         /// <summary>The external id ("Class!key") of an object, or null.</summary>
         public static string ExternalId(this IObject obj)

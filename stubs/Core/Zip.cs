@@ -16,21 +16,11 @@ namespace Eco.Runtime.Zip
 
         public string FileName => entry.FullName;
         public bool IsDirectory => entry.FullName.EndsWith("/");
-        public long UncompressedSize => entry.Length;
         public bool DoNotThrowOnCRCError { get; set; }
 
         public void Extract(Stream target)
         {
             using (var s = entry.Open()) s.CopyTo(target);
-        }
-
-        public void Extract(string baseDirectory, bool overwrite)
-        {
-            string path = Path.Combine(baseDirectory, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
-            if (IsDirectory) { Directory.CreateDirectory(path); return; }
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            if (File.Exists(path) && !overwrite) return;
-            using (var f = File.Create(path)) Extract(f);
         }
 
         public byte[] ToArray()
@@ -70,13 +60,6 @@ namespace Eco.Runtime.Zip
                     ?? archive.Entries.FirstOrDefault(x => string.Equals(x.FullName, fileName, StringComparison.OrdinalIgnoreCase));
                 return e == null ? null : new ZipEntry(e);
             }
-        }
-
-        public bool ContainsEntry(string fileName) { return this[fileName] != null; }
-
-        public void ExtractAll(string directory, bool overwrite)
-        {
-            foreach (var e in Entries) e.Extract(directory, overwrite);
         }
 
         public IEnumerator<ZipEntry> GetEnumerator() { return Entries.GetEnumerator(); }

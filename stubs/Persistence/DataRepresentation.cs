@@ -191,13 +191,6 @@ namespace Eco.DataRepresentation
             _assigned[index] = true;
         }
 
-        public void UnassignMember(int index)
-        {
-            if (index < 0 || index >= _members.Length) return;
-            _members[index] = null;
-            _assigned[index] = false;
-        }
-
         public void EnsureSize(int memberCount)
         {
             if (memberCount <= _members.Length) return;
@@ -230,8 +223,6 @@ namespace Eco.DataRepresentation
 
         public ObjectContents Find(ObjectId id) => _list.FirstOrDefault(oc => oc.ObjectId == id);
 
-        public ObjectIdList ObjectIds() => new ObjectIdList(_list.Select(oc => oc.ObjectId));
-
         public IEnumerator<ObjectContents> GetEnumerator() => _list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -258,7 +249,5 @@ namespace Eco.DataRepresentation
         public void Add(ObjectId oldId, ObjectId newId) => Add(new IdTranslation(oldId, newId));
 
         public ObjectId TranslateToNewId(ObjectId oldId) => this.FirstOrDefault(t => t.OldId == oldId)?.NewId ?? oldId;
-
-        public ObjectId TranslateToOldId(ObjectId newId) => this.FirstOrDefault(t => t.NewId == newId)?.OldId ?? newId;
     }
 }

@@ -240,7 +240,9 @@ namespace Eco.Persistence.MapInfo
                     var q = _db.GetQuery();
                     try
                     {
-                        q.AssignSqlText("select * from " + cm.Table + " where ECO_ID in (" + string.Join(",", keys) + ")");
+                        q.AssignSqlText("select * from " + cm.Table + " where ECO_ID in (" + string.Join(",", keys.Select((k, n) => ":k" + n)) + ")");
+                        for (int n = 0; n < keys.Count; n++)
+                            q.ParamByName("k" + n).Value = keys[n];
                         q.Open();
                         while (!q.Eof)
                         {

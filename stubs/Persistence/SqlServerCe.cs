@@ -267,8 +267,6 @@ namespace System.Data.SqlServerCe
 
         public SqlCeParameter Add(string parameterName, object value) => Add(new SqlCeParameter(parameterName, value));
 
-        public SqlCeParameter AddWithValue(string parameterName, object value) => Add(new SqlCeParameter(parameterName, value));
-
         public new SqlCeParameter this[int index] { get => _items[index]; set => _items[index] = value; }
 
         public new SqlCeParameter this[string parameterName]

@@ -53,11 +53,6 @@ namespace Eco.ViewModel.Runtime
             }
         }
 
-        public ViewModelColumn ColumnByName(string name)
-        {
-            return Columns.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-        }
-
         public override string ToString() { return Name; }
     }
 

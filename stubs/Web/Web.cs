@@ -38,8 +38,6 @@ namespace Eco.Web
             poolOverride = value;
         }
 
-        public IEcoSpacePoolOverride PoolOverride => poolOverride;
-
         public EcoSpace GetEcoSpace(Type ecoSpaceType)
         {
             if (ecoSpaceType == null) return null;

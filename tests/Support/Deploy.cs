@@ -97,15 +97,11 @@ namespace AppCompleteGeneric.Tests
             Assert.True(condition(), "not reached in " + seconds + " s");
         }
 
-        /// <summary>The first value of a query on the site's embedded database.</summary>
-        public static object Scalar(SiteFixture site, string sql)
+        /// <summary>The first value of a query on the site's embedded database (values as @p0, @p1...).</summary>
+        public static object Scalar(SiteFixture site, string sql, params object[] values)
         {
             using (var connection = WebForm.Open(site))
-            {
-                var command = connection.CreateCommand();
-                command.CommandText = sql;
-                return command.ExecuteScalar();
-            }
+                return WebForm.Command(connection, sql, values).ExecuteScalar();
         }
     }
 }

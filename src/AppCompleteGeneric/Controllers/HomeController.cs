@@ -369,11 +369,9 @@ namespace AppCompleteGeneric.Controllers
         public ActionResult LogLink(string item)
         {
             LogVM vm = new LogVM();
-            // The SSVM name follows the '¤' of the item; the WorkInfo links come from Timings keys
-            // that contain '¤'. An item without it shows the log unfiltered.
-            var parts = (item ?? "").Split('¤');
-            if (parts.Length > 1)
-                vm.FilterOnSSVM = parts[1];
+            // item must hold a '¤' followed by the SSVM name. The WorkInfo links come from Timings
+            // keys that contain '¤'.
+            vm.FilterOnSSVM = item.Split('¤')[1];
             return Log(vm);
         }
 

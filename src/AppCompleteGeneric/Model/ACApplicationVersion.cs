@@ -67,18 +67,8 @@ namespace AppCompleteGeneric
             get { return _aCApplication; }
             set
             {
-                if (ReferenceEquals(_aCApplication, value))
-                    return;
-                var old = _aCApplication;
-                _aCApplication = value;
-                if (old != null)
-                    old.ACApplicationVersion.Remove(this);
-                if (value != null)
-                {
-                    value.ACApplicationVersion.Add(this);
-                    if (!VersionNumber.HasValue)
-                        VersionNumber = value.NextVersionNumber(this);
-                }
+                if (AdminModelLinks.SetSingleEnd(ref _aCApplication, value, this, o => o.ACApplicationVersion) && value != null && !VersionNumber.HasValue)
+                    VersionNumber = value.NextVersionNumber(this);
             }
         }
 

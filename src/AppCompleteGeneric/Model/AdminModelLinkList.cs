@@ -231,4 +231,21 @@ namespace AppCompleteGeneric
 
         #endregion
     }
+
+    public static class AdminModelLinks
+    {
+        /// <summary>Sets a single link and moves the object from the old owner's list to the new one's; false when it was set already.</summary>
+        public static bool SetSingleEnd<TOwner, T>(ref TOwner field, TOwner value, T item, Func<TOwner, IEcoList<T>> list) where TOwner : class
+        {
+            if (ReferenceEquals(field, value))
+                return false;
+            var old = field;
+            field = value;
+            if (old != null)
+                list(old).Remove(item);
+            if (value != null)
+                list(value).Add(item);
+            return true;
+        }
+    }
 }

@@ -64,17 +64,7 @@ namespace AppCompleteGeneric
         public ACApplication ACApplication
         {
             get { return _aCApplication; }
-            set
-            {
-                if (ReferenceEquals(_aCApplication, value))
-                    return;
-                var old = _aCApplication;
-                _aCApplication = value;
-                if (old != null)
-                    old.ServerSideViewModel.Remove(this);
-                if (value != null)
-                    value.ServerSideViewModel.Add(this);
-            }
+            set { AdminModelLinks.SetSingleEnd(ref _aCApplication, value, this, o => o.ServerSideViewModel); }
         }
 
         /// <summary>

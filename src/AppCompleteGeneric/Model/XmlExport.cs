@@ -27,17 +27,7 @@ namespace AppCompleteGeneric
         public ACApplication ACApplication
         {
             get { return _aCApplication; }
-            set
-            {
-                if (ReferenceEquals(_aCApplication, value))
-                    return;
-                var old = _aCApplication;
-                _aCApplication = value;
-                if (old != null)
-                    old.XmlExportGroup.Remove(this);
-                if (value != null)
-                    value.XmlExportGroup.Add(this);
-            }
+            set { AdminModelLinks.SetSingleEnd(ref _aCApplication, value, this, o => o.XmlExportGroup); }
         }
     }
 
@@ -58,17 +48,7 @@ namespace AppCompleteGeneric
         public XmlExportGroup XmlExportGroup
         {
             get { return _xmlExportGroup; }
-            set
-            {
-                if (ReferenceEquals(_xmlExportGroup, value))
-                    return;
-                var old = _xmlExportGroup;
-                _xmlExportGroup = value;
-                if (old != null)
-                    old.XmlExportExpression.Remove(this);
-                if (value != null)
-                    value.XmlExportExpression.Add(this);
-            }
+            set { AdminModelLinks.SetSingleEnd(ref _xmlExportGroup, value, this, o => o.XmlExportExpression); }
         }
     }
 }
