@@ -40,12 +40,21 @@ namespace AppCompleteGeneric.Tests
             {
                 WebForm.Get(client, "/admin/AdminApp.aspx"); // the admin pages make the app slots
                 string user = Mvc.Register(client, "Secret-123");
+                using (var uploader = Deploy.BasicClient(site, user, "Secret-123"))
+                    Deploy.Model(uploader, "A0", Deploy.ModelFile("<Model name='J6'><Class name='Thing'><Attribute name='Name' type='String' /></Class></Model>"));
+                const string jobs = "/admin/AdminAppPeriodicActions.aspx", ms = "/admin/AdminAppMasterAndSlav.aspx";
+                Post(client, jobs, WebForm.Text(WebForm.Get(client, jobs)), "ButtonSubmit", "TextBox.AdminViewModelPeriodicActions.EmailFromPresentation", "J6 sender");
+                string html = WebForm.Text(WebForm.Get(client, ms));
+                Post(client, ms, html, "ButtonSubmit", "DropDownList.AdminViewModelMasterAndSlave.PickedApp", Regex.Match(html, "value=\"([^\"]*)\">A0<").Groups[1].Value, "TextBox.AdminViewModelMasterAndSlave.MasterWhenSlaveUser", "j6slave");
                 var pages = new[] { "ModelInfo", "PeriodicActions", "MasterSlave", "Cacheinvalidation", "Users", "Admin" }
                     .ToDictionary(p => p, p => Mvc.Get(client, "/Home/" + p));
                 Assert.All(pages.Values, p => Assert.Equal(HttpStatusCode.OK, p.StatusCode));
                 string apps = Mvc.Text(pages["ModelInfo"]);
                 foreach (string slot in new[] { "A0", "A1", "A2" })
                     Assert.Matches("<td>" + slot + "</td><td>[^<]*</td><td>(Started|Stopped)</td>", apps);
+                Assert.Matches("<td>\\d+</td><td>DatabaseUpdated</td><td>" + Regex.Escape(user) + "</td>", apps);
+                Assert.Contains("<td>J6 sender</td>", Mvc.Text(pages["PeriodicActions"]));
+                Assert.Contains("<td>j6slave</td>", Mvc.Text(pages["MasterSlave"]));
                 Assert.Contains("<td>" + user + "</td>", Mvc.Text(pages["Users"]));
                 Assert.Contains("<td>SuperAdmin</td>", Mvc.Text(pages["Users"]));
                 Assert.Contains("KeepLogForDays", Mvc.Text(pages["Admin"]));

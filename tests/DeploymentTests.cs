@@ -126,14 +126,15 @@ namespace AppCompleteGeneric.Tests
             }
         }
 
-        // J19: a job run by hand on one object lists what it did; its email is not sent.
+        // J19: a job run by hand on one object lists what it did; its email is not sent; a job
+        // whose ViewModel the model lacks is skipped and listed.
         [Fact]
         public void ExecuteOneJobManuallyRunsTheJobOnOneObject()
         {
             string user;
             using (var client = Deploy.NewUploader(site, out user))
             {
-                Deploy.Call(client, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs>" + Job("Birthday", "Customer.allinstances-&gt;select(c|c.Vip)") + "</Jobs>");
+                Deploy.Call(client, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs>" + Job("Birthday", "Customer.allinstances-&gt;select(c|c.Vip)") + Job("Ghost", "Customer.allinstances") + "</Jobs>");
                 WebForm.Sql(site, "update Admin_ACApplication set EmailHost = '127.0.0.1', EmailHostSSL = 0, EmailHostPort = 25 where DatabaseIdentity = 'A0'");
                 Deploy.Model(client, "A0", Deploy.ModelFile(string.Format(JobModel, "/nowhere")));
             }
@@ -144,6 +145,7 @@ namespace AppCompleteGeneric.Tests
                 string page = Mvc.Text(Mvc.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Birthday"));
                 Assert.Contains("ExecuteManually Done, count dirty:1", page);
                 Assert.Equal(21, Convert.ToInt32(Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 9001")));
+                Assert.Contains("ViewModel not found: Ghost", Mvc.Text(Mvc.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Ghost")));
                 page = Mvc.Text(Mvc.Post(browser, "/Data_A0/ExecuteOneJobManually", "ServerSideJobInspected", "Mail", "ServerSideJobRootID", "Customer!9001"));
                 Assert.Contains("EmailSend Blocked in ExecuteManually To:bob@example.com", page);
             }

@@ -162,6 +162,11 @@ namespace MDriven.MDrivenServer
             {
                 using var timing = new Eco.Persistence.PersistenceTiming("ServerSideJob_" + Common.GetDatabaseIdAsString(dbid) + "¤" + viewModelName);
                 var vc = ViewModelHelper.CreateFromViewModel(viewModelName, ecoSpace, root);
+                if (vc == null)
+                {
+                    Common.CentralLogging("ViewModel not found: " + viewModelName);
+                    return;
+                }
                 if (variables != null)
                     PeriodicActionWatcherAndHealth.MergeVariablesBasedOnNameFromFirstToSecond(variables, vc.ViewModelClass.ViewModel.GetIExternalVariableList());
                 dirtyCount += PeriodicActionWatcherAndHealth.ExecuteAllRootClassActionsOnViewModel(ecoSpace, vc, dbid);

@@ -29,6 +29,12 @@ namespace AppCompleteGeneric
       <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" />
       <Column Name=""CurrentVersion"" Expression=""self.CurrentVersion.VersionNumber"" ReadOnlyExpression=""true"" />
       <Column Name=""CurrentVersionState"" Expression=""self.CurrentVersion.State"" ReadOnlyExpression=""true"" />
+      <Column Name=""AppVersions"" Expression=""self.ACApplicationVersion->orderby(v|v.VersionNumber)"" Class=""ACApplicationVersion"">
+        <Column Name=""VersionNumber"" Expression=""self.VersionNumber"" ReadOnlyExpression=""true"" />
+        <Column Name=""State"" Expression=""self.State"" ReadOnlyExpression=""true"" />
+        <Column Name=""UploadedBy"" Expression=""self.UploadedBy"" ReadOnlyExpression=""true"" />
+        <Column Name=""Changetime"" Expression=""self.Changetime"" ReadOnlyExpression=""true"" />
+      </Column>
     </Column>
     <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" X=""1"" Y=""1"" />
     <Column Name=""Name"" Expression=""self.Name"" X=""3"" Y=""1"" />
@@ -77,6 +83,17 @@ namespace AppCompleteGeneric
       <Column Name=""CachedAndAutoUpdated"" Expression=""self.CachedAndAutoUpdated"" />
       <Column Name=""RunASAPRequested"" Expression=""self.RunASAPRequested"" />
     </Column>
+    <Column Name=""Apps"" Expression=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" Class=""ACApplication"" X=""0"" Y=""7"" ColSpan=""6"">
+      <Column Name=""DatabaseIdentity"" Expression=""self.DatabaseIdentity"" ReadOnlyExpression=""true"" />
+      <Column Name=""Variables"" Expression=""self.Variables"" ReadOnlyExpression=""true"" />
+      <Column Name=""PreEAL"" Expression=""self.PreEAL"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailHost"" Expression=""self.EmailHost"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailHostPort"" Expression=""self.EmailHostPort"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailHostSSL"" Expression=""self.EmailHostSSL"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailFrom"" Expression=""self.EmailFrom"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailFromPresentation"" Expression=""self.EmailFromPresentation"" ReadOnlyExpression=""true"" />
+      <Column Name=""EmailUseDefaultCredentials"" Expression=""self.EmailUseDefaultCredentials"" ReadOnlyExpression=""true"" />
+    </Column>
   </ViewModel>
 
   <!-- Master and slave settings of the picked app slot and the slave's progress (Home/MasterSlave, admin/AdminAppMasterAndSlav.aspx) -->
@@ -91,6 +108,10 @@ namespace AppCompleteGeneric
       <Column Name=""ServerMode"" Expression=""self.ServerMode"" ReadOnlyExpression=""true"" />
       <Column Name=""MasterWhenSlaveURL"" Expression=""self.MasterWhenSlaveURL"" ReadOnlyExpression=""true"" />
       <Column Name=""MasterWhenSlaveAppSlot"" Expression=""self.MasterWhenSlaveAppSlot"" ReadOnlyExpression=""true"" />
+      <Column Name=""MasterWhenSlaveUser"" Expression=""self.MasterWhenSlaveUser"" ReadOnlyExpression=""true"" />
+      <Column Name=""MasterQueueLengthInDays"" Expression=""self.MasterQueueLengthInDays"" ReadOnlyExpression=""true"" />
+      <Column Name=""PingServers"" Expression=""self.PingServers"" ReadOnlyExpression=""true"" />
+      <Column Name=""ModelIdBeforeHistoryTransformation"" Expression=""self.ModelIdBeforeHistoryTransformation"" ReadOnlyExpression=""true"" />
     </Column>
     <Column Name=""PickedApp"" Expression=""vPickedApp"" PickList=""ACApplication.allinstances->orderby(a|a.DatabaseIdentity)"" PickListPresentation=""self.DatabaseIdentity"" X=""1"" Y=""1"" />
     <Column Name=""ServerMode"" Expression=""vPickedApp.ServerMode"" X=""3"" Y=""1"" />
