@@ -36,12 +36,12 @@ namespace AppCompleteGeneric.Tests
                 admin = Mvc.Register(browser, "Secret-123");
             }
             using (var a = site.NewClient())
-                Assert.Equal("/", Mvc.Target(Mvc.Post(a, "/Account/Register", "Email", "a", "Password", "Old-123", "ConfirmPassword", "Old-123")));
+                Assert.Equal("/", WebForm.Target(Mvc.Post(a, "/Account/Register", "Email", "a", "Password", "Old-123", "ConfirmPassword", "Old-123")));
             using (var client = Deploy.BasicClient(site, admin, "Secret-123"))
             {
                 Deploy.Call(client, "SnapshotAdminDB", null, null);
                 string copy = null;
-                Deploy.WaitFor(() => (copy = Regex.Match(Mvc.Text(Deploy.Call(client, "ExtractAdminDBCopy", "ExtractAdminDBCopyArgs", "")), "<DownloadedDB>([^<]+)").Groups[1].Value) != "");
+                Deploy.WaitFor(() => (copy = Regex.Match(WebForm.Text(Deploy.Call(client, "ExtractAdminDBCopy", "ExtractAdminDBCopyArgs", "")), "<DownloadedDB>([^<]+)").Groups[1].Value) != "");
                 Assert.Equal("SQLite format 3", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(copy), 0, 15));
 
                 using (var browser = site.NewClient())

@@ -20,11 +20,6 @@ namespace AppCompleteGeneric.Tests
                 WebForm.SetUp(client);
         }
 
-        static string Post(HttpClient client, string url, string html, string button, params string[] idValues)
-        {
-            return WebForm.Text(WebForm.PostBack(client, url, html, button, null, idValues));
-        }
-
         /// <summary>The value shown in the input whose name ends with the id.</summary>
         static string Field(string html, string id)
         {
@@ -43,21 +38,21 @@ namespace AppCompleteGeneric.Tests
                 using (var uploader = Deploy.BasicClient(site, user, "Secret-123"))
                     Deploy.Model(uploader, "A0", Deploy.ModelFile("<Model name='J6'><Class name='Thing'><Attribute name='Name' type='String' /></Class></Model>"));
                 const string jobs = "/admin/AdminAppPeriodicActions.aspx", ms = "/admin/AdminAppMasterAndSlav.aspx";
-                Post(client, jobs, WebForm.Text(WebForm.Get(client, jobs)), "ButtonSubmit", "TextBox.AdminViewModelPeriodicActions.EmailFromPresentation", "J6 sender");
+                WebForm.PostBack(client, jobs, WebForm.Text(WebForm.Get(client, jobs)), "ButtonSubmit", null, "TextBox.AdminViewModelPeriodicActions.EmailFromPresentation", "J6 sender");
                 string html = WebForm.Text(WebForm.Get(client, ms));
-                Post(client, ms, html, "ButtonSubmit", "DropDownList.AdminViewModelMasterAndSlave.PickedApp", Regex.Match(html, "value=\"([^\"]*)\">A0<").Groups[1].Value, "TextBox.AdminViewModelMasterAndSlave.MasterWhenSlaveUser", "j6slave");
+                WebForm.PostBack(client, ms, html, "ButtonSubmit", null, "DropDownList.AdminViewModelMasterAndSlave.PickedApp", Regex.Match(html, "value=\"([^\"]*)\">A0<").Groups[1].Value, "TextBox.AdminViewModelMasterAndSlave.MasterWhenSlaveUser", "j6slave");
                 var pages = new[] { "ModelInfo", "PeriodicActions", "MasterSlave", "Cacheinvalidation", "Users", "Admin" }
-                    .ToDictionary(p => p, p => Mvc.Get(client, "/Home/" + p));
+                    .ToDictionary(p => p, p => WebForm.Get(client, "/Home/" + p));
                 Assert.All(pages.Values, p => Assert.Equal(HttpStatusCode.OK, p.StatusCode));
-                string apps = Mvc.Text(pages["ModelInfo"]);
+                string apps = WebForm.Text(pages["ModelInfo"]);
                 foreach (string slot in new[] { "A0", "A1", "A2" })
                     Assert.Matches("<td>" + slot + "</td><td>[^<]*</td><td>(Started|Stopped)</td>", apps);
                 Assert.Matches("<td>\\d+</td><td>DatabaseUpdated</td><td>" + Regex.Escape(user) + "</td>", apps);
-                Assert.Contains("<td>J6 sender</td>", Mvc.Text(pages["PeriodicActions"]));
-                Assert.Contains("<td>j6slave</td>", Mvc.Text(pages["MasterSlave"]));
-                Assert.Contains("<td>" + user + "</td>", Mvc.Text(pages["Users"]));
-                Assert.Contains("<td>SuperAdmin</td>", Mvc.Text(pages["Users"]));
-                Assert.Contains("KeepLogForDays", Mvc.Text(pages["Admin"]));
+                Assert.Contains("<td>J6 sender</td>", WebForm.Text(pages["PeriodicActions"]));
+                Assert.Contains("<td>j6slave</td>", WebForm.Text(pages["MasterSlave"]));
+                Assert.Contains("<td>" + user + "</td>", WebForm.Text(pages["Users"]));
+                Assert.Contains("<td>SuperAdmin</td>", WebForm.Text(pages["Users"]));
+                Assert.Contains("KeepLogForDays", WebForm.Text(pages["Admin"]));
             }
         }
 
@@ -69,14 +64,14 @@ namespace AppCompleteGeneric.Tests
             using (var client = site.NewClient())
             {
                 const string app = "/admin/AdminApp.aspx";
-                string Edit(string message) => Post(client, app, WebForm.Text(WebForm.Get(client, app)), "ButtonSubmit", "TextBox.AdminViewModel.ScheduledClosingMessage", message);
+                string Edit(string message) => WebForm.Text(WebForm.PostBack(client, app, WebForm.Text(WebForm.Get(client, app)), "ButtonSubmit", null, "TextBox.AdminViewModel.ScheduledClosingMessage", message));
                 Edit("Closed at noon");
                 string page = WebForm.Text(WebForm.Get(client, app));
                 Edit("");
                 Assert.Equal("Closed at noon", Field(page, "TextBox.AdminViewModel.ScheduledClosingMessage"));
-                page = Post(client, app, page, "Button.AdminViewModel.Stop");
+                page = WebForm.Text(WebForm.PostBack(client, app, page, "Button.AdminViewModel.Stop", null));
                 Assert.Equal("Stopped", Field(page, "TextBox.AdminViewModel.State"));
-                page = Post(client, app, WebForm.Text(WebForm.Get(client, app)), "Button.AdminViewModel.Start");
+                page = WebForm.Text(WebForm.PostBack(client, app, WebForm.Text(WebForm.Get(client, app)), "Button.AdminViewModel.Start", null));
                 Assert.Equal("Started", Field(page, "TextBox.AdminViewModel.State"));
 
                 string user = Mvc.Register(client, "Secret-123");
@@ -85,11 +80,11 @@ namespace AppCompleteGeneric.Tests
                 {
                     string html = WebForm.Text(WebForm.Get(client, roles));
                     string row = Regex.Match(html, "name=\"[^\"]*(Grid\\.UserAndRolesAdmin\\.Users\\$ctl\\d+\\$Select)\"((?!</tr>).)*>" + Regex.Escape(user) + "<", RegexOptions.Singleline).Groups[1].Value;
-                    html = Post(client, roles, html, row);
-                    html = Post(client, roles, html, "Grid.UserAndRolesAdmin.AllRoles$ctl03$Select"); // AppUser
-                    return Post(client, roles, html, "Button.UserAndRolesAdmin." + action);
+                    html = WebForm.Text(WebForm.PostBack(client, roles, html, row, null));
+                    html = WebForm.Text(WebForm.PostBack(client, roles, html, "Grid.UserAndRolesAdmin.AllRoles$ctl03$Select", null)); // AppUser
+                    return WebForm.Text(WebForm.PostBack(client, roles, html, "Button.UserAndRolesAdmin." + action, null));
                 }
-                string Roles() => Regex.Match(Mvc.Text(Mvc.Get(client, "/Home/Users")), "<td>" + Regex.Escape(user) + "</td>.*?</table>", RegexOptions.Singleline).Value;
+                string Roles() => Regex.Match(WebForm.Text(WebForm.Get(client, "/Home/Users")), "<td>" + Regex.Escape(user) + "</td>.*?</table>", RegexOptions.Singleline).Value;
                 GiveOrTake("GiveRole");
                 Assert.Contains("<td>AppUser</td>", Roles());
                 GiveOrTake("TakeRole");
@@ -104,7 +99,7 @@ namespace AppCompleteGeneric.Tests
             const string url = "/admin/EvolveDebugPage.aspx";
             using (var client = site.NewClient())
             {
-                string Get() => Post(client, url, WebForm.Text(WebForm.Get(client, url)), "Button.EvolveDebugPage.GetFromCurrent");
+                string Get() => WebForm.Text(WebForm.PostBack(client, url, WebForm.Text(WebForm.Get(client, url)), "Button.EvolveDebugPage.GetFromCurrent", null));
                 string Mapping(string html) => WebUtility.HtmlDecode(Regex.Match(html, "<textarea [^>]*>(.*?)</textarea>", RegexOptions.Singleline).Groups[1].Value).Trim();
                 string got = Get();
                 Assert.Contains("Get ok", got);
@@ -112,14 +107,14 @@ namespace AppCompleteGeneric.Tests
                 Assert.StartsWith("<Mapping>", mapping);
                 try
                 {
-                    string written = Post(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven",
-                        "TextBox.EvolveDebugPage.DBScript", mapping.Replace("</Mapping>", "<!--J8--></Mapping>"));
+                    string written = WebForm.Text(WebForm.PostBack(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven", null,
+                        "TextBox.EvolveDebugPage.DBScript", mapping.Replace("</Mapping>", "<!--J8--></Mapping>")));
                     Assert.Contains("Insert ok", written);
                     Assert.EndsWith("<!--J8--></Mapping>", Mapping(Get()));
                 }
                 finally
                 {
-                    Post(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven", "TextBox.EvolveDebugPage.DBScript", mapping);
+                    WebForm.PostBack(client, url, got, "Button.EvolveDebugPage.UpdateCurrentWithGiven", null, "TextBox.EvolveDebugPage.DBScript", mapping);
                 }
             }
         }

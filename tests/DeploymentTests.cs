@@ -81,7 +81,7 @@ namespace AppCompleteGeneric.Tests
                 var answer = Deploy.Call(client, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A1</AppSlot><Jobs>"
                     + Job("Birthday", "Customer.allinstances-&gt;select(c|c.Vip)") + Job("Save", "Customer.allinstances") + Job("Kpis", "Customer.allinstances") + Job("Mail", "Customer.allinstances") + "</Jobs>");
                 Assert.Contains("Added serverSideViewModel Mail", answer.Content.ReadAsStringAsync().Result);
-                WebForm.Sql(site, "update Admin_ACApplication set EmailHost = '127.0.0.1', EmailHostSSL = 0, EmailFrom = 'server@example.com', EmailHostPort = " + ((System.Net.IPEndPoint)smtp.LocalEndpoint).Port + " where DatabaseIdentity = 'A1'");
+                WebForm.Sql(site, "update Admin_ACApplication set EmailHost = '127.0.0.1', EmailHostSSL = 0, EmailFrom = 'server@example.com', EmailHostPort = @p0 where DatabaseIdentity = 'A1'", true, ((System.Net.IPEndPoint)smtp.LocalEndpoint).Port);
                 Deploy.Model(client, "A1", Deploy.ModelFile(string.Format(JobModel, folder)));
                 WebForm.Sql(site, "insert into A1_Customer (ECO_ID, Name, Age, Vip) values (8001, 'Ann', 40, 1)");
 
@@ -142,11 +142,11 @@ namespace AppCompleteGeneric.Tests
             using (var browser = site.NewClient())
             {
                 Mvc.Post(browser, "/Account/Login", "Email", user, "Password", "Secret-123");
-                string page = Mvc.Text(Mvc.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Birthday"));
+                string page = WebForm.Text(WebForm.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Birthday"));
                 Assert.Contains("ExecuteManually Done, count dirty:1", page);
                 Assert.Equal(21, Convert.ToInt32(Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 9001")));
-                Assert.Contains("ViewModel not found: Ghost", Mvc.Text(Mvc.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Ghost")));
-                page = Mvc.Text(Mvc.Post(browser, "/Data_A0/ExecuteOneJobManually", "ServerSideJobInspected", "Mail", "ServerSideJobRootID", "Customer!9001"));
+                Assert.Contains("ViewModel not found: Ghost", WebForm.Text(WebForm.Get(browser, "/Data_A0/ExecuteOneJobManuallyAction?id=Customer!9001&view=Ghost")));
+                page = WebForm.Text(Mvc.Post(browser, "/Data_A0/ExecuteOneJobManually", "ServerSideJobInspected", "Mail", "ServerSideJobRootID", "Customer!9001"));
                 Assert.Contains("EmailSend Blocked in ExecuteManually To:bob@example.com", page);
             }
         }

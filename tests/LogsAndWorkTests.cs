@@ -26,7 +26,7 @@ namespace AppCompleteGeneric.Tests
         {
             var answer = Mvc.Post(client, "/Home/Log", "Exceptions", exceptions ? "true" : "false", "RowsFromBottom", "40", "FilterOnSSVM", filter, "submitButton", button);
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-            string page = Mvc.Text(answer);
+            string page = WebForm.Text(answer);
             return page.Substring(page.IndexOf("<div id=\"logtext\">"));
         }
 
@@ -55,11 +55,11 @@ namespace AppCompleteGeneric.Tests
             WebForm.Sql(site, "insert into Admin_ServerSideViewModel (ECO_ID, Guid, Createtime, Changetime, Name, Interval, MaxAnswers, Blocking) " +
                 "select 2000000, 'c0000000-0000-0000-0000-000000000000', Createtime, Changetime, 'JobOne', 60, 10, 1 from Admin_GlobalSettings; " +
                 "update Admin_ECO_KEY set NextKey = 2000001 where NextKey <= 2000000");
-            Assert.Contains("<option value=\"JobOne\">", Mvc.Text(Mvc.Get(client, "/Home/Log")));
+            Assert.Contains("<option value=\"JobOne\">", WebForm.Text(WebForm.Get(client, "/Home/Log")));
             Log("JobOne", button: "RunNow");
             Assert.Equal(1, WebForm.Sql(site, "update Admin_ServerSideViewModel set Interval = 61 where ECO_ID = 2000000 and RunASAPRequested = 1", wait: false));
-            Assert.DoesNotContain("JobTwo", Mvc.Text(Mvc.Get(client, "/Home/LogLink?item=x%C2%A4JobOne")).Split(new[] { "logtext" }, 0)[1]);
-            Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", Mvc.Text(Mvc.Get(client, "/admin/log.aspx")));
+            Assert.DoesNotContain("JobTwo", WebForm.Text(WebForm.Get(client, "/Home/LogLink?item=x%C2%A4JobOne")).Split(new[] { "logtext" }, 0)[1]);
+            Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", WebForm.Text(WebForm.Get(client, "/admin/log.aspx")));
         }
 
         // J12: one chart a timing name, narrowed by the filter; the admin page's table takes its
@@ -67,26 +67,26 @@ namespace AppCompleteGeneric.Tests
         [Fact]
         public void WorkInfoShowsOneChartATimingNameAndTheFilterNarrowsThem()
         {
-            string all = Mvc.Text(Mvc.Get(client, "/Home/WorkInfo"));
+            string all = WebForm.Text(WebForm.Get(client, "/Home/WorkInfo"));
             Assert.Contains("<img src=\"/Work/GetWorkImg/Watch_MainTimerTick\"", all);
-            string narrowed = Mvc.Text(Mvc.Get(client, "/Home/WorkInfo?Filter=MainTimer"));
+            string narrowed = WebForm.Text(WebForm.Get(client, "/Home/WorkInfo?Filter=MainTimer"));
             Assert.Contains("/Work/GetWorkImg/Watch_MainTimerTick", narrowed);
             Assert.Equal(1, narrowed.Split(new[] { "<img " }, 0).Length - 1);
-            var chart = Mvc.Get(client, "/Work/GetWorkImg/Watch_MainTimerTick");
+            var chart = WebForm.Get(client, "/Work/GetWorkImg/Watch_MainTimerTick");
             Assert.Equal("image/jpeg", chart.Content.Headers.ContentType.MediaType);
             Assert.True(chart.Content.ReadAsByteArrayAsync().Result.Length > 100);
 
-            Assert.Contains("src=\"./GetWorkImage.ashx?id=Watch_MainTimerTick\"", Mvc.Text(Mvc.Get(client, "/admin/WorkInfo.aspx")));
-            Assert.Equal("image/jpeg", Mvc.Get(client, "/admin/GetWorkImage.ashx?id=Watch_MainTimerTick").Content.Headers.ContentType.MediaType);
+            Assert.Contains("src=\"./GetWorkImage.ashx?id=Watch_MainTimerTick\"", WebForm.Text(WebForm.Get(client, "/admin/WorkInfo.aspx")));
+            Assert.Equal("image/jpeg", WebForm.Get(client, "/admin/GetWorkImage.ashx?id=Watch_MainTimerTick").Content.Headers.ContentType.MediaType);
         }
 
         // J13: the figures show, and a switch set there is still set on the next visit.
         [Fact]
         public void MemoryInfoKeepsASwitchSet()
         {
-            Assert.Contains("id=\"workingset\">", Mvc.Text(Mvc.Get(client, "/Home/MemoryInfo")));
+            Assert.Contains("id=\"workingset\">", WebForm.Text(WebForm.Get(client, "/Home/MemoryInfo")));
             Mvc.Post(client, "/Home/MemoryInfo", "TrackDisposeLifecycle", "true", "TrackDisposeLifecycle", "false");
-            Assert.Contains("checked=\"checked\" id=\"TrackDisposeLifecycle\"", Mvc.Text(Mvc.Get(client, "/Home/MemoryInfo")));
+            Assert.Contains("checked=\"checked\" id=\"TrackDisposeLifecycle\"", WebForm.Text(WebForm.Get(client, "/Home/MemoryInfo")));
             Mvc.Post(client, "/Home/MemoryInfo", "TrackDisposeLifecycle", "false");
         }
 

@@ -43,7 +43,7 @@ namespace AppCompleteGeneric.Tests
             {
                 string url = "/";
                 string next;
-                while ((next = Target(Get(client, url))) != null)
+                while ((next = WebForm.Target(WebForm.Get(client, url))) != null)
                     url = next;
                 if (!url.StartsWith("/Setup", StringComparison.OrdinalIgnoreCase))
                     return;
@@ -55,7 +55,7 @@ namespace AppCompleteGeneric.Tests
         {
             string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
             var answer = Post(client, "/Account/Register", "Email", name, "Password", password, "ConfirmPassword", password);
-            Assert.Equal("/", Target(answer));
+            Assert.Equal("/", WebForm.Target(answer));
             return name;
         }
     }
@@ -77,19 +77,19 @@ namespace AppCompleteGeneric.Tests
         {
             using (var client = site.NewClient())
             {
-                Assert.Equal("/Account/Login?ReturnUrl=%2f", Mvc.Target(Mvc.Get(client, "/")));
-                Assert.Equal("/Setup?op=nodatabase", Mvc.Target(Mvc.Get(client, "/Account/Login?ReturnUrl=%2f")));
-                Assert.Contains("Evolve success", Mvc.Text(Mvc.Get(client, "/Setup?op=nodatabase")));
+                Assert.Equal("/Account/Login?ReturnUrl=%2f", WebForm.Target(WebForm.Get(client, "/")));
+                Assert.Equal("/Setup?op=nodatabase", WebForm.Target(WebForm.Get(client, "/Account/Login?ReturnUrl=%2f")));
+                Assert.Contains("Evolve success", WebForm.Text(WebForm.Get(client, "/Setup?op=nodatabase")));
                 Assert.True(File.Exists(Path.Combine(site.AppData, "DatabaseCompact.sdf")));
 
-                Assert.Equal("/Setup?op=missingconfig", Mvc.Target(Mvc.Get(client, "/Account/Login?ReturnUrl=%2f")));
-                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/Setup?op=missingconfig").StatusCode);
+                Assert.Equal("/Setup?op=missingconfig", WebForm.Target(WebForm.Get(client, "/Account/Login?ReturnUrl=%2f")));
+                Assert.Equal(HttpStatusCode.OK, WebForm.Get(client, "/Setup?op=missingconfig").StatusCode);
                 Assert.Equal(File.ReadAllText(Path.Combine(site.AppData, "Webservices_NoSSl.config")),
                     File.ReadAllText(Path.Combine(site.AppData, "WebServices_ActualWFC.Config")));
 
-                var login = Mvc.Get(client, "/Account/Login?ReturnUrl=%2f");
+                var login = WebForm.Get(client, "/Account/Login?ReturnUrl=%2f");
                 Assert.Equal(HttpStatusCode.OK, login.StatusCode);
-                Assert.Contains("action=\"/Account/Login\"", Mvc.Text(login));
+                Assert.Contains("action=\"/Account/Login\"", WebForm.Text(login));
             }
         }
     }
@@ -113,13 +113,13 @@ namespace AppCompleteGeneric.Tests
             using (var client = site.NewClient())
             {
                 string name = Mvc.Register(client, "Secret-123");
-                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/").StatusCode);
+                Assert.Equal(HttpStatusCode.OK, WebForm.Get(client, "/").StatusCode);
 
-                Mvc.Get(client, "/Account/LogOff");
-                Assert.StartsWith("/Account/Login", Mvc.Target(Mvc.Get(client, "/")));
+                WebForm.Get(client, "/Account/LogOff");
+                Assert.StartsWith("/Account/Login", WebForm.Target(WebForm.Get(client, "/")));
 
-                Assert.Equal("/", Mvc.Target(Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-123")));
-                Assert.Equal(HttpStatusCode.OK, Mvc.Get(client, "/").StatusCode);
+                Assert.Equal("/", WebForm.Target(Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-123")));
+                Assert.Equal(HttpStatusCode.OK, WebForm.Get(client, "/").StatusCode);
             }
         }
 
@@ -130,7 +130,7 @@ namespace AppCompleteGeneric.Tests
             using (var client = site.NewClient())
             {
                 Mvc.Register(client, "Secret-123");
-                Assert.Contains("<span id=\"serverurl\">" + site.BaseUrl.TrimEnd('/') + "</span>", Mvc.Text(Mvc.Get(client, "/")));
+                Assert.Contains("<span id=\"serverurl\">" + site.BaseUrl.TrimEnd('/') + "</span>", WebForm.Text(WebForm.Get(client, "/")));
             }
         }
 
@@ -144,8 +144,8 @@ namespace AppCompleteGeneric.Tests
             {
                 var answer = Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-124");
                 Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-                Assert.Contains("Invalid user name or password.", Mvc.Text(answer));
-                Assert.StartsWith("/Account/Login", Mvc.Target(Mvc.Get(client, "/")));
+                Assert.Contains("Invalid user name or password.", WebForm.Text(answer));
+                Assert.StartsWith("/Account/Login", WebForm.Target(WebForm.Get(client, "/")));
             }
         }
 
@@ -161,7 +161,7 @@ namespace AppCompleteGeneric.Tests
                 {
                     string name = "off" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
                     var answer = Mvc.Post(client, "/Account/Register", "Email", name, "Password", "Secret-123", "ConfirmPassword", "Secret-123");
-                    Assert.Contains("This Server does not allow registration", Mvc.Text(answer));
+                    Assert.Contains("This Server does not allow registration", WebForm.Text(answer));
                     Assert.Equal(HttpStatusCode.OK, Mvc.Post(client, "/Account/Login", "Email", name, "Password", "Secret-123").StatusCode);
                 }
             }

@@ -64,9 +64,11 @@ namespace AppCompleteGeneric.Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>Where a redirect answer points (path and query), or null for another answer.</summary>
         public static string Target(HttpResponseMessage response)
         {
-            return response.StatusCode == HttpStatusCode.Found ? response.Headers.Location.OriginalString : null;
+            var location = response.StatusCode == HttpStatusCode.Found ? response.Headers.Location : null;
+            return location == null ? null : location.IsAbsoluteUri ? location.PathAndQuery : location.OriginalString;
         }
 
         /// <summary>
