@@ -63,7 +63,8 @@ namespace AppCompleteGeneric.Tests
         }
 
         // J29: every persistence controller answers SupportsWebApi; a signed-in client creates,
-        // fetches and updates an object of A0 (later versions are higher); a wrong password is refused.
+        // fetches and updates an object of A0 (later versions are higher) and renames an
+        // application through Admin_WebApi (its enum values sent back as fetched); a wrong password is refused.
         [Fact]
         public void ClientSavesAndFetchesThroughTheSlotsWebApi()
         {
@@ -80,6 +81,23 @@ namespace AppCompleteGeneric.Tests
             mapper.Update(block, null, out _, out int changed, out _, out _);
             Assert.True(changed > created);
             Assert.Equal("Bea", Deploy.Scalar(site, "select Name from A0_Customer where ECO_ID=" + key));
+
+            var admin = Api(site, "Admin", user, "Secret-123");
+            using (var db = WebForm.Open(site))
+            {
+                var find = db.CreateCommand();
+                find.CommandText = "select ECO_ID from Admin_ACApplication where DatabaseIdentity=:slot";
+                var slot = find.CreateParameter();
+                slot.ParameterName = ":slot";
+                slot.Value = "A1";
+                find.Parameters.Add(slot);
+                admin.Fetch(new ObjectIdList { new ObjectId(Convert.ToInt32(find.ExecuteScalar()), 1) }, out block, null);
+            }
+            block[0].SetMember(5, "Spare slot"); // ACApplication.Name
+            admin.Update(block, null, out _, out _, out _, out var saved);
+            Assert.True(saved.Success, saved.Message);
+            admin.Fetch(block.ObjectIds(), out block, null);
+            Assert.Equal("Spare slot", block[0].GetMember(5));
 
             var refused = Assert.Throws<WebException>(() => Api(site, "A0", user, "Secret-124").Fetch(new ObjectIdList(), out _, null));
             Assert.StartsWith("Login at " + site.BaseUrl + "api/A0_WebApi failed", refused.Message);
@@ -113,7 +131,7 @@ namespace AppCompleteGeneric.Tests
         }
 
         // J31: one client subscribes to an event, another triggers it and the first receives it;
-        // a client's change goes to the other clients of RealtimeStateHub, not back to itself.
+        // a client's change goes to the other clients of RealtimeStateHub, not back to itself; an unknown hub is not found.
         [Fact]
         public void HubClientsReceiveWhatOthersSend()
         {
@@ -131,7 +149,7 @@ namespace AppCompleteGeneric.Tests
                 Hub("op=invoke&hub=RealtimeStateHub&connectionId=one&method=RealtimeChangeInClient&arg=Customer!7&arg=0&arg=1");
                 Assert.Contains("\"method\":\"RealtimeStateUpdate\",\"args\":[\"Customer!7\",0,1]", Hub("op=poll&connectionId=two"));
                 Assert.Equal("[]", Hub("op=poll&connectionId=one"));
-                Assert.Equal(HttpStatusCode.NotFound, Mvc.Get(client, "/signalr/hub?op=invoke&hub=RealtimeEventPushHub&connectionId=one&method=TriggerEvent&arg=ev1").StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, Mvc.Get(client, "/signalr/hub?op=connect&hub=NoSuchHub&connectionId=one").StatusCode);
             }
         }
     }

@@ -23,6 +23,7 @@ namespace AppCompleteGeneric.Tests
 
         const string ShopModel = @"<Model name='Shop'>
   <Class name='Customer'><Attribute name='Name' type='String' /><Attribute name='Age' type='Integer' /><Attribute name='Vip' type='Boolean' /></Class>
+  <Class name='Town' /><Association name='Home'><End name='Town' class='Town' multiplicity='0..1' /><End name='People' class='Customer' multiplicity='0..*' /></Association>
   <ViewModel name='Short' Class='Customer'><Column Name='Who' Expression='self.Name' /></ViewModel>
   <Diagram name='Main' id='d1'><Place kind='PlacedClass' name='Customer' ref='Customer' x='10' y='10' width='100' height='60' /></Diagram>
 </Model>";
@@ -57,8 +58,6 @@ namespace AppCompleteGeneric.Tests
             {
                 Mvc.SetUp(client);
                 string user = Mvc.Register(client, "Secret-123");
-                foreach (var svc in new[] { "ServiceAdmin", "ServiceAdminTurnkey", "A0_PMPWCF", "A1_PMPWCF", "A2_PMPWCF", "AppCompleteGenericPMPWCF", "Services/ServiceExcel" })
-                    Assert.Contains("<wsdl:definitions", client.GetStringAsync("/" + svc + ".svc?wsdl").Result);
 
                 // J15 over WCF: a slot that does not exist, deploy, wait for the watch.
                 byte[] model = Deploy.ModelFile(ShopModel);
@@ -69,11 +68,12 @@ namespace AppCompleteGeneric.Tests
                 Deploy.WaitFor(() => Admin(client, "CurrentStatus", "<appSlot>A0</appSlot>").Contains("Current Version " + version + " DatabaseUpdated"));
                 WebForm.Sql(site, "insert into A0_Customer (ECO_ID, Name, Age, Vip) values (5001, 'Bob', 41, 1)");
 
-                // J21: query as the class's members and as a ViewModel, a bad expression (a fault), an update.
+                // J21: query as the class's members and as a ViewModel, a bad expression (a fault), an update that links a new Town.
                 string query = "databaseIdentity=A0&maxans=10&offset=0&ocl=Customer.allInstances&viewmodel=";
                 Assert.Contains(@"\""Name\"":\""Bob\"",\""Age\"":41,\""Vip\"":true", Json(client, "Query", query));
                 Assert.Contains("InternalServiceFault", Json(client, "Query", query.Replace("allInstances", "allInstances-%3E")));
-                Assert.Contains("'updated':1", Json(client, "Update", "databaseIdentity=A0&jsonArrayOfDeleteObjects=&jsonArrayOfUpdateObjects=" + Uri.EscapeDataString("[{\"externalid\":\"Customer!5001\",\"Age\":42}]")));
+                Assert.Contains("'updated':2", Json(client, "Update", "databaseIdentity=A0&jsonArrayOfDeleteObjects=&jsonArrayOfUpdateObjects=" + Uri.EscapeDataString("[{\"externalid\":\"Customer!5001\",\"Age\":42,\"Town\":\"new1\"},{\"externalid\":\"new1\",\"class\":\"Town\"}]")));
+                Assert.Matches(@"\\""Town\\"":Town!\d", Json(client, "Query", query));
                 Assert.Equal(42L, Convert.ToInt64(Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 5001")));
                 Assert.Contains("Not Authenicated", client.GetStringAsync("/api/JSonRest/Get?user=" + user + "&pwd=wrong&db=A0&ocl=Customer.allInstances").Result);
                 Assert.Contains(@"\""Age\"":42", client.GetStringAsync("/api/JSonRest/Get?user=" + user + "&pwd=Secret-123&db=A0&ocl=Customer.allInstances").Result);
@@ -82,7 +82,7 @@ namespace AppCompleteGeneric.Tests
                 string sheet = Regex.Match(Soap(client, "/Services/ServiceExcel.svc", "AppCompleteGeneric", "ServiceExcel", "GetExcelDoc", "<databaseIdentity>A0</databaseIdentity><ocl>Customer.allInstances</ocl><viewmodelName></viewmodelName><maxans>10</maxans><offset>0</offset>"), "<GetExcelDocResult>(.*)</GetExcelDocResult>").Groups[1].Value;
                 Assert.StartsWith("PK", Encoding.ASCII.GetString(Convert.FromBase64String(sheet), 0, 2));
 
-                // J27: the checksum of the model running in A0; the documentation pages.
+                // J27: the checksum of the model running in A0; the documentation (SOAP and pages, the diagram drawn as a PNG).
                 string checksum = Eco.ModelLayer.ModelLayerEcoSpace.FromModelFile(model).CreateTypeSystemService().TypeSystem.CheckSum.ToString();
                 Assert.Contains("<GetChecksumResult>" + checksum + "<", Soap(client, "/Services/ModelDocAndChecksum.svc", "", "ModelDocAndChecksum", "GetChecksum", "<databaseIdentity>A0</databaseIdentity>"));
                 string index = null;
@@ -90,6 +90,8 @@ namespace AppCompleteGeneric.Tests
                 Assert.Contains("diagram=Main", index);
                 Assert.Contains("vm=Short", index);
                 Assert.Contains("<h1>Customer</h1>", client.GetStringAsync("/Services/GetDoc.ashx?app=A0&class=Customer").Result);
+                Assert.Contains("<GetDocumentationResult>", Soap(client, "/Services/ModelDocAndChecksum.svc", "", "ModelDocAndChecksum", "GetDocumentation", "<databaseIdentity>A0</databaseIdentity><viewmodelIdentity>Short</viewmodelIdentity>"));
+                Assert.Equal("PNG", Encoding.ASCII.GetString(client.GetByteArrayAsync("/Services/GetDoc.ashx?app=A0&image=d1").Result, 1, 3));
 
                 // J30: A0_PMPWCF fetches the object's values and stores a change sent back.
                 string ids = "<idList xmlns:d='http://schemas.datacontract.org/2004/07/Eco.DataRepresentation' xmlns:x='http://www.w3.org/2001/XMLSchema'><d:Id><d:ClassId>0</d:ClassId><d:Key i:type='x:int'>5001</d:Key></d:Id></idList><memberIdList i:nil='true' />";

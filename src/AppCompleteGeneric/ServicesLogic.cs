@@ -132,10 +132,10 @@ namespace AppCompleteGeneric
             DocCache retval = null;
             if (acap.CurrentVersion != null)
             {
-                retval = HttpContext.Current.Cache.Get(acap.GetCurrentCheckSumstring()) as DocCache;
+                retval = HttpRuntime.Cache.Get(acap.GetCurrentCheckSumstring()) as DocCache;
                 if (retval == null && acap.CurrentVersion.ModlrFile != null)
                 {
-                    var tup = new Tuple<System.Web.Caching.Cache, ACApplication>(HttpContext.Current.Cache, acap);
+                    var tup = new Tuple<System.Web.Caching.Cache, ACApplication>(HttpRuntime.Cache, acap);
                     Thread t = new Thread(() => DocCacheThread(tup));
                     t.SetApartmentState(ApartmentState.STA);
                     t.Start();

@@ -23,6 +23,7 @@
 //     <ViewModel name="..."> ... </ViewModel>        read by the ViewModel stand-in
 //     <Diagram name="Main" kind="Diagram" id="d1">   read by the model designer API stand-in
 //       <Place kind="PlacedClass" name="Customer" ref="Customer" x="10" y="10" width="100" height="60" />
+//       <Image>base64 PNG</Image>                    optional picture; without it the boxes are drawn
 //     </Diagram>
 //   </Model>
 //

@@ -3,6 +3,8 @@
 // as screens with the things placed on them, and its classes as documented things.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -35,7 +37,7 @@ namespace Modlr
         public string presentationname { get; set; }
         /// <summary>"Diagram" or "ViewModel".</summary>
         public string kindofscreen { get; set; }
-        /// <summary>A picture of the screen (PNG); empty when the file holds none.</summary>
+        /// <summary>A picture of the screen (PNG): the file's, or a drawing of its placed boxes.</summary>
         public byte[] image { get; set; } = new byte[0];
         public List<ThingOnScreen> ThingOnScreen { get; } = new List<ThingOnScreen>();
     }
@@ -94,9 +96,29 @@ namespace Modlr
                         height = (int?)p.Attribute("height") ?? 0
                     });
                 }
+                if (s.image.Length == 0) s.image = Draw(s.ThingOnScreen);
                 screens.Add(s);
             }
             return screens;
+        }
+
+        /// <summary>A plain drawing of a screen that has no picture: its placed boxes with their names, as a PNG.</summary>
+        private static byte[] Draw(List<ThingOnScreen> things)
+        {
+            using (var bmp = new Bitmap(things.Select(t => t.x + t.width + 1).DefaultIfEmpty(1).Max(), things.Select(t => t.y + t.height + 1).DefaultIfEmpty(1).Max()))
+            using (var g = Graphics.FromImage(bmp))
+            using (var font = new Font(FontFamily.GenericSansSerif, 9))
+            using (var ms = new MemoryStream())
+            {
+                g.Clear(Color.White);
+                foreach (var t in things)
+                {
+                    g.DrawRectangle(Pens.Black, t.x, t.y, t.width, t.height);
+                    g.DrawString(t.presentationname, font, Brushes.Black, t.x + 2, t.y + 2);
+                }
+                bmp.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
+            }
         }
     }
 }

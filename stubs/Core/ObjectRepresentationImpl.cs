@@ -126,7 +126,7 @@ namespace Eco.ObjectRepresentation
         protected ReferenceElementBase(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
 
         protected abstract IClass StaticClass { get; }
-        private IObject Target => (AsObject as EcoModelObject)?.AsIObject();
+        private IObject Target => (Unwrap(AsObject) as EcoModelObject)?.AsIObject();
 
         public override IClassifier UmlType => StaticClass;
         public IClass UmlClass => Target?.UmlClass ?? StaticClass;
@@ -270,7 +270,8 @@ namespace Eco.ObjectRepresentation
         public IStructuralFeature StructuralFeature => inner.StructuralFeature;
         public IObject Owner => inner.Owner;
         public override bool ReadOnly => inner.ReadOnly;
-        public override object AsObject { get => inner.AsObject; set => inner.AsObject = value; }
+        // a running model's object is handed as its object face (both IObject and IEcoObject)
+        public override object AsObject { get => inner.AsObject is DynamicModelObject d ? d.AsIObject() : inner.AsObject; set => inner.AsObject = value; }
     }
 
     /// <summary>One member of one object (attribute or multi link).</summary>

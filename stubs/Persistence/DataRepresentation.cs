@@ -2,7 +2,7 @@
 // the contents of one object as an array of member values, and the Datablock that carries many
 // objects' contents between the object space, the persistence mappers and the wire (WCF, Web API).
 // All of it is data-contract serializable; member values are primitives, byte[], DateTime or the
-// association-end types below.
+// association-end types below (an enum value is held as its number).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -187,7 +187,7 @@ namespace Eco.DataRepresentation
         public void SetMember(int index, object value)
         {
             EnsureSize(index + 1);
-            _members[index] = value;
+            _members[index] = value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value;
             _assigned[index] = true;
         }
 

@@ -271,7 +271,7 @@ namespace Microsoft.AspNet.SignalR
                 try { types = asm.GetTypes(); }
                 catch (System.Reflection.ReflectionTypeLoadException x) { types = x.Types.Where(t => t != null).ToArray(); }
                 catch (Exception) { continue; }
-                var t2 = types.FirstOrDefault(t => typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+                var t2 = types.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) && typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract);
                 if (t2 != null) return t2;
             }
             return null;
