@@ -70,7 +70,7 @@ namespace AppCompleteGeneric.Tests
         {
             using (var anonymous = site.NewClient())
                 foreach (var controller in new[] { "A0_WebApi", "A1_WebApi", "A2_WebApi", "Admin_WebApi" })
-                    Assert.StartsWith("\"MDrivenServer_", Mvc.Text(Mvc.Get(anonymous, "/api/" + controller + "/SupportsWebApi")));
+                    Assert.StartsWith("\"MDrivenServer_", WebForm.Text(WebForm.Get(anonymous, "/api/" + controller + "/SupportsWebApi")));
             string user = UserWithShopInA0AndA1();
 
             var mapper = Api(site, "A0", user, "Secret-123");
@@ -80,23 +80,15 @@ namespace AppCompleteGeneric.Tests
             block[0].SetMember(0, "Bea");
             mapper.Update(block, null, out _, out int changed, out _, out _);
             Assert.True(changed > created);
-            Assert.Equal("Bea", Deploy.Scalar(site, "select Name from A0_Customer where ECO_ID=" + key));
+            Assert.Equal("Bea", Deploy.Scalar(site, "select Name from A0_Customer where ECO_ID=@p0", key));
 
             var admin = Api(site, "Admin", user, "Secret-123");
-            using (var db = WebForm.Open(site))
-            {
-                var find = db.CreateCommand();
-                find.CommandText = "select ECO_ID from Admin_ACApplication where DatabaseIdentity=:slot";
-                var slot = find.CreateParameter();
-                slot.ParameterName = ":slot";
-                slot.Value = "A1";
-                find.Parameters.Add(slot);
-                admin.Fetch(new ObjectIdList { new ObjectId(Convert.ToInt32(find.ExecuteScalar()), 1) }, out block, null);
-            }
+            var a1 = new ObjectIdList { new ObjectId(Convert.ToInt32(Deploy.Scalar(site, "select ECO_ID from Admin_ACApplication where DatabaseIdentity=@p0", "A1")), 1) };
+            admin.Fetch(a1, out block, null);
             block[0].SetMember(5, "Spare slot"); // ACApplication.Name
             admin.Update(block, null, out _, out _, out _, out var saved);
             Assert.True(saved.Success, saved.Message);
-            admin.Fetch(block.ObjectIds(), out block, null);
+            admin.Fetch(a1, out block, null);
             Assert.Equal("Spare slot", block[0].GetMember(5));
 
             var refused = Assert.Throws<WebException>(() => Api(site, "A0", user, "Secret-124").Fetch(new ObjectIdList(), out _, null));
@@ -112,13 +104,12 @@ namespace AppCompleteGeneric.Tests
             WebForm.Sql(site, "update Admin_ACApplication set ServerMode=4 where DatabaseIdentity='A0'");
             try
             {
-                WebForm.Sql(site, "update Admin_ACApplication set ServerMode=1, MasterWhenSlaveURL='" + site.BaseUrl + "', MasterWhenSlaveUser='" + user
-                    + "', MasterWhenSlavePWD='Secret-123', MasterWhenSlaveAppSlot='A0' where DatabaseIdentity='A1'");
+                WebForm.Sql(site, "update Admin_ACApplication set ServerMode=1, MasterWhenSlaveURL=@p0, MasterWhenSlaveUser=@p1, MasterWhenSlavePWD='Secret-123', MasterWhenSlaveAppSlot='A0' where DatabaseIdentity='A1'", true, site.BaseUrl, user);
                 // The slave makes its sync table once the watch has taken the new settings.
                 Deploy.WaitFor(() => (long)Deploy.Scalar(site, "select count(*) from sqlite_master where name='A1_MDrivenServerSynk'") == 1);
                 WebForm.Sql(site, "update A0_ECO_KEY set NextKey=NextKey+100 where id=0");
                 int key = NewCustomer(Api(site, "A0", user, "Secret-123"), "Copied", out _);
-                Deploy.WaitFor(() => "Copied".Equals(Deploy.Scalar(site, "select Name from A1_Customer where ECO_ID=" + key)));
+                Deploy.WaitFor(() => "Copied".Equals(Deploy.Scalar(site, "select Name from A1_Customer where ECO_ID=@p0", key)));
                 string log = Path.Combine(site.AppData, "Logs", "AppCompleteGeneric.log.ERRORS.log");
                 string errors = File.Exists(log) ? File.ReadAllText(log) : "";
                 Assert.DoesNotContain("database is locked", errors);
@@ -137,7 +128,7 @@ namespace AppCompleteGeneric.Tests
         {
             using (var client = site.NewClient())
             {
-                string Hub(string query) => Mvc.Text(Mvc.Get(client, "/signalr/hub?" + query));
+                string Hub(string query) => WebForm.Text(WebForm.Get(client, "/signalr/hub?" + query));
                 foreach (var hub in new[] { "RealtimeEventPushHub", "RealtimeStateHub" })
                     foreach (var id in new[] { "one", "two" })
                         Hub("op=connect&hub=" + hub + "&connectionId=" + id);
@@ -149,7 +140,7 @@ namespace AppCompleteGeneric.Tests
                 Hub("op=invoke&hub=RealtimeStateHub&connectionId=one&method=RealtimeChangeInClient&arg=Customer!7&arg=0&arg=1");
                 Assert.Contains("\"method\":\"RealtimeStateUpdate\",\"args\":[\"Customer!7\",0,1]", Hub("op=poll&connectionId=two"));
                 Assert.Equal("[]", Hub("op=poll&connectionId=one"));
-                Assert.Equal(HttpStatusCode.NotFound, Mvc.Get(client, "/signalr/hub?op=connect&hub=NoSuchHub&connectionId=one").StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, WebForm.Get(client, "/signalr/hub?op=connect&hub=NoSuchHub&connectionId=one").StatusCode);
             }
         }
     }

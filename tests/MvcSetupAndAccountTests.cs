@@ -9,31 +9,12 @@ namespace AppCompleteGeneric.Tests
 {
     static class Mvc
     {
-        public static HttpResponseMessage Get(HttpClient client, string url)
-        {
-            return client.GetAsync(url).Result;
-        }
-
         public static HttpResponseMessage Post(HttpClient client, string url, params string[] nameValues)
         {
             var fields = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < nameValues.Length; i += 2)
                 fields.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
             return client.PostAsync(url, new FormUrlEncodedContent(fields)).Result;
-        }
-
-        /// <summary>Where a redirect answer points (path and query), or null for another answer.</summary>
-        public static string Target(HttpResponseMessage response)
-        {
-            if (response.StatusCode != HttpStatusCode.Redirect && response.StatusCode != HttpStatusCode.Found)
-                return null;
-            var location = response.Headers.Location;
-            return location.IsAbsoluteUri ? location.PathAndQuery : location.OriginalString;
-        }
-
-        public static string Text(HttpResponseMessage response)
-        {
-            return response.Content.ReadAsStringAsync().Result;
         }
 
         /// <summary>Browses / as a user would, opening Setup wherever the site sends them, until / no longer leads there.</summary>
