@@ -10,27 +10,54 @@ using Xunit;
 
 namespace AppCompleteGeneric.Tests
 {
-    /// <summary>The pages over the model running in A0 (J17, J18, J20, J22-J26, J28), after one deployment.</summary>
-    [Collection("site")]
-    public class RunningModelPagesTests
+    /// <summary>The model of the running-model pages tests, deployed to A0 once, with two customers imported through the tab-separated page.</summary>
+    public class ShopInA0
     {
-        readonly SiteFixture site;
+        public readonly string User;
 
-        public RunningModelPagesTests(SiteFixture site)
-        {
-            this.site = site;
-        }
-
-        const string ShopModel = @"<Model name='Shop'>
+        const string Model = @"<Model name='Shop'>
   <Class name='Customer'><Attribute name='externalid' type='Integer' /><Attribute name='Name' type='String' /><Attribute name='Age' type='Integer' /><Attribute name='Photo' type='Blob' /></Class>
-  <ViewModel Name='CustomerForm' Class='Customer'><Column Name='Name' Expression='self.Name' /><Column Name='Age' Expression='self.Age' /></ViewModel>
+  <Association name='Mentoring'><End name='Mentor' class='Customer' multiplicity='0..1' /><End name='Pupils' class='Customer' multiplicity='0..*' /></Association>
+  <ViewModel Name='CustomerForm' Class='Customer'><Column Name='externalid' Expression='self.externalid' /><Column Name='Name' Expression='self.Name' /><Column Name='Age' Expression='self.Age' /></ViewModel>
   <ViewModel Name='Customers' Class='Customer'><Column Name='All' Expression='Customer.allinstances' Class='Customer'><Column Name='Name' Expression='self.Name' /></Column>
-    <Column Name='NewCustomer' Action='true' ViewModel='CustomerForm' RootExpression='Customer.create' /></ViewModel>
+    <Column Name='NewCustomer' Action='true' ViewModel='CustomerForm' RootExpression='Customer.create' />
+    <Column Name='Adopt' Action='true' Expression=""self.Pupils.add(Customer.allinstances->select(c|c.Name='Bob')->first)"" />
+    <Column Name='Release' Action='true' Expression='self.Pupils.remove(self.Pupils->first)' /><Column Name='Remove' Action='true' Expression='self.delete' /></ViewModel>
 </Model>";
 
-        static HttpResponseMessage Send(HttpClient client, string url, string html, string button, byte[] file, params string[] idValues)
+        public ShopInA0(SiteFixture site)
         {
-            return WebForm.PostBack(client, url, html, button, file, idValues);
+            using (var uploader = Deploy.NewUploader(site, out User))
+            {
+                Deploy.Call(uploader, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs><ServerSideJobDefinition><Interval>600</Interval><SelectOcl>Customer.allinstances-&gt;select(c|c.Age &gt; 35)</SelectOcl><ViewModelName>CustomerForm</ViewModelName></ServerSideJobDefinition></Jobs>");
+                Deploy.Model(uploader, "A0", Deploy.ModelFile(Model));
+            }
+            WebForm.Sql(site, "delete from A0_Customer", false); // rows other tests of the site left in A0
+            using (var client = RunningModelPagesTests.SignedIn(site, User))
+                RunningModelPagesTests.Import(client, "externalid\tName\tAge\n101\tAnn\t40\n102\tBob\t30\n");
+        }
+    }
+
+    /// <summary>The pages over the model running in A0 (J17, J18, J20, J22-J26, J28).</summary>
+    [Collection("site")]
+    public class RunningModelPagesTests : IClassFixture<ShopInA0>, IDisposable
+    {
+        readonly SiteFixture site;
+        readonly HttpClient client;
+
+        public RunningModelPagesTests(SiteFixture site, ShopInA0 shop)
+        {
+            this.site = site;
+            client = SignedIn(site, shop.User);
+        }
+
+        public void Dispose() => client.Dispose();
+
+        internal static HttpClient SignedIn(SiteFixture site, string user)
+        {
+            var client = site.NewClient();
+            Mvc.Post(client, "/Account/Login", "Email", user, "Password", "Secret-123");
+            return client;
         }
 
         static string Page(HttpClient client, string url)
@@ -40,92 +67,147 @@ namespace AppCompleteGeneric.Tests
             return answer.Content.ReadAsStringAsync().Result;
         }
 
-        static string Text(HttpResponseMessage answer) => answer.Content.ReadAsStringAsync().Result;
-
-        [Fact]
-        public void PagesShowQueryExportAndEditTheRunningModel()
+        /// <summary>Tab-separated rows imported into CustomerForm's class (matched on the key column when given).</summary>
+        internal static HttpResponseMessage Import(HttpClient client, string rows, string key = "")
         {
-            string user;
-            using (var uploader = Deploy.NewUploader(site, out user))
+            const string url = "/Services/ImportTabSeparated.aspx";
+            return WebForm.PostBack(client, url, Page(client, url), "Button1", Encoding.UTF8.GetBytes(rows), "TextBox1", "CustomerForm", "TextBoxKey", key);
+        }
+
+        string Ocl(string query) => WebForm.Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", query));
+
+        string Id(string name) => Regex.Match(Ocl("Customer.allinstances->select(c|c.Name = '" + name + "')"), @"Customer!\d+").Value;
+
+        /// <summary>Presses an action of the Customers ViewModel on a customer.</summary>
+        void Act(string id, string action)
+        {
+            string url = "/Services/ASPWECPOF.aspx?slot=A0&vm=Customers&id=" + id;
+            WebForm.PostBack(client, url, Page(client, url), "Button.Customers." + action, null);
+        }
+
+        object Scalar(string sql) => Deploy.Scalar(site, sql);
+
+        // J17: class lists, a seeker and one object, for A0 and for the admin model
+        [Fact]
+        public void DataPagesListAndShowObjects()
+        {
+            string ann = Id("Ann");
+            Assert.Contains("/Data_A0/Seeker/Customer", Page(client, "/Home/Data"));
+            Assert.Contains("/Data_A0/Display/" + ann + "?view=MDrAF_Customer", Page(client, "/Data_A0/Seeker/Customer"));
+            Assert.Contains("<td>Ann</td>", Page(client, "/Data_A0/Display/" + ann + "?view=MDrAF_Customer"));
+            Assert.Contains("/Data_Admin/Seeker/ACApplication", Page(client, "/Home/DataAdmin"));
+            Assert.Contains("/Data_Admin/Display/ACApplication!", Page(client, "/Data_Admin/Seeker/ACApplication"));
+        }
+
+        // J18: rows link to their objects (relative to the root); an attribute named externalid reads
+        // as any attribute; an empty navigation shows its class's columns; a wrong expression shows
+        // the error; a job's query
+        [Fact]
+        public void OclPsShowsRowsAndErrors()
+        {
+            string rows = Ocl("Customer.allinstances->select(c|c.externalid = 101)");
+            Assert.Contains("<base href=\"/\" />", rows);
+            Assert.Contains("href='Data_A0/Display/" + Id("Ann") + "?view=MDrAF_Customer'", rows);
+            Assert.DoesNotContain("<td>Bob</td>", rows);
+            Assert.Contains("<th>Mentor</th>", Ocl("Customer.allinstances->select(c|c.Name = 'Nowhere').Pupils"));
+            Assert.Contains("Unexpected end in expression", Ocl("Customer.allinstances->select("));
+            string job = Scalar("select ECO_ID from Admin_ServerSideViewModel where Name = 'CustomerForm' order by ECO_ID desc").ToString();
+            Assert.Contains("ExecuteOneJobManuallyAction?id=" + Id("Ann") + "&view=CustomerForm", Page(client, "/Data_A0/OclPsFromSS/ServerSideViewModel!" + job));
+        }
+
+        // J20: counts and the values of one attribute; the statistics file
+        [Fact]
+        public void StatisticsCountTheObjects()
+        {
+            string count = Scalar("select count(*) from A0_Customer").ToString();
+            string stats = Page(client, "/Data_A0/InstanceStats/Customer?membername=Age");
+            Assert.Contains("<span id=\"count\">" + count + "</span>", stats);
+            Assert.Contains("min <span id=\"min\">30</span>, max <span id=\"max\">40</span>", stats);
+            var file = client.GetAsync("/Data_A0/ProduceStatsFile").Result.Content.ReadAsByteArrayAsync().Result;
+            Assert.Contains("<stat classname=\"Customer\" count=\"" + count + "\"", Encoding.Unicode.GetString(file));
+        }
+
+        // J22: a group exporting everything; after a change and a delete, the import of its XML puts
+        // back the exported values and the deleted object (keyed on externalid) and doubles none
+        [Fact]
+        public void XmlImportPutsBackTheExportedObjects()
+        {
+            string url = "/exportimport.aspx?slot=A0";
+            string html = WebForm.Text(WebForm.PostBack(client, url, Page(client, url), "Button.XmlExportViewModel.CreateExportAllGroup", null));
+            html = WebForm.Text(WebForm.PostBack(client, url, html, Regex.Match(html, "Grid.XmlExportViewModel.self\\$ctl0\\d\\$Select(?=\"[^>]*>\\s*</div></td><td[^>]*>ExportAll)").Value, null));
+            string xml = WebForm.Text(WebForm.PostBack(client, url, html, "Button.XmlExportViewModel.Export", null));
+            Assert.Contains("<Name>Ann</Name>", xml);
+            object Rows() => Scalar("select group_concat(externalid || Name || Age) from (select * from A0_Customer order by externalid)");
+            object exported = Rows();
+            Import(client, "externalid\tAge\n101\t99\n", "externalid");
+            Act(Id("Bob"), "Remove");
+            Assert.NotEqual(exported, Rows());
+            Assert.Contains("All ok, no of objects updated", WebForm.Text(WebForm.PostBack(client, url, Page(client, url), "Button.XmlExportViewModel.Import", Encoding.UTF8.GetBytes(xml))));
+            Assert.Equal(exported, Rows());
+        }
+
+        // J23: an action opens the form on a new object, which is edited and saved; actions add to and
+        // remove from a many end, which sets the other object's single end, stored
+        [Fact]
+        public void GenericPagesRunActionsAndSave()
+        {
+            string url = "/Services/ASPWECPOF.aspx?slot=A0&vm=Customers";
+            string opened = WebForm.Target(WebForm.PostBack(client, url, Page(client, url), "Button.Customers.NewCustomer", null));
+            Assert.StartsWith("/Services/ASPWECPOF.aspx?vm=CustomerForm&slot=A0&id=Customer!", opened);
+            WebForm.PostBack(client, opened, Page(client, opened), "", null, "TextBox.CustomerForm.externalid", "103", "TextBox.CustomerForm.Name", "Cid", "TextBox.CustomerForm.Age", "33");
+            Assert.Contains("<td>Cid</td><td>33</td>", Page(client, "/Data_A0/Seeker/Customer"));
+            string ann = Id("Ann");
+            Act(ann, "Adopt");
+            Assert.Equal(ann, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
+            Act(ann, "Release");
+            Assert.Equal(DBNull.Value, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
+        }
+
+        // J24: a spreadsheet with a header and a row per object
+        [Fact]
+        public void ExcelPageGivesASpreadsheet()
+        {
+            string url = "/Services/Excel.aspx";
+            var sheet = WebForm.PostBack(client, url, Page(client, url), "Button1", null, "TextBox1", "Customer.allinstances->select(c|c.externalid < 103)->orderby(c|c.Age)", "TextBox2", "CustomerForm");
+            using (var zip = new ZipArchive(new MemoryStream(sheet.Content.ReadAsByteArrayAsync().Result)))
             {
-                Deploy.Call(uploader, "UpdateServerSideJobs", "UpdateServerSideJobsArgs", "<AppSlot>A0</AppSlot><Jobs><ServerSideJobDefinition><Interval>600</Interval><SelectOcl>Customer.allinstances-&gt;select(c|c.Age &gt; 35)</SelectOcl><ViewModelName>CustomerForm</ViewModelName></ServerSideJobDefinition></Jobs>");
-                Deploy.Model(uploader, "A0", Deploy.ModelFile(ShopModel));
+                string content = new StreamReader(zip.GetEntry("content.xml").Open()).ReadToEnd();
+                Assert.Equal(new[] { "externalid", "Name", "Age", "102", "Bob", "30", "101", "Ann", "40" }, Regex.Matches(content, "<text:p>([^<]*)</text:p>").Cast<Match>().Select(m => m.Groups[1].Value));
             }
-            WebForm.Sql(site, "delete from A0_Customer", false); // rows other tests of the site left in A0
-            WebForm.Sql(site, "insert into A0_Customer (ECO_ID, externalid, Name, Age, Photo) values (9101, 9101, 'Ann', 40, null), (9102, 9102, 'Bob', 30, X'89504E470D0A1A0A01')", false);
-            using (var client = site.NewClient())
-            {
-                Mvc.Post(client, "/Account/Login", "Email", user, "Password", "Secret-123");
+        }
 
-                // J17: class lists, a seeker and one object, for A0 and for the admin model
-                Assert.Contains("/Data_A0/Seeker/Customer", Page(client, "/Home/Data"));
-                Assert.Contains("/Data_A0/Display/Customer!9102?view=MDrAF_Customer", Page(client, "/Data_A0/Seeker/Customer"));
-                Assert.Contains("<td>Bob</td>", Page(client, "/Data_A0/Display/Customer!9102?view=MDrAF_Customer"));
-                Assert.Contains("/Data_Admin/Seeker/ACApplication", Page(client, "/Home/DataAdmin"));
-                Assert.Contains("/Data_Admin/Display/ACApplication!", Page(client, "/Data_Admin/Seeker/ACApplication"));
+        // J25: tab-separated rows become objects; a row whose Age is no number is refused with the
+        // reason, stores nothing, and the slot's pages still answer
+        [Fact]
+        public void TabSeparatedRowsBecomeObjects()
+        {
+            Import(client, "externalid\tName\tAge\n104\tDan\t35\n");
+            Assert.Equal(35L, Scalar("select Age from A0_Customer where Name = 'Dan'"));
+            Assert.Contains("Input string was not in a correct format", WebForm.Text(Import(client, "externalid\tName\tAge\n105\tEve\tyoung\n")));
+            Assert.Equal(0L, Scalar("select count(*) from A0_Customer where Name = 'Eve'"));
+            Page(client, "/Data_A0/Seeker/Customer");
+        }
 
-                // J18: rows link to their objects (relative to the root); a wrong expression shows the error; a job's query
-                string rows = Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances->select(c|c.Age > 35)"));
-                Assert.Contains("<base href=\"/\" />", rows);
-                Assert.Contains("href='Data_A0/Display/Customer!9101?view=MDrAF_Customer'", rows);
-                Assert.DoesNotContain("Customer!9102", rows);
-                Assert.Contains("<th>self</th>", Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances->select(c|c.Age > 1000)")));
-                Assert.Contains("Unexpected end in expression", Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances->select(")));
-                string job = Deploy.Scalar(site, "select ECO_ID from Admin_ServerSideViewModel where Name = 'CustomerForm' order by ECO_ID desc").ToString();
-                Assert.Contains("ExecuteOneJobManuallyAction?id=Customer!9101&view=CustomerForm", Page(client, "/Data_A0/OclPsFromSS/ServerSideViewModel!" + job));
+        // J26: the classes and objects of the slot picked
+        [Fact]
+        public void AutoFormShowsTheSlotPicked()
+        {
+            string auto = Page(client, "/Services/AutoForm.aspx?ServerId=A0&class=Customer");
+            Assert.Contains("Currently working on: A0", auto);
+            Assert.Contains("id=" + Id("Ann") + "&amp;ServerId=A0\">Ann</a>", auto);
+        }
 
-                // J20: counts and the values of one attribute; the statistics file
-                string stats = Page(client, "/Data_A0/InstanceStats/Customer?membername=Age");
-                Assert.Contains("<span id=\"count\">2</span>", stats);
-                Assert.Contains("min <span id=\"min\">30</span>, max <span id=\"max\">40</span>", stats);
-                var file = client.GetAsync("/Data_A0/ProduceStatsFile").Result.Content.ReadAsByteArrayAsync().Result;
-                Assert.Contains("<stat classname=\"Customer\" count=\"2\" />", Encoding.Unicode.GetString(file));
-
-                // J22: a group exporting everything, its XML, and the import of it putting back a changed row
-                string url = "/exportimport.aspx?slot=A0";
-                string html = Text(Send(client, url, Page(client, url), "Button.XmlExportViewModel.CreateExportAllGroup", null));
-                html = Text(Send(client, url, html, Regex.Match(html, "Grid.XmlExportViewModel.self\\$ctl0\\d\\$Select(?=\"[^>]*>\\s*</div></td><td[^>]*>ExportAll)").Value, null));
-                string xml = Text(Send(client, url, html, "Button.XmlExportViewModel.Export", null));
-                Assert.Contains("<Name>Ann</Name>", xml);
-                WebForm.Sql(site, "update A0_Customer set Age = 99 where ECO_ID = 9101");
-                Assert.Contains("All ok, no of objects updated", Text(Send(client, url, Page(client, url), "Button.XmlExportViewModel.Import", Encoding.UTF8.GetBytes(xml))));
-                Assert.Equal(40L, Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 9101"));
-                Assert.Equal(2L, Deploy.Scalar(site, "select count(*) from A0_Customer"));
-
-                // J23: an action opens the form on a new object, which is edited and saved
-                url = "/Services/ASPWECPOF.aspx?slot=A0&vm=Customers";
-                string opened = WebForm.Target(Send(client, url, Page(client, url), "Button.Customers.NewCustomer", null));
-                Assert.StartsWith("/Services/ASPWECPOF.aspx?vm=CustomerForm&slot=A0&id=Customer!", opened);
-                Send(client, opened, Page(client, opened), "", null, "TextBox.CustomerForm.Name", "Cid", "TextBox.CustomerForm.Age", "33");
-                Assert.Contains("<td>Cid</td><td>33</td>", Page(client, "/Data_A0/Seeker/Customer"));
-
-                // J24: a spreadsheet with a header and a row per object
-                url = "/Services/Excel.aspx";
-                var sheet = Send(client, url, Page(client, url), "Button1", null, "TextBox1", "Customer.allinstances->orderby(c|c.Age)", "TextBox2", "CustomerForm");
-                using (var zip = new ZipArchive(new MemoryStream(sheet.Content.ReadAsByteArrayAsync().Result)))
-                {
-                    string content = new StreamReader(zip.GetEntry("content.xml").Open()).ReadToEnd();
-                    Assert.Equal(new[] { "Name", "Age", "Bob", "30", "Cid", "33", "Ann", "40" }, Regex.Matches(content, "<text:p>([^<]*)</text:p>").Cast<Match>().Select(m => m.Groups[1].Value));
-                }
-
-                // J25: tab-separated rows become objects
-                url = "/Services/ImportTabSeparated.aspx";
-                Send(client, url, Page(client, url), "Button1", Encoding.UTF8.GetBytes("Name\tAge\nDan\t50\n"), "TextBox1", "CustomerForm");
-                Assert.Equal(50L, Deploy.Scalar(site, "select Age from A0_Customer where Name = 'Dan'"));
-
-                // J26: the classes and objects of the slot picked
-                string auto = Page(client, "/Services/AutoForm.aspx?ServerId=A0&class=Customer");
-                Assert.Contains("Currently working on: A0", auto);
-                Assert.Contains("id=Customer!9101&amp;ServerId=A0\">Ann</a>", auto);
-
-                // J28: the picture's link gives its bytes; the report handler's code is reached (it wants an id)
-                url = "/Services/PictureLoad.aspx";
-                string link = Regex.Match(Text(Send(client, url, Page(client, url), "Button1", null, "TextBox1", "Customer!9102", "TextBox2", "Photo")), "href=\"(GetImage.ashx[^\"]*)\"").Groups[1].Value;
-                var picture = client.GetAsync("/Services/" + WebUtility.HtmlDecode(link)).Result;
-                Assert.Equal("image/png", picture.Content.Headers.ContentType.MediaType);
-                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1 }, picture.Content.ReadAsByteArrayAsync().Result);
-                Assert.Contains("No parameter specified", Text(client.GetAsync("/Services/GetReport.ashx").Result));
-            }
+        // J28: the picture's link gives its bytes; the report handler's code is reached (it wants an id)
+        [Fact]
+        public void PictureLinkGivesItsBytes()
+        {
+            WebForm.Sql(site, "update A0_Customer set Photo = X'89504E470D0A1A0A01' where Name = 'Ann'");
+            string url = "/Services/PictureLoad.aspx";
+            string link = Regex.Match(WebForm.Text(WebForm.PostBack(client, url, Page(client, url), "Button1", null, "TextBox1", Id("Ann"), "TextBox2", "Photo")), "href=\"(GetImage.ashx[^\"]*)\"").Groups[1].Value;
+            var picture = client.GetAsync("/Services/" + WebUtility.HtmlDecode(link)).Result;
+            Assert.Equal("image/png", picture.Content.Headers.ContentType.MediaType);
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1 }, picture.Content.ReadAsByteArrayAsync().Result);
+            Assert.Contains("No parameter specified", WebForm.Text(client.GetAsync("/Services/GetReport.ashx").Result));
         }
     }
 }

@@ -416,7 +416,7 @@ namespace Eco.Handles
             if (target is ClassRef cr) return ClassMember(c, cr.Classifier, member, args);
             if (target is IList list && !(target is byte[]))
             {
-                var r = new List<object>();
+                var r = new ClassList(((list as ClassList)?.Class?.AllStructuralFeatures[member] as IAssociationEnd)?.OtherEndClass, new object[0]);
                 foreach (object o in list)
                 {
                     object v = Member(c, o, member, args);
@@ -442,7 +442,7 @@ namespace Eco.Handles
                     }
                     break;
                 case "tolower": if (target is string sl) return sl.ToLowerInvariant(); break;
-                case "externalid": if (target is EcoModelObject me) return c.Space?.ObjectSpace.ExternalIdOf(me); break;
+                case "externalid": if (target is EcoModelObject me && me.AsIObject().UmlClass.AllStructuralFeatures.All(f => f.Name != member)) return c.Space?.ObjectSpace.ExternalIdOf(me); break;
                 case "oclisundefined": case "isnull": return false;
                 case "ocliskindof":
                 case "oclistypeof":
@@ -470,15 +470,16 @@ namespace Eco.Handles
             throw new OclParseException("Unknown member '" + member + "'");
         }
 
-        /// <summary>EAL "owner.link.add(x)" / ".remove(x)": changes the multi-link itself (navigation gives a copy).</summary>
+        /// <summary>EAL "owner.link.add(x)" / ".remove(x)": changes the multi-link itself (navigation gives a copy) and x's single end (null on remove).</summary>
         private object AddOrRemove(object owner, string link, string op, object value)
         {
             value = ElementBase_Unwrap(value);
             owner = ElementBase_Unwrap(owner);
-            var p = owner?.GetType().GetProperty(link, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            if (!(p?.GetValue(owner, null) is IList list) || value == null) return null;
+            var end = (owner as EcoModelObject)?.AsIObject().UmlClass.AllStructuralFeatures[link] as ModelAssociationEnd;
+            if (!(end?.GetValue(owner) is IList list) || value == null) return null;
             if (!IsKw(op, "add")) list.Remove(value);
             else if (!list.Contains(value)) list.Add(value);
+            if (end.OppositeEnd != null && value is EcoModelObject other) other.AsIObject().Properties[end.OppositeEnd].AsObject = IsKw(op, "add") ? owner : null;
             return null;
         }
 
@@ -491,7 +492,7 @@ namespace Eco.Handles
                 if (cls?.AllStructuralFeatures[member] is ModelStructuralFeature f)
                 {
                     value = f.GetValue(mo);
-                    if (value is IEnumerable e && !(value is string) && !(value is byte[])) value = e.Cast<object>().ToList();
+                    if (value is IEnumerable e && !(value is string) && !(value is byte[])) value = new ClassList((f as IAssociationEnd)?.OtherEndClass, e.Cast<object>());
                     return true;
                 }
             }

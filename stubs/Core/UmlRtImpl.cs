@@ -296,12 +296,8 @@ namespace Eco.UmlRt.Impl
                 return target.IsValueType && Nullable.GetUnderlyingType(target) == null ? Activator.CreateInstance(target) : null;
             if (target.IsInstanceOfType(value)) return value;
             Type t = Nullable.GetUnderlyingType(target) ?? target;
-            try
-            {
-                if (t.IsEnum) return value is string s ? Enum.Parse(t, s) : Enum.ToObject(t, value);
-                if (value is IConvertible) return Convert.ChangeType(value, t);
-            }
-            catch (Exception) { }
+            if (t.IsEnum) return value is string s ? Enum.Parse(t, s) : Enum.ToObject(t, value);
+            if (value is IConvertible) return Convert.ChangeType(value, t);
             return value;
         }
     }

@@ -2,7 +2,7 @@
 // Datablock into XML and back, using the type system for class and member names, and converts
 // single attribute values to and from invariant strings. The XML of the stand-in:
 //   <Datablock>
-//     <Object Class="ClassName" Id="key" State="Loaded">
+//     <Object Class="ClassName" Id="key" State="Loaded">           (IdToNodeEvent may write the key)
 //       <AttributeName>invariant string</AttributeName>            (absent member = not carried)
 //       <AttributeName Null="true"/>                                (null value)
 //       <SingleEndName Type="OtherClassName">key</SingleEndName>   (IdToNodeEvent may write it)
@@ -43,9 +43,11 @@ namespace Eco.Persistence
             foreach (var oc in datablock ?? new Datablock())
             {
                 var cls = ClassOf(oc.ObjectId.ClassId);
+                var key = new XElement("Id", Convert.ToString(oc.ObjectId.Key, CultureInfo.InvariantCulture) ?? "");
+                IdToNodeEvent?.Invoke(oc.ObjectId, key);
                 var objectNode = new XElement("Object",
                     new XAttribute("Class", cls?.Name ?? oc.ObjectId.ClassId.ToString(CultureInfo.InvariantCulture)),
-                    new XAttribute("Id", Convert.ToString(oc.ObjectId.Key, CultureInfo.InvariantCulture) ?? ""),
+                    new XAttribute("Id", key.Value),
                     new XAttribute("State", oc.ExistenceState.ToString()));
                 root.Add(objectNode);
                 if (cls == null) continue;

@@ -180,17 +180,10 @@ namespace Eco.ViewModel.Runtime
         {
             if (t == null || t == typeof(string)) return text;
             if (string.IsNullOrEmpty(text)) return null;
-            try
-            {
-                if (t.IsEnum) return Enum.Parse(t, text, true);
-                if (t == typeof(bool)) return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
-                if (t == typeof(DateTime)) return DateTime.Parse(text, CultureInfo.InvariantCulture);
-                return System.Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                return text;
-            }
+            if (t.IsEnum) return Enum.Parse(t, text, true);
+            if (t == typeof(bool)) return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
+            if (t == typeof(DateTime)) return DateTime.Parse(text, CultureInfo.InvariantCulture);
+            return System.Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
         }
     }
 }
