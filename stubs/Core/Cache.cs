@@ -32,8 +32,6 @@ namespace Eco.Cache
         Locator GetLocatorById(ObjectId id);
         ObjectId GetIdByLocator(Locator locator);
         void SetExistenceState(Locator locator, ExistenceState state);
-        ExistenceState GetExistenceState(Locator locator);
-        object GetCurrentValue(Locator locator, IStructuralFeature feature);
         void SetCurrentValue(Locator locator, IStructuralFeature feature, object value);
         void SetCurrentAndFetchedValue(Locator locator, IStructuralFeature feature, object value);
         void SetCurrentAndFetchedOrderNo(Locator locator, IStructuralFeature feature, int orderNo);
@@ -93,12 +91,6 @@ namespace Eco.Cache
 
         public ObjectId GetIdByLocator(Locator locator) { return locator?.Id; }
         public void SetExistenceState(Locator locator, ExistenceState state) { if (locator != null) locator.ExistenceState = state; }
-        public ExistenceState GetExistenceState(Locator locator) { return locator?.ExistenceState ?? ExistenceState.NonExistent; }
-
-        public object GetCurrentValue(Locator locator, IStructuralFeature feature)
-        {
-            return locator?.Object == null ? null : (feature as ModelStructuralFeature)?.GetValue(locator.Object);
-        }
 
         public void SetCurrentValue(Locator locator, IStructuralFeature feature, object value)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the modelling framework's OCL environment (not available here): the current user
-// name and domain that expressions can read, overridable per thread.
+// name that expressions can read, overridable per thread.
 using System;
 
 namespace Eco.Ocl.Support
@@ -7,7 +7,6 @@ namespace Eco.Ocl.Support
     public static class EcoEnvironment
     {
         [ThreadStatic] private static object overriddenUser;
-        [ThreadStatic] private static object overriddenDomain;
         [ThreadStatic] private static bool overridden;
 
         /// <summary>The current user: the override of this thread, else the web or process user.</summary>
@@ -22,14 +21,11 @@ namespace Eco.Ocl.Support
             }
         }
 
-        public static object UserDomain => overridden ? overriddenDomain : Environment.UserDomainName;
-
         /// <summary>Sets the user and domain for this thread; null, null removes the override.</summary>
         public static void OverrideCurrentUserAndDomainSetting(object user, object domain)
         {
             overridden = user != null || domain != null;
             overriddenUser = user;
-            overriddenDomain = domain;
         }
     }
 }

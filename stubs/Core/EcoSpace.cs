@@ -30,7 +30,6 @@ namespace Eco.Handles
         public ObjectSpace(EcoSpace owner) { Owner = owner; }
 
         public EcoSpace Owner { get; }
-        public event EventHandler Changed;
 
         public IList<EcoModelObject> Objects { get { lock (sync) return objects.ToList(); } }
         /// <summary>New, deleted, marked and changed objects (changed: member values differ from
@@ -61,7 +60,6 @@ namespace Eco.Handles
                     dirty.Add(obj);
                 }
             }
-            OnChanged();
         }
 
         /// <summary>Adds an object loaded from storage under its stored id.</summary>
@@ -90,7 +88,6 @@ namespace Eco.Handles
                 if (isNew.Remove(obj)) ids.Remove(obj);
                 else if (!deleted.Contains(obj)) deleted.Add(obj);
             }
-            OnChanged();
         }
 
         /// <summary>
@@ -134,7 +131,6 @@ namespace Eco.Handles
         {
             if (obj == null) return;
             lock (sync) if (ids.ContainsKey(obj) && !obj.IsDeleted) dirty.Add(obj);
-            OnChanged();
         }
 
         /// <summary>Drops every object and every unsaved change (the space is switched off).</summary>
@@ -201,11 +197,9 @@ namespace Eco.Handles
                 isNew.Clear();
                 foreach (var o in objects) saved[o] = ValuesOf(o);
             }
-            OnChanged();
         }
 
         public bool IsNew(EcoModelObject obj) { lock (sync) return obj != null && isNew.Contains(obj); }
-        public bool IsDirty(EcoModelObject obj) { lock (sync) return obj != null && (dirty.Contains(obj) || deleted.Contains(obj) || ChangedSinceSaved(obj)); }
 
         private static object[] ValuesOf(EcoModelObject o)
         {
@@ -368,7 +362,6 @@ namespace Eco.Handles
                 }
                 undo = null;
             }
-            OnChanged();
         }
 
         private static object SafeGet(ModelStructuralFeature f, object o)
@@ -383,8 +376,6 @@ namespace Eco.Handles
                 return !(now is System.Collections.IList nl) || !ol.SequenceEqual(nl.Cast<object>());
             return !Equals(now, old);
         }
-
-        private void OnChanged() { Changed?.Invoke(this, EventArgs.Empty); }
     }
 
     public class TypeSystemService : ITypeSystemService
@@ -451,14 +442,12 @@ namespace Eco.Handles
                 }
                 else
                 {
-                    OnDeactivated();
                     ObjectSpace.Clear();
                 }
             }
         }
 
         protected virtual void OnActivated() { }
-        protected virtual void OnDeactivated() { }
 
         public bool AllowDeactivateDirty { get; set; }
 

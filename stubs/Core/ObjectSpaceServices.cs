@@ -218,7 +218,6 @@ namespace Eco.Handles
         }
 
         public IObjectList CreateUntypedObjectList(bool allowDuplicates) { return new ObjectListElement(space, null); }
-        public IObjectList CreateTypedObjectList(IClass umlClass, bool allowDuplicates) { return new ObjectListElement(space, umlClass); }
         public IObjectReference CreateTypedNullReference(IClass umlClass) { return new NullReferenceElement(umlClass, space); }
         public IElement CreateConstant(object value) { return ElementBase.ElementFor(value, space); }
 
@@ -239,18 +238,15 @@ namespace Eco.Handles
         {
             Save(space, objects.Select(o => ModelObject(o)).Where(o => o != null).ToList());
         }
-        public void EnsureRange<T>(IEnumerable<T> objects) where T : IObject { }
         public void Unload(IObject obj) { }
 
         // ---- IDirtyListService ----
         public bool HasDirtyObjects() { return Os.HasDirty; }
         public IList<IObjectInstance> AllDirtyObjects() { return Os.DirtyObjects.Select(o => (IObjectInstance)o.AsIObject()).ToList(); }
         public void Clear() { Os.AcceptChanges(); }
-        public void Subscribe(EventHandler onChange) { Os.Changed += onChange; }
 
         // ---- IStateService ----
         public bool IsNew(IEcoObject obj) { return Os.IsNew(ModelObject(obj)); }
-        public bool IsDirty(IEcoObject obj) { return Os.IsDirty(ModelObject(obj)); }
         public bool IsDeleted(IEcoObject obj) { return obj?.AsIObject() != null && obj.AsIObject().Deleted; }
 
         // ---- IUndoService ----
@@ -311,7 +307,6 @@ namespace Eco.Handles
             return l;
         }
 
-        public IObjectList AllLoadedInstances(IClass umlClass) { return AllInstances(umlClass); }
         public EcoList<T> AllInstances<T>() where T : class { return new EcoList<T>(Os.AllInstances<T>()); }
 
         // ---- IObjectRepresentationProvider ----

@@ -73,7 +73,6 @@ namespace Eco.Services
         IModifiableVariableList CreateVariableList();
         IModifiableVariableList CreateVariableList(string name, object value);
         IObjectList CreateUntypedObjectList(bool allowDuplicates);
-        IObjectList CreateTypedObjectList(IClass umlClass, bool allowDuplicates);
         IObjectReference CreateTypedNullReference(IClass umlClass);
         IElement CreateConstant(object value);
         IElement CreateVariable(IClassifier type);
@@ -86,7 +85,6 @@ namespace Eco.Services
         void Refresh(bool waitForPendingChanges);
         void UpdateDatabase(IObject obj);
         void UpdateDatabaseWithList<T>(IEnumerable<T> objects) where T : IObject;
-        void EnsureRange<T>(IEnumerable<T> objects) where T : IObject;
         void Unload(IObject obj);
     }
 
@@ -95,13 +93,11 @@ namespace Eco.Services
         bool HasDirtyObjects();
         IList<IObjectInstance> AllDirtyObjects();
         void Clear();
-        void Subscribe(EventHandler onChange);
     }
 
     public interface IStateService
     {
         bool IsNew(IEcoObject obj);
-        bool IsDirty(IEcoObject obj);
         bool IsDeleted(IEcoObject obj);
     }
 
@@ -123,7 +119,6 @@ namespace Eco.Services
     public interface IExtentService
     {
         IObjectList AllInstances(IClass umlClass);
-        IObjectList AllLoadedInstances(IClass umlClass);
         EcoList<T> AllInstances<T>() where T : class;
     }
 

@@ -90,7 +90,6 @@ namespace Eco.UmlRt
         IStructuralFeatureCollection StructuralFeatures { get; }
         /// <summary>The association this class is the link class of, or null.</summary>
         IAssociation Association { get; }
-        IEnumerable<IClass> SubClasses { get; }
         /// <summary>The direct subclasses.</summary>
         IList<IClass> SubTypes { get; }
         /// <summary>True for classes the framework adds itself (none in this stand-in).</summary>
@@ -174,7 +173,6 @@ namespace Eco.UmlRt
     public interface IEcoTypeSystem
     {
         IClassCollection AllClasses { get; }
-        IEnumerable<IClassifier> AllDataTypes { get; }
         IClassifier GetClassifierByName(string name);
         IClassifier GetClassifierByType(Type type);
         ICollectionType GetCollectionType(IClassifier elementType);

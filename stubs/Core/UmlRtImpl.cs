@@ -165,7 +165,6 @@ namespace Eco.UmlRt.Impl
         public bool IsAbstract { get; set; }
         public int InternalIndex { get; }
         public IAssociation Association { get; set; }
-        public IEnumerable<IClass> SubClasses => SubClassList;
         public IList<IClass> SubTypes => SubClassList.Cast<IClass>().ToList();
         public bool IsImplicit => false;
         public bool Persistent { get; set; } = true;
@@ -422,7 +421,6 @@ namespace Eco.UmlRt.Impl
         }
 
         public IClassCollection AllClasses { get; }
-        public IEnumerable<IClassifier> AllDataTypes => dataTypes.Values;
 
         public ModelClass AddClass(string name, ModelClass superClass)
         {

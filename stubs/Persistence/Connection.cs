@@ -39,7 +39,6 @@ namespace Eco.Persistence.Connection
     {
         string Name { get; }
         object Value { get; }
-        bool IsNull { get; }
         int AsInt32 { get; }
         string AsString { get; }
         DateTime AsDateTime { get; }
@@ -184,7 +183,6 @@ namespace Eco.Persistence.Connection
 
         public string Name { get; }
         public object Value { get; }
-        public bool IsNull => Value == null;
         public int AsInt32 => Value == null ? 0 : Convert.ToInt32(Value);
         public string AsString => Value == null ? null : Convert.ToString(Value);
         public DateTime AsDateTime => Value == null ? DateTime.MinValue : Convert.ToDateTime(Value);

@@ -50,8 +50,6 @@ namespace Eco.DataRepresentation
 
         [DataMember] public object Key { get; set; }
         [DataMember] public int ClassId { get; set; }
-        /// <summary>Optimistic-locking time stamp; -1 when not known.</summary>
-        [DataMember] public int TimeStamp { get; set; } = -1;
 
         public bool IsStorageId => Key is int || Key is long;
 
@@ -132,8 +130,6 @@ namespace Eco.DataRepresentation
         public MultiAssociationEnd(IEnumerable<ObjectId> ids) { Ids.AddRange(ids); }
 
         [DataMember] public ObjectIdList Ids { get; set; } = new ObjectIdList();
-        /// <summary>False when only part of the list was fetched.</summary>
-        [DataMember] public bool IsComplete { get; set; } = true;
     }
 
     /// <summary>A multi-valued end reached through link objects.</summary>
@@ -176,7 +172,6 @@ namespace Eco.DataRepresentation
 
         [DataMember] public ObjectId ObjectId { get; set; }
         [DataMember] public ExistenceState ExistenceState { get; set; } = ExistenceState.Loaded;
-        [DataMember] public int TimeStamp { get; set; } = -1;
 
         public int MemberCount => _members.Length;
 

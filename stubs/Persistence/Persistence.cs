@@ -29,11 +29,10 @@ namespace Eco.Persistence
         void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result);
     }
 
-    /// <summary>Optimistic-locking conditions for an update: the time stamps the caller last saw.</summary>
+    /// <summary>Conditions for an update (none are checked here).</summary>
     [DataContract]
     public class UpdatePrecondition
     {
-        [DataMember] public ObjectIdList LockedIds { get; set; } = new ObjectIdList();
     }
 
     /// <summary>The version stamp an update produced, for keeping other servers in step.</summary>
@@ -47,13 +46,12 @@ namespace Eco.Persistence
         [DataMember] public DateTime Time { get; set; }
     }
 
-    /// <summary>How an update went; Success false lists the objects that collided.</summary>
+    /// <summary>How an update went.</summary>
     [DataContract]
     public class UpdateResult
     {
         [DataMember] public bool Success { get; set; } = true;
         [DataMember] public string Message { get; set; }
-        [DataMember] public ObjectIdList Collisions { get; set; } = new ObjectIdList();
 
         public static UpdateResult Ok() => new UpdateResult();
     }

@@ -108,9 +108,7 @@ namespace System.Data.SqlServerCe
             _inner?.Close();
         }
 
-        public new SqlCeTransaction BeginTransaction() => (SqlCeTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
 
-        public new SqlCeTransaction BeginTransaction(IsolationLevel isolationLevel) => (SqlCeTransaction)BeginDbTransaction(isolationLevel);
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
@@ -267,13 +265,7 @@ namespace System.Data.SqlServerCe
 
         public SqlCeParameter Add(string parameterName, object value) => Add(new SqlCeParameter(parameterName, value));
 
-        public new SqlCeParameter this[int index] { get => _items[index]; set => _items[index] = value; }
 
-        public new SqlCeParameter this[string parameterName]
-        {
-            get => (SqlCeParameter)GetParameter(parameterName);
-            set => SetParameter(parameterName, value);
-        }
 
         internal IEnumerable<SqlCeParameter> Items => _items;
 
@@ -361,9 +353,7 @@ namespace System.Data.SqlServerCe
         public override bool DesignTimeVisible { get; set; }
         public override UpdateRowSource UpdatedRowSource { get; set; }
 
-        public new SqlCeConnection Connection { get => _connection; set => _connection = value; }
         public new SqlCeParameterCollection Parameters => _parameters;
-        public new SqlCeTransaction Transaction { get => _transaction; set => _transaction = value; }
 
         protected override DbConnection DbConnection
         {
@@ -392,8 +382,6 @@ namespace System.Data.SqlServerCe
         public override void Prepare() { }
 
         protected override DbParameter CreateDbParameter() => new SqlCeParameter();
-
-        public new SqlCeParameter CreateParameter() => new SqlCeParameter();
 
         private SqliteCommand BuildInner()
         {
@@ -432,9 +420,7 @@ namespace System.Data.SqlServerCe
             using (var inner = BuildInner()) return inner.ExecuteScalar();
         }
 
-        public new SqlCeDataReader ExecuteReader() => (SqlCeDataReader)ExecuteDbDataReader(CommandBehavior.Default);
 
-        public new SqlCeDataReader ExecuteReader(CommandBehavior behavior) => (SqlCeDataReader)ExecuteDbDataReader(behavior);
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {

@@ -127,10 +127,8 @@ namespace Microsoft.AspNet.SignalR
     {
         T All { get; }
         T Others { get; }
-        T Caller { get; }
         T Client(string connectionId);
         T Clients(IList<string> connectionIds);
-        T AllExcept(params string[] excludeConnectionIds);
     }
 
     internal class HubCallerConnectionContext : IHubCallerConnectionContext<object>
@@ -146,13 +144,8 @@ namespace Microsoft.AspNet.SignalR
 
         public object All => new HubClientProxy(hubName, () => HubHost.Connections(hubName));
         public object Others => new HubClientProxy(hubName, () => HubHost.Connections(hubName).Where(c => c != caller).ToList());
-        public object Caller => new HubClientProxy(hubName, () => new List<string> { caller });
         public object Client(string connectionId) { return new HubClientProxy(hubName, () => new List<string> { connectionId }); }
         public object Clients(IList<string> connectionIds) { return new HubClientProxy(hubName, () => connectionIds.ToList()); }
-        public object AllExcept(params string[] excludeConnectionIds)
-        {
-            return new HubClientProxy(hubName, () => HubHost.Connections(hubName).Where(c => !excludeConnectionIds.Contains(c)).ToList());
-        }
     }
 
     public abstract class Hub : IDisposable

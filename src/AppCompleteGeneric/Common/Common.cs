@@ -297,11 +297,6 @@ namespace AppCompleteGenericCommon
             return AppName + " - AppCompleteGeneric";
         }
 
-        public static DateTime GetServerRestartedTime()
-        {
-            return _startTime;
-        }
-
         public static string GetServerRestartedTimeAsString()
         {
             return " restarted " + _startTime.ToString("yyyy-MM-dd HH:mm:ss");

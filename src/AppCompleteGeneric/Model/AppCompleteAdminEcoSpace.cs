@@ -152,16 +152,6 @@ namespace AppCompleteGeneric
                 es.Destruct();
         }
 
-        /// <summary>Spaces now in the pool and now borrowed (status pages).</summary>
-        public static void GetPoolCounts(out int free, out int borrowed)
-        {
-            lock (_poolLock)
-            {
-                free = _free.Count;
-                borrowed = _borrowed.Count;
-            }
-        }
-
         private bool IsReusable()
         {
             return !_destructed && _expectedUrl == Common.GetMDrivenServerUrl();
