@@ -477,9 +477,11 @@ namespace Eco.Handles
             owner = ElementBase_Unwrap(owner);
             var end = (owner as EcoModelObject)?.AsIObject().UmlClass.AllStructuralFeatures[link] as ModelAssociationEnd;
             if (!(end?.GetValue(owner) is IList list) || value == null) return null;
-            if (!IsKw(op, "add")) list.Remove(value);
+            bool add = IsKw(op, "add");
+            if (!add && !list.Contains(value)) return null;
+            if (!add) list.Remove(value);
             else if (!list.Contains(value)) list.Add(value);
-            if (end.OppositeEnd != null && value is EcoModelObject other) other.AsIObject().Properties[end.OppositeEnd].AsObject = IsKw(op, "add") ? owner : null;
+            if (end.OppositeEnd?.Multiplicity.IsSingle == true && value is EcoModelObject other) other.AsIObject().Properties[end.OppositeEnd].AsObject = add ? owner : null;
             return null;
         }
 
