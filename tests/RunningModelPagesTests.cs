@@ -147,7 +147,8 @@ namespace AppCompleteGeneric.Tests
         }
 
         // J23: an action opens the form on a new object, which is edited and saved; actions add to and
-        // remove from a many end, which sets the other object's single end, stored
+        // remove from a many end, which sets the other object's single end, stored; an object added
+        // to another owner leaves the first one's many end
         [Fact]
         public void GenericPagesRunActionsAndSave()
         {
@@ -156,10 +157,12 @@ namespace AppCompleteGeneric.Tests
             Assert.StartsWith("/Services/ASPWECPOF.aspx?vm=CustomerForm&slot=A0&id=Customer!", opened);
             WebForm.PostBack(client, opened, Page(client, opened), "", null, "TextBox.CustomerForm.externalid", "103", "TextBox.CustomerForm.Name", "Cid", "TextBox.CustomerForm.Age", "33");
             Assert.Contains("<td>Cid</td><td>33</td>", Page(client, "/Data_A0/Seeker/Customer"));
-            string ann = Id("Ann");
+            string ann = Id("Ann"), cid = Id("Cid");
             Act(ann, "Adopt");
             Assert.Equal(ann, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
-            Act(ann, "Release");
+            Act(cid, "Adopt");
+            Assert.DoesNotContain("<td>Bob</td>", Ocl("Customer.allinstances->select(c|c.Name = 'Ann').Pupils"));
+            Act(cid, "Release");
             Assert.Equal(DBNull.Value, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
         }
 

@@ -161,13 +161,6 @@ namespace Eco.Handles
                         if (!ae.Multiplicity.IsSingle) continue;
                         var target = ensure((v as Eco.DataRepresentation.SingleAssociationEnd)?.Id);
                         try { f.SetValue(o, target); } catch (Exception) { }
-                        // keep the other side's multi link in step
-                        var opposite = (ae.OppositeEnd ?? FindOpposite(ae)) as ModelStructuralFeature;
-                        if (target != null && opposite is IAssociationEnd oe && !oe.Multiplicity.IsSingle
-                            && opposite.GetValue(target) is System.Collections.IList back && !back.Contains(o))
-                        {
-                            try { back.Add(o); } catch (Exception) { }
-                        }
                     }
                     else
                     {
@@ -176,16 +169,6 @@ namespace Eco.Handles
                 }
             }
             os.AcceptChanges();
-        }
-
-        private static IAssociationEnd FindOpposite(IAssociationEnd end)
-        {
-            var other = end.OtherEndClass;
-            var owner = end.Owner as IClass;
-            if (other == null || owner == null) return null;
-            var candidates = other.AllStructuralFeatures.OfType<IAssociationEnd>()
-                .Where(e => !e.Multiplicity.IsSingle && e.OtherEndClass != null && owner.ConformsTo(e.OtherEndClass)).ToList();
-            return candidates.Count == 1 ? candidates[0] : null;
         }
 
         /// <summary>Makes an object of a class without registering it as new.</summary>

@@ -470,7 +470,7 @@ namespace Eco.Handles
             throw new OclParseException("Unknown member '" + member + "'");
         }
 
-        /// <summary>EAL "owner.link.add(x)" / ".remove(x)": changes the multi-link itself (navigation gives a copy) and x's single end (null on remove).</summary>
+        /// <summary>EAL "owner.link.add(x)" / ".remove(x)": sets x's single end (null on remove), which keeps the multi-link in step, or else changes the multi-link itself (navigation gives a copy).</summary>
         private object AddOrRemove(object owner, string link, string op, object value)
         {
             value = ElementBase_Unwrap(value);
@@ -479,9 +479,9 @@ namespace Eco.Handles
             if (!(end?.GetValue(owner) is IList list) || value == null) return null;
             bool add = IsKw(op, "add");
             if (!add && !list.Contains(value)) return null;
-            if (!add) list.Remove(value);
-            else if (!list.Contains(value)) list.Add(value);
             if (end.OppositeEnd?.Multiplicity.IsSingle == true && value is EcoModelObject other) other.AsIObject().Properties[end.OppositeEnd].AsObject = add ? owner : null;
+            else if (!add) list.Remove(value);
+            else if (!list.Contains(value)) list.Add(value);
             return null;
         }
 

@@ -382,6 +382,17 @@ namespace Eco.UmlRt.Impl
             }
             return v;
         }
+
+        // A model file's object set on a single end leaves its old owner's many end and joins the new one's.
+        public override void SetValue(object obj, object value)
+        {
+            object old = GetValue(obj);
+            base.SetValue(obj, value);
+            if (!(obj is DynamicModelObject) || !Multiplicity.IsSingle || !(OppositeEnd is ModelAssociationEnd opposite)
+                || opposite.Multiplicity.IsSingle || ReferenceEquals(old, value)) return;
+            (opposite.GetValue(old) as IList)?.Remove(obj);
+            if (opposite.GetValue(value) is IList list && !list.Contains(obj)) list.Add(obj);
+        }
     }
 
     public class ModelAssociation : ModelElementBase, IAssociation
