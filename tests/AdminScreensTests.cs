@@ -58,6 +58,8 @@ namespace AppCompleteGeneric.Tests
 
         // J7: AdminApp saves an edited field and its Start / Stop change the state; on
         // UsersAndRolesAdmin a role given to the picked user shows on Home/Users until taken away.
+        // J6: with AdminRequireIdentification a user whose name reads as a LIKE pattern of a
+        // SuperAdmin's name gets no admin screen.
         [Fact]
         public void AdminPagesSaveEditsRunActionsAndGiveRoles()
         {
@@ -76,12 +78,12 @@ namespace AppCompleteGeneric.Tests
 
                 string user = Mvc.Register(client, "Secret-123");
                 const string roles = "/admin/UsersAndRolesAdmin.aspx";
-                string GiveOrTake(string action)
+                string Row(string html, string grid, string name) => Regex.Match(html, "name=\"[^\"]*(Grid\\.UserAndRolesAdmin\\." + grid + "\\$ctl\\d+\\$Select)\"((?!</tr>).)*>" + Regex.Escape(name) + "<", RegexOptions.Singleline).Groups[1].Value;
+                string GiveOrTake(string action, string role = "AppUser")
                 {
                     string html = WebForm.Text(WebForm.Get(client, roles));
-                    string row = Regex.Match(html, "name=\"[^\"]*(Grid\\.UserAndRolesAdmin\\.Users\\$ctl\\d+\\$Select)\"((?!</tr>).)*>" + Regex.Escape(user) + "<", RegexOptions.Singleline).Groups[1].Value;
-                    html = WebForm.Text(WebForm.PostBack(client, roles, html, row, null));
-                    html = WebForm.Text(WebForm.PostBack(client, roles, html, "Grid.UserAndRolesAdmin.AllRoles$ctl03$Select", null)); // AppUser
+                    html = WebForm.Text(WebForm.PostBack(client, roles, html, Row(html, "Users", user), null));
+                    html = WebForm.Text(WebForm.PostBack(client, roles, html, Row(html, "AllRoles", role), null));
                     return WebForm.Text(WebForm.PostBack(client, roles, html, "Button.UserAndRolesAdmin." + action, null));
                 }
                 string Roles() => Regex.Match(WebForm.Text(WebForm.Get(client, "/Home/Users")), "<td>" + Regex.Escape(user) + "</td>.*?</table>", RegexOptions.Singleline).Value;
@@ -89,6 +91,22 @@ namespace AppCompleteGeneric.Tests
                 Assert.Contains("<td>AppUser</td>", Roles());
                 GiveOrTake("TakeRole");
                 Assert.DoesNotContain("<td>AppUser</td>", Roles());
+
+                GiveOrTake("GiveRole", "SuperAdmin");
+                using (var alike = site.NewClient())
+                {
+                    Assert.Equal("/", WebForm.Target(Mvc.Post(alike, "/Account/Register", "Email", "_" + user.Substring(1), "Password", "Secret-123", "ConfirmPassword", "Secret-123")));
+                    WebForm.Sql(site, "update Admin_GlobalSettings set AdminRequireIdentification = 1");
+                    try
+                    {
+                        Assert.Equal(HttpStatusCode.OK, WebForm.Get(client, "/Home/ModelInfo").StatusCode);
+                        Assert.Equal("/Account/LoginMissingRole", WebForm.Target(WebForm.Get(alike, "/Home/ModelInfo")));
+                    }
+                    finally
+                    {
+                        WebForm.Sql(site, "update Admin_GlobalSettings set AdminRequireIdentification = NULL");
+                    }
+                }
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -43,7 +44,7 @@ namespace AppCompleteGeneric.Tests
 
             string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss,fff");
             File.AppendAllText(Path.Combine(site.AppData, "Logs", "AppCompleteGeneric.log"),
-                time + " [9] INFO  JOB:A0:JobOne:Execute: one\n" + time + " [9] INFO  JOB:A0:JobTwo:Execute: two\n");
+                time + " [9] INFO  JOB:A0:JobOne:Execute: one\n" + time + " [9] INFO  JOB:A0:JobTwo:Execute: <i>two</i>\n");
             string jobOne = Log("JobOne");
             Assert.Contains("JOB:A0:JobOne:Execute: one", jobOne);
             Assert.Contains("MARK:MARK:", jobOne);
@@ -59,7 +60,11 @@ namespace AppCompleteGeneric.Tests
             Log("JobOne", button: "RunNow");
             Assert.Equal(1, WebForm.Sql(site, "update Admin_ServerSideViewModel set Interval = 61 where ECO_ID = 2000000 and RunASAPRequested = 1", wait: false));
             Assert.DoesNotContain("JobTwo", WebForm.Text(WebForm.Get(client, "/Home/LogLink?item=x%C2%A4JobOne")).Split(new[] { "logtext" }, 0)[1]);
-            Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", WebForm.Text(WebForm.Get(client, "/admin/log.aspx")));
+            // admin/log.aspx lists the log files; a file's link shows its text as text.
+            string logPage = WebForm.Text(WebForm.Get(client, "/admin/log.aspx"));
+            Assert.Contains("AppCompleteGeneric.log.ERRORS.log</a>", logPage);
+            string link = Regex.Match(logPage, "__doPostBack\\(&#39;([^&]+)&#39;,&#39;&#39;\\)\"[^>]*>[^<]*AppCompleteGeneric\\.log<").Groups[1].Value;
+            Assert.Contains("JobTwo:Execute: &lt;i&gt;two&lt;/i&gt;", WebForm.Text(WebForm.PostBack(client, "/admin/log.aspx", logPage, "", null, "__EVENTTARGET", link)));
         }
 
         // J12: one chart a timing name, narrowed by the filter; the admin page's table takes its

@@ -70,14 +70,14 @@ namespace AppCompleteGeneric
                         this.LiteralForException.Text=HttpUtility.HtmlEncode(mess);                    
                 }
 
-                if(info=="missingconfig")
+                if(info=="missingconfig" && this.Panel1.Visible)
                 {
                     this.PanelMissingConfig.Visible=true;
                     CommonServer.EnterNonSSLConfigModeInsecure();
                     CommonServer.UseFormsAuthentication();
                 }
 
-                if(info=="missingFormsWindowsChoice")
+                if(info=="missingFormsWindowsChoice" && this.Panel1.Visible)
                 {
                     CommonServer.UseFormsAuthentication();
                 }

@@ -41,6 +41,7 @@ namespace AppCompleteGeneric
             AppCompleteGenericCommon.Common.CentralLogging("*******In OnStart.**************");
             AppCompleteGenericCommon.Common.CentralLogging("********************************");
             AppCompleteGenericCommon.Common.CentralLogging("********************************");
+            Eco.Support.TypeSupport.EcoSpaceRuntimeTypeResolution -= new EventHandler<Eco.Support.EventArgsEcoSpaceRuntimeTypeResolution>(TypeSupport_EcoSpaceRuntimeTypeResolution);
             Eco.Support.TypeSupport.EcoSpaceRuntimeTypeResolution += new EventHandler<Eco.Support.EventArgsEcoSpaceRuntimeTypeResolution>(TypeSupport_EcoSpaceRuntimeTypeResolution);
             Eco.Web.PoolHandler.GetPool().InstallPoolOverride(new EcoSpacePoolOverride());
 
@@ -190,6 +191,7 @@ namespace AppCompleteGeneric
                 //mark this object as stale - but in the next iteration (3*pulse) create a new one - this new one should not be returned on THIS iteration - but NEXT (3*pulse)... 
                 x = null;//return null this time around
                 _PeriodicActionSupervisor = null;
+                _lastRun = DateTime.MinValue;
                 AppCompleteGenericCommon.Common.CentralLogging("PeriodicActionSupervisor - nulled out and should (re)start");
             }
             if (_PeriodicActionSupervisor == null && x != null)

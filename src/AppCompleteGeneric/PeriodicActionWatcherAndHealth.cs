@@ -552,7 +552,7 @@ namespace AppCompleteGeneric
                         // Row 0 becomes the header from the target view model's column names, so
                         // query columns map to view model columns by position.
                         sq.Insert(0, (sl.ToArray()));
-                        Eco.ViewModel.Runtime.ImportTabSeperated.ImportTabSep(sq, viewmodelname, key!="", key, ecosys, false);
+                        Eco.ViewModel.Runtime.ImportTabSeperated.ImportTabSep(sq, viewmodelname, !string.IsNullOrEmpty(key), key, ecosys, false);
                     }
                     AppCompleteGenericCommon.Common.CentralLogging("SQLImport done");
                 }

@@ -130,7 +130,7 @@ namespace AppCompleteGeneric
             var dbid = AppCompleteGenericCommon.Common.GetDatabaseIdFromString(databaseIdentity);
             var acap = GetACApplicationX(dbid);
             DocCache retval = null;
-            if (acap.CurrentVersion != null)
+            if (acap?.CurrentVersion != null)
             {
                 retval = HttpRuntime.Cache.Get(acap.GetCurrentCheckSumstring()) as DocCache;
                 if (retval == null && acap.CurrentVersion.ModlrFile != null)
@@ -177,6 +177,10 @@ namespace AppCompleteGeneric
                 }
                 cache.Add(acap.GetCurrentCheckSumstring(), retval, null, DateTime.Now.AddDays(7), System.Web.Caching.Cache.NoSlidingExpiration,
                     System.Web.Caching.CacheItemPriority.Normal, null);
+            }
+            catch (Exception x)
+            {
+                AppCompleteGenericCommon.Common.CentralLogging(x);
             }
             finally
             {

@@ -436,7 +436,9 @@ namespace Eco.Handles
                 case "sqllikecaseinsensitive":
                     if (target is string sq && args?.Count == 1)
                     {
-                        string pattern = "^" + System.Text.RegularExpressions.Regex.Escape(Convert.ToString(ElementBase_Unwrap(args[0].Eval(c))) ?? "").Replace("%", ".*").Replace("_", ".") + "$";
+                        // % and _ are wildcards; [x] stands for the character x itself (SQL's escape)
+                        string pattern = "^" + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(ElementBase_Unwrap(args[0].Eval(c))) ?? "", @"\[(.)\]|.", m =>
+                            m.Groups[1].Success ? System.Text.RegularExpressions.Regex.Escape(m.Groups[1].Value) : m.Value == "%" ? ".*" : m.Value == "_" ? "." : System.Text.RegularExpressions.Regex.Escape(m.Value), System.Text.RegularExpressions.RegexOptions.Singleline) + "$";
                         var opt = member.Length > 7 ? System.Text.RegularExpressions.RegexOptions.IgnoreCase : System.Text.RegularExpressions.RegexOptions.None;
                         return System.Text.RegularExpressions.Regex.IsMatch(sq, pattern, opt | System.Text.RegularExpressions.RegexOptions.Singleline);
                     }

@@ -144,7 +144,8 @@ namespace AppCompleteGeneric.Controllers
                 }
                 // The admin database is evolved at most once per process, and only once the server
                 // has been up more than 30 seconds, so early activation failures during startup do
-                // not trigger it.
+                // not trigger it. The lock keeps concurrent failing requests from evolving together.
+                lock (_evolveLock)
                 if (!_evolveTriedOnce)
                 {
                     if (System.DateTime.Now.Subtract(PeriodicActionSupervisor.GetStartTime()).TotalSeconds > 30)
@@ -224,9 +225,9 @@ namespace AppCompleteGeneric.Controllers
                     if (!string.IsNullOrEmpty(currentUserName))
                     {
                         // The name match is case insensitive and only the first matching user's
-                        // roles are checked.
+                        // roles are checked; the name's LIKE wildcards are escaped to match as written.
                         var v = EcoSpace.Ocl.Evaluate(@"ASP_User.allinstances->select(u|u.Name.SqlLikeCaseInsensitive(vUser))->first.Roles->select(r|(r.Name='SuperAdmin') or (r.Name='ServiceUser') )",
-                            EcoSpace.VariableFactory.CreateVariableList("vUser", currentUserName));
+                            EcoSpace.VariableFactory.CreateVariableList("vUser", currentUserName.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]")));
                         if (v is IObjectList)
                         {
                             if ((v as IObjectList).Count > 0)
@@ -271,6 +272,7 @@ namespace AppCompleteGeneric.Controllers
         /// Static, so shared by all controllers and requests for the life of the process.
         /// </summary>
         private static bool _evolveTriedOnce = false;
+        private static readonly object _evolveLock = new object();
 
     }
 }

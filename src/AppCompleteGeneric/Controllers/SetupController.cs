@@ -19,6 +19,8 @@ namespace AppCompleteGeneric.Controllers
                     admin.CommonServer.CheckForVistaFileLock(message);
                     break;
                 case "missingconfig":
+                    if (!Request.IsLocal)
+                        break;
                     admin.CommonServer.EnterNonSSLConfigModeInsecure();
                     admin.CommonServer.UseFormsAuthentication();
                     break;

@@ -995,7 +995,7 @@ namespace AppCompleteGeneric.admin
     static DateTime _HoldOfRestartWaitForSample = DateTime.MinValue;
      public static string RestartMDrivenServer(string aReason)
      {
-         if (_HoldOfRestartWaitForSample > DateTime.MinValue && _HoldOfRestartWaitForSample < DateTime.Now.AddMinutes(5))
+         if (_HoldOfRestartWaitForSample > DateTime.MinValue && _HoldOfRestartWaitForSample > DateTime.Now.AddMinutes(-5))
          {
              AppCompleteGenericCommon.Common.CentralLogging("RestartMDrivenServer defered because of Sample download in progress");
              return "RestartMDrivenServer defered because of Sample download in progress";
@@ -1249,6 +1249,7 @@ namespace AppCompleteGeneric.admin
      {
         int yw=yoffset;
         double totms = (last - first).TotalMilliseconds;
+        using (pen)
         foreach(var wp in list)
         {
           if (last > first)

@@ -76,6 +76,7 @@ namespace AppCompleteGeneric.admin
         {
             int y = yoffset;
             double totalMilliseconds = (last - first).TotalMilliseconds;
+            using (pen)
             foreach (var p in list)
             {
                 // Skips drawing when the window is empty or reversed, which also avoids dividing

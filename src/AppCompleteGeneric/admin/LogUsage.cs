@@ -310,6 +310,7 @@ namespace AppCompleteGeneric.admin
       {
         // This runs on completion, including cancellation, so the pending flag always clears.
         _currentlywaitingfortransinfo = false;
+        wc.Dispose();
         if (args.Error == null && !args.Cancelled)
         {
           try
@@ -357,7 +358,10 @@ namespace AppCompleteGeneric.admin
         wc.DownloadStringAsync(new Uri(downloadurl));
       }
       else
+      {
+        wc.Dispose();
         _lastSuccessfullTransactionInfoCall = System.DateTime.Now;
+      }
     }
 
     

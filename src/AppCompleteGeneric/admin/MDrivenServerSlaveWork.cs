@@ -44,7 +44,7 @@ namespace AppCompleteGeneric.admin
                 Common.CentralLogging("Due to earlier problems we let the master rest this many more Seconds: " + (_sinceLastGetSyncBlocksFailedWeWillHoldOfOnNewTriesUntil - DateTime.Now).TotalSeconds.ToString());
                 return;
             }
-            var client = GetMasterMDrivenServerHttpClient(appslotSettings);
+            using var client = GetMasterMDrivenServerHttpClient(appslotSettings);
             var pmdb = CommonServer.GetPMDBForAppSlot(dbid);
             try
             {
@@ -373,7 +373,10 @@ namespace AppCompleteGeneric.admin
                                 }
                             }//has records
                             else
+                            {
                                 q.Close();
+                                db.Commit();
+                            }
                         }
                         finally
                         {
@@ -472,6 +475,7 @@ namespace AppCompleteGeneric.admin
 
             var pmdb = CommonServer.GetPMDBForAppSlot(dbid);
             var db = pmdb.RetrieveDatabaseConnection();
+            db.Open();
             try
             {
                 var pmp = CommonServer.GetPMPInstanceForAppSlot(dbid);
@@ -547,7 +551,7 @@ namespace AppCompleteGeneric.admin
 
         public static void InitiateSlaveModelUpdate(AppSlotSettings appslotSettings, string modelidForNeededModel)
         {
-            var client = GetMasterMDrivenServerHttpClient(appslotSettings);
+            using var client = GetMasterMDrivenServerHttpClient(appslotSettings);
             EnsureLoggedInAtMaster(client, appslotSettings.MasterWhenSlaveUser, appslotSettings.MasterWhenSlavePWD);
             try
             {

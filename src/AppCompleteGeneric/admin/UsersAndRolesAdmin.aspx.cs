@@ -75,10 +75,16 @@ namespace AppCompleteGeneric.admin {
     {
       if (_ecoSpaceAdmin != null)
       {
-        if (_ecoSpaceAdmin.Active)
-          _ecoSpaceAdmin.UpdateDatabase();
-        AppCompleteAdminEcoSpace.BorrowedReturn(_ecoSpaceAdmin);
-        _ecoSpaceAdmin = null;
+        try
+        {
+          if (_ecoSpaceAdmin.Active)
+            _ecoSpaceAdmin.UpdateDatabase();
+        }
+        finally
+        {
+          AppCompleteAdminEcoSpace.BorrowedReturn(_ecoSpaceAdmin);
+          _ecoSpaceAdmin = null;
+        }
       }
     }
 

@@ -57,8 +57,8 @@ namespace AppCompleteGeneric.admin
             try
             {
                 var ES = AppCompleteAdminEcoSpace.Borrow(true);
-                ES.Active = true;
-                AppCompleteAdminEcoSpace.BorrowedReturn(ES);
+                try { ES.Active = true; }
+                finally { AppCompleteAdminEcoSpace.BorrowedReturn(ES); }
                 this.Literal1.Text = "Success of open AppCompleteAdminEcoSpace.Borrow";
             }
             catch (Exception ex)
@@ -73,8 +73,8 @@ namespace AppCompleteGeneric.admin
             {
                 DatabaseIdentity id = AppCompleteGenericCommon.Common.GetDatabaseIdFromString("A0");
                 var ES = ServicesLogic.GetEcoSpaceX(id);
-                ES.Active = true;
-                ServicesLogic.ReturnEcoSpace(ES);
+                try { ES.Active = true; }
+                finally { ServicesLogic.ReturnEcoSpace(ES); }
                 this.Literal1.Text = "Success of open ServicesLogic.GetEcoSpaceX('A0')";
             }
             catch (Exception ex)
@@ -88,7 +88,7 @@ namespace AppCompleteGeneric.admin
             try
             {
                 var connectionString = AppCompleteGenericCommon.Common.GetConnectionStringToEmbeddedDB();
-                var engine = new SqlCeEngine(connectionString);
+                using var engine = new SqlCeEngine(connectionString);
                 engine.CreateDatabase();
                 var persistenceMapperDb = CommonPMPBase.GetConfiguredSQLPMapper((DatabaseIdentity)1);
                 ((PersistenceMapperDb)persistenceMapperDb).CreateDatabaseSchema(AppCompleteAdminEcoSpace.GetTypeSystemService(), new DefaultCleanPsConfig(true));

@@ -52,7 +52,7 @@ namespace AppCompleteGeneric.admin
             fi.Read(bytes, 0, bytes.Length);
             fi.Close();
             var s = System.Text.Encoding.UTF8.GetString(bytes);
-            this.DivToPourLogInto.InnerHtml = s;
+            this.DivToPourLogInto.InnerText = s;
         }
     }
 }

@@ -70,12 +70,12 @@ namespace WebApplication6.Account
         {
             // apply luck-out on server side
             var ecoServer = AppCompleteAdminEcoSpace.Borrow();
-            ecoServer.Active = true;
-            // Refresh so GlobalSettings and the just-created ASP_User row are read as they now
-            // stand in the database.
-            ecoServer.Refresh();
             try
             {
+                ecoServer.Active = true;
+                // Refresh so GlobalSettings and the just-created ASP_User row are read as they now
+                // stand in the database.
+                ecoServer.Refresh();
                 var gs = (GlobalSettings)EcoServiceHelper.GetOclService(ecoServer).Evaluate("GlobalSettings.oclSingleton").Value;
                 if (gs.TurnOffRegistration.HasValue && gs.TurnOffRegistration.Value)
                 {
