@@ -200,7 +200,8 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("id=" + Id("Ann") + "&amp;ServerId=A0\">Ann</a>", auto);
         }
 
-        // J28: the picture's link gives its bytes; the report handler's code is reached (it wants an id)
+        // J28: the picture's link gives its bytes; the report handler wants an id, and a report that
+        // fails (WPF is not here) is an error of the request, not the end of the process
         [Fact]
         public void PictureLinkGivesItsBytes()
         {
@@ -211,6 +212,7 @@ namespace AppCompleteGeneric.Tests
             Assert.Equal("image/png", picture.Content.Headers.ContentType.MediaType);
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1 }, picture.Content.ReadAsByteArrayAsync().Result);
             Assert.Contains("No parameter specified", WebForm.Text(client.GetAsync("/Services/GetReport.ashx").Result));
+            Assert.Contains("The report could not be made", WebForm.Text(client.GetAsync("/Services/GetReport.ashx?id=RunningModelEcoSpaceA0-" + Id("Ann") + "-Card").Result));
         }
     }
 }

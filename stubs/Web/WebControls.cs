@@ -114,6 +114,16 @@ namespace Eco.Web.UI.WebControls
             fromPool = false;
         }
 
+        /// <summary>Gives the pooled space back, as the unload of a page does (a handler disposes the manager it made).</summary>
+        public override void Dispose()
+        {
+            if (fromPool && ecoSpace != null)
+                Eco.Web.PoolHandler.GetPool().ReturnEcoSpace(ecoSpace);
+            ecoSpace = null;
+            fromPool = false;
+            base.Dispose();
+        }
+
         /// <summary>The EcoSpace type of that name (short or full) in the loaded assemblies.</summary>
         internal static Type FindType(string name)
         {

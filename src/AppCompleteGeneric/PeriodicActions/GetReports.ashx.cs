@@ -68,10 +68,15 @@ namespace AppCompleteGeneric.PeriodicActions
 				_io = io;
 				_es = ecospace;
 
-				Thread t = new Thread(this.HandleThisMessageAsyncInSTAThread);
+				// An exception on the rendering thread would end the process: it is caught there and thrown here.
+				Exception error = null;
+				Thread t = new Thread(() => { try { this.HandleThisMessageAsyncInSTAThread(); } catch (Exception x) { error = x; } });
 				t.SetApartmentState(ApartmentState.STA);
 				t.Start();
 				t.Join();
+				esm.Dispose();
+				if (error != null)
+					throw new HttpException(500, "The report could not be made: " + error.Message, error);
 			}
 		}
 

@@ -52,6 +52,7 @@ namespace AppCompleteGeneric.Services
                 if (feature != null)
                     picture = io.Properties[feature].AsObject as byte[];
             }
+            esm.Dispose();
 
             context.Response.Clear();
             if (picture != null && picture.Length > 0)
