@@ -101,7 +101,7 @@ namespace AppCompleteGeneric.Tests
 
         // J18: rows link to their objects (relative to the root); an attribute named externalid reads
         // as any attribute; an empty navigation shows its class's columns; a wrong expression shows
-        // the error; a job's query
+        // the error; a job's query; the job name posted goes into its links encoded
         [Fact]
         public void OclPsShowsRowsAndErrors()
         {
@@ -113,9 +113,10 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("Unexpected end in expression", Ocl("Customer.allinstances->select("));
             string job = Scalar("select ECO_ID from Admin_ServerSideViewModel where Name = 'CustomerForm' order by ECO_ID desc").ToString();
             Assert.Contains("ExecuteOneJobManuallyAction?id=" + Id("Ann") + "&view=CustomerForm", Page(client, "/Data_A0/OclPsFromSS/ServerSideViewModel!" + job));
+            Assert.DoesNotContain("view=<b>", WebForm.Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances", "ServerSideJobInspected", "<b>")));
         }
 
-        // J20: counts and the values of one attribute; the statistics file
+        // J20: counts and the values of one attribute; the statistics file, for a signed-in user only
         [Fact]
         public void StatisticsCountTheObjects()
         {
@@ -125,6 +126,8 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("min <span id=\"min\">30</span>, max <span id=\"max\">40</span>", stats);
             var file = client.GetAsync("/Data_A0/ProduceStatsFile").Result.Content.ReadAsByteArrayAsync().Result;
             Assert.Contains("<stat classname=\"Customer\" count=\"" + count + "\"", Encoding.Unicode.GetString(file));
+            using (var anonymous = site.NewClient())
+                Assert.StartsWith("/Account/Login", WebForm.Target(anonymous.GetAsync("/Data_A0/ProduceStatsFile").Result));
         }
 
         // J22: a group exporting everything; after a change and a delete, the import of its XML puts

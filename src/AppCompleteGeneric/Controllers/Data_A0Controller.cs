@@ -134,7 +134,7 @@ namespace AppCompleteGeneric.Controllers
                             if(isCollection)
                                 li.Add(new ResultCell { IsRaw = true, Value = GetValidLinkHtml(o as IObject) });
                             if (isInspect)
-                                li.Add(new ResultCell { IsRaw = true, Value = "<a href='Data_A0/ExecuteOneJobManuallyAction?id=" + (o as IObject).ExternalId().ToString() + "&view=" + model.ServerSideJobInspected + "'>Execute</a>" });
+                                li.Add(new ResultCell { IsRaw = true, Value = "<a href='Data_A0/ExecuteOneJobManuallyAction?id=" + (o as IObject).ExternalId().ToString() + "&view=" + HttpUtility.UrlEncode(model.ServerSideJobInspected) + "'>Execute</a>" });
 
                             foreach (var f in collectionType.Features)
                             {
@@ -202,6 +202,7 @@ namespace AppCompleteGeneric.Controllers
             return View(av);
         }
 
+        [Authorize]
         public ActionResult ProduceStatsFile()
         {
             XDocument xd = XDocument.Parse("<root/>");
