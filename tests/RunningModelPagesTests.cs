@@ -23,6 +23,7 @@ namespace AppCompleteGeneric.Tests
     <Column Name='NewCustomer' Action='true' ViewModel='CustomerForm' RootExpression='Customer.create' />
     <Column Name='Adopt' Action='true' Expression=""self.Pupils.add(Customer.allinstances->select(c|c.Name='Bob')->first)"" />
     <Column Name='Release' Action='true' Expression='self.Pupils.remove(self.Pupils->first)' /><Column Name='Remove' Action='true' Expression='self.delete' /></ViewModel>
+  <Action Name='Peek' Kind='Context' Class='Customer' ViewModel='CustomerForm' RootExpression='self' Modal='true' />
 </Model>";
 
         public ShopInA0(SiteFixture site)
@@ -151,7 +152,8 @@ namespace AppCompleteGeneric.Tests
 
         // J23: an action opens the form on a new object, which is edited and saved; actions add to and
         // remove from a many end, which sets the other object's single end, stored; an object added
-        // to another owner leaves the first one's many end
+        // to another owner leaves the first one's many end; a grid row edited shows text boxes; a
+        // modal action after a row is selected opens on the object
         [Fact]
         public void GenericPagesRunActionsAndSave()
         {
@@ -167,6 +169,11 @@ namespace AppCompleteGeneric.Tests
             Assert.DoesNotContain("<td>Bob</td>", Ocl("Customer.allinstances->select(c|c.Name = 'Ann').Pupils"));
             Act(cid, "Release");
             Assert.Equal(DBNull.Value, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
+            url += "&id=" + ann;
+            string html = Page(client, url), row = Regex.Match(html, @"Grid\.Customers\.All\$ctl\d+\$(?=Select""[^>]*>\s*</div></td><td[^>]*>Ann<)").Value;
+            Assert.Contains("value=\"Ann\"", WebForm.Text(WebForm.PostBack(client, url, html, row + "Edit", null)));
+            html = WebForm.Text(WebForm.PostBack(client, url, html, row + "Select", null));
+            Assert.Contains("Modality$TextBox.CustomerForm.Name", WebForm.Text(WebForm.PostBack(client, url, html, "buttPeek_" + ann, null)));
         }
 
         // J24: a spreadsheet with a header and a row per object

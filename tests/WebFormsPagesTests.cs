@@ -44,7 +44,7 @@ namespace AppCompleteGeneric.Tests
             var fields = new Dictionary<string, string>();
             foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
                 fields[input.Groups[1].Value] = WebUtility.HtmlDecode(input.Groups[2].Value);
-            if (button.EndsWith("$Select"))
+            if (button.EndsWith("$Select") || button.EndsWith("$Edit"))
                 fields[Full(button) + ".x"] = fields[Full(button) + ".y"] = "1";
             else if (button != "")
                 fields[Full(button)] = "x";

@@ -378,9 +378,9 @@ namespace SomeNameSpace
                     gv.Columns.Add(bc);
                     var colindex = gv.Columns.Count - 1;
                     // A column stays editable only if its result is mutable, the control is not
-                    // read-only, and its type is an enum. Every other column is read-only.
+                    // read-only, and its type is not an enum. Every other column is read-only.
                     bc.ReadOnly = !(!vcol.ExpressionResultIsImmutable && !ReadOnly) ||
-                        !(vcol.ExpressionResultType.ClassifierType == ClassifierType.Enum);
+                        (vcol.ExpressionResultType.ClassifierType == ClassifierType.Enum);
                     vcol.SpawnedArtifacts.Add("column", bc);
                     bc.ControlStyle.CssClass = vcol.StyleRef;
                     // totWidth is summed from truncated integers, while each column's style keeps

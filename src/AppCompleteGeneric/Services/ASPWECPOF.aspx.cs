@@ -173,6 +173,7 @@ namespace AppCompleteGeneric.Services
 		{
 			ViewState["IsModal"] = true;
 			ViewState["ModalAction"] = act.Id;
+			ViewState["SelectedGridRow"] = "";	// a selection of the other view model
 			modalViewModelPanel.Visible = true;
 
 			ViewModelUserControlASPNET_Normal.Visible = false;
@@ -225,6 +226,7 @@ namespace AppCompleteGeneric.Services
 		{
 			ViewState["IsModal"] = false;
 			ViewState["ModalAction"] = null;
+			ViewState["SelectedGridRow"] = "";	// a selection of the other view model
 
 			modalViewModelPanel.Visible = false;
 
