@@ -73,7 +73,7 @@ namespace AppCompleteGeneric.Tests
                 Assert.Contains(@"\""Name\"":\""Bob\"",\""Age\"":41,\""Vip\"":true", Json(client, "Query", query));
                 Assert.Contains("InternalServiceFault", Json(client, "Query", query.Replace("allInstances", "allInstances-%3E")));
                 Assert.Contains("'updated':2", Json(client, "Update", "databaseIdentity=A0&jsonArrayOfDeleteObjects=&jsonArrayOfUpdateObjects=" + Uri.EscapeDataString("[{\"externalid\":\"Customer!5001\",\"Age\":42,\"Town\":\"new1\"},{\"externalid\":\"new1\",\"class\":\"Town\"}]")));
-                Assert.Matches(@"\\""Town\\"":Town!\d", Json(client, "Query", query));
+                Assert.Matches(@"\\""Town\\"":\\""Town!\d+\\""", Json(client, "Query", query));
                 Assert.Equal(42L, Convert.ToInt64(Deploy.Scalar(site, "select Age from A0_Customer where ECO_ID = 5001")));
                 Assert.Contains("Not Authenicated", client.GetStringAsync("/api/JSonRest/Get?user=" + user + "&pwd=wrong&db=A0&ocl=Customer.allInstances").Result);
                 Assert.Contains(@"\""Age\"":42", client.GetStringAsync("/api/JSonRest/Get?user=" + user + "&pwd=Secret-123&db=A0&ocl=Customer.allInstances").Result);

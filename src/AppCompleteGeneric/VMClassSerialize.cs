@@ -214,7 +214,7 @@ namespace AppCompleteGeneric
                     if (ia != null && ia.IsStoredInObject && ia.AssociationEndKind != AssociationEndKind.ToLinkObject)
                     {
                         writer.WriteStartElement(ia.Name);
-                        writer.WriteAttributeString("type", "number");
+                        writer.WriteAttributeString("type", "string");
                         IObject ioTo = io.Properties[ia].AsObject as IObject;
                         if (ioTo == null || ioTo.AsIObject().IsNullInstance)
                             writer.WriteValue(-1);
