@@ -178,7 +178,7 @@ namespace AppCompleteGeneric
 
                             if (actualNullObject || (actualObject != null && actualObject.AsIObject().IsNullInstance))
                                 iEcoObject.AsIObject().Properties[ia].AsObject = null;
-                            else
+                            else if (actualObject != null) // an id that names no object leaves the link as it is
                             {
                                 iEcoObject.AsIObject().Properties[ia].Assign(actualObject.AsIObject());
                             }
