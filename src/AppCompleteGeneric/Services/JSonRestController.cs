@@ -16,11 +16,11 @@ namespace AppCompleteGeneric.Services
     public class JSonRestController : ApiController
     {
 
-        public Stream Get()
+        public HttpResponseMessage Get()
         {
             byte[] byteArray = Encoding.UTF8.GetBytes("The params are user ,  pwd, db,  ocl,  vm,  maxans,  offset ");
             MemoryStream stream = new MemoryStream(byteArray);
-            return stream;
+            return new HttpResponseMessage { Content = new StreamContent(stream) };
         }
 
         [WebInvoke(ResponseFormat = WebMessageFormat.Json,
