@@ -21,7 +21,7 @@ namespace AppCompleteGeneric.WebApi
         [HttpGet]
         public new string SupportsWebApi()
         {
-            return "MDrivenServer_1_2_" + DateTime.Now.ToString("yyyyMMdd hh:mm:ss.zzz");
+            return "MDrivenServer_1_2_" + DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff");
         }
 
         protected override bool VerifyLogin(string user, string password)
