@@ -186,6 +186,7 @@ namespace AppCompleteGeneric
                     xec.Expression = cls.ModeledName + ".Allinstances";
                 }
             }
+            ServicesLogic.ReturnEcoSpace(eco);
             _ecoSpaceAdmin.UpdateDatabase();
         }
 
