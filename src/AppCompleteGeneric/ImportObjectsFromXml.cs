@@ -48,6 +48,7 @@ namespace AppCompleteGeneric
             try
             {
                 locatedObjects = new Dictionary<IObject, IObjectInstance>();
+                targetObjectsByClass.Clear(); // filled from this import's target space
                 DatablockConverter dbc = new DatablockConverter(targetEcoSpace.TypeSystem);
                 Datablock datablock = dbc.ConvertToDatablock(doc);
                 // The source cache must be filled before the locator lookups below can resolve
