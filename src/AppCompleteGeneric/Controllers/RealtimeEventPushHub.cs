@@ -13,16 +13,19 @@ namespace AppCompleteGeneric.Controllers
 
         public override Task OnConnected()
         {
-            Connected.Add(Context.ConnectionId);
+            lock (Connected) // the three sets are changed under this one lock
+                Connected.Add(Context.ConnectionId);
             return base.OnConnected();
         }
 
         public override Task OnDisconnected(bool stop)
         {
-            Connected.Remove(Context.ConnectionId);
+            lock (Connected)
+                Connected.Remove(Context.ConnectionId);
             if (stop)
             {
-                Stopped.Add(Context.ConnectionId);
+                lock (Connected)
+                    Stopped.Add(Context.ConnectionId);
 
                 lock (GroupsDict)
                 {
@@ -33,14 +36,18 @@ namespace AppCompleteGeneric.Controllers
                 }
             }
             else
-                Disconnected.Add(Context.ConnectionId);
+                lock (Connected)
+                    Disconnected.Add(Context.ConnectionId);
             return base.OnDisconnected(stop);
         }
 
         public override Task OnReconnected()
         {
-            Disconnected.Remove(Context.ConnectionId);
-            Connected.Add(Context.ConnectionId);
+            lock (Connected)
+            {
+                Disconnected.Remove(Context.ConnectionId);
+                Connected.Add(Context.ConnectionId);
+            }
             return base.OnReconnected();
         }
 
