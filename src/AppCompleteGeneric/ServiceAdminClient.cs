@@ -19,7 +19,10 @@ namespace AppCompleteGeneric
                 binding.ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas { MaxStringContentLength = int.MaxValue, MaxArrayLength = int.MaxValue };
                 binding.Security.Mode = System.ServiceModel.SecurityMode.TransportWithMessageCredential;
                 binding.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.UserName;
-                return new ServiceAdminClient(binding, new System.ServiceModel.EndpointAddress(remoteAddress));
+                var client = new ServiceAdminClient(binding, new System.ServiceModel.EndpointAddress(remoteAddress));
+                client.ClientCredentials.UserName.UserName = user;
+                client.ClientCredentials.UserName.Password = pwd;
+                return client;
             }
         }
         #region implemented interface
