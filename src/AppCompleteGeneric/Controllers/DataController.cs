@@ -46,6 +46,8 @@ namespace AppCompleteGeneric.Controllers
                     {
                         ViewModelXmlSeekerBasedOnType reporter = new ViewModelXmlSeekerBasedOnType() { MaxFetch = 25 };
                         IClass iclass = EcoSpace.TypeSystem.GetClassifierByName(cname) as IClass;
+                        if (iclass == null)
+                            throw new System.Web.HttpException(404, "No class named " + cname);
                         int maxTiles = -1;
                         if (iclass.AllStructuralFeatures.Count > 30)
                             maxTiles = 30; //works well with testdata of 50 cols
