@@ -425,9 +425,8 @@ namespace AppCompleteGeneric
         public string KeyAttributeForType(Type t)
         {
             Type ct = t;
-            // ct becomes null after object's base type; ContainsKey(null) would throw, so the
-            // check on ct relies on the loop ending when the chain reaches a registered type.
-            while (!ContainsKey(ct) && ct != null)
+            // ct becomes null after object's base type; it is checked first, as ContainsKey(null) throws.
+            while (ct != null && !ContainsKey(ct))
                 ct = ct.BaseType;
 
             if (ct != null)
