@@ -18,7 +18,7 @@ namespace AppCompleteGeneric.Services
 
 			Response.Clear();
 			Response.ContentType = "application/octet-stream";
-			Response.AddHeader("Content-Disposition", "attachment; filename=excel_" + TextBox2.Text + ".ods");
+			Response.AddHeader("Content-Disposition", "attachment; filename*=UTF-8''" + Uri.EscapeDataString("excel_" + TextBox2.Text + ".ods"));
 
 			Response.OutputStream.Write(content, 0, content.Length);
 			Response.Flush();
