@@ -417,9 +417,10 @@ namespace AppCompleteGeneric.Controllers
 
             try
             {
-                // The view gets the shared static collections themselves, so it must only read
-                // them.
-                VMClassesInA0OrAdmin vmc = new VMClassesInA0OrAdmin() { Classenames = _classenames, ClassesThatWillBeLimited = _classesThatWillBeLimited };
+                // The view gets copies, taken under the lock, of the shared static collections.
+                VMClassesInA0OrAdmin vmc;
+                lock (_classenames)
+                    vmc = new VMClassesInA0OrAdmin() { Classenames = new List<string>(_classenames), ClassesThatWillBeLimited = new HashSet<string>(_classesThatWillBeLimited) };
                 vmc.Header = "Classes in A0";
                 vmc.DB = "A0";
                 vmc.ShowQueryWinLink = true;
