@@ -42,7 +42,11 @@ namespace AppCompleteGeneric
                     base.OnLoad(e);
                     autoFormPlaceHolder.Visible = true;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    autoFormPlaceHolder.Visible = true;
+                    autoFormPlaceHolder.Controls.Add(new Literal { Text = HttpUtility.HtmlEncode(ex.Message) });
+                }
                 databaseIdentity.SelectedIndexChanged += new EventHandler(databaseIdentity_SelectedIndexChanged);
             }
         }
