@@ -1188,8 +1188,8 @@ namespace SomeNameSpace
         if (originalIndex < gv.DataKeys.Count)
           selected = gv.DataKeys[originalIndex].Value;
 
-        // Segment [2] of the id is the class name. This depends on the "EDS.<class>.<column>"
-        // style of naming.
+        // Segment [2] of the id is the class name. This depends on GridFor's
+        // "Grid.<root class>.<class>" style of naming.
         var vmcn = gv.ID.Split(new char[] { '.' })[2];
 
         var vmc = ViewModel.AllViewModelClasses[vmcn];
