@@ -388,6 +388,8 @@ namespace AppCompleteGeneric.Controllers
             // changes. The lock keeps concurrent requests from reading the list while it is being
             // rebuilt.
             var z = ACApplication.GetStartedAndRunningFromDatabaseIdentity(EcoSpace, DatabaseIdentity.A0);
+            if (z == null) // no model running in A0 yet
+                return View("DataView", new VMClassesInA0OrAdmin() { Classenames = new List<string>(), ClassesThatWillBeLimited = new HashSet<string>(), Header = "No model running in A0", DB = "A0" });
 
             // The borrowed EcoSpace is handed back in the finally block below, including when
             // building the view fails.
