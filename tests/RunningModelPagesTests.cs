@@ -23,6 +23,7 @@ namespace AppCompleteGeneric.Tests
     <Column Name='NewCustomer' Action='true' ViewModel='CustomerForm' RootExpression='Customer.create' />
     <Column Name='Adopt' Action='true' Expression=""self.Pupils.add(Customer.allinstances->select(c|c.Name='Bob')->first)"" />
     <Column Name='Release' Action='true' Expression='self.Pupils.remove(self.Pupils->first)' /><Column Name='Remove' Action='true' Expression='self.delete' /></ViewModel>
+  <Action Name='Peek' Kind='Context' Class='Customer' ViewModel='CustomerForm' RootExpression='self' Modal='true' />
 </Model>";
 
         public ShopInA0(SiteFixture site)
@@ -101,7 +102,7 @@ namespace AppCompleteGeneric.Tests
 
         // J18: rows link to their objects (relative to the root); an attribute named externalid reads
         // as any attribute; an empty navigation shows its class's columns; a wrong expression shows
-        // the error; a job's query
+        // the error; a job's query; the job name posted goes into its links encoded
         [Fact]
         public void OclPsShowsRowsAndErrors()
         {
@@ -113,9 +114,10 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("Unexpected end in expression", Ocl("Customer.allinstances->select("));
             string job = Scalar("select ECO_ID from Admin_ServerSideViewModel where Name = 'CustomerForm' order by ECO_ID desc").ToString();
             Assert.Contains("ExecuteOneJobManuallyAction?id=" + Id("Ann") + "&view=CustomerForm", Page(client, "/Data_A0/OclPsFromSS/ServerSideViewModel!" + job));
+            Assert.DoesNotContain("view=<b>", WebForm.Text(Mvc.Post(client, "/Data_A0/OclPS", "OclPS", "Customer.allinstances", "ServerSideJobInspected", "<b>")));
         }
 
-        // J20: counts and the values of one attribute; the statistics file
+        // J20: counts and the values of one attribute; the statistics file, for a signed-in user only
         [Fact]
         public void StatisticsCountTheObjects()
         {
@@ -125,6 +127,8 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("min <span id=\"min\">30</span>, max <span id=\"max\">40</span>", stats);
             var file = client.GetAsync("/Data_A0/ProduceStatsFile").Result.Content.ReadAsByteArrayAsync().Result;
             Assert.Contains("<stat classname=\"Customer\" count=\"" + count + "\"", Encoding.Unicode.GetString(file));
+            using (var anonymous = site.NewClient())
+                Assert.StartsWith("/Account/Login", WebForm.Target(anonymous.GetAsync("/Data_A0/ProduceStatsFile").Result));
         }
 
         // J22: a group exporting everything; after a change and a delete, the import of its XML puts
@@ -148,7 +152,8 @@ namespace AppCompleteGeneric.Tests
 
         // J23: an action opens the form on a new object, which is edited and saved; actions add to and
         // remove from a many end, which sets the other object's single end, stored; an object added
-        // to another owner leaves the first one's many end
+        // to another owner leaves the first one's many end; a grid row edited shows text boxes; a
+        // modal action after a row is selected opens on the object
         [Fact]
         public void GenericPagesRunActionsAndSave()
         {
@@ -164,6 +169,11 @@ namespace AppCompleteGeneric.Tests
             Assert.DoesNotContain("<td>Bob</td>", Ocl("Customer.allinstances->select(c|c.Name = 'Ann').Pupils"));
             Act(cid, "Release");
             Assert.Equal(DBNull.Value, Scalar("select Mentor from A0_Customer where Name = 'Bob'"));
+            url += "&id=" + ann;
+            string html = Page(client, url), row = Regex.Match(html, @"Grid\.Customers\.All\$ctl\d+\$(?=Select""[^>]*>\s*</div></td><td[^>]*>Ann<)").Value;
+            Assert.Contains("value=\"Ann\"", WebForm.Text(WebForm.PostBack(client, url, html, row + "Edit", null)));
+            html = WebForm.Text(WebForm.PostBack(client, url, html, row + "Select", null));
+            Assert.Contains("Modality$TextBox.CustomerForm.Name", WebForm.Text(WebForm.PostBack(client, url, html, "buttPeek_" + ann, null)));
         }
 
         // J24: a spreadsheet with a header and a row per object
@@ -200,7 +210,8 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains("id=" + Id("Ann") + "&amp;ServerId=A0\">Ann</a>", auto);
         }
 
-        // J28: the picture's link gives its bytes; the report handler's code is reached (it wants an id)
+        // J28: the picture's link gives its bytes; the report handler wants an id, and a report that
+        // fails (WPF is not here) is an error of the request, not the end of the process
         [Fact]
         public void PictureLinkGivesItsBytes()
         {
@@ -211,6 +222,7 @@ namespace AppCompleteGeneric.Tests
             Assert.Equal("image/png", picture.Content.Headers.ContentType.MediaType);
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1 }, picture.Content.ReadAsByteArrayAsync().Result);
             Assert.Contains("No parameter specified", WebForm.Text(client.GetAsync("/Services/GetReport.ashx").Result));
+            Assert.Contains("The report could not be made", WebForm.Text(client.GetAsync("/Services/GetReport.ashx?id=RunningModelEcoSpaceA0-" + Id("Ann") + "-Card").Result));
         }
     }
 }

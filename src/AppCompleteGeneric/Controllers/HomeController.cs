@@ -388,6 +388,8 @@ namespace AppCompleteGeneric.Controllers
             // changes. The lock keeps concurrent requests from reading the list while it is being
             // rebuilt.
             var z = ACApplication.GetStartedAndRunningFromDatabaseIdentity(EcoSpace, DatabaseIdentity.A0);
+            if (z == null) // no model running in A0 yet
+                return View("DataView", new VMClassesInA0OrAdmin() { Classenames = new List<string>(), ClassesThatWillBeLimited = new HashSet<string>(), Header = "No model running in A0", DB = "A0" });
 
             // The borrowed EcoSpace is handed back in the finally block below, including when
             // building the view fails.
@@ -417,9 +419,10 @@ namespace AppCompleteGeneric.Controllers
 
             try
             {
-                // The view gets the shared static collections themselves, so it must only read
-                // them.
-                VMClassesInA0OrAdmin vmc = new VMClassesInA0OrAdmin() { Classenames = _classenames, ClassesThatWillBeLimited = _classesThatWillBeLimited };
+                // The view gets copies, taken under the lock, of the shared static collections.
+                VMClassesInA0OrAdmin vmc;
+                lock (_classenames)
+                    vmc = new VMClassesInA0OrAdmin() { Classenames = new List<string>(_classenames), ClassesThatWillBeLimited = new HashSet<string>(_classesThatWillBeLimited) };
                 vmc.Header = "Classes in A0";
                 vmc.DB = "A0";
                 vmc.ShowQueryWinLink = true;
