@@ -108,20 +108,22 @@ namespace Eco.Web.UI.WebControls
         protected override void OnUnload(EventArgs e)
         {
             base.OnUnload(e);
-            if (fromPool && ecoSpace != null)
-                Eco.Web.PoolHandler.GetPool().ReturnEcoSpace(ecoSpace);
-            ecoSpace = null;
-            fromPool = false;
+            ReturnToPool();
         }
 
         /// <summary>Gives the pooled space back, as the unload of a page does (a handler disposes the manager it made).</summary>
         public override void Dispose()
         {
+            ReturnToPool();
+            base.Dispose();
+        }
+
+        private void ReturnToPool()
+        {
             if (fromPool && ecoSpace != null)
                 Eco.Web.PoolHandler.GetPool().ReturnEcoSpace(ecoSpace);
             ecoSpace = null;
             fromPool = false;
-            base.Dispose();
         }
 
         /// <summary>The EcoSpace type of that name (short or full) in the loaded assemblies.</summary>
