@@ -29,8 +29,8 @@ namespace SomeNameSpace
         {
             _viewModelRTCreator = vmc;
             _targetcontrol = targetControl;
-            // Passing HookViewModelEvents as a callback sets _viewModel. The first-request branch
-            // below reads _viewModel, so it depends on that callback having run during this call.
+            // Passing HookViewModelEvents as a callback sets ViewModel. The first-request branch
+            // below reads ViewModel, so it depends on that callback having run during this call.
             _targetcontrol.RootVMClass = ViewModelHelper.CreateFromViewModel(_targetcontrol.EcoSpaceManager.EcoSpaceType, _targetcontrol.EcoSpaceManager.EcoSpace, null, vmc, null, this, HookViewModelEvents, false, _targetcontrol.EcoSpaceManager.EcoSpace as IEcoServiceProvider, false);
             // On postback, reassigning RootId through its own setter re-applies the stored root to
             // the newly built view model. The span fetch runs only on the first request, and only
@@ -40,17 +40,17 @@ namespace SomeNameSpace
             else
                 if (_targetcontrol.EcoSpaceManager.EcoSpace != null)
                 {
-                    _viewModel.EnsureSpanFetch();
+                    ViewModel.EnsureSpanFetch();
                 }
         }
-        public ViewModel _viewModel { get; set; }
+        public ViewModel ViewModel { get; set; }
 
         internal void HookViewModelEvents(ViewModel vm)
         {
             // The external id column is turned on before the control hooks its events. Drop-down
             // value fields and grid DataKeyNames bind to "ExternalId".
             vm.AddExternalIdColumn = true;
-            _viewModel = vm;
+            ViewModel = vm;
             _targetcontrol.HookViewModelEvents(vm);
         }
 
@@ -58,7 +58,7 @@ namespace SomeNameSpace
 
         public ViewModel PopulateUserControl(ViewModelUserControlASPNET ViewModelASPNET, EcoSpaceManager ecoSpaceManager)
         {
-            return _viewModel;
+            return ViewModel;
         }
 
         public void InPlacePopup(ViewModelColumn vcol)
@@ -87,7 +87,7 @@ namespace SomeNameSpace
             {
                 ddl.DataTextField = colFordetail.DetailAssociation.Columns[0].Name;
                 if (colFordetail.DetailAssociation != null && (colFordetail.DetailAssociation.IClass.ClassifierType == ClassifierType.Enum || colFordetail.DetailAssociation.IClass.ClassifierType == ClassifierType.PersistentEnum))
-                    ddl.DataValueField = colFordetail.DetailAssociation.Columns[0].Name; ;
+                    ddl.DataValueField = colFordetail.DetailAssociation.Columns[0].Name;
             }
             _targetcontrol.ViewModelBindings.Add(new ViewModelBinding2(vcol, ddl, GetValueInDropDownList, SetValueInDropDownList));
             // The drop-down list is registered under "combobox" here, and AddAndPosition registers
@@ -399,13 +399,13 @@ namespace SomeNameSpace
 
                 }
             }
-            TemplateField tfCmb = new TemplateField();
-            tfCmb.ItemTemplate = new CommandFieldThatWorksNonEdit(_targetcontrol);
-            tfCmb.EditItemTemplate = new CommandFieldThatWorksEdit(_targetcontrol);
-            tfCmb.ItemStyle.Width = new Unit(_targetcontrol.CommandoColumnWidth, UnitType.Pixel);
+            TemplateField commandField = new TemplateField();
+            commandField.ItemTemplate = new CommandFieldThatWorksNonEdit(_targetcontrol);
+            commandField.EditItemTemplate = new CommandFieldThatWorksEdit(_targetcontrol);
+            commandField.ItemStyle.Width = new Unit(_targetcontrol.CommandoColumnWidth, UnitType.Pixel);
             // The command column is inserted at index 0 after the data columns are added.
             // SetValueInGrid expects it to be there when it looks at Columns[0].
-            gv.Columns.Insert(0, tfCmb);
+            gv.Columns.Insert(0, commandField);
             totWidth += _targetcontrol.CommandoColumnWidth;
 
             gv.Width = totWidth;
@@ -451,14 +451,12 @@ namespace SomeNameSpace
             // mode, text boxes get a fixed width of 100px and other cells are kept from wrapping.
             if (e.Row.RowState == DataControlRowState.Edit || e.Row.RowState == (DataControlRowState.Alternate | DataControlRowState.Edit))
             {
-                int n = -1;
                 foreach (TableCell c in e.Row.Cells)
                 {
                     if (c.Controls.Count > 0 && c.Controls[0] is TextBox)
                         (c.Controls[0] as TextBox).Width = new Unit(100, UnitType.Pixel);
                     else
                         c.Wrap = false;
-                    n++;
                 }
             }
             SetCommandButtonVisibility(sender as GridView, e.Row);
@@ -531,14 +529,14 @@ namespace SomeNameSpace
         internal bool SetValueInDropDownList(ViewModelBinding2 viewModelBinding, object value, bool ro, bool vi)
         {
             var eds = _targetcontrol.CreateEcoDataSourceFromVMClassForPropDescBinding(viewModelBinding.ViewModelColumn.ColumnForPickList);
-            var gar = viewModelBinding.WebControl as DropDownList;
-            gar.DataSourceID = eds.ID;
+            var ddl = viewModelBinding.WebControl as DropDownList;
+            ddl.DataSourceID = eds.ID;
             eds.NullRowMode = viewModelBinding.ViewModelColumn.NullRowMode;
             // Errors from binding the pick list are swallowed. The selection logic below still
             // runs on whatever items were loaded.
             try
             {
-                gar.DataBind();
+                ddl.DataBind();
             }
             catch
             {
@@ -546,8 +544,8 @@ namespace SomeNameSpace
             int n = 0;
             try
             {
-                gar.Enabled = !ro;
-                gar.Visible = vi;
+                ddl.Enabled = !ro;
+                ddl.Visible = vi;
                 // Enums and objects are turned into the same string form as the item values,
                 // either the enum name or the external id, before matching.
                 if (value is DynamicEnumString || value is Enum) value = value.ToString();
@@ -557,42 +555,42 @@ namespace SomeNameSpace
                 {
                     String searchFor = value as String;
 
-                    foreach (ListItem li in gar.Items)
+                    foreach (ListItem li in ddl.Items)
                     {
                         if (li.Value == searchFor)
                         {
-                            gar.SelectedIndex = n;
+                            ddl.SelectedIndex = n;
                             return true;
                         }
                         n++;
                     }
                 }
                 // No matching item, a null value or "$null$" all clear the selection.
-                gar.SelectedIndex = -1; ;
+                ddl.SelectedIndex = -1;
                 return true;
             }
             finally
             {
                 // The finally block queues the selected index whichever way the method returns.
-                _targetcontrol.QueueSetSelectedIndexOnComboServerInduced(gar);
+                _targetcontrol.QueueSetSelectedIndexOnComboServerInduced(ddl);
             }
         }
 
         internal bool SetValueInGrid(ViewModelBinding2 viewModelBinding, object value, bool ro, bool vi)
         {
 
-            EcoDataSource gar_anskoEds = _targetcontrol.CreateEcoDataSourceFromVMClassForPropDescBinding(viewModelBinding.ViewModelColumn);
+            EcoDataSource eds = _targetcontrol.CreateEcoDataSourceFromVMClassForPropDescBinding(viewModelBinding.ViewModelColumn);
             // The grid's source always includes a null row.
-            gar_anskoEds.NullRowMode = NullRowMode.NullRowAlways;
+            eds.NullRowMode = NullRowMode.NullRowAlways;
 
             GridView gv = viewModelBinding.WebControl as GridView;
-            gv.DataSourceID = gar_anskoEds.ID;
+            gv.DataSourceID = eds.ID;
 
             _targetcontrol.RestoreGridViewSortState(gv);
 
             gv.DataBind();
 
-            IElement e = (gar_anskoEds.TypedList as IElementProvider).Element;
+            IElement e = (eds.TypedList as IElementProvider).Element;
             // If the bound list is empty, the command buttons are hidden. This reaches only the
             // panel held by the template, which is the one most recently instantiated.
             if (e != null && e is IObjectList && (e as IObjectList).Count == 0) //should dissallow create
@@ -637,10 +635,10 @@ namespace SomeNameSpace
                 // carries the EcoSpace type name, the object's external id and the modeled
                 // attribute name, joined by "-".
                 var name = viewModelBinding.ViewModelColumn.ViewModelClass.NameOfCurrentVariable_Ocl();
-                var retval = viewModelBinding.ViewModelColumn.ViewModelClass.ViewModel.GetOclVariableValueFromName(name);
-                if (retval != null && retval.AsObject != null)
+                var currentValue = viewModelBinding.ViewModelColumn.ViewModelClass.ViewModel.GetOclVariableValueFromName(name);
+                if (currentValue != null && currentValue.AsObject != null)
                 {
-                    String id = EcoServiceHelper.GetExternalIdService(_targetcontrol.EcoSpaceManager.EcoSpace as IEcoServiceProvider).IdForObject(retval.AsObject as IEcoObject);
+                    String id = EcoServiceHelper.GetExternalIdService(_targetcontrol.EcoSpaceManager.EcoSpace as IEcoServiceProvider).IdForObject(currentValue.AsObject as IEcoObject);
                     String pictureName = (viewModelBinding.ViewModelColumn.ModelInfo as IModelElement).ModeledName;
                     (viewModelBinding.WebControl as Image).ImageUrl = "~/GetImage.ashx?id=" + _targetcontrol.EcoSpaceManager.EcoSpaceTypeName + "-" + id + "-" + pictureName;
                 }
@@ -697,7 +695,7 @@ namespace SomeNameSpace
                 ctrl = cld;
                 cld.Enabled = !_targetcontrol.ReadOnly;
 
-                (ctrl as Calendar).SelectionChanged += ViewModelImplementorAspNet2_ControlChangedValue;
+                cld.SelectionChanged += ViewModelImplementorAspNet2_ControlChangedValue;
                 _targetcontrol.ViewModelBindings.Add(new ViewModelBinding2(vcol, ctrl, GetValueFromCalendar, SetValueInCalendar));
             }
             else
@@ -709,7 +707,7 @@ namespace SomeNameSpace
                     ch.Text = "";
                     ch.Height = 20; //make as big as the datepicker
 
-                    (ctrl as CheckBox).CheckedChanged += ViewModelImplementorAspNet2_ControlChangedValue;
+                    ch.CheckedChanged += ViewModelImplementorAspNet2_ControlChangedValue;
                     _targetcontrol.ViewModelBindings.Add(new ViewModelBinding2(vcol, ctrl, GetValueFromCheckbox, SetValueInCheckbox));
 
                 }
@@ -738,9 +736,9 @@ namespace SomeNameSpace
 
                             // Text boxes spanning more than one layout row become multi-line.
                             if (vcol.RowSpan > 1)
-                                (ctrl as TextBox).TextMode = TextBoxMode.MultiLine;
+                                t.TextMode = TextBoxMode.MultiLine;
 
-                            (ctrl as TextBox).TextChanged += ViewModelImplementorAspNet2_ControlChangedValue;
+                            t.TextChanged += ViewModelImplementorAspNet2_ControlChangedValue;
                             _targetcontrol.ViewModelBindings.Add(new ViewModelBinding2(vcol, ctrl, GetValueFromTextBox, SetValueInTextBox));
                         }
             // This style is added to whichever control was created, including calendars and
@@ -753,7 +751,7 @@ namespace SomeNameSpace
         void ViewModelImplementorAspNet2_ControlChangedValue(object sender, EventArgs e)
         {
             // The sender is recorded as a control the user actually changed during this postback.
-            _targetcontrol._actuallyThouchedControls.Add(sender);
+            _targetcontrol._actuallyTouchedControls.Add(sender);
         }
         #endregion
         public bool ReadOnly { get { return _targetcontrol.ReadOnly; } }

@@ -420,7 +420,7 @@ namespace SomeNameSpace
             }
           }
           else if (targVM is VMNativeTypeAttribute && !(targVM as VMNativeTypeAttribute).IElement.ReadOnly
-            && _actuallyThouchedControls.IndexOf(bind.WebControl) != -1)
+            && _actuallyTouchedControls.IndexOf(bind.WebControl) != -1)
           {
               (targVM as VMNativeTypeAttribute).Value = bind.ValueFromControlToDS();
           }
@@ -430,7 +430,7 @@ namespace SomeNameSpace
       }
 
       // A posted value is written once: a later Apply in the same request leaves what an action set.
-      _actuallyThouchedControls.Clear();
+      _actuallyTouchedControls.Clear();
 
       // Runs even when nothing was written. UpdateDatabase itself checks for dirty objects.
       UpdateDatabase();
@@ -443,7 +443,7 @@ namespace SomeNameSpace
     internal EcoDataSource CreateEcoDataSourceFromVMClassForPropDescBinding(ViewModelColumn viewModelColumn)
     {
       EcoDataSource res;
-      IElement vmClass;
+      IElement currentElement;
       // A data source is only cached when the column has a DetailAssociation. Columns without one
       // get a new instance, which is added to Controls again each call.
       if (_spawnedEDS.ContainsKey(viewModelColumn))
@@ -510,9 +510,9 @@ namespace SomeNameSpace
         }
       }
 
-      vmClass = (IElement)Current(viewModelColumn.ViewModelClass);
+      currentElement = Current(viewModelColumn.ViewModelClass);
 
-      res.RootExternalId = GetIdFromObject(vmClass as IEcoObject);
+      res.RootExternalId = GetIdFromObject(currentElement as IEcoObject);
 
       SetViewModelVarsInEDS(res);
 
@@ -678,7 +678,7 @@ namespace SomeNameSpace
           else
           {
             var id = GetExternalIdFromResultData(index, _retrievedDataMailBox);
-            return GetSpecificIdFromVMManyAssociation(parentmem as VMManyAssociation, id);
+            return GetVMClassWithIdFromVMManyAssociation(parentmem as VMManyAssociation, id);
           }
         }
         else if (parentmem is VMSingleAssociation)
@@ -692,7 +692,7 @@ namespace SomeNameSpace
         return null;
     }
 
-    private VMClass GetSpecificIdFromVMManyAssociation(VMManyAssociation vMManyAssociation, string id)
+    private VMClass GetVMClassWithIdFromVMManyAssociation(VMManyAssociation vMManyAssociation, string id)
     {
       // "$null$" is the marker that GetExternalIdFromResultData returns for an out-of-range index.
       if (id == "$null$" || String.IsNullOrEmpty(id))
@@ -830,8 +830,7 @@ namespace SomeNameSpace
 
     protected override object SaveViewState()
     {
-      var res = base.SaveViewState();
-      return res;
+      return base.SaveViewState();
     }
 
     /// <summary>
@@ -893,7 +892,7 @@ namespace SomeNameSpace
           o = GetIdFromObject(o as IEcoObject);
 
         if (o is IElement)
-          o = (o as IElement).AsObject; ;
+          o = (o as IElement).AsObject;
 
         if (o != null)
           ViewState["var_" + ov.VariableName] = o;
@@ -1133,13 +1132,13 @@ namespace SomeNameSpace
 
     void cb_SelectedIndexChanged(object sender, EventArgs e)
     {
-      var cb = (sender as DropDownList);
+      var cb = sender as DropDownList;
 
       // an unchanged index needs no update
       if ((int)ViewState[cb.ID + "_SelectedIndex"] == cb.SelectedIndex)
         return;
 
-      QueueSetSelectedIndexOnCombo(sender as DropDownList);
+      QueueSetSelectedIndexOnCombo(cb);
     }
 
     //UC presentations look and feel
@@ -1214,9 +1213,7 @@ namespace SomeNameSpace
       var o = ViewState[gv.ID + "_SelectedIndex"];
       if (o is int)
       {
-        int i = (int)o;
-
-        return i;
+        return (int)o;
       }
       else
         return -1;
@@ -1241,7 +1238,7 @@ namespace SomeNameSpace
 
     internal List<ViewModelBinding2> ViewModelBindings = new List<ViewModelBinding2>();
 
-    internal List<object> _actuallyThouchedControls = new List<object>();
+    internal List<object> _actuallyTouchedControls = new List<object>();
     private Dictionary<string, int> _currencyIndexQueueServerInduced = new Dictionary<string, int>();
 
 
