@@ -68,23 +68,23 @@ namespace WebApplication6.Account
         /// </summary>
         protected void RegisterUser_CreatedUser(object sender, EventArgs e)
         {
-            // apply luck-out on server side
-            var ecoServer = AppCompleteAdminEcoSpace.Borrow();
+            // apply lock-out on server side
+            var ecoSpace = AppCompleteAdminEcoSpace.Borrow();
             try
             {
-                ecoServer.Active = true;
+                ecoSpace.Active = true;
                 // Refresh so GlobalSettings and the just-created ASP_User row are read as they now
                 // stand in the database.
-                ecoServer.Refresh();
-                var gs = (GlobalSettings)EcoServiceHelper.GetOclService(ecoServer).Evaluate("GlobalSettings.oclSingleton").Value;
+                ecoSpace.Refresh();
+                var gs = (GlobalSettings)EcoServiceHelper.GetOclService(ecoSpace).Evaluate("GlobalSettings.oclSingleton").Value;
                 if (gs.TurnOffRegistration.HasValue && gs.TurnOffRegistration.Value)
                 {
-                    // Do luck-out and update asp-user table
+                    // Do lock-out and update asp-user table
                     string userName = RegisterUser.UserName;
                     // Every ASP_User with this name is locked, so duplicate names are all covered.
-                    var aspuser = EcoServiceHelper.GetOclService(ecoServer).Evaluate("ASP_User.allinstances").GetAsIList<ASP_User>().Where(u => u.Name == userName).ToList();
+                    var aspUsers = EcoServiceHelper.GetOclService(ecoSpace).Evaluate("ASP_User.allinstances").GetAsIList<ASP_User>().Where(u => u.Name == userName).ToList();
 
-                    foreach (var user in aspuser)
+                    foreach (var user in aspUsers)
                     {
                         user.IsLockedOut = true;
                         user.IsApproved = false;
@@ -93,7 +93,7 @@ namespace WebApplication6.Account
                     }
                     // Must save before the throw; the finally block only returns the space and
                     // does not save.
-                    ecoServer.UpdateDatabase();
+                    ecoSpace.UpdateDatabase();
 
                     throw new Exception("The server does not allow registrations. The flag TurnOffRegistration is set to true in GlobalSettings");
                 }
@@ -102,8 +102,8 @@ namespace WebApplication6.Account
             {
                 // Reached on every path, including the throw, so the borrowed space is always
                 // returned.
-                AppCompleteAdminEcoSpace.BorrowedReturn(ecoServer);
-                ecoServer = null;
+                AppCompleteAdminEcoSpace.BorrowedReturn(ecoSpace);
+                ecoSpace = null;
             }
 
             FormsAuthentication.SetAuthCookie(RegisterUser.UserName, false /* createPersistentCookie */);
