@@ -265,8 +265,8 @@ namespace AppCompleteGeneric.admin
      internal static void LoadEvolveScriptFromMissingOrMappingIfExisting()
      {
        //transfer from missingordmap file                  
-      string directorypath = MapPathService.MapPath("~/App_Data/MissingOrMapping.xml");
-      if(!File.Exists(directorypath)) return ;
+      string missingOrMappingFile = MapPathService.MapPath("~/App_Data/MissingOrMapping.xml");
+      if(!File.Exists(missingOrMappingFile)) return ;
       
       lock(_objectToSerializeEvolveAdminDB)
       {
@@ -292,10 +292,10 @@ namespace AppCompleteGeneric.admin
                     finally{ db.ReleaseExecQuery(query);}
                 }
 
-                string importfile = File.ReadAllText(directorypath);
+                string importfile = File.ReadAllText(missingOrMappingFile);
                 string usedfile = MapPathService.MapPath("~/App_Data/Used_MissingOrMapping.xml");
                 if(File.Exists(usedfile)) File.Delete(usedfile);
-                File.Move(directorypath,usedfile);
+                File.Move(missingOrMappingFile,usedfile);
 
                 var insertquery=db.GetExecQuery();
                 try{
@@ -417,19 +417,18 @@ namespace AppCompleteGeneric.admin
 
      internal static string InjectAdminDB(byte[] newdb)
      {
-       string folderispwd = "";
+       string adminPwdHash = "";
            var a = AppCompleteAdminEcoSpace.Borrow(true);
            try{
               a.Active = true;
                var useradm = a.Ocl.Evaluate("ASP_User.allinstances->select(name='a')->first").GetValue<Eco.Web.AspProviders.ASP_User>();
-               if (useradm != null) folderispwd = useradm.Password;
+               if (useradm != null) adminPwdHash = useradm.Password;
            }
            finally
            {
                AppCompleteAdminEcoSpace.BorrowedReturn(a);
            }
-       string r = SetAdminDBAsByteArray( ref newdb, folderispwd );
-       return r;
+       return SetAdminDBAsByteArray( ref newdb, adminPwdHash );
      }
 
      public static string SnapshotAdminDB()
@@ -879,9 +878,9 @@ namespace AppCompleteGeneric.admin
                  var tmpdirpath=directorypathForTempAss+Path.DirectorySeparatorChar+appslot.DatabaseIdentity;
                  var ecoModelLayerSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(appslot.CurrentVersion.ModlrFile, tmpdirpath, settings.ServerMode);
                  var errors = new System.Text.StringBuilder();
-                 bool successfulCompile = false;
-                 var ecospace=EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(appslot.GetCurrentCheckSumstring(), ecoModelLayerSpace, tmpdirpath, errors, ref successfulCompile,dbstring,null);
-                 if (!successfulCompile) 
+                 bool hadErrors = false;
+                 var ecospace=EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(appslot.GetCurrentCheckSumstring(), ecoModelLayerSpace, tmpdirpath, errors, ref hadErrors,dbstring,null);
+                 if (!hadErrors) 
                  {
                    var pm=CommonPMPBase.GetConfiguredSQLPMapper(dbid);
                    ecospace.PersistenceMapper=pm;
@@ -946,9 +945,9 @@ namespace AppCompleteGeneric.admin
                  var tmpdirpath=directorypathForTempAss+Path.DirectorySeparatorChar+appslot.DatabaseIdentity;
                  var ecoModelLayerSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(appslot.CurrentVersion.ModlrFile, tmpdirpath, settings.ServerMode);
                  var errors = new System.Text.StringBuilder();
-                 bool successfulCompile = false;
-                 var ecospace=EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(appslot.GetCurrentCheckSumstring(), ecoModelLayerSpace, tmpdirpath, errors, ref successfulCompile,dbstring,null);
-                 if (!successfulCompile) 
+                 bool hadErrors = false;
+                 var ecospace=EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(appslot.GetCurrentCheckSumstring(), ecoModelLayerSpace, tmpdirpath, errors, ref hadErrors,dbstring,null);
+                 if (!hadErrors) 
                  {
                    var pm=CommonPMPBase.GetConfiguredSQLPMapper(dbid);
                    ecospace.PersistenceMapper=pm;
@@ -1204,14 +1203,14 @@ namespace AppCompleteGeneric.admin
       return CommonServer.InjectAdminDB(startdb);
      }
 
-     internal static MemoryStream CreateAndWriteImageToStream(string empno)
+     internal static MemoryStream CreateAndWriteImageToStream(string timingName)
      {
       WorkPoint[] list;
       WorkPoint[] listOngoing;
       lock(LogUsage.Timings)
       {
-          list= LogUsage.Timings[empno].List;
-          listOngoing=LogUsage.Timings[empno].ListOngoing;
+          list= LogUsage.Timings[timingName].List;
+          listOngoing=LogUsage.Timings[timingName].ListOngoing;
       }
 
       int w=900;
