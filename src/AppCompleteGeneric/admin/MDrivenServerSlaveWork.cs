@@ -289,9 +289,9 @@ namespace AppCompleteGeneric.admin
                                 int Id = (int)q.FieldByName("id").Value;
 
                                 IdTranslationList idTranslationList;
-                                int okcount;
+                                int version;
                                 SyncVersion mergesyncversion;
-                                UpdateResult mergecollision;
+                                UpdateResult updateResult;
                                 try
                                 {
                                     int chunkSize = 25000; //split updates into chunks of this size
@@ -303,9 +303,9 @@ namespace AppCompleteGeneric.admin
                                             pmdb.Update(cb.Changes,
                                                 null,
                                                 out idTranslationList,
-                                                out okcount,
+                                                out version,
                                                 out mergesyncversion,
-                                                out mergecollision);
+                                                out updateResult);
                                         else
                                         {
                                             // The loop empties cb.Changes as it goes. So if a
@@ -324,9 +324,9 @@ namespace AppCompleteGeneric.admin
                                                     pmdb.Update(slice,
                                                         null,
                                                         out idTranslationList,
-                                                        out okcount,
+                                                        out version,
                                                         out mergesyncversion,
-                                                        out mergecollision);
+                                                        out updateResult);
                                                     slice.List.Clear();
                                                 }
                                             }
@@ -539,7 +539,7 @@ namespace AppCompleteGeneric.admin
                     {
                         db.ReleaseExecQuery(q2);
                     }
-                } //if appApi
+                } //pmdb!=null
             }
             finally
             {
