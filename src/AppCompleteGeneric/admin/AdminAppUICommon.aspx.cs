@@ -12,10 +12,10 @@ namespace AppCompleteGeneric.admin
         private string _viewModelName;
         private SomeNameSpace.ViewModelUserControlASPNET _vmcontrol;
 
-        internal void Init(Eco.Web.UI.WebControls.EcoSpaceManager EcoSpaceManager1, SomeNameSpace.ViewModelUserControlASPNET ViewModelUserControlASPNET, string v, bool IsPostBack)
+        internal void Init(Eco.Web.UI.WebControls.EcoSpaceManager EcoSpaceManager1, SomeNameSpace.ViewModelUserControlASPNET ViewModelUserControlASPNET, string viewModelName, bool IsPostBack)
         {
             _EcoSpaceManager1 = EcoSpaceManager1;
-            _viewModelName = v;
+            _viewModelName = viewModelName;
             _vmcontrol = ViewModelUserControlASPNET;
             EcoSpaceManager1.UsePool = false;
 
@@ -46,7 +46,7 @@ namespace AppCompleteGeneric.admin
 
         private void EnsureAppExisting(DatabaseIdentity databaseIdentity)
         {
-            var app = ACApplication.EnsureApp(_ecoSpaceAdmin, databaseIdentity);
+            ACApplication.EnsureApp(_ecoSpaceAdmin, databaseIdentity);
         }
 
         private void DoViewModel(SomeNameSpace.ViewModelUserControlASPNET vmcontrol)

@@ -23,21 +23,21 @@ namespace AppCompleteGeneric.admin
 
         public void ProcessRequest(HttpContext context)
         {
-            string index;
+            string timingName;
             // A missing id throws; an unknown id gives an empty response with no image.
             if (context.Request.QueryString["id"] != null)
-                index = context.Request.QueryString["id"];
+                timingName = context.Request.QueryString["id"];
             else
                 throw new ArgumentException("No parameter specified");
-            if (LogUsage.Timings.ContainsKey(index))
+            if (LogUsage.Timings.ContainsKey(timingName))
             {
                 WorkPoint[] list;
                 WorkPoint[] listOngoing;
                 // Both arrays are read under one lock so they come from the same entry.
                 lock (LogUsage.Timings)
                 {
-                    list = LogUsage.Timings[index].List;
-                    listOngoing = LogUsage.Timings[index].ListOngoing;
+                    list = LogUsage.Timings[timingName].List;
+                    listOngoing = LogUsage.Timings[timingName].ListOngoing;
                 }
                 context.Response.ContentType = "image/jpeg";
                 // 900x40 image. Bands start at y 0, 6, 12, 18 and 24, and the ongoing band shares
@@ -86,14 +86,14 @@ namespace AppCompleteGeneric.admin
                     // y runs over yoffset+1 to yoffset+6 and then wraps, so consecutive points sit
                     // on separate rows.
                     y++;
-                    var window = p.Start - first;
-                    int x = (int)Math.Round(w * window.TotalMilliseconds / totalMilliseconds);
-                    int x2 = 1;
+                    var offset = p.Start - first;
+                    int x = (int)Math.Round(w * offset.TotalMilliseconds / totalMilliseconds);
+                    int width = 1;
                     if (p.Duration > TimeSpan.Zero)
                     {
-                        x2 = (int)Math.Round(w * p.Duration.TotalMilliseconds / totalMilliseconds);
+                        width = (int)Math.Round(w * p.Duration.TotalMilliseconds / totalMilliseconds);
                     }
-                    g.DrawLine(pen, x, y, x + x2, y);
+                    g.DrawLine(pen, x, y, x + width, y);
                     if (y > yoffset + 5)
                         y = yoffset;
                 }

@@ -90,8 +90,8 @@ namespace AppCompleteGeneric.admin
                 var connectionString = AppCompleteGenericCommon.Common.GetConnectionStringToEmbeddedDB();
                 using var engine = new SqlCeEngine(connectionString);
                 engine.CreateDatabase();
-                var persistenceMapperDb = CommonPMPBase.GetConfiguredSQLPMapper((DatabaseIdentity)1);
-                ((PersistenceMapperDb)persistenceMapperDb).CreateDatabaseSchema(AppCompleteAdminEcoSpace.GetTypeSystemService(), new DefaultCleanPsConfig(true));
+                var persistenceMapperDb = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.Admin);
+                persistenceMapperDb.CreateDatabaseSchema(AppCompleteAdminEcoSpace.GetTypeSystemService(), new DefaultCleanPsConfig(true));
                 this.Literal1.Text = "Success of create of db file and schema";
 
             }
