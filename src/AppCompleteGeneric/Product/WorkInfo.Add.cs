@@ -4,7 +4,7 @@ using Eco.Persistence;
 
 namespace AppCompleteGeneric.admin
 {
-    // Second half of WorkInfo (TransactionInfo.cs): LogUsage feeds it from the persistence timing
+    // Second half of WorkInfo (admin/WorkInfo.cs): LogUsage feeds it from the persistence timing
     // callbacks; the work-timing pages (Home/WorkInfo, Work/GetWorkImg, admin/WorkInfo.aspx,
     // admin/GetWorkImage.ashx) draw List and ListOngoing over the last 10 hours.
     public partial class WorkInfo
