@@ -16,8 +16,6 @@ using Eco.Actions.Runtime;
 using Eco.UmlRt;
 using Eco.ObjectRepresentation;
 
-using Eco.Handles;
-
 using Eco.ModelLayer;
 using Eco.Services;
 
@@ -106,7 +104,7 @@ namespace AppCompleteGeneric.Services
                 ActionsRuntime actionsontype = ViewModelDefinitionsInApplication.GetActionsRuntime(_ecoSpace.GetType());
  
                 // Sort the global actions in a way so the menu will look organized.
-                actionsontype.GlobalActions.Sort(CompareAA);
+                actionsontype.GlobalActions.Sort(CompareByMenuOrder);
 
 				MenuList nodes = GetMenuList(actionsontype.GlobalActions.ToArray());
 
@@ -300,13 +298,10 @@ namespace AppCompleteGeneric.Services
 				_allRightClickActions.Clear();
 				_allRightClickActionsButtons.Clear();
 
-				AbstractActionRuntime abs;
-
 				// This could clean things up a bit.
 				foreach (AbstractActionRuntime a in listCommandsRootObject)
 				{
-					abs = a;
-					AddCommandButton(abs, rootobject);
+					AddCommandButton(a, rootobject);
 				}
 
 				if (listCommandsSelectedObject != null)
@@ -316,14 +311,13 @@ namespace AppCompleteGeneric.Services
 
 					foreach (AbstractActionRuntime a in listCommandsSelectedObject)
 					{
-						abs = a;
-						AddCommandButton(abs, selectedObject);
+						AddCommandButton(a, selectedObject);
 					}
 				}
 			}
 		}
 
-		private void AddCommandButton(AbstractActionRuntime abs, IEcoObject context)
+		private void AddCommandButton(AbstractActionRuntime action, IEcoObject context)
 		{
 			// Get the id if the context is object
 			string id = "";
@@ -331,34 +325,34 @@ namespace AppCompleteGeneric.Services
 				id = EcoServiceHelper.GetExternalIdService(_ecoSpace).IdForObject(context);
 
 			// If the command button already is created - just update the payload.
-			if (_allRightClickActions.ContainsKey(abs.Id) && id != "")
+			if (_allRightClickActions.ContainsKey(action.Id) && id != "")
 			{
-				_allRightClickActionsButtons[abs].CommandArgument = id;	// Remember ID for the new right click context
-				_allRightClickActionsButtons[abs].Enabled = DoAction(abs, id, false);	// Fix enabled!
+				_allRightClickActionsButtons[action].CommandArgument = id;	// Remember ID for the new right click context
+				_allRightClickActionsButtons[action].Enabled = DoAction(action, id, false);	// Fix enabled!
 			}
 
-			if (!_allRightClickActions.ContainsKey(abs.Id))
+			if (!_allRightClickActions.ContainsKey(action.Id))
 			{
-				Button ButtonA = new Button() { Text = abs.Presentation };
-				ButtonA.ID = "butt" + abs.Id + "_" + id;
+				Button button = new Button() { Text = action.Presentation };
+				button.ID = "butt" + action.Id + "_" + id;
 
-				_allRightClickActions.Add(abs.Id, abs);
-				_allRightClickActionsButtons.Add(abs, ButtonA);
+				_allRightClickActions.Add(action.Id, action);
+				_allRightClickActionsButtons.Add(action, button);
 
-				ButtonA.CommandName = abs.Id;
-				ButtonA.CommandArgument = id;	// Remember ID for the new right click context
-				ButtonA.Command += new CommandEventHandler(b_Command);
+				button.CommandName = action.Id;
+				button.CommandArgument = id;	// Remember ID for the new right click context
+				button.Command += new CommandEventHandler(CommandButton_Command);
 
-				ButtonA.Enabled = DoAction(abs, ButtonA.CommandArgument, false);
+				button.Enabled = DoAction(action, button.CommandArgument, false);
 
-				ButtonA.CssClass = "commandbutton";
+				button.CssClass = "commandbutton";
 
-				commandbuttonslist.Controls.Add(ButtonA);
+				commandbuttonslist.Controls.Add(button);
                 commandbuttonslist.Controls.Add(new LiteralControl("<br/>"));
 			}
 		}
 
-		void b_Command(object sender, CommandEventArgs e)
+		void CommandButton_Command(object sender, CommandEventArgs e)
 		{
 			if (_allRightClickActions.ContainsKey(e.CommandName))
 			{
@@ -367,7 +361,7 @@ namespace AppCompleteGeneric.Services
 			}
 		}
 
-		private void DoViewModel(ViewModelUserControlASPNET vmcontrol, string p)
+		private void DoViewModel(ViewModelUserControlASPNET vmcontrol, string viewModelName)
 		{
 			// This implementation handles attributes, associations and update changes (i.e. grid editing is
 			// common for Eco). The control also renders combo checklists (boolean variations as combos) and
@@ -386,7 +380,7 @@ namespace AppCompleteGeneric.Services
 
 			// Assign the view model by name. If the vm has already been assigned the control will do no job
 			// at all.
-			vmcontrol.ViewModelName = p;
+			vmcontrol.ViewModelName = viewModelName;
 
 			vmcontrol.GridsAllowPaging = true;
 
@@ -426,13 +420,13 @@ namespace AppCompleteGeneric.Services
 
 		private void ExecuteSearch(ViewModelUserControlASPNET vmUserCtrl)
 		{
-			List<object> _changedVars = new List<object>();
+			List<object> changedVars = new List<object>();
 			int totalnumber = 0;
 
 			// Populate the search result!
-			List<ViewModelClass> _resultListing;
+			List<ViewModelClass> resultListing;
 
-			SearchLogic.ExecuteSearch(_ecoSpace, vmUserCtrl.ViewModel, vmUserCtrl.GetObject() as IElement, ref totalnumber, ref _changedVars, out _resultListing, 100);
+			SearchLogic.ExecuteSearch(_ecoSpace, vmUserCtrl.ViewModel, vmUserCtrl.GetObject() as IElement, ref totalnumber, ref changedVars, out resultListing, 100);
 
 			IElement ielem = vmUserCtrl.ViewModel.GetOclVariableValueFromName("vSeekerResult");
 
@@ -623,11 +617,11 @@ namespace AppCompleteGeneric.Services
 		/// <summary>
 		/// Helper for the sort order of the menu.
 		/// </summary>
-		private int CompareAA(AbstractActionRuntime x, AbstractActionRuntime y)
+		private int CompareByMenuOrder(AbstractActionRuntime x, AbstractActionRuntime y)
 		{
-			string xa = x.SubMenuGroupSortKey.PadLeft(6, '0') + "#" + x.DividerGroupTag + "#" + x.DividerGroupTagSortKey.PadLeft(6, '0');
-			string xb = y.SubMenuGroupSortKey.PadLeft(6, '0') + "#" + y.DividerGroupTag + "#" + y.DividerGroupTagSortKey.PadLeft(6, '0');
-			return xa.CompareTo(xb);
+			string xKey = x.SubMenuGroupSortKey.PadLeft(6, '0') + "#" + x.DividerGroupTag + "#" + x.DividerGroupTagSortKey.PadLeft(6, '0');
+			string yKey = y.SubMenuGroupSortKey.PadLeft(6, '0') + "#" + y.DividerGroupTag + "#" + y.DividerGroupTagSortKey.PadLeft(6, '0');
+			return xKey.CompareTo(yKey);
 		}
 		#endregion
 
