@@ -39,24 +39,23 @@ namespace AppCompleteGeneric.Controllers
         {
             // This action allows anonymous access so that a load balancer can probe it without
             // logging in.
-            string id = EcoSpace.Ocl.Evaluate("GlobalSettings.oclsingleton.NameOfServer").GetValue<string>();
+            string nodeName = EcoSpace.Ocl.Evaluate("GlobalSettings.oclsingleton.NameOfServer").GetValue<string>();
             // A missing server name still gets a 200 with a placeholder text, so the node stays in
             // rotation.
-            if (String.IsNullOrEmpty(id))
-                id = "<Missing NameOfServer value>";
+            if (String.IsNullOrEmpty(nodeName))
+                nodeName = "<Missing NameOfServer value>";
             else
             {
                 // While the hide-until time is still in the future, the node answers 500 with its
                 // name, so the load balancer takes it out of rotation.
                 if (EcoSpace.Ocl.Evaluate("GlobalSettings.oclsingleton.HideServerFromLoadBalancerUntil>DateTime.Now").GetValue<bool>())
                 {
-                    id += " THIS NODE HAS REQUESTED TO BE LEFT ALONE";
-                    HttpStatusCodeResult res = new HttpStatusCodeResult(HttpStatusCode.InternalServerError, id);
-                    return res;
+                    nodeName += " THIS NODE HAS REQUESTED TO BE LEFT ALONE";
+                    return new HttpStatusCodeResult(HttpStatusCode.InternalServerError, nodeName);
                 }
             }
 
-            return Content(id);
+            return Content(nodeName);
 
         }
         [System.Web.Mvc.Authorize]
@@ -75,13 +74,13 @@ namespace AppCompleteGeneric.Controllers
         public ActionResult MasterSlave()
         {
             VMClass vmc = ViewModelHelper.CreateFromViewModel("AdminViewModelMasterAndSlave", EcoSpace);
-            var ass = AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.A0);
-            if (ass != null)
+            var slotSettings = AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.A0);
+            if (slotSettings != null)
             {
-                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestCountUnmergedInSlave", ass.LatestCountUnmergedInSlave);
-                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeMergeInSlave", ass.LatestTimeMergeInSlave);
-                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeSeenInSlave", ass.LatestTimeSeenInSlave);
-                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vSlaveMergedToTime", ass.SlaveMergedToTime);
+                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestCountUnmergedInSlave", slotSettings.LatestCountUnmergedInSlave);
+                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeMergeInSlave", slotSettings.LatestTimeMergeInSlave);
+                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeSeenInSlave", slotSettings.LatestTimeSeenInSlave);
+                vmc.ViewModelClass.ViewModel.SetOclVariableValueFromName("vSlaveMergedToTime", slotSettings.SlaveMergedToTime);
             }
             return View("GenericView", vmc);
         }
@@ -212,7 +211,7 @@ namespace AppCompleteGeneric.Controllers
                     // when no filter was chosen.
                     var willBeFilteredOnSSVM = vm.FilterOnSSVM != "<No filter>";
 
-                    List<string> rowsToDery = new List<string>();
+                    List<string> continuationRows = new List<string>();
 
                     string lastGroupdesignator = "";
 
@@ -278,7 +277,7 @@ namespace AppCompleteGeneric.Controllers
                                     // The continuation lines go after their header, which rebuilds
                                     // the entry in file order even though entries are listed
                                     // newest first.
-                                    foreach (var line in rowsToDery)
+                                    foreach (var line in continuationRows)
                                     {
                                         sb.AppendLine(line + "<br/>");
                                     }
@@ -286,7 +285,7 @@ namespace AppCompleteGeneric.Controllers
                                 // Held continuation lines belong only to the header just reached,
                                 // so they are cleared whether that header matched the filter or
                                 // not.
-                                rowsToDery.Clear();
+                                continuationRows.Clear();
                             }
                             else
                             {
@@ -296,9 +295,9 @@ namespace AppCompleteGeneric.Controllers
                                 // before their header, so each one is inserted at the front to
                                 // restore file order. At most 20 are kept, and the oldest ones
                                 // read (those farthest below the header) are dropped first.
-                                rowsToDery.Insert(0, row);
-                                if (rowsToDery.Count > 20)
-                                    rowsToDery.RemoveAt(rowsToDery.Count - 1);
+                                continuationRows.Insert(0, row);
+                                if (continuationRows.Count > 20)
+                                    continuationRows.RemoveAt(continuationRows.Count - 1);
                             }
                         }
                         else
@@ -320,13 +319,13 @@ namespace AppCompleteGeneric.Controllers
         [System.Web.Mvc.Authorize]
         public ActionResult WorkInfo(WorkInfoVM vm)
         {
-            var sseltitems = "";
+            var filterText = "";
             if (vm != null && !string.IsNullOrEmpty(vm.Filter))
-                sseltitems = vm.Filter;
-            // An empty filter splits into a single empty entry, which the check filts[0] != ""
+                filterText = vm.Filter;
+            // An empty filter splits into a single empty entry, which the check filters[0] != ""
             // treats as no filter. Filter terms are separated by ';' and matched
             // case-insensitively as substrings; any one match includes the key.
-            var filts = sseltitems.Split(';');
+            var filters = filterText.Split(';');
 
             if (vm == null)
                 vm = new WorkInfoVM();
@@ -335,12 +334,12 @@ namespace AppCompleteGeneric.Controllers
             foreach (var x in LogUsage.Timings.OrderBy(x => x.Key))
             {
                 var go = true;
-                if (filts.Length > 0 && filts[0] != "")
+                if (filters.Length > 0 && filters[0] != "")
                 {
                     go = false;
-                    foreach (var fil in filts)
+                    foreach (var filter in filters)
                     {
-                        if (x.Key.ToLower().IndexOf(fil.ToLower()) != -1)
+                        if (x.Key.ToLower().IndexOf(filter.ToLower()) != -1)
                             go = true;
                     }
                 }
@@ -459,7 +458,7 @@ namespace AppCompleteGeneric.Controllers
             vmc.DB = "Admin";
             return View("DataView", vmc);
         }
-        private void RefreshAuformCacheIfNeeded(ACApplication z)
+        private void RefreshAutoFormCacheIfNeeded(ACApplication z)
         {
         }
     }
