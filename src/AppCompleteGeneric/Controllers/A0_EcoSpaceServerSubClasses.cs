@@ -21,7 +21,7 @@ namespace AppCompleteGeneric.Controllers
     {
         public string Info { get; internal set; }
 
-        static string _cs;
+        static string _lastChecksum;
 
         public IEcoSpaceCacheWrapper BorrowAgain(IEcoSpaceCacheWrapper ecoSpaceWrapperInterface)
         {
@@ -32,24 +32,24 @@ namespace AppCompleteGeneric.Controllers
         {
             var result = new ESWrapper();
 
-			var acas = AppCompleteAdminEcoSpace.Borrow(true);
+			var adminSpace = AppCompleteAdminEcoSpace.Borrow(true);
 			try
             {
-                var runningversion = ACApplication.GetStartedAndRunningFromDatabaseIdentity(acas, DatabaseIdentity.A0);
-                DefaultEcoSpace z = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(runningversion.GetCurrentCheckSumstring(), () => runningversion.CurrentVersion.ModlrFile, "", MapPathService.GetDataDirectory(), null);
-                Info = runningversion.DatabaseIdentity + " v:" + runningversion.CurrentVersion.VersionNumber + " Uploader:" + runningversion.CurrentVersion.UploadedBy + " cs:" + runningversion.GetCurrentCheckSumstring();
+                var runningApp = ACApplication.GetStartedAndRunningFromDatabaseIdentity(adminSpace, DatabaseIdentity.A0);
+                DefaultEcoSpace ecoSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(runningApp.GetCurrentCheckSumstring(), () => runningApp.CurrentVersion.ModlrFile, "", MapPathService.GetDataDirectory(), null);
+                Info = runningApp.DatabaseIdentity + " v:" + runningApp.CurrentVersion.VersionNumber + " Uploader:" + runningApp.CurrentVersion.UploadedBy + " cs:" + runningApp.GetCurrentCheckSumstring();
 
-				result.EcoSpace = z;
+				result.EcoSpace = ecoSpace;
 
-                if (_cs != runningversion.GetCurrentCheckSumstring())
+                if (_lastChecksum != runningApp.GetCurrentCheckSumstring())
                 {
-                    _cs = runningversion.GetCurrentCheckSumstring();
-                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(_cs);
+                    _lastChecksum = runningApp.GetCurrentCheckSumstring();
+                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(_lastChecksum);
                 }
             }
             finally
             {
-				AppCompleteAdminEcoSpace.BorrowedReturn(acas);
+				AppCompleteAdminEcoSpace.BorrowedReturn(adminSpace);
 			}
            
 

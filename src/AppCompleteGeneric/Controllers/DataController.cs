@@ -52,7 +52,6 @@ namespace AppCompleteGeneric.Controllers
                         if (iclass.AllStructuralFeatures.Count > 30)
                             maxTiles = 30; //works well with testdata of 50 cols
 
-                        string vmName =
                         reporter.GetAutoFormSeekerForTypeReturnName(EcoSpace, iclass, targetViewName, maxTiles);
                     }
 
@@ -62,7 +61,7 @@ namespace AppCompleteGeneric.Controllers
                 // or was just generated.
                 return targetViewName;
             }
-            vmname = "MDrAF_" + ((IObjectContainer)ecoObject.AsIObject()).UmlClass.Name;
+            vmname = "MDrAF_" + ecoObject.AsIObject().UmlClass.Name;
             // "X_ML_Link" splits into ["X", "Link"]; only the part after the first marker is used,
             // giving "MDrAF_<Class>_ML_Link".
             string[] valueparts = targetViewName.Split(new[] { "_ML_" }, StringSplitOptions.RemoveEmptyEntries);
@@ -73,7 +72,7 @@ namespace AppCompleteGeneric.Controllers
                 if (vmcreator == null)
                 {
                     var vmgenerator = new ViewModelXmlSimplifiedBasedOnType();
-                    vmname = vmgenerator.CreateAndReturnNameForMultiLink(((IObjectContainer)ecoObject.AsIObject()).UmlClass, EcoSpace, valueparts[1], vmname);
+                    vmname = vmgenerator.CreateAndReturnNameForMultiLink(ecoObject.AsIObject().UmlClass, EcoSpace, valueparts[1], vmname);
                 }
 
             }
@@ -84,7 +83,7 @@ namespace AppCompleteGeneric.Controllers
                 if (vmcreator == null)
                 {
                     var vmgenerator = new ViewModelXmlSimplifiedBasedOnType();
-                    vmname = vmgenerator.CreateAndReturnNameForStates(((IObjectContainer)ecoObject.AsIObject()).UmlClass, EcoSpace, targetViewName);
+                    vmname = vmgenerator.CreateAndReturnNameForStates(ecoObject.AsIObject().UmlClass, EcoSpace, targetViewName);
                 }
             }
             else
@@ -95,13 +94,13 @@ namespace AppCompleteGeneric.Controllers
                     bool useTiles = false;
                     int maxTiles = -1;
                     // Classes with more than 30 features get a tiled layout capped at 10 tiles.
-                    if (((IObjectContainer)ecoObject.AsIObject()).UmlClass.AllStructuralFeatures.Count > 30)
+                    if (ecoObject.AsIObject().UmlClass.AllStructuralFeatures.Count > 30)
                     {
                         useTiles = true;
                         maxTiles = 10;
                     }
                     var vmgenerator = new ViewModelXmlSimplifiedBasedOnType();
-                    vmname = vmgenerator.CreateAndReturnName(((IObjectContainer)ecoObject.AsIObject()).UmlClass, EcoSpace, vmname, useTiles, maxTiles);
+                    vmname = vmgenerator.CreateAndReturnName(ecoObject.AsIObject().UmlClass, EcoSpace, vmname, useTiles, maxTiles);
                 }
             }
 

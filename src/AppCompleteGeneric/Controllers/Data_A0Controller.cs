@@ -240,52 +240,52 @@ namespace AppCompleteGeneric.Controllers
         [Authorize]
         public ActionResult OclPsFromSS(string id)
         {
-            var con = new OclPSVM();
-            var model = AppCompleteAdminEcoSpace.Borrow(true);
+            var oclPsModel = new OclPSVM();
+            var adminSpace = AppCompleteAdminEcoSpace.Borrow(true);
             try
             {
-                var ss = (model.ExternalIds.ObjectForId(id) as IElement).GetValue<ServerSideViewModel>();
+                var ss = (adminSpace.ExternalIds.ObjectForId(id) as IElement).GetValue<ServerSideViewModel>();
 
                 if (ss != null)
                 {
 
-                    con.OclPS = ss.OclEffective;
+                    oclPsModel.OclPS = ss.OclEffective;
 
                     var vcomb = ss.ACApplication.Variables?.Trim();
                     if (!string.IsNullOrEmpty(vcomb) && !string.IsNullOrEmpty(ss.Variables))
                         vcomb += "\r\n";
                     vcomb += ss.Variables;
-                    con.Variables = vcomb;
+                    oclPsModel.Variables = vcomb;
 
                     var prealcomb = ss.ACApplication.PreEAL?.Trim();
                     if (!string.IsNullOrEmpty(prealcomb) && !string.IsNullOrEmpty(ss.PreEAL))
                         prealcomb += ";\r\n";
                     prealcomb += ss.PreEAL;
-                    con.PreEAL = prealcomb;
-                    con.MaxPerPage = ss.MaxAnswers.HasValue ? ss.MaxAnswers.Value : 100;
+                    oclPsModel.PreEAL = prealcomb;
+                    oclPsModel.MaxPerPage = ss.MaxAnswers.HasValue ? ss.MaxAnswers.Value : 100;
 
-                    con.ServerSideJobInspected = ss.Name;
-                    con.CachedAndAutoUpdated = ss.CachedAndAutoUpdated;
-                    con.CacheInvalidationEnabled = ss.ACApplication.CacheInvalidationEnabled;
+                    oclPsModel.ServerSideJobInspected = ss.Name;
+                    oclPsModel.CachedAndAutoUpdated = ss.CachedAndAutoUpdated;
+                    oclPsModel.CacheInvalidationEnabled = ss.ACApplication.CacheInvalidationEnabled;
                 }
             }
             finally
             {
-                AppCompleteAdminEcoSpace.BorrowedReturn(model);
+                AppCompleteAdminEcoSpace.BorrowedReturn(adminSpace);
             }
-            return OclPS(con);
+            return OclPS(oclPsModel);
         }
 
         [Authorize]
         public ActionResult ExecuteOneJobManuallyAction(string id, string view)
         {
-            var d = new ExecuteOneJobManuallyM();
+            var jobModel = new ExecuteOneJobManuallyM();
 
-            var model = AppCompleteAdminEcoSpace.Borrow(true);
+            var adminSpace = AppCompleteAdminEcoSpace.Borrow(true);
             try
             {
                 ServerSideViewModel ss = null;
-                foreach (ServerSideViewModel i in model.Extents.AllInstances<ServerSideViewModel>())
+                foreach (ServerSideViewModel i in adminSpace.Extents.AllInstances<ServerSideViewModel>())
                 {
                     if (i.Name == view)
                     {
@@ -295,17 +295,17 @@ namespace AppCompleteGeneric.Controllers
                 }
                 if (ss != null)
                 {
-                    d.Variables = ss.Variables;
-                    d.PreEAL = ss.PreEAL;
-                    d.ServerSideJobInspected = view;
-                    d.ServerSideJobRootID = id;
+                    jobModel.Variables = ss.Variables;
+                    jobModel.PreEAL = ss.PreEAL;
+                    jobModel.ServerSideJobInspected = view;
+                    jobModel.ServerSideJobRootID = id;
                 }
             }
             finally
             {
-                AppCompleteAdminEcoSpace.BorrowedReturn(model);
+                AppCompleteAdminEcoSpace.BorrowedReturn(adminSpace);
             }
-            return ExecuteOneJobManually(d);
+            return ExecuteOneJobManually(jobModel);
         }
 
 
@@ -371,8 +371,7 @@ namespace AppCompleteGeneric.Controllers
                 {
                 }
             }
-            var res = View("ExecuteOneJobManually", executemodel);
-            return res;
+            return View("ExecuteOneJobManually", executemodel);
         }
 
     }

@@ -210,7 +210,7 @@ namespace AppCompleteGeneric.Controllers
                 ViewBag.ServerName += " " + mode + AppCompleteGenericCommon.Common.GetServerRestartedTimeAsString();
 
                 // ReSharper disable once PossibleNullReferenceException
-                ViewBag.PortalId = " Portal Id:" + ((CommonSuperclass) gs).Guid;
+                ViewBag.PortalId = " Portal Id:" + gs.Guid;
 
                 //1.1.2: set services requireidentification
                 if (gs.ServicesRequireIdentification == true)

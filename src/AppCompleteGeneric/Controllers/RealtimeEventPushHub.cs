@@ -82,7 +82,6 @@ namespace AppCompleteGeneric.Controllers
                 Dictionary<string, ClientAndCookie> dict;
                 if (GroupsDict.TryGetValue(eventguid, out dict))
                 {
-                    var clientId = Context.ConnectionId;
                     foreach (var clientAndCookie in dict.Values)
                     {
                         Clients.Client(clientAndCookie.ClientId).ReceiveEvent(eventguid, clientAndCookie.ClientCookie, eventData);
