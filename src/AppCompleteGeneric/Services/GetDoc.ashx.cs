@@ -71,8 +71,8 @@ namespace AppCompleteGeneric.Services
             context.Response.ContentType = "image/jpeg";
             if (dc.imagesById.ContainsKey(imageguid))
             {
-                var bmp = dc.imagesById[imageguid];
-                context.Response.OutputStream.Write(bmp, 0, bmp.Length);
+                var imageBytes = dc.imagesById[imageguid];
+                context.Response.OutputStream.Write(imageBytes, 0, imageBytes.Length);
             }
             else
                 context.Response.Write("Image not found");

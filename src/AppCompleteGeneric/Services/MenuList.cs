@@ -34,19 +34,19 @@ namespace AppCompleteGeneric.Services
 		private string AllButFirst(string[] parts)
 		{
 			bool first = true;
-			string sb = "";
+			string rest = "";
 			foreach (string part in parts)
 			{
 				if (!first)
 				{
-					sb = sb + part + "/";
+					rest = rest + part + "/";
 				}
 				first = false;
 			}
-			if (sb == "")
+			if (rest == "")
 				return "";
 			else
-				return sb.Substring(0, sb.Length - 1);
+				return rest.Substring(0, rest.Length - 1);
 		}
 
 	}
