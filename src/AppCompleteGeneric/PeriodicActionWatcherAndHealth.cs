@@ -20,7 +20,7 @@ namespace AppCompleteGeneric
     {
         static AppCompleteAdminEcoSpace _ecoSpace = null;
         private static DateTime _lastWatchStarted;
-        private static DateTime _lastWatchFinshed;
+        private static DateTime _lastWatchFinished;
 
         /// <summary>
         /// A new password for the admin user "a" (read from App_Data/PwdReset.txt at start by
@@ -78,18 +78,18 @@ namespace AppCompleteGeneric
                         es.Refresh();
                         if (!string.IsNullOrEmpty(PwdReset))
                             DoPwdReset(es);
-                        bool h;
+                        bool systemHadErrors;
                         var haderrsinaddingsystem = false;
                         var hadmodlrfilecrcerrors = false;
 
-                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer40, es, out h, out hadmodlrfilecrcerrors);
-                        if (h) haderrsinaddingsystem = true;
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer40, es, out systemHadErrors, out hadmodlrfilecrcerrors);
+                        if (systemHadErrors) haderrsinaddingsystem = true;
 
-                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer41, es, out h, out hadmodlrfilecrcerrors);
-                        if (h) haderrsinaddingsystem = true;
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer41, es, out systemHadErrors, out hadmodlrfilecrcerrors);
+                        if (systemHadErrors) haderrsinaddingsystem = true;
 
-                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer42, es, out h, out hadmodlrfilecrcerrors);
-                        if (h) haderrsinaddingsystem = true;
+                        Watch(MDriven.MDrivenServer.DatabaseIdentity.PServer42, es, out systemHadErrors, out hadmodlrfilecrcerrors);
+                        if (systemHadErrors) haderrsinaddingsystem = true;
 
                         // Any system failing its watch discards the shared admin space; the catch
                         // below shuts it down so the next full lap rebuilds everything. The CRC
@@ -123,7 +123,7 @@ namespace AppCompleteGeneric
                 // 0 recreates it.
                 ShutdownAdminEcoSpace();
             }
-            LastWatchFinshed = DateTime.Now;
+            LastWatchFinished = DateTime.Now;
 
         }
 
@@ -215,7 +215,7 @@ namespace AppCompleteGeneric
                                                 using (PersistenceTiming pt2 = new PersistenceTiming("BorPredPeriodicActionCheck_" + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid)))
                                                 {
                                                     AppCompleteGenericCommon.Common.CentralLogging("BEFORE EXECUTE Periodic Action " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(dbid) + serversidevm.Name);
-                                                    var variablelistserv = HandleCreationOfVariablesExcutionOfPreEALEtc(_ecoSpace, rmes, serversidevm);
+                                                    var variablelistserv = HandleCreationOfVariablesExecutionOfPreEALEtc(_ecoSpace, rmes, serversidevm);
 
                                                     // MaxAnswers.Value throws if MaxAnswers is unset;
                                                     // the catch below then logs and skips only this view
@@ -279,7 +279,7 @@ namespace AppCompleteGeneric
         /// variables, and the view model PreEAL runs. Returns null when there is no view model or
         /// application.
         /// </summary>
-        private static IModifiableVariableList HandleCreationOfVariablesExcutionOfPreEALEtc(AppCompleteAdminEcoSpace serverModelEs, RunningModelEcoSpaceBase appModelEs, ServerSideViewModel serversidevm)
+        private static IModifiableVariableList HandleCreationOfVariablesExecutionOfPreEALEtc(AppCompleteAdminEcoSpace serverModelEs, RunningModelEcoSpaceBase appModelEs, ServerSideViewModel serversidevm)
         {
             if (serversidevm != null && serversidevm.ACApplication != null)
             {
@@ -372,15 +372,15 @@ namespace AppCompleteGeneric
                             else
                                 doit = (bool)OclServiceHelper.GetOclService(vmc.Sp).Evaluate(vmc.Content, onec.ExpressionForEnable, onec.ViewModel.GetIExternalVariableList()).AsObject;
 
-                            var blah = vmc.Content;
+                            var content = vmc.Content;
 
                             if (doit)
                             {
 
                                 
                                 infoaboutlastaction += " executed on ";
-                                if (blah != null)
-                                    infoaboutlastaction += (blah as IObject).DefaultStringRepresentation;
+                                if (content != null)
+                                    infoaboutlastaction += (content as IObject).DefaultStringRepresentation;
                                 else
                                     infoaboutlastaction += "null";
 
@@ -415,15 +415,15 @@ namespace AppCompleteGeneric
                                 else
                                 {
                                     infoaboutlastaction += " THIS IS A GENERIC ACTION";
-                                    vmc.Sp.GetActionLanguageService().Execute(blah, onec.Expression, onec.ViewModel.GetIExternalVariableList());
+                                    vmc.Sp.GetActionLanguageService().Execute(content, onec.Expression, onec.ViewModel.GetIExternalVariableList());
                                 }
                                 
                             }
                             else
                             {
                                 infoaboutlastaction += " Skipped ";
-                                if (blah != null)
-                                    infoaboutlastaction += (blah as IObject).DefaultStringRepresentation;
+                                if (content != null)
+                                    infoaboutlastaction += (content as IObject).DefaultStringRepresentation;
                                 else
                                     infoaboutlastaction += "null";
 
@@ -671,7 +671,7 @@ namespace AppCompleteGeneric
                     // is written indented with attributes on new lines.
                     if (xslt != "")
                     {
-                        using (TextWriter tr = (TextWriter)File.CreateText(path+Path.DirectorySeparatorChar+filename))
+                        using (TextWriter tr = File.CreateText(path+Path.DirectorySeparatorChar+filename))
                         {
                             var xs = new System.Xml.Xsl.XslCompiledTransform();
                             xs.Load(System.Xml.XmlReader.Create(new StringReader(xslt)));
@@ -922,16 +922,16 @@ namespace AppCompleteGeneric
             }
             if (pmp != null)
             {
-                var haderrors = pmp.GetWCFServerEncounteredExceptions;
-                if (haderrors.Length > 0)
+                var encounteredExceptions = pmp.GetWCFServerEncounteredExceptions;
+                if (encounteredExceptions.Length > 0)
                 {
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("PMP Errors in "+AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity));
-                    foreach (PersistenceMapperProvider.WCFServerEncounteredException tu in haderrors)
+                    foreach (PersistenceMapperProvider.WCFServerEncounteredException exception in encounteredExceptions)
                     {
-                        AppCompleteGenericCommon.Common.CentralLogging(tu.When.ToLongDateString()+" "+ tu.ExceptionTypeAndMessage);
+                        AppCompleteGenericCommon.Common.CentralLogging(exception.When.ToLongDateString()+" "+ exception.ExceptionTypeAndMessage);
 
                     }
                     AppCompleteGenericCommon.Common.CentralLogging("PMP Errors STOP, RECREATION Initiated " + AppCompleteGenericCommon.Common.GetDatabaseIdAsString(databaseIdentity));
@@ -987,53 +987,17 @@ namespace AppCompleteGeneric
                 return true;
             }
 
-            private DateTime LastWatchStarted1;
+            public DateTime LastWatchStarted { get; set; }
 
-            public DateTime LastWatchStarted
-            {
-                get { return LastWatchStarted1; }
-                set { LastWatchStarted1 = value; }
-            }
+            public DateTime LastReCreateStarted { get; set; }
 
-            private DateTime LastReCreateStarted1;
+            public DateTime LastReCreateFinished { get; set; }
 
-            public DateTime LastReCreateStarted
-            {
-                get { return LastReCreateStarted1; }
-                set { LastReCreateStarted1 = value; }
-            }
+            public DateTime LastDBChangeStarted { get; set; }
 
-            private DateTime LastReCreateFinished1;
+            public DateTime LastDBChangeFinished { get; set; }
 
-            public DateTime LastReCreateFinished
-            {
-                get { return LastReCreateFinished1; }
-                set { LastReCreateFinished1 = value; }
-            }
-
-            private DateTime LastDBChangeStarted1;
-
-            public DateTime LastDBChangeStarted
-            {
-                get { return LastDBChangeStarted1; }
-                set { LastDBChangeStarted1 = value; }
-            }
-
-            private DateTime LastDBChangeFinished1;
-
-            public DateTime LastDBChangeFinished
-            {
-                get { return LastDBChangeFinished1; }
-                set { LastDBChangeFinished1 = value; }
-            }
-
-            private DateTime LastWatchFinished1;
-
-            public DateTime LastWatchFinished
-            {
-                get { return LastWatchFinished1; }
-                set { LastWatchFinished1 = value; }
-            }
+            public DateTime LastWatchFinished { get; set; }
 
             /// <summary>
             /// Starts shut down, so no periodic actions run until Watch has checked the
@@ -1087,40 +1051,40 @@ namespace AppCompleteGeneric
         /// log on the version. A model that fails to load marks the evolve as failed. A reversed
         /// database on a non-local connection is marked updated without changes.
         /// </summary>
-        private static void DoDBCreateOrEvolve(ACApplicationVersion zv, AppCompleteAdminEcoSpace ecoSpace)
+        private static void DoDBCreateOrEvolve(ACApplicationVersion appVersion, AppCompleteAdminEcoSpace ecoSpace)
         {
-            using (new PersistenceTiming("BorPredEvolve_" + zv.ACApplication.DatabaseIdentity))
+            using (new PersistenceTiming("BorPredEvolve_" + appVersion.ACApplication.DatabaseIdentity))
             {
-                AppCompleteGenericCommon.Common.CentralLogging("Inside DoDBCreateOrEvolve  " + zv.ACApplication.DatabaseIdentity);
+                AppCompleteGenericCommon.Common.CentralLogging("Inside DoDBCreateOrEvolve  " + appVersion.ACApplication.DatabaseIdentity);
                 try
                 {
 
-                string tempfoldercurr = AppCompleteGenericCommon.Common.DirectoryForTempAss() + Path.DirectorySeparatorChar + zv.ACApplication.Name;
+                string tempfoldercurr = AppCompleteGenericCommon.Common.DirectoryForTempAss() + Path.DirectorySeparatorChar + appVersion.ACApplication.Name;
 
-                var modl = RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(zv.ModlrFile, tempfoldercurr);
+                var modelLayer = RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(appVersion.ModlrFile, tempfoldercurr);
 
-                StringBuilder errbuiler = new StringBuilder();
+                StringBuilder errorBuilder = new StringBuilder();
 
-                var expecterror = false;
-                RunningModelEcoSpaceBase rmes = RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(zv.ACApplication.GetCurrentCheckSumstring(), modl, tempfoldercurr, errbuiler, ref expecterror, zv.ACApplication.DatabaseIdentity);
-                if (expecterror)
+                var hadErrors = false;
+                RunningModelEcoSpaceBase rmes = RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed(appVersion.ACApplication.GetCurrentCheckSumstring(), modelLayer, tempfoldercurr, errorBuilder, ref hadErrors, appVersion.ACApplication.DatabaseIdentity);
+                if (hadErrors)
                 {
-                    zv.ServerDBCreateAndEvolveLog = errbuiler.ToString();
-                    zv.EvolveFailed();
+                    appVersion.ServerDBCreateAndEvolveLog = errorBuilder.ToString();
+                    appVersion.EvolveFailed();
                     ecoSpace.UpdateDatabase();
                     return;
                 }
 
-                var pm = AppCompleteGenericPMP.GetConfiguredSQLPMapper(AppCompleteGenericCommon.Common.GetDatabaseIdFromString(zv.ACApplication.DatabaseIdentity));
+                var pm = AppCompleteGenericPMP.GetConfiguredSQLPMapper(AppCompleteGenericCommon.Common.GetDatabaseIdFromString(appVersion.ACApplication.DatabaseIdentity));
 
                 rmes.PersistenceMapper = pm;
 
 
 
-                if (zv.ACApplication.IsReversedDB==true && zv.ACApplication.ConnectionType!= ConnectionType.Local)
+                if (appVersion.ACApplication.IsReversedDB==true && appVersion.ACApplication.ConnectionType!= ConnectionType.Local)
                 {
-                    zv.ServerDBCreateAndEvolveLog = "Your application has IsReverseDB==true \r\nSo no action is taken.";
-                    zv.ServerHasUpdatedDatabase();
+                    appVersion.ServerDBCreateAndEvolveLog = "Your application has IsReverseDB==true \r\nSo no action is taken.";
+                    appVersion.ServerHasUpdatedDatabase();
                     ecoSpace.UpdateDatabase();
                     return;
                 }
@@ -1128,27 +1092,27 @@ namespace AppCompleteGeneric
 
 
 
-                if (zv.State == ACApplicationVersion.Eco_StateMachineConsts.RequestServerCreateDatabase.Name)
+                if (appVersion.State == ACApplicationVersion.Eco_StateMachineConsts.RequestServerCreateDatabase.Name)
                 {
                     try
                     {
                         // Creating the schema rebuilds the database; any failure marks the version
                         // EvolveFailed with the message.
                         pm.CreateDatabaseSchema(rmes.TypeSystemService, new DefaultCleanPsConfig(true));
-                        zv.ServerDBCreateAndEvolveLog = "Database (re)created";
-                        zv.ServerHasUpdatedDatabase();
+                        appVersion.ServerDBCreateAndEvolveLog = "Database (re)created";
+                        appVersion.ServerHasUpdatedDatabase();
                     }
                     catch (Exception x)
                     {
-                        zv.ServerDBCreateAndEvolveLog = "Database (re)created failed:\r\n" + x.Message;
-                        zv.EvolveFailed();
+                        appVersion.ServerDBCreateAndEvolveLog = "Database (re)created failed:\r\n" + x.Message;
+                        appVersion.EvolveFailed();
                     }
                 }
                 else
                 {
-                    if (zv.State == ACApplicationVersion.Eco_StateMachineConsts.RequestServerEvolveModel.Name)
+                    if (appVersion.State == ACApplicationVersion.Eco_StateMachineConsts.RequestServerEvolveModel.Name)
                     {
-                        zv.ServerDBCreateAndEvolveLog = "Evolve started\r\n";
+                        appVersion.ServerDBCreateAndEvolveLog = "Evolve started\r\n";
                         try
                         {
                             var evo = pm.GetEvolutor(rmes);
@@ -1160,25 +1124,25 @@ namespace AppCompleteGeneric
                             var warnings = evo.GenerateWarnings();
                             var errors = evo.GenerateErrors();
                             if (errors.Length > 0)
-                                AddServerDBLog(zv, "Errors", errors);
+                                AddServerDBLog(appVersion, "Errors", errors);
                             if (warnings.Length > 0)
-                                AddServerDBLog(zv, "Warnings", warnings);
+                                AddServerDBLog(appVersion, "Warnings", warnings);
                             if (createscript.Length > 0)
-                                AddServerDBLog(zv, "Script", createscript);
+                                AddServerDBLog(appVersion, "Script", createscript);
                             
                             // Scripts and warnings are logged before execution so the log shows
                             // them even if execution throws.
                             evo.ExecuteScript();
                             var executed = evo.GenerateExecutedStatements();
-                            AddServerDBLog(zv, "ExecutedStatements", executed);
+                            AddServerDBLog(appVersion, "ExecutedStatements", executed);
                             
-                            zv.ServerHasUpdatedDatabase();
-                            zv.ServerDBCreateAndEvolveLog+="Evolve success";
+                            appVersion.ServerHasUpdatedDatabase();
+                            appVersion.ServerDBCreateAndEvolveLog+="Evolve success";
                         }
                         catch (Exception x)
                         {
-                            zv.ServerDBCreateAndEvolveLog = "Evolve Database failed:\r\n" + x.Message;
-                            zv.EvolveFailed();
+                            appVersion.ServerDBCreateAndEvolveLog = "Evolve Database failed:\r\n" + x.Message;
+                            appVersion.EvolveFailed();
                         }
                     }
 
@@ -1189,7 +1153,7 @@ namespace AppCompleteGeneric
                 }
                 catch (Exception x)
                 {
-                    AppCompleteGenericCommon.Common.CentralLogging("Inside DoDBCreateOrEvolve  " + zv.ACApplication.DatabaseIdentity, x);
+                    AppCompleteGenericCommon.Common.CentralLogging("Inside DoDBCreateOrEvolve  " + appVersion.ACApplication.DatabaseIdentity, x);
                 }
             }
         }
@@ -1260,17 +1224,17 @@ namespace AppCompleteGeneric
             }
         }
 
-        private static GlobalSettings GetGlobalSettings(AppCompleteAdminEcoSpace _ecoSpace)
+        private static GlobalSettings GetGlobalSettings(AppCompleteAdminEcoSpace ecoSpace)
         {
             try
             {
                 // oclSingleton returns the single GlobalSettings object; UpdateDatabase in finally
                 // persists it if the evaluation had to create it.
-                return _ecoSpace.GetOclService().Evaluate("GlobalSettings.oclSingleton()").AsObject as GlobalSettings;
+                return ecoSpace.GetOclService().Evaluate("GlobalSettings.oclSingleton()").AsObject as GlobalSettings;
             }
             finally
             {
-                _ecoSpace.UpdateDatabase();
+                ecoSpace.UpdateDatabase();
             }
 
         }
@@ -1281,15 +1245,15 @@ namespace AppCompleteGeneric
             set { _lastWatchStarted = value; }
         }
 
-        public static DateTime LastWatchFinshed
+        public static DateTime LastWatchFinished
         {
-            get { return _lastWatchFinshed; }
-            set { _lastWatchFinshed = value; }
+            get { return _lastWatchFinished; }
+            set { _lastWatchFinished = value; }
         }
 
         internal static string GetStatusString()
         {
-            var ret = "Latest Overall Watch loop started " +LastWatchStarted.ToLongTimeString() + " and finished " + LastWatchFinshed.ToLongTimeString()+"<br/>";
+            var ret = "Latest Overall Watch loop started " +LastWatchStarted.ToLongTimeString() + " and finished " + LastWatchFinished.ToLongTimeString()+"<br/>";
             lock (_systems)
             {
                 var databaseIdentities = AppCompleteGenericCommon.Common.GetDBIdentitiesAsArray();
