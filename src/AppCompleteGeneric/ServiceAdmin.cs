@@ -105,14 +105,13 @@ namespace AppCompleteGeneric
             // A check-only request stops at the dry run and never submits or stores the model.
             if (isOnlyCheckRequested)
             {
-                return GetChangesThatWillHappenIFTheModelIsSumbitted(modlrcontent, dbid);
+                return GetChangesThatWillHappenIfTheModelIsSubmitted(modlrcontent, dbid);
             }
 
-            var res = admin.CommonServer.SubmitNewModel(modlrcontent, dbid, automatedDeploy, Eco.Ocl.Support.EcoEnvironment.UserName as string, "", twoFactorUploadCode);
-            return res;
+            return admin.CommonServer.SubmitNewModel(modlrcontent, dbid, automatedDeploy, Eco.Ocl.Support.EcoEnvironment.UserName as string, "", twoFactorUploadCode);
         }
 
-        private string GetChangesThatWillHappenIFTheModelIsSumbitted(byte[] modlrcontent, MDriven.MDrivenServer.DatabaseIdentity dbid)
+        private string GetChangesThatWillHappenIfTheModelIsSubmitted(byte[] modlrcontent, MDriven.MDrivenServer.DatabaseIdentity dbid)
         {
             AppCompleteAdminEcoSpace es = AppCompleteAdminEcoSpace.Borrow();
             try
@@ -136,15 +135,15 @@ namespace AppCompleteGeneric
                 string oldModelId = acapp.CurrentVersion?.ModelId;
 
                 var bld = new StringBuilder();
-                var dummyRdb = false;
+                var hadErrors = false;
                 // The dummy checksum forces a fresh running space built from the uploaded model;
-                // dummyRdb comes back true when that model fails to build, and bld then holds the
+                // hadErrors comes back true when that model fails to build, and bld then holds the
                 // messages.
-                var newES = RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed("DUMMYCHECKSUMTOGETNEW", cm, acappDir, bld, ref dummyRdb, acapp.DatabaseIdentity);
+                var newES = RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed("DUMMYCHECKSUMTOGETNEW", cm, acappDir, bld, ref hadErrors, acapp.DatabaseIdentity);
                 // The model layer is only needed to build the new space, so it is switched off
                 // right after.
                 cm.Active = false;
-                if (dummyRdb)
+                if (hadErrors)
                 {
                     return "Model has errors: " + bld.ToString();
                 }
