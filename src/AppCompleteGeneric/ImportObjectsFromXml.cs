@@ -37,9 +37,9 @@ namespace AppCompleteGeneric
         {
         }
 
-        public void Import(XDocument doc, DefaultEcoSpace xtargetEcoSpace, DefaultEcoSpace sourceEcoSpace)
+        public void Import(XDocument doc, DefaultEcoSpace targetEcoSpace, DefaultEcoSpace sourceEcoSpace)
         {
-            this.targetEcoSpace = xtargetEcoSpace;
+            this.targetEcoSpace = targetEcoSpace;
 
             // Side effects are off in both spaces while copying, and the finally block turns them
             // back on even if the import throws.
@@ -199,7 +199,6 @@ namespace AppCompleteGeneric
                                 obj.UmlClass.Association);
 
                             var keyAttr = KeyAttributes.KeyAttributeForType(targetObj.AsObject.GetType());
-                            var prop = targetObj.Properties[keyAttr];
                             // The new link object gets the source key, so a later lookup matches
                             // it instead of creating another.
                             targetObj.Properties[keyAttr].AsObject = id.Key;
@@ -246,16 +245,16 @@ namespace AppCompleteGeneric
         /// Loads datablock contents directly into the bottom cache of the given space as
         /// already-persistent data.
         /// </summary>
-        private void FillCache(DefaultEcoSpace targetEcoSpace, Datablock datablock)
+        private void FillCache(DefaultEcoSpace ecoSpace, Datablock datablock)
         {
-            ICache cache = targetEcoSpace.GetEcoService<ICache>();
+            ICache cache = ecoSpace.GetEcoService<ICache>();
             // find bottom cache in cache chain
             while (cache is ChainedCacheBase)
             {
                 cache = (cache as ChainedCacheBase).NextCache;
             }
 
-            IObjectRepresentationProvider orp = targetEcoSpace.GetEcoService<IObjectRepresentationProvider>();
+            IObjectRepresentationProvider orp = ecoSpace.GetEcoService<IObjectRepresentationProvider>();
 
             foreach (ObjectContents oc in datablock)
             {
@@ -267,7 +266,7 @@ namespace AppCompleteGeneric
             foreach (ObjectContents oc in datablock)
             {
                 Locator locator = cache.GetEnsuredLocatorById(oc.ObjectId);
-                IClass cls = targetEcoSpace.TypeSystem.AllClasses[oc.ObjectId.ClassId];
+                IClass cls = ecoSpace.TypeSystem.AllClasses[oc.ObjectId.ClassId];
 
                 // Member indexes are assumed to line up with the class's AllStructuralFeatures
                 // order.

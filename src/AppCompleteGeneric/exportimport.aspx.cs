@@ -80,22 +80,22 @@ namespace AppCompleteGeneric
             {
                 // A separate borrowed space is used only to resolve the external id of the
                 // application and is returned at once in the finally block.
-                var admpmap = AppCompleteAdminEcoSpace.Borrow();
-                admpmap.Active = true;
+                var adminEcoSpace = AppCompleteAdminEcoSpace.Borrow();
+                adminEcoSpace.Active = true;
                 try
                 {
-                    if (admpmap != null)
+                    if (adminEcoSpace != null)
                     {
-                        var x = ACApplication.GetFromDatabaseIdentity(admpmap, dbid);
-                        if (x != null)
+                        var app = ACApplication.GetFromDatabaseIdentity(adminEcoSpace, dbid);
+                        if (app != null)
                         {
-                            ViewModelUserControlASPNET.RootId = Eco.Services.EcoServiceHelper.GetExternalIdService(admpmap).IdForObject(x);
+                            ViewModelUserControlASPNET.RootId = Eco.Services.EcoServiceHelper.GetExternalIdService(adminEcoSpace).IdForObject(app);
                         }
                     }
                 }
                 finally
                 {
-                    AppCompleteAdminEcoSpace.BorrowedReturn(admpmap);
+                    AppCompleteAdminEcoSpace.BorrowedReturn(adminEcoSpace);
                 }
                 ViewModelUserControlASPNET.DataBind();
             }
@@ -224,10 +224,10 @@ namespace AppCompleteGeneric
 
                             // Counted before the save, because the dirty list is expected to empty
                             // once the update runs.
-                            var somClasses = realESpace.DirtyList.AllDirtyObjects().Count;
+                            var updatedObjectCount = realESpace.DirtyList.AllDirtyObjects().Count;
                             realESpace.Persistence.UpdateDatabaseWithList(realESpace.DirtyList.AllDirtyObjects());
 
-                            LiteralError.Text = "All ok, no of objects updated " + somClasses;
+                            LiteralError.Text = "All ok, no of objects updated " + updatedObjectCount;
                         }
                         finally
                         {
