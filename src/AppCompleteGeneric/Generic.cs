@@ -537,8 +537,7 @@ namespace AppCompleteGeneric
 
             converter.ExportFeatureFilter += new DatablockConverter.ExportFeatureFilterHandler(converter_ExportFeatureFilter);
 
-            XDocument doc = converter.ConvertToXml(block, false);
-            return doc;
+            return converter.ConvertToXml(block, false);
         }
 
         /// <summary>

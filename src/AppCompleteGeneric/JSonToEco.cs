@@ -142,8 +142,7 @@ namespace AppCompleteGeneric
             quotas.MaxArrayLength = Int32.MaxValue;
 
             XmlDictionaryReader jsfReader = JsonReaderWriterFactory.CreateJsonReader(enc.GetBytes(jsonArrayOfUpdateObjects), quotas);
-            AppCompleteGeneric.JsonObject jsonObj = new AppCompleteGeneric.JsonObject(jsfReader);
-            return jsonObj;
+            return new AppCompleteGeneric.JsonObject(jsfReader);
         }
 
         private void ApplyEmbeddedAssociations(string key, AppCompleteGeneric.JsonObject jsonObject, IEcoObject iEcoObject, Dictionary<string, IEcoObject> keyedEcosUpdate)
@@ -237,8 +236,6 @@ namespace AppCompleteGeneric
         {
             JsonObject jsonObj = StringToJson(jsonArrayOfDeleteObjects);
             JsonArray ja = jsonObj["root"]["root"] as JsonArray;
-
-            Dictionary<string, IEcoObject> keyedEcosUpdate = new Dictionary<string, IEcoObject>();
 
             for (int i = 0; i < ja.Count(); i++)
             {

@@ -22,7 +22,7 @@ namespace AppCompleteGeneric
         //</remarks>
         static PeriodicActionSupervisor _PeriodicActionSupervisor = null;
 
-        static List<object> _locksemphorForCreationOfPeriodicActionSupervisor = new List<object>();
+        static List<object> _lockForCreationOfPeriodicActionSupervisor = new List<object>();
 
         static PeriodicActionSupervisor()
         {
@@ -183,7 +183,7 @@ namespace AppCompleteGeneric
                 x = null;
             if (_insidewatch == 0 && _lastRun > DateTime.MinValue && DateTime.Now.Subtract(_lastRun).TotalMilliseconds > 3 * _pulse)
             {
-                lock (_locksemphorForCreationOfPeriodicActionSupervisor)
+                lock (_lockForCreationOfPeriodicActionSupervisor)
                 {
                     if (_PeriodicActionSupervisor != null)
                         _PeriodicActionSupervisor.MarkAsStale();
@@ -198,7 +198,7 @@ namespace AppCompleteGeneric
                 _PeriodicActionSupervisor = x;
             if (_PeriodicActionSupervisor == null)
             {
-                lock (_locksemphorForCreationOfPeriodicActionSupervisor)
+                lock (_lockForCreationOfPeriodicActionSupervisor)
                 {
                     if (_PeriodicActionSupervisor == null)
                     {

@@ -15,7 +15,7 @@ namespace AppCompleteGeneric
             {
                 //Change the binding and address to whatever you need.
                 //Things such as maxsize of received message can also be changed here.
-                System.ServiceModel.WSHttpBinding binding = new System.ServiceModel.WSHttpBinding { MaxReceivedMessageSize = 2147483647 };
+                System.ServiceModel.WSHttpBinding binding = new System.ServiceModel.WSHttpBinding { MaxReceivedMessageSize = int.MaxValue };
                 binding.ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas { MaxStringContentLength = int.MaxValue, MaxArrayLength = int.MaxValue };
                 binding.Security.Mode = System.ServiceModel.SecurityMode.TransportWithMessageCredential;
                 binding.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.UserName;
@@ -35,25 +35,25 @@ namespace AppCompleteGeneric
         #endregion
         #region methods
         //==============================================================================================
-        //<sumary>IServiceAdmin.SubmitNewModel</sumary>
+        //<summary>IServiceAdmin.SubmitNewModel</summary>
         public string SubmitNewModel( byte[] modlrcontent, string appSlot, bool automatedDeploy, bool isOnlyCheckRequested = false,string twoFactorUploadCode = "" )
         {
             return Channel.SubmitNewModel(modlrcontent, appSlot, automatedDeploy, isOnlyCheckRequested, twoFactorUploadCode);
         }
         //==============================================================================================
-        //<sumary>IServiceAdmin.CurrentStatus</sumary>
+        //<summary>IServiceAdmin.CurrentStatus</summary>
         public string CurrentStatus( string appSlot )
         {
             return Channel.CurrentStatus( appSlot );
         }
         //==============================================================================================
-        //<sumary>IServiceAdmin.UpdateServerSideJobs</sumary>
+        //<summary>IServiceAdmin.UpdateServerSideJobs</summary>
         public string UpdateServerSideJobs( string appSlot, ServerSideJobDefinition[] jobs )
         {
             return Channel.UpdateServerSideJobs( appSlot, jobs );
         }
         //==============================================================================================
-        //<sumary>IServiceAdmin.DownloadCurrentModel</sumary>
+        //<summary>IServiceAdmin.DownloadCurrentModel</summary>
         public byte[] DownloadCurrentModel( string appSlot )
         {
             return Channel.DownloadCurrentModel( appSlot );

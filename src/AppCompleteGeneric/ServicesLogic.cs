@@ -55,7 +55,7 @@ namespace AppCompleteGeneric
                 ecospace.Active = true;
                 ecospace.Refresh();
 
-                ACApplication acap = ACApplication.GetFromDatabaseIdentity((DefaultEcoSpace)ecospace, dbid);
+                ACApplication acap = ACApplication.GetFromDatabaseIdentity(ecospace, dbid);
                 if (acap != null && acap.CurrentVersion != null && acap.CurrentVersion.ModlrFile != null && acap.CurrentVersion.ModlrFile.Length > 0)
                 {
                     try
@@ -90,7 +90,7 @@ namespace AppCompleteGeneric
                 ecospace.Active = true;
                 ecospace.Refresh();
 
-                return ACApplication.GetFromDatabaseIdentity((DefaultEcoSpace)ecospace, dbid);
+                return ACApplication.GetFromDatabaseIdentity(ecospace, dbid);
             }
             finally
             {

@@ -116,7 +116,6 @@ namespace AppCompleteGeneric
             XmlDictionaryWriter writer = JsonReaderWriterFactory.CreateJsonWriter(mstream);
 
             IObjectList l = ecoSpaceX.GetEcoService<IOclPsService>().Execute(selectingOclExpression, maxAnswers, offSet);
-            VMClass[] vmCls = new VMClass[l.Count];
 
             writer.WriteStartDocument(true);
             writer.WriteStartElement("root");
@@ -172,15 +171,15 @@ namespace AppCompleteGeneric
             writer.WriteValue(io.GetEcoService<IExternalIdService>().IdForObject(io as IEcoObject));
             writer.WriteEndElement();
 
-            foreach (IStructuralFeature ass in io.UmlClass.AllStructuralFeatures)
+            foreach (IStructuralFeature feature in io.UmlClass.AllStructuralFeatures)
             {
-                if (ass is IAttribute)
+                if (feature is IAttribute)
                 {
-                    writer.WriteStartElement(ass.Name);
+                    writer.WriteStartElement(feature.Name);
 
-                    if (ass.Type_.ObjectType == typeof(bool))
+                    if (feature.Type_.ObjectType == typeof(bool))
                         writer.WriteAttributeString("type", "boolean");
-                    else if (ass.Type_.ObjectType == typeof(double) || ass.Type_.ObjectType == typeof(int))
+                    else if (feature.Type_.ObjectType == typeof(double) || feature.Type_.ObjectType == typeof(int))
                         writer.WriteAttributeString("type", "number");
                     else
                         writer.WriteAttributeString("type", "string");
@@ -188,29 +187,29 @@ namespace AppCompleteGeneric
                     string value;
 
 
-                        if (ass.Type_.ObjectType == typeof(System.DateTime))
-                            value = ((DateTime)io.Properties[ass].AsObject).ToString("yyyy-MM-dd HH:mm:ss"); //  this format is careful of timefomat on client
-                        else if (ass.Type_.ObjectType == typeof(bool))
+                        if (feature.Type_.ObjectType == typeof(System.DateTime))
+                            value = ((DateTime)io.Properties[feature].AsObject).ToString("yyyy-MM-dd HH:mm:ss"); //  this format is careful of timefomat on client
+                        else if (feature.Type_.ObjectType == typeof(bool))
                         {
-                            if ((bool)io.Properties[ass].AsObject)
+                            if ((bool)io.Properties[feature].AsObject)
                                 value = "true";
                             else
                                 value = "false";
                         }
-                        else if (io.Properties[ass].AsObject == null)
+                        else if (io.Properties[feature].AsObject == null)
                         {
                             value = "$null$";
                         }
 
                         else
-                            value = Eco.Persistence.DatablockConverter.ConvertValueToString(ass as IAttribute, io.Properties[ass].AsObject);
+                            value = Eco.Persistence.DatablockConverter.ConvertValueToString(feature as IAttribute, io.Properties[feature].AsObject);
 
                     writer.WriteValue(value);
                     writer.WriteEndElement();
                 }
-                else if (ass is IAssociationEnd)
+                else if (feature is IAssociationEnd)
                 {
-                    IAssociationEnd ia = ass as IAssociationEnd;
+                    IAssociationEnd ia = feature as IAssociationEnd;
                     if (ia != null && ia.IsStoredInObject && ia.AssociationEndKind != AssociationEndKind.ToLinkObject)
                     {
                         writer.WriteStartElement(ia.Name);
